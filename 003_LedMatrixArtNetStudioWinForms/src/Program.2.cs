@@ -1,0 +1,126 @@
+/*
+ * Starts the studio with process-wide handlers that log exceptions from the UI thread, the app
+ * domain and unobserved tasks, then runs the startup context. A separate method runs the
+ * command-line self-tests. Crash text goes to a log under the project storage root and to a
+ * temp-folder copy, with a throttled warning dialog. RedrawScope freezes a control's layout and
+ * painting for bulk updates and restores both on dispose.
+ */
+using System.Runtime.InteropServices;
+using LedMatrixArtNetStudio.Core;
+
+namespace LedMatrixArtNetStudio.WinForms;
+
+internal static class Program
+{
+    static bool silent;
+    static readonly object crashGate = new();
+    static DateTime lastDialog = DateTime.MinValue;
+
+    [STAThread]
+    static void Main(string[] args)
+    {
+        // Smoke-test runs must not block on a dialog, so this flag suppresses dialogs in
+        // HandleException.
+        silent = args.Contains("--smoke-test") || args.Contains("--feature-smoke-test");
+        // CatchException sends UI-thread exceptions to ThreadException instead of ending the
+        // process.
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        Application.ThreadException += (_, e) => HandleException("UI-szál", e.Exception, false);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            HandleException("AppDomain", e.ExceptionObject as Exception, e.IsTerminating);
+        TaskScheduler.UnobservedTaskException += (_, e) => { HandleException("Task", e.Exception, false); e.SetObserved(); };
+
+        ApplicationConfiguration.Initialize();
+        StudioIcon.InitializeProcess();
+        HungarianEnumConverter.Register();
+        using var startup = new StudioStartupContext(args, null);
+        Application.Run(startup);
+    }
+
+    /// <summary>
+    /// Returns true when a self-test flag was handled and false otherwise; the two-argument forms
+    /// need exactly the flag followed by one argument.
+    /// </summary>
+    internal static async Task<bool> RunDiagnosticsAsync(string[] args)
+    {
+        if (args.Length == 2 && args[0] == "--playback-performance-self-test")
+        {
+            await PerformanceProbe.RunPlaybackAsync(args[1]);
+            return true;
+        }
+
+        if (args.Length == 2 && args[0] == "--video-performance-self-test")
+        {
+            await PerformanceProbe.RunVideoAsync(args[1]);
+            return true;
+        }
+
+        if (args.Contains("--performance-self-test"))
+        {
+            await PerformanceProbe.RunAsync();
+            return true;
+        }
+
+        if (args.Contains("--camera-self-test"))
+        {
+            await CameraCaptureProbe.RunAsync();
+            return true;
+        }
+
+        return false;
+    }
+
+    static void HandleException(string source, Exception? ex, bool fatal)
+    {
+        if (ex is null) return;
+        string text = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{source}{(fatal ? "/FATAL" : "")}] {ex}{Environment.NewLine}";
+        string path = Path.Combine(ProjectStorage.Root, "Logs", "crash.log");
+        try
+        {
+            // The lock keeps appends from concurrent threads from interleaving; each log write has
+            // its own try, so a failure in one still lets the other run.
+            lock (crashGate) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.AppendAllText(path, text); }
+        }
+        catch { }
+        try { lock (crashGate) File.AppendAllText(Path.Combine(Path.GetTempPath(), "LedMatrixArtNetStudio-crash.log"), text); } catch { }
+        // Terminating errors and silent runs are logged only, with no dialog.
+        if (fatal || silent) return;
+        // At most one dialog per 10 seconds: errors at 0 s, 4 s and 12 s show a dialog at 0 s and
+        // 12 s only.
+        if ((DateTime.UtcNow - lastDialog).TotalSeconds < 10) return;
+        lastDialog = DateTime.UtcNow;
+        try { MessageBox.Show("Váratlan hiba történt, de az alkalmazás tovább fut.\n\n" + ex.Message +
+            "\n\nRészletek a naplóban:\n" + path, "LedMatrix Art-Net Studio", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+    }
+}
+
+/// <summary>Tömeges táblafrissítéshez: kikapcsolja a vezérlő újrarajzolását, hogy ne villogjon.</summary>
+internal sealed class RedrawScope : IDisposable
+{
+    readonly System.Windows.Forms.Control control;
+    readonly bool handle;
+
+    [DllImport("user32.dll", EntryPoint = "SendMessage")]
+    static extern IntPtr SendMessage(IntPtr hwnd, int msg, IntPtr w, IntPtr l);
+
+    public RedrawScope(System.Windows.Forms.Control control)
+    {
+        this.control = control;
+        // Recorded once, so Dispose re-enables redraw only if it was disabled here, and no handle
+        // is forced into existence.
+        handle = control.IsHandleCreated;
+        control.SuspendLayout();
+        if (handle) SendMessage(control.Handle, 0x000B, IntPtr.Zero, IntPtr.Zero); // WM_SETREDRAW false
+    }
+
+    public void Dispose()
+    {
+        control.ResumeLayout(true);
+        // The control may have been disposed during the scope, so its handle is left alone then.
+        if (handle && !control.IsDisposed)
+        {
+            SendMessage(control.Handle, 0x000B, (IntPtr)1, IntPtr.Zero); // WM_SETREDRAW true
+            control.Invalidate(true);
+        }
+    }
+}

@@ -1,0 +1,40 @@
+/*
+ * Wraps one SpatialSurface in a type descriptor that lists only the surface properties suiting its
+ * shape, projection and geometry source, and edits made through those descriptors reach the
+ * wrapped surface.
+ */
+using System.ComponentModel;
+using LedMatrixArtNetStudio.Core;
+
+namespace LedMatrixArtNetStudio.WinForms;
+
+internal sealed class SpatialSurfaceEditor(SpatialSurface surface) : CustomTypeDescriptor
+{
+    private SpatialSurface Value = surface;
+    public override object GetPropertyOwner(PropertyDescriptor? pd) => Value;
+    public override PropertyDescriptorCollection GetProperties() => GetProperties(null);
+    public override PropertyDescriptorCollection GetProperties(Attribute[]? attributes)
+        => new(TypeDescriptor.GetProperties(Value, attributes).Cast<PropertyDescriptor>()
+            .Where(p => Visible(p.Name)).ToArray(), true);
+    /// <summary>
+    /// Checked on each GetProperties call, so changing Shape, Projection or ImportedGeometry
+    /// changes the list the next time it is read. Imported geometry keeps only the name, source and
+    /// transform properties. A House hides Height, Circumference, Width and StartAngle, and shows
+    /// Depth, RoofRadius, WallHeight and the LED heights. Names not listed here always show.
+    /// </summary>
+    private bool Visible(string name)
+        => Value.ImportedGeometry is null
+            ? name switch
+            {
+                "Height" => Value.Shape is not (SurfaceShape.Sphere or SurfaceShape.Dome or SurfaceShape.House),
+                "Circumference" => Value.Shape is not (SurfaceShape.Cube or SurfaceShape.House),
+                "Width" => Value.Shape == SurfaceShape.Cube,
+                "Depth" or "RoofRadius" or "WallHeight" => Value.Shape == SurfaceShape.House,
+                "LedStartHeight" or "LedEndHeight" => Value.Shape == SurfaceShape.House,
+                "ProjectionPlane" => Value.Projection == SurfaceProjection.Azimuth,
+                "StartAngle" => Value.Shape != SurfaceShape.House,
+                _ => true
+            }
+            : name is "Name" or "GeometrySource" or "OffsetX" or "OffsetY" or "OffsetZ"
+                or "RotationX" or "RotationY" or "RotationZ" or "ScaleX" or "ScaleY" or "ScaleZ";
+}
