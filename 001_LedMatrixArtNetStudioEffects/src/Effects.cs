@@ -29,7 +29,7 @@ public static class MotionField
         if (p.PingPong) { var period = Math.Max(.01, p.PingPongSeconds); var phase = ((t % period) + period) % period; t = phase <= period / 2 ? phase : period - phase; }
         // Because == binds tighter than ^, this is Reverse XOR (Direction is Backward): setting
         // both restores forward motion.
-        if (p.Reverse ^ p.Direction == PixelDirection.Backward) t = -t;
+        if (p.Reverse ^ p.Direction == PixelDirection.Reverse) t = -t;
         return t + p.Phase;
     }
     /// <summary>
@@ -38,7 +38,7 @@ public static class MotionField
     /// </summary>
     public static double Coordinate(double x, double y, EffectParameters p)
     {
-        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.Left=>180,MotionDirection.Up=>90,MotionDirection.Down=>270,_=>0}))*Math.PI/180d; var a=shapeAngle;
+        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d; var a=shapeAngle;
         var cx=x-p.CenterX; var cy=y-p.CenterY;
         var radius=Math.Sqrt(cx*cx+cy*cy);
         var angle=Math.Atan2(cy,cx)-shapeAngle;
@@ -47,13 +47,13 @@ public static class MotionField
         // on coordinates quantised at 4096 steps per unit.
         a=p.Motion switch
         {
-            MotionShape.Radial => radius,
-            MotionShape.Contracting => 1-radius,
-            MotionShape.Rotating => angle/(Math.PI*2)+.5,
-            MotionShape.Pulsing => Math.Abs(Math.Sin(angle*p.ShapeTurns/2)),
-            MotionShape.Spiral => angle/(Math.PI*2)+radius*p.ShapeTurns,
-            MotionShape.Vortex => angle/(Math.PI*2)+radius*radius*p.ShapeTurns,
-            MotionShape.Chaotic => Noise((int)Math.Round(x*4096),(int)Math.Round(y*4096)),
+            MotionShape.RadialOut => radius,
+            MotionShape.RadialIn => 1-radius,
+            MotionShape.Circular => angle/(Math.PI*2)+.5,
+            MotionShape.Fan => Math.Abs(Math.Sin(angle*p.ShapeTurns/2)),
+            MotionShape.Swirl => angle/(Math.PI*2)+radius*p.ShapeTurns,
+            MotionShape.Twist => angle/(Math.PI*2)+radius*radius*p.ShapeTurns,
+            MotionShape.Random => Noise((int)Math.Round(x*4096),(int)Math.Round(y*4096)),
             _ => cx*Math.Cos(shapeAngle)+cy*Math.Sin(shapeAngle)+.5
         };
         return a;
@@ -92,7 +92,7 @@ public sealed class PolygonGridEffect : IEffect
         // A row spacing of cell·√3/2, with odd rows shifted half a cell, makes the undisturbed
         // lattice equilateral.
         var cell=p.CellSize; var h=cell*Math.Sqrt(3)/2;
-        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.Left=>180,MotionDirection.Up=>90,MotionDirection.Down=>270,_=>0}))*Math.PI/180d;
+        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d;
         var gridAngle=p.GridRotation*Math.PI/180d; var cos=Math.Cos(gridAngle); var sin=Math.Sin(gridAngle);
         Point center=new Point(p.CenterX*aspect,p.CenterY);
         Point Rotate(Point q)=>new Point(q.X*cos-q.Y*sin,q.X*sin+q.Y*cos);
@@ -124,7 +124,7 @@ public sealed class PolygonGridEffect : IEffect
         }
         // The buffer is reused across frames and reallocated only when the framebuffer size
         // changes, so every call on one instance shares it.
-        if(coverage.Length!=framebuffer.Length)coverage=new double[framebuffer.Length];else Array.Clear(coverage);
+        if(coverage.Length!=framebuffer.Length)coverage=new double[framebuffer.Length];else Array.Clear(coverage,0,coverage.Length);
         // pixelOut is the diagonal of one pixel in canvas units (width is aspect, height is 1). It
         // sets the width of the anti-aliasing ramp.
         var pixelOut=Math.Sqrt(Math.Pow(aspect/context.Width,2)+Math.Pow(1d/context.Height,2));
@@ -245,7 +245,7 @@ public sealed class HoneycombEffect : IEffect
         double cell=p.CellRadius*(1+depth*.45*Math.Sin(pulse)), spacingY=Math.Sqrt(3)*cell;
         var cellRotation=p.CellPhaseDegrees*Math.PI/180d;
         var gridAngle=p.GridRotation*Math.PI/180d; var cos=Math.Cos(gridAngle); var sin=Math.Sin(gridAngle);
-        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.Left=>180,MotionDirection.Up=>90,MotionDirection.Down=>270,_=>0}))*Math.PI/180d;
+        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d;
         double travel=t*p.DriftSpeed, tx=travel*Math.Cos(shapeAngle), ty=travel*Math.Sin(shapeAngle);
         double pixelOut=Math.Sqrt(Math.Pow(aspect/context.Width,2)+Math.Pow(1d/context.Height,2));
         var line=p.LineWidth*cell/2; var glow=p.GlowWidth*cell;
@@ -317,7 +317,7 @@ public sealed class LavaEffect : IEffect
     public void Render(TimeSpan time, Span<PixelColor> framebuffer, EffectContext context)
     {
         var p=(LavaParameters)context.Parameters; var t=MotionField.AnimationTime(time.TotalSeconds,p); double morph=t*p.MorphSpeed;
-        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.Left=>180,MotionDirection.Up=>90,MotionDirection.Down=>270,_=>0}))*Math.PI/180d;
+        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d;
         double travel=t*p.FlowSpeed,tx=travel*Math.Cos(shapeAngle),ty=travel*Math.Sin(shapeAngle);
         // The default ramp runs from the secondary colour through four fixed ember tones to the
         // primary colour. It is used when the palette is disabled or empty.

@@ -65,8 +65,8 @@ public sealed class GeneratorEffect(string name) : IEffect
     private static double Outline(GeneratorShape shape, double x, double y, double size)
     {
         if (shape == GeneratorShape.Line) return Segment(x, y, -size, 0, size, 0);
-        if (shape == GeneratorShape.Square) return Box(x, y, size, size);
-        if (shape == GeneratorShape.Circle) return Math.Sqrt(x * x + y * y) - size;
+        if (shape == GeneratorShape.Box) return Box(x, y, size, size);
+        if (shape == GeneratorShape.Ring) return Math.Sqrt(x * x + y * y) - size;
         if (shape == GeneratorShape.Heart)
         {
             var nx = x / size; var ny = (-y / size) - 0.12;
@@ -114,18 +114,18 @@ public sealed class GeneratorEffect(string name) : IEffect
             var phase = cycle + (double)i / parameters.Count;
             var life = Mod(phase);
             var angle = (parameters.AngleDegrees + parameters.RotationSpeed * t + i * 360.0 / parameters.Count) * Math.PI / 180;
-            var randomByLife = Name == "RainRings" || parameters.Animation == GeneratorMotion.Random;
+            var randomByLife = Name == "RainRings" || parameters.Animation == GeneratorMotion.RandomPosition;
             // regenIndex goes up by one each time an instance's phase passes an integer. This
             // gives Noise a new key for each life, so a random or RainRings instance moves to a
             // fresh spot without stored state. The keys index*137+i*2 and +1 keep x and y apart.
             var regenIndex = (long)Math.Floor(phase);
             var x = parameters.CenterX; var y = parameters.CenterY;
             if (randomByLife) { x = 0.08 + 0.84 * Noise(regenIndex * 137 + i * 2, parameters.Seed); y = 0.08 + 0.84 * Noise(regenIndex * 137 + i * 2 + 1, parameters.Seed); }
-            else if (parameters.Animation == GeneratorMotion.Circle || parameters.Count > 1 && parameters.Animation == GeneratorMotion.Static) { x += Math.Cos(angle) * .30; y += Math.Sin(angle) * .30; }
-            else if (parameters.Animation == GeneratorMotion.Wave) { x = Mod(life + i * .618); y = 0.1 + 0.8 * Noise(i, parameters.Seed); }
+            else if (parameters.Animation == GeneratorMotion.Orbit || parameters.Count > 1 && parameters.Animation == GeneratorMotion.Still) { x += Math.Cos(angle) * .30; y += Math.Sin(angle) * .30; }
+            else if (parameters.Animation == GeneratorMotion.Drift) { x = Mod(life + i * .618); y = 0.1 + 0.8 * Noise(i, parameters.Seed); }
             // RainRings and Linear sizes grow with life from 0 to 1. The .001 floor keeps the
             // outline from collapsing to a point.
-            var size = parameters.Scale * .5 * (Name == "RainRings" || parameters.Animation == GeneratorMotion.Linear ? Math.Max(.001, life) : 1);
+            var size = parameters.Scale * .5 * (Name == "RainRings" || parameters.Animation == GeneratorMotion.Expand ? Math.Max(.001, life) : 1);
             // RainRings fade as they grow: life 0 gives 1, and life 0.75 gives 0.25^1.5 ≈ 0.125.
             var alpha = Name == "RainRings" ? Math.Pow(1 - life, 1.5) : 1;
             instances[i] = (x, y, size, alpha, Math.Cos(angle), Math.Sin(angle));
@@ -135,8 +135,8 @@ public sealed class GeneratorEffect(string name) : IEffect
             // Maps the pixel centre to 0..1. With Width 4, column 0 gives 0.125 and column 3 gives
             // 0.875.
             var x = (i % context.Width + .5) / context.Width; var y = (i / context.Width + .5) / context.Height;
-            if (parameters.TravelDirection == MotionDirection.Left) x = 1 - x;
-            if (parameters.TravelDirection == MotionDirection.Up) y = 1 - y;
+            if (parameters.TravelDirection == MotionDirection.RightToLeft) x = 1 - x;
+            if (parameters.TravelDirection == MotionDirection.BottomToTop) y = 1 - y;
             double alpha = 0, hue = 0;
             if (Name is "FootballPitch" or "HockeyRink")
             {
@@ -183,7 +183,7 @@ public sealed class GeneratorEffect(string name) : IEffect
             {
                 var (cx, cy, size, centerAlpha, cos, sin) = instances[j];
                 var dx = (x - cx) / parameters.Aspect; var dy = y - cy;
-                var contour = Outline(Name == "RainRings" ? GeneratorShape.Circle : parameters.Shape, dx * cos + dy * sin, -dx * sin + dy * cos, size);
+                var contour = Outline(Name == "RainRings" ? GeneratorShape.Ring : parameters.Shape, dx * cos + dy * sin, -dx * sin + dy * cos, size);
                 var value = parameters.Filled && Name != "RainRings" ? contour <= parameters.LineWidth / 2 : Math.Abs(contour) <= parameters.LineWidth / 2;
                 var v = value ? centerAlpha : 0;
                 // The brightest instance wins the pixel, and its index spreads hue over 0..1

@@ -46,7 +46,7 @@ public sealed class GpuEffectRenderer : IDisposable
         // Returns false without touching target for unknown effects, palette use, and motion on
         // the non-shape kinds (0–3). In each of these cases the caller is expected to render
         // normally.
-        if (!Available || kernel is null || kind < 0 || p.UsePalette || (kind < 4 && p.Motion != MotionShape.None)) return false;
+        if (!Available || kernel is null || kind < 0 || p.UsePalette || (kind < 4 && p.Motion != MotionShape.Linear)) return false;
         try
         {
             if (host.Length != target.Length)
@@ -62,7 +62,7 @@ public sealed class GpuEffectRenderer : IDisposable
             {
                 Kind = kind, Width = width, Height = height, Time = (float)time,
                 Brightness = (float)p.Brightness, CenterX = (float)p.CenterX, CenterY = (float)p.CenterY,
-                Angle = (float)((p.AngleDegrees + p.TravelDirection switch { MotionDirection.Left => 180, MotionDirection.Down => 90, MotionDirection.Up => 270, _ => 0 }) * Math.PI / 180),
+                Angle = (float)((p.AngleDegrees + p.TravelDirection switch { MotionDirection.RightToLeft => 180, MotionDirection.TopToBottom => 90, MotionDirection.BottomToTop => 270, _ => 0 }) * Math.PI / 180),
                 Primary = Pack(EffectLibrary.ParseColor(p.PrimaryColor)), Secondary = Pack(EffectLibrary.ParseColor(p.SecondaryColor)),
                 Cycles = (float)(p is RainbowParameters r ? r.Cycles : 1), Vertical = p is GradientParameters { Vertical: true } ? 1 : 0,
             };

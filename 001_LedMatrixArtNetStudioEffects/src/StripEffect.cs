@@ -29,13 +29,13 @@ public sealed class StripEffect(string name) : IEffect {
   // Without index arrays, layout is row-major, so with width 10, pixel 23 is strip 2 at position
   // 3/9.
   for(int i=0;i<target.Length;i++){ int strip=context.StripIndices?[ i] ?? i/context.Width;double position=context.StripPositions?[ i] ?? (double)(i%context.Width)/Math.Max(1,context.Width-1);
-   if(p.TravelDirection is MotionDirection.Reverse or MotionDirection.LeftUp)position=1-position;
+   if(p.TravelDirection is MotionDirection.RightToLeft or MotionDirection.BottomToTop)position=1-position;
    if(p is EqualizerParameters eq){
     // Smoothstep easing, so phase 2.25 gives step 2 and blend 0.15625 toward step 3's level.
     double phase=t/eq.ChangeSeconds;long step=(long)Math.Floor(phase);double blend=Mod(phase);blend=blend*blend*(3-2*blend);
     double level=eq.MinimumLevel+(eq.MaximumLevel-eq.MinimumLevel)*(Hash(step,strip,eq.Seed)*(1-blend)+Hash(step+1,strip,eq.Seed)*blend);
     // Center maps both ends to 1 and the middle to 0, so bars grow outward from the middle.
-    double local=eq.Side switch{EqualizerSide.Right=>1-position,EqualizerSide.Center=>Math.Abs(position*2-1),_=>position};
+    double local=eq.Side switch{EqualizerSide.End=>1-position,EqualizerSide.Center=>Math.Abs(position*2-1),_=>position};
     if(local<level)target[i]=Color(local,p).Scale(p.Brightness);
    } else if(p is RandomChaseParameters chase){
     // Each strip gets a fixed speed within 1±SpeedVariation and a hashed start offset, so strips
@@ -94,8 +94,8 @@ public sealed class StripEffect(string name) : IEffect {
   // at the current step.
   for(int n=0;n<p.Count;n++)for(int offset=p.NokiaStyle?1:0,k=p.Length-1;k>=-offset;k--){
    int h=HeadIndex(index2-Math.Max(0,k));(int x,int y)=k>=0?paths[n][h]:foods[n][h];
-   if(p.TravelDirection==MotionDirection.Reverse)x=gw-1-x;
-   if(p.TravelDirection==MotionDirection.LeftUp)y=gh-1-y;
+   if(p.TravelDirection==MotionDirection.RightToLeft)x=gw-1-x;
+   if(p.TravelDirection==MotionDirection.BottomToTop)y=gh-1-y;
    // Several snakes are colored one per snake, and a single snake is colored along its body.
    double position=p.Count>1?(double)n/(p.Count-1):(double)Math.Max(0,k)/Math.Max(1,p.Length-1);
    var color=(k<0?secondary:Color(position,p)).Scale(p.Brightness*(p.NokiaStyle?1:1-(double)k/(p.Length+1)));

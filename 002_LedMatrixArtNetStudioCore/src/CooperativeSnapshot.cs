@@ -27,6 +27,8 @@ namespace LedMatrixArtNetStudio.Core;
 /// </summary>
 public static class CooperativeSnapshot
 {
+    // net48 has no public ReferenceEqualityComparer; this one compares the same way.
+    private sealed class ReferenceEqualityComparer : IEqualityComparer<object> { public static readonly ReferenceEqualityComparer Instance = new(); public new bool Equals(object? x, object? y) => ReferenceEquals(x, y); public int GetHashCode(object o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o); }
     /// <summary>
     /// MemberwiseClone is protected, so it is reached by reflection; its shallow copy keeps every
     /// field of the source until a queued setter replaces it.
@@ -141,7 +143,7 @@ public static class CooperativeSnapshot
                 // the source between slices can show up in the copy. With omitGeometry, a property
                 // named ImportedGeometry on any type is set to null and its value is never walked.
                 work.Enqueue(() => p.SetValue(clone,
-                    omitGeometry && p.Name == nameof(StudioProject.ImportedGeometry)
+                    omitGeometry && p.Name == nameof(SpatialSurface.ImportedGeometry)
                         ? null
                         : Node(p.GetValue(value))));
             }

@@ -19,7 +19,7 @@ public static class DesignPlanner
 {
     /// <summary>Throws before arithmetic when planner-supplied numeric limits are invalid.</summary>
     public static void Validate(DesignSettings d)
-    { if (new[] { d.ReelLength, d.WattsPerMeter, d.Voltage, d.SupplyWatts, d.SupplyUtilization, d.Efficiency, d.InjectionLength, d.BranchAmps, d.CableArea, d.MaxDropPercent, d.MaxSpan, d.BraceSpacing }.Any(x => !double.IsFinite(x) || x < .000001 || x > 100000) || d.SupplyUtilization > 1 || d.Efficiency > 1 || d.GuyAngle <= 5 || d.GuyAngle >= 85 || !double.IsFinite(d.GuyAngle) || new[] { d.Hours, d.CableLength, d.AnchorClearance, d.LedKgPerMeter, d.FrameKgPerMeter, d.ExtraKg, d.LateralPressure, d.RoofLoad }.Any(x => !double.IsFinite(x) || x < 0 || x > 100000) || d.Density is < 1 or > 1000 || d.Channels is not (3 or 4) || d.Group is < 1 or > 1000 || d.PixelsPerPort is < 1 or > 100000 || d.Ports is < 1 or > 128 || d.UniversesPerController is < 1 or > 32768 || d.Rails is < 2 or > 1000) throw new ArgumentException("Érvénytelen tervezési adat. Pozitív véges méretek, 3/4 csatorna és 0–1 hatásfok/terhelési arány szükséges."); }
+    { if (new[] { d.ReelLength, d.WattsPerMeter, d.Voltage, d.SupplyWatts, d.SupplyUtilization, d.Efficiency, d.InjectionLength, d.BranchAmps, d.CableArea, d.MaxDropPercent, d.MaxSpan, d.BraceSpacing }.Any(x => !(Math.Abs(x) <= double.MaxValue) || x < .000001 || x > 100000) || d.SupplyUtilization > 1 || d.Efficiency > 1 || d.GuyAngle <= 5 || d.GuyAngle >= 85 || !(Math.Abs(d.GuyAngle) <= double.MaxValue) || new[] { d.Hours, d.CableLength, d.AnchorClearance, d.LedKgPerMeter, d.FrameKgPerMeter, d.ExtraKg, d.LateralPressure, d.RoofLoad }.Any(x => !(Math.Abs(x) <= double.MaxValue) || x < 0 || x > 100000) || d.Density is < 1 or > 1000 || d.Channels is not (3 or 4) || d.Group is < 1 or > 1000 || d.PixelsPerPort is < 1 or > 100000 || d.Ports is < 1 or > 128 || d.UniversesPerController is < 1 or > 32768 || d.Rails is < 2 or > 1000) throw new ArgumentException("Érvénytelen tervezési adat. Pozitív véges méretek, 3/4 csatorna és 0–1 hatásfok/terhelési arány szükséges."); }
     /// <summary>Generates a design only when the complete workload fits every configured hard limit.</summary>
     public static DesignPlan Calculate(SpatialScene scene, DesignSettings d)
     {
@@ -34,13 +34,13 @@ public static class DesignPlanner
         var surfaces = new List<SurfacePlan>(); int controller = 1, port = 1, universe = 0; long ledsTotal = 0; int physicalRunTotal = 0;
         foreach (var s in scene.Surfaces)
         {
-            SpatialGeometry.ValidateSurface(s); double gap = s.Planning.Spacing; if (!double.IsFinite(gap) || gap < .01 || gap > 1000) throw new ArgumentException($"{s.Name}: a szalagtávolság 0,01–1000 m legyen.");
+            SpatialGeometry.ValidateSurface(s); double gap = s.Planning.Spacing; if (!(Math.Abs(gap) <= double.MaxValue) || gap < .01 || gap > 1000) throw new ArgumentException($"{s.Name}: a szalagtávolság 0,01–1000 m legyen.");
             // Rectangles spread runs across their scaled width and tunnels along their scaled
             // depth; other shapes use the sampled perimeter. Closed cylinders and arches get one
             // extra run because their runs are placed at row/(runs−1), so both ends of the arc are
             // occupied. For example, a perimeter of 6.28 m with a 0.5 m gap gives ceil(12.57) + 1
             // = 14 runs. The 9998 check runs before the int cast.
-            double perimeter = s.Shape switch { SurfaceShape.Rectangle => s.Width * s.ScaleX, SurfaceShape.Tunnel => s.Depth * s.ScaleZ, _ => Perimeter(s) }; bool closedArch = s.Shape is SurfaceShape.Cylinder or SurfaceShape.Arch; if (perimeter / gap > 9998) throw new ArgumentException($"{s.Name}: túl sok szalagút; növelje a távolságot."); int runs = (int)Math.Ceiling(perimeter / gap) + (closedArch ? 1 : 0); runs = Math.Max(closedArch ? 2 : 3, runs); if (runs > 10000) throw new ArgumentException($"{s.Name}: legfeljebb 10000 szalagút tervezhető; növelje a távolságot.");
+            double perimeter = s.Shape switch { SurfaceShape.Rectangle => s.Width * s.ScaleX, SurfaceShape.Tunnel => s.Depth * s.ScaleZ, _ => Perimeter(s) }; bool closedArch = s.Shape is SurfaceShape.Cylinder or SurfaceShape.Tunnel; if (perimeter / gap > 9998) throw new ArgumentException($"{s.Name}: túl sok szalagút; növelje a távolságot."); int runs = (int)Math.Ceiling(perimeter / gap) + (closedArch ? 1 : 0); runs = Math.Max(closedArch ? 2 : 3, runs); if (runs > 10000) throw new ArgumentException($"{s.Name}: legfeljebb 10000 szalagút tervezhető; növelje a távolságot.");
             var routes = new List<Vector3[]>(); var notes = new List<string>();
             if (s.Path == SurfacePath.Serpentine)
             {

@@ -117,7 +117,7 @@ public sealed class FrameMapping
     public void Build(ReadOnlySpan<PixelColor> frame)
     {
         if (frame.Length != Width * Height) throw new ArgumentException("Hibás framebuffer méret.");
-        foreach (var universe in Universes) Array.Clear(universe.Data);
+        foreach (var universe in Universes) universe.Data.AsSpan().Clear();
         foreach (var route in Routes)
         {
             var color = frame[route.VirtualIndex]; var buffer = Universes[route.UniverseIndex].Data;

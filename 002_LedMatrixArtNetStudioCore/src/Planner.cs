@@ -48,7 +48,7 @@ public sealed class PlannerGeometry
     /// Requires exactly count finite values. The first three must lie within ±100000 and the next
     /// two within 0..1. Any further values only need to be finite.
     /// </summary>
-    internal static bool Finite(double[]p,int count)=>p!=null&&p.Length==count&&p.All(double.IsFinite)&&p.Take(3).All(n=>Math.Abs(n)<=100000)&&p.Skip(3).Take(2).All(n=>n>=0&&n<=1);
+    internal static bool Finite(double[]p,int count)=>p!=null&&p.Length==count&&p.All(n=>Math.Abs(n)<=double.MaxValue)&&p.Take(3).All(n=>Math.Abs(n)<=100000)&&p.Skip(3).Take(2).All(n=>n>=0&&n<=1);
 }
 public static class PlannerExchange
 {
@@ -56,7 +56,7 @@ public static class PlannerExchange
     /// <summary>
     /// Falls back when the key is missing, is not a JSON number, or holds a non-finite value.
     /// </summary>
-    static double Number(JsonElement o,string key,double fallback)=>o.TryGetProperty(key,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetDouble(out var value)&&double.IsFinite(value)?value:fallback;
+    static double Number(JsonElement o,string key,double fallback)=>o.TryGetProperty(key,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetDouble(out var value)&&(Math.Abs(value) <= double.MaxValue)?value:fallback;
     /// <summary>
     /// Falls back when the key is missing or its value is not a JSON string.
     /// </summary>
@@ -65,7 +65,7 @@ public static class PlannerExchange
     {
         // Needs 1 to 8 objects and a geometry array of exactly the same length, because each
         // object is paired with its geometry by index.
-        if(root.GetProperty("schema").GetString()!=Schema||!root.TryGetProperty("version",out var version)||version.GetInt32()!=1||!root.TryGetProperty("objects",out var objects)||objects.ValueKind!=JsonValueKind.Array||objects.GetArrayLength()<1||objects.GetArrayLength()>8||!root.TryGetProperty("geometry",out var geometry)||geometry.ValueKind!=JsonValueKind.Array||geometry.GetArrayLength()!=objects.GetArrayLength()) throw new InvalidDataException("Nem támogatott vagy hiányos webes tervezőprojekt; a Projekt mentése JSON-ba gombbal exportálja.");
+        if(root.ValueKind!=JsonValueKind.Object||!root.TryGetProperty("schema",out var schema)||schema.ValueKind!=JsonValueKind.String||schema.GetString()!=Schema||!root.TryGetProperty("version",out var version)||version.ValueKind!=JsonValueKind.Number||!version.TryGetInt32(out var number)||number!=1||!root.TryGetProperty("objects",out var objects)||objects.ValueKind!=JsonValueKind.Array||objects.GetArrayLength()<1||objects.GetArrayLength()>8||!root.TryGetProperty("geometry",out var geometry)||geometry.ValueKind!=JsonValueKind.Array||geometry.GetArrayLength()!=objects.GetArrayLength()) throw new InvalidDataException("Nem támogatott vagy hiányos webes tervezőprojekt; a Projekt mentése JSON-ba gombbal exportálja.");
         // Clone keeps the stored source usable after the caller's JsonDocument is disposed. DryRun
         // keeps the new project from sending output.
         var project=new StudioProject{Name=Text(root,"name","Webes LED-terv"),ProjectFileVersion=8,PlannerSource=root.Clone(),ImportedFromPlanner=true,SpatialScene=new SpatialScene{Enabled=true}}; project.OutputSettings.DryRun=true;
@@ -93,7 +93,7 @@ public static class PlannerExchange
                 // Rounds up so that a partly filled last group still gets a logical pixel. For
                 // example, 100 LEDs in groups of 3 give 34 fixtures.
                 int fixtures=(r.Pixels+r.Group-1)/r.Group;
-                var strip=new LedStrip{Number=project.Strips.Count+1,Name=surface.Name+" / S"+(surface.Bindings.Count+1),PixelCount=fixtures,LedDensityPerMeter=density,ColorMode=channels==4?ColorMode.Rgbw:ColorMode.Rgb,ColorOrder=channels==4?"RGBW":"RGB",Notes="Webes terv: "+r.Pixels+" fizikai LED; "+r.Group+" LED/logikai pixel. Az importált útvonal őrzi a kanyart és a vetítést."};
+                var strip=new LedStrip{Number=project.Strips.Count+1,Name=surface.Name+" / S"+(surface.Bindings.Count+1),PixelCount=fixtures,LedDensityPerMeter=density,ColorMode=channels==4?ColorMode.RGBW:ColorMode.RGB,ColorOrder=channels==4?"RGBW":"RGB",Notes="Webes terv: "+r.Pixels+" fizikai LED; "+r.Group+" LED/logikai pixel. Az importált útvonal őrzi a kanyart és a vetítést."};
                 // Strips are laid out in one row at Y=0. Each strip's X starts where the previous
                 // strip's fixtures end, so 34 and then 20 fixtures sit at X=0 and X=34.
                 project.Strips.Add(strip);surface.Bindings.Add(new SpatialBinding{StripId=strip.Id});project.Layout.Add(new StripLayout{StripId=strip.Id,Name=strip.Name,X=checked((int)offset),Y=0});
@@ -121,7 +121,7 @@ public static class PlannerExchange
             project.Effects[0].EffectType=eff;project.Effects[0].Name=eff;project.Effects[0].Parameters=p;p.Speed=Math.Clamp(Number(options,"speed",1),0.1,3);p.Brightness=Math.Clamp(Number(options,"brightness",80)/100,.05,1);
             // An axis of "y" gives vertical travel. Any other value, "radial" included, gives
             // horizontal travel.
-            if(options.TryGetProperty("effectSettings",out var es)&&es.ValueKind==JsonValueKind.Object){p.PrimaryColor=HexColor(es,"primary",p.PrimaryColor);p.SecondaryColor=HexColor(es,"secondary",p.SecondaryColor);p.Size=(int)Math.Round(Math.Clamp(Number(es,"size",8),1,64));p.Spacing=(int)Math.Round(Math.Clamp(Number(es,"spacing",8),1,64));p.Reverse=es.TryGetProperty("reverse",out var rs)&&rs.ValueKind==JsonValueKind.True;p.TravelDirection=Text(es,"axis","x")=="y"?MotionDirection.Vertical:MotionDirection.Horizontal;
+            if(options.TryGetProperty("effectSettings",out var es)&&es.ValueKind==JsonValueKind.Object){p.PrimaryColor=HexColor(es,"primary",p.PrimaryColor);p.SecondaryColor=HexColor(es,"secondary",p.SecondaryColor);p.Size=(int)Math.Round(Math.Clamp(Number(es,"size",8),1,64));p.Spacing=(int)Math.Round(Math.Clamp(Number(es,"spacing",8),1,64));p.Reverse=es.TryGetProperty("reverse",out var rs)&&rs.ValueKind==JsonValueKind.True;p.TravelDirection=Text(es,"axis","x")=="y"?MotionDirection.TopToBottom:MotionDirection.LeftToRight;
                 // Pulse effects take the frequency directly. For Breathing and Strobe it
                 // multiplies the speed that was already clamped.
                 if(Text(es,"axis","x")=="radial")p.Motion=MotionShape.RadialOut;double f=Math.Clamp(Number(es,"frequency",1),.1,20);if(p is PulseParameters pulse)pulse.Frequency=f;else if(eff=="Breathing"||eff=="Strobe")p.Speed*=f;

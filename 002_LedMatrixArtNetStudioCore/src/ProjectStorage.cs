@@ -45,7 +45,7 @@ public static class ProjectStorage
         // The ternary sits inside the Math.Max argument: shared projection, curved shapes or any
         // rotation require 5, and any other spatial use requires 4.
         if (project.SpatialScene.Enabled || project.SpatialScene.Surfaces.Count > 0)
-            project.ProjectFileVersion = Math.Max(project.ProjectFileVersion, project.SpatialScene.SharedProjection || project.SpatialScene.Surfaces.Any(s => s.Shape is SurfaceShape.Sphere or SurfaceShape.HalfCylinder || s.RotationX != 0 || s.RotationY != 0 || s.RotationZ != 0) ? 5 : 4);
+            project.ProjectFileVersion = Math.Max(project.ProjectFileVersion, project.SpatialScene.SharedProjection || project.SpatialScene.Surfaces.Any(s => s.Shape is SurfaceShape.Sphere or SurfaceShape.Tunnel || s.RotationX != 0 || s.RotationY != 0 || s.RotationZ != 0) ? 5 : 4);
         // v6 persists LED layout/scale with an effect plan. Each v7 feature remains
         // explicitly gated so a reviewed v6 project does not become version 7 merely
         // because the newer build opens and saves it.

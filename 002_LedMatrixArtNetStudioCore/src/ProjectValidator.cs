@@ -37,9 +37,9 @@ public static class ProjectValidator
             issues.Add(new(Severity.Warning, "Nincs kiválasztott hálózati adapter. Szimuláció elérhető."));
         if (p.OutputSettings.Fps is < 1 or > 44) Add("A kimeneti FPS 1–44 között legyen.");
         if (!Enum.IsDefined(p.OutputSettings.ArtSyncMode)) Add("Érvénytelen ArtSync mód.");
-        // Only controllers that have a Node take part. Any number of repeats of one NodeId yields
-        // a single error.
-        if (p.Controllers.Where(c => c.Node != null).GroupBy(c => c.Node!.NodeId).Any(g => g.Count() > 1))
+        // Only controllers whose Node is bound to a NodeId take part. Any number of repeats of one
+        // NodeId yields a single error.
+        if (p.Controllers.Where(c => c.Node?.NodeId != null).GroupBy(c => c.Node!.NodeId).Any(g => g.Count() > 1))
             Add("Duplikált hardver NodeId a projektben.");
         var redundancy = p.OutputSettings.Redundancy;
         // The Standalone role skips every peer check, because && binds tighter than ||. Any other
@@ -47,7 +47,7 @@ public static class ProjectValidator
         // 1–65535 other than 6454, a takeover delay of 1500–60000 ms and a non-blank key variable
         // name. An undefined role is an error whatever the other fields hold.
         if (!Enum.IsDefined(redundancy.Role) ||
-            redundancy.Role != SenderRole.Standalone && (!IPAddress.TryParse(redundancy.PeerIp, out var redundancyPeer) ||
+            redundancy.Role != SenderRole.Off && (!IPAddress.TryParse(redundancy.PeerIp, out var redundancyPeer) ||
             redundancyPeer.AddressFamily != AddressFamily.InterNetwork || redundancy.PeerIp == p.NetworkSettings.LocalIp ||
             redundancy.HeartbeatPort is < 1 or > 65535 or 6454 ||
             redundancy.TakeoverDelayMs is < 1500 or > 60000 ||
@@ -63,7 +63,7 @@ public static class ProjectValidator
             // capacity.
             try { MappingEngine.ValidateController(c); }
             catch (ArgumentException exception) { Add(exception.Message); continue; }
-            if (c.Node != null && c.Mode != ControllerMode.Unicast)
+            if (c.Node != null && c.Mode != TransmissionMode.Unicast)
                 Add($"{c.Name}: LEDStudio node show-adat csak unicast lehet.");
             // An address that does not parse, or is not IPv4, is an error. The subnet warning is
             // raised only when both the local IP and the subnet mask parse.
@@ -221,12 +221,12 @@ public static class ProjectValidator
         // matches no effect (for Effect cues) or no video (for every other type). All returns true
         // on an empty list, so a cue pointing into an empty collection is flagged.
         foreach (var cue in p.Cues)
-            if (cue.Duration <= 0 || !double.IsFinite(cue.Duration) || cue.SpeedMultiplier <= 0 ||
-                !double.IsFinite(cue.SpeedMultiplier) || !double.IsFinite(cue.FadeIn) || !double.IsFinite(cue.FadeOut) ||
-                !double.IsFinite(cue.Brightness) ||
+            if (cue.Duration <= 0 || !(Math.Abs(cue.Duration) <= double.MaxValue) || cue.SpeedMultiplier <= 0 ||
+                !(Math.Abs(cue.SpeedMultiplier) <= double.MaxValue) || !(Math.Abs(cue.FadeIn) <= double.MaxValue) || !(Math.Abs(cue.FadeOut) <= double.MaxValue) ||
+                !(Math.Abs(cue.Brightness) <= double.MaxValue) ||
                 cue.Brightness is < 0 or > 1 || cue.LoopCount < 1 || cue.FadeIn < 0 || cue.FadeOut < 0 ||
-                !double.IsFinite(cue.TotalDuration) ||
-                (cue.Type == CueSourceType.Effect ? p.Effects.All(e => e.Id != cue.SourceId)
+                !(Math.Abs(cue.TotalDuration) <= double.MaxValue) ||
+                (cue.Type == CueType.Effect ? p.Effects.All(e => e.Id != cue.SourceId)
                     : p.Videos.All(v => v.Id != cue.SourceId)))
                 Add($"{cue.Name}: hibás cue vagy hiányzó forrás.");
         // An ArgumentException from either call becomes a single error prefixed with the effect
@@ -236,7 +236,7 @@ public static class ProjectValidator
             catch (ArgumentException exception) { Add($"{effect.Name}: {exception.Message}"); }
         foreach (var video in p.Videos)
         {
-            if (!double.IsFinite(video.Brightness) || video.Brightness is < 0 or > 1 || !double.IsFinite(video.Gamma) ||
+            if (!(Math.Abs(video.Brightness) <= double.MaxValue) || video.Brightness is < 0 or > 1 || !(Math.Abs(video.Gamma) <= double.MaxValue) ||
                 video.Gamma is < .1 or > 5 || video.Rotation is not (0 or 90 or 180 or 270))
                 Add($"{video.Name}: érvénytelen videóbeállítás.");
             // Camera sources have no file to check. A missing file for any other source kind is
@@ -268,7 +268,7 @@ public static class ProjectValidator
             // Reflection over the overlay's runtime type rejects NaN and Infinity first. NaN fails
             // every relational pattern, so the range tests below would otherwise let it through.
             foreach (var prop in o.GetType().GetProperties())
-                if (prop.PropertyType == typeof(double) && prop.GetValue(o) is double value && !double.IsFinite(value))
+                if (prop.PropertyType == typeof(double) && prop.GetValue(o) is double value && !(Math.Abs(value) <= double.MaxValue))
                     throw new ArgumentException("A réteg paraméterei véges számok legyenek.");
             if (o.X is < 0 or > 1 || o.Y is < 0 or > 1 || o.Scale is < .01 or > 20 ||
                 o.Opacity is < 0 or > 1 || o.PulseDepth is < 0 or > .95 || o.Amplitude is < 0 or > 1 ||
@@ -305,7 +305,7 @@ public static class ProjectValidator
         // Scans every double property of the concrete type. This is where NaN in a type-specific
         // field, which passed the range patterns above, is rejected.
         foreach (var prop in p.GetType().GetProperties())
-            if (prop.PropertyType == typeof(double) && prop.GetValue(p) is double d && !double.IsFinite(d))
+            if (prop.PropertyType == typeof(double) && prop.GetValue(p) is double d && !(Math.Abs(d) <= double.MaxValue))
                 throw new ArgumentException("Az effekt paraméterei véges számok legyenek.");
         // Size and Spacing have no upper limit here, only a minimum of 1.
         if (p.Speed is < 0 or > 100 || p.Brightness is < 0 or > 1 || p.Size < 1 || p.Spacing < 1)

@@ -4,7 +4,7 @@
  * occurrence of clock rows. After that the caller polls Tick with the wall clock time and an
  * elapsed-seconds counter on the same time base as the one passed to the constructor. Each Tick
  * returns at most one row to start, or a stop flag when the running row's time is up. Rows
- * triggered by "Previous" are armed only when the row before them ends, so a chain moves forward
+ * triggered by "AfterPrevious" are armed only when the row before them ends, so a chain moves forward
  * one row at a time. Clock rows always take priority.
  */
 using System.ComponentModel;
@@ -20,7 +20,7 @@ public sealed class ShowScheduler
 {
     private readonly ShowScheduleEntry[] entries;
     /// <summary>
-    /// due holds the elapsed time at which each "Previous" row may start. Infinity means the row is
+    /// due holds the elapsed time at which each "AfterPrevious" row may start. Infinity means the row is
     /// not armed.
     /// </summary>
     private readonly double[] durations, due;
@@ -47,7 +47,7 @@ public sealed class ShowScheduler
             durations[row] = entry.RunSeconds == 0 ? show.TotalDuration(cues) : entry.RunSeconds;
             // Checked after the duration is computed, so an empty list with RunSeconds 0 yields a
             // duration of 0 and is rejected here.
-            if (!Enum.IsDefined(entry.Trigger) || !double.IsFinite(entry.RunSeconds) || entry.RunSeconds < 0 || !double.IsFinite(entry.DelaySeconds) || entry.DelaySeconds < 0 || !double.IsFinite(durations[row]) || durations[row] <= 0)
+            if (!Enum.IsDefined(entry.Trigger) || !(Math.Abs(entry.RunSeconds) <= double.MaxValue) || entry.RunSeconds < 0 || !(Math.Abs(entry.DelaySeconds) <= double.MaxValue) || entry.DelaySeconds < 0 || !(Math.Abs(durations[row]) <= double.MaxValue) || durations[row] <= 0)
                 throw new ArgumentException($"Időzítés {row + 1}: érvénytelen idő vagy üres lista.");
             if (entry.Trigger == ScheduleTrigger.Clock)
             {
@@ -57,9 +57,9 @@ public sealed class ShowScheduler
                 clocks[row] = now.Date + time; if (clocks[row] < now) clocks[row] = clocks[row].AddDays(1);
             }
         }
-        // Only the first enabled row can start from schedule creation. Later "Previous" rows wait
+        // Only the first enabled row can start from schedule creation. Later "AfterPrevious" rows wait
         // for the row before them to finish.
-        if (first >= 0 && entries[first].Trigger == ScheduleTrigger.Previous) due[first] = elapsed + entries[first].DelaySeconds;
+        if (first >= 0 && entries[first].Trigger == ScheduleTrigger.AfterPrevious) due[first] = elapsed + entries[first].DelaySeconds;
     }
     public ScheduleAction Tick(DateTime now, double elapsed)
     {
@@ -70,7 +70,7 @@ public sealed class ShowScheduler
             var next = active + 1; while (next < entries.Length && !entries[next].Enabled) next++;
             // The chain is timed from the planned end rather than the tick's elapsed value, so
             // late polling does not add up along the chain.
-            if (next < entries.Length && entries[next].Trigger == ScheduleTrigger.Previous) due[next] = end + entries[next].DelaySeconds;
+            if (next < entries.Length && entries[next].Trigger == ScheduleTrigger.AfterPrevious) due[next] = end + entries[next].DelaySeconds;
             active = -1; stop = true;
         }
         // Pass 0 checks only clock rows and pass 1 only chained rows, so a due clock row wins over
@@ -85,7 +85,7 @@ public sealed class ShowScheduler
                     {
                         // A clock start cancels any waiting chained entry. Clock jobs have
                         // priority and are moved on to their next daily occurrence.
-                        Array.Fill(due, double.PositiveInfinity);
+                        due.AsSpan().Fill(double.PositiveInfinity);
                         // Advances whole days until the time is strictly in the future. A schedule
                         // polled after several missed days therefore starts only once.
                         do clocks[row] = clocks[row].AddDays(1); while (clocks[row] <= now);

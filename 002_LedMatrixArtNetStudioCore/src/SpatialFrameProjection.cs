@@ -24,7 +24,7 @@ public sealed class SpatialFrameProjection
     public SpatialFrameProjection(StudioProject project, FrameMapping mapping, bool previewOnly = false)
     {
         (Pixels, Surfaces) = SpatialGeometry.Compile(project, mapping, previewOnly);
-        samples = [.. Pixels.Where(p => !p.Mirror).GroupBy(p => p.VirtualIndex)
+        samples = [.. Pixels.Where(p => !p.Mirror && p.VirtualIndex >= 0).GroupBy(p => p.VirtualIndex)
             .Select(g => (g.Key, g.Select(p => Source(p.U, p.V)).ToArray()))];
         // Strips bound without an OutputIndex; their cells are blanked in Apply, so only cells
         // that a sample writes afterwards show texture.

@@ -77,7 +77,7 @@ public static class SpatialGeometry
         try
         {
             if (scene.Surfaces is null || scene.Surfaces.Count is < 1 or > 100) throw new ArgumentException("1–100 térbeli elem szükséges.");
-            var outputs = AvailableOutputs(project).ToDictionary(BindingKey);
+            var outputs = AvailableOutputs(project).ToDictionary(o => BindingKey(o.Binding));
             var used = new HashSet<string>();
             if (scene.Surfaces.Select(s => s.Id).Distinct().Count() != scene.Surfaces.Count) throw new ArgumentException("Duplikált térbeli azonosító.");
             long total = 0;
@@ -130,7 +130,7 @@ public static class SpatialGeometry
                     if (surface.Path == SurfacePath.Strips)
                     {
                         var available = (double)output.Count / output.Density + 1e-6;
-                        var full = Polyline(surface, 0, Math.Tau * StripFraction(surface, id, surface.Bindings.Count)).Lengths;
+                        var full = Polyline(surface, 0, (2 * Math.PI) * StripFraction(surface, id, surface.Bindings.Count)).Lengths;
                         if (available < full[^1]) throw new ArgumentException(surface.Name + " / " + output.Name + ": a szalag túl rövid a teljes felületi menethez.");
                     }
                     id++;
@@ -152,16 +152,16 @@ public static class SpatialGeometry
     /// </summary>
     public static void ValidateSurface(SpatialSurface s)
     {
-        if (!Enum.IsDefined(s.MountSide) || !Enum.IsDefined(s.ProjectionPlane) || new[] { s.LedStartHeight, s.LedEndHeight }.Any(v => !double.IsFinite(v) || v < 0) || s.LedStartHeight > s.WallHeight || s.LedEndHeight > s.WallHeight)
+        if (!Enum.IsDefined(s.MountSide) || !Enum.IsDefined(s.ProjectionPlane) || new[] { s.LedStartHeight, s.LedEndHeight }.Any(v => !(Math.Abs(v) <= double.MaxValue) || v < 0) || s.LedStartHeight > s.WallHeight || s.LedEndHeight > s.WallHeight)
             throw new ArgumentException("A LED kezdő/végmagassága 0 és a láb magassága között legyen.");
-        if (new[] { s.ScaleX, s.ScaleY, s.ScaleZ }.Any(v => !double.IsFinite(v) || v is < 0.01 or > 100))
+        if (new[] { s.ScaleX, s.ScaleY, s.ScaleZ }.Any(v => !(Math.Abs(v) <= double.MaxValue) || v is < 0.01 or > 100))
             throw new ArgumentException("A tengelyenkénti nyújtás 0,01 és 100 között legyen.");
         if (!Enum.IsDefined(s.Shape) || !Enum.IsDefined(s.Path) || !Enum.IsDefined(s.Projection) ||
-            !double.IsFinite(s.Height) || s.Height <= 0 || s.Height > 10000 ||
-            !double.IsFinite(s.Circumference) || s.Circumference <= 0 || s.Circumference > 10000 ||
-            new[] { s.StartAngle, s.OffsetX, s.OffsetY, s.OffsetZ, s.RotationX, s.RotationY, s.RotationZ }.Any(v => !double.IsFinite(v) || Math.Abs(v) > 100000))
+            !(Math.Abs(s.Height) <= double.MaxValue) || s.Height <= 0 || s.Height > 10000 ||
+            !(Math.Abs(s.Circumference) <= double.MaxValue) || s.Circumference <= 0 || s.Circumference > 10000 ||
+            new[] { s.StartAngle, s.OffsetX, s.OffsetY, s.OffsetZ, s.RotationX, s.RotationY, s.RotationZ }.Any(v => !(Math.Abs(v) <= double.MaxValue) || Math.Abs(v) > 100000))
             throw new ArgumentException("Érvénytelen alakzat vagy méret (0–10000 méter).");
-        if (new[] { s.Width, s.Depth, s.RoofRadius }.Any(v => !double.IsFinite(v) || v <= 0 || v > 10000) || !double.IsFinite(s.WallHeight) || s.WallHeight < 0 || s.WallHeight > 10000)
+        if (new[] { s.Width, s.Depth, s.RoofRadius }.Any(v => !(Math.Abs(v) <= double.MaxValue) || v <= 0 || v > 10000) || !(Math.Abs(s.WallHeight) <= double.MaxValue) || s.WallHeight < 0 || s.WallHeight > 10000)
             throw new ArgumentException("A szélesség, hossz és sugár pozitív legyen; az oldalfal magassága nem lehet negatív.");
     }
 
@@ -171,8 +171,8 @@ public static class SpatialGeometry
     /// </summary>
     public static Vector3 SurfacePoint(SpatialSurface s, double u, double v)
     {
-        var angle = Math.Tau * u;
-        var radius = s.Circumference / Math.Tau;
+        var angle = (2 * Math.PI) * u;
+        var radius = s.Circumference / (2 * Math.PI);
         var y = s.EffectiveHeight * (1 - v);
         var horizontal = radius * v;
         if (s.Shape == SurfaceShape.Rectangle) return new((float)(s.Width * (u - .5)), (float)(s.Height * (1 - v)), 0);
@@ -225,7 +225,7 @@ public static class SpatialGeometry
         // Front mapping projects onto a flat width: Circumference / 4 for a pyramid side, 2 ×
         // RoofRadius for a tunnel, and the diameter Circumference / π otherwise. A disc takes v
         // from Z instead of height.
-        if (s.Projection == SurfaceProjection.Front || (s.Shape == SurfaceShape.Disc && s.Projection == SurfaceProjection.Cylindrical))
+        if (s.Projection == SurfaceProjection.Front || (s.Shape == SurfaceShape.Disc && s.Projection == SurfaceProjection.Surface))
         {
             var width = s.Shape == SurfaceShape.Pyramid ? s.Circumference / 4 : s.Shape == SurfaceShape.Tunnel ? s.RoofRadius * 2 : s.Circumference / Math.PI;
             return (Math.Clamp(.5 + local.X / width, 0, 1), Math.Clamp(s.Shape == SurfaceShape.Disc ? .5 + local.Z / width : 1 - local.Y / s.EffectiveHeight, 0, 1));
@@ -239,19 +239,19 @@ public static class SpatialGeometry
     /// </summary>
     public static Vector3 Point(SpatialSurface s, double t, double turns, double angleOffset = 0)
     {
-        var angle = s.StartAngle / 360 + angleOffset / Math.Tau + turns * t;
+        var angle = s.StartAngle / 360 + angleOffset / (2 * Math.PI) + turns * t;
         if (s.Shape == SurfaceShape.Rectangle)
         {
-            if (s.Path == SurfacePath.Strips) return SurfacePoint(s, angleOffset / Math.Tau, t);
+            if (s.Path == SurfacePath.Strips) return SurfacePoint(s, angleOffset / (2 * Math.PI), t);
             // The rectangle spiral is square and grows outward from the centre with t. At t = 1
             // and angle 0 it reaches (Width / 2, Height / 2).
-            var rad = angle * Math.Tau; var c = Math.Cos(rad); var si = Math.Sin(rad);
+            var rad = angle * (2 * Math.PI); var c = Math.Cos(rad); var si = Math.Sin(rad);
             var d = Math.Max(Math.Abs(c), Math.Abs(si));
             return new((float)(s.Width / 2 * t * c / d), (float)(s.Height / 2 + s.Height / 2 * t * si / d), 0);
         }
         if (s.Shape == SurfaceShape.Tunnel)
         {
-            if (s.Path == SurfacePath.Strips) return SurfaceRouting.LedPoint(s, t, angleOffset / Math.Tau);
+            if (s.Path == SurfacePath.Strips) return SurfaceRouting.LedPoint(s, t, angleOffset / (2 * Math.PI));
             // The tunnel spiral zigzags across the cross-section: turns × t modulo 2 folds into a
             // triangle wave. For example, turns 3 and t 0.5 give 1.5, so u = 0.5.
             var u = turns * t % 2;
@@ -288,7 +288,7 @@ public static class SpatialGeometry
     public static double SolveTurns(SpatialSurface s, double length)
     {
         ValidateSurface(s);
-        if (!double.IsFinite(length) || length + 1e-6 < PathLength(s, 0)) throw new ArgumentException(s.Name + ": a szalaghossz nem éri el a legrövidebb felületi utat.");
+        if (!(Math.Abs(length) <= double.MaxValue) || length + 1e-6 < PathLength(s, 0)) throw new ArgumentException(s.Name + ": a szalaghossz nem éri el a legrövidebb felületi utat.");
         double low = 0, high = 1;
         while (PathLength(s, high) < length && high < 1024) high *= 2;
         if (PathLength(s, high) + 1e-5 < length) throw new ArgumentException("A szalaghosszhoz több mint 1024 menet szükséges.");
@@ -328,7 +328,7 @@ public static class SpatialGeometry
                 var strip = strips[output.Binding.StripId]; var layout = layouts[strip.Id];
                 var stripSeconds = (double)output.Count / output.Density;
                 var path = surface.Path == SurfacePath.Strips
-                    ? Polyline(surface, 0, Math.Tau * StripFraction(surface, outputIndex, routedOutputs.Length))
+                    ? Polyline(surface, 0, (2 * Math.PI) * StripFraction(surface, outputIndex, routedOutputs.Length))
                     : spiral;
                 // connected sums the path length actually covered; a strip past the path's end
                 // adds 0.
@@ -359,7 +359,7 @@ public static class SpatialGeometry
                     double u = projection.Item1, v = projection.Item2;
                     // Mirroring u for inside mounting keeps the image unmirrored when seen from
                     // inside.
-                    if (surface.MountSide == MountSide.Inside && surface.Projection == SurfaceProjection.Cylindrical) u = 1 - u;
+                    if (surface.MountSide == MountSide.Inside && surface.Projection == SurfaceProjection.Surface) u = 1 - u;
                     // Cable projection ignores geometry: u follows the LED along its strip and v
                     // the strip's binding order.
                     if (surface.Projection == SurfaceProjection.Cable) { u = (i + .5) / output.Count; v = (outputIndex + .5) / routedOutputs.Length; }

@@ -78,7 +78,7 @@ public sealed record SpatialMesh(Guid SurfaceId, SpatialVertex[] Vertices, Spati
             var p = SpatialGeometry.SurfacePoint(surface, u, v);
             var (projectedU, projectedV) = SpatialGeometry.ProjectionUv(surface, p, u, v);
             // Inside-mounted cylindrical surfaces have U mirrored.
-            if (surface.MountSide == MountSide.Inside && surface.Projection == SurfaceProjection.Cylindrical) projectedU = 1 - projectedU;
+            if (surface.MountSide == MountSide.Inside && surface.Projection == SurfaceProjection.Surface) projectedU = 1 - projectedU;
             vertices.Add(new(SpatialGeometry.ToWorld(surface, p), projectedU, projectedV));
         }
         for (var y = 0; y < rows; y++) for (var x = 0; x < columnCount - 1; x++)
@@ -86,7 +86,7 @@ public sealed record SpatialMesh(Guid SurfaceId, SpatialVertex[] Vertices, Spati
             // a and b lie on row y, c and d directly below them on row y+1.
             var a = y * columnCount + x; var b = a + 1; var c = a + columnCount; var d = c + 1;
             // These two shapes get the opposite triangle winding from all other shapes.
-            if (surface.Shape is SurfaceShape.Pyramid or SurfaceShape.RectangularTunnel) { triangles.Add(new(a, c, b)); triangles.Add(new(b, c, d)); }
+            if (surface.Shape is SurfaceShape.Pyramid or SurfaceShape.Tunnel) { triangles.Add(new(a, c, b)); triangles.Add(new(b, c, d)); }
             else { triangles.Add(new(a, b, c)); triangles.Add(new(b, d, c)); }
         }
         return new(surface.Id, vertices.ToArray(), triangles.ToArray(), surface.MountSide);

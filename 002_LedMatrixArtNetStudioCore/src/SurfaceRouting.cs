@@ -21,10 +21,10 @@ public static class SurfaceRouting
         // the roof centre at (0, WallHeight). The sphere's centre sits at height r.
         if (s.Shape == SurfaceShape.Rectangle) n = Vector3.UnitZ;
         else if (s.Shape == SurfaceShape.Disc) n = Vector3.UnitY;
-        else if (s.Shape == SurfaceShape.Tunnel) n = p.Y < s.WallHeight - 1e-5 ? new(MathF.Sign(p.X), 0, 0) : new(p.X, p.Y - (float)s.WallHeight, 0);
+        else if (s.Shape == SurfaceShape.Tunnel) n = p.Y < s.WallHeight - 1e-5 ? new(Math.Sign(p.X), 0, 0) : new(p.X, p.Y - (float)s.WallHeight, 0);
         else if (s.Shape == SurfaceShape.Sphere) n = p - new Vector3(0, r, 0);
         else if (s.Shape == SurfaceShape.Cylinder) n = new(p.X, 0, p.Z);
-        else if (s.Shape == SurfaceShape.Pyramid) n = Math.Abs(p.X) >= Math.Abs(p.Z) ? new(MathF.Sign(p.X), (float)(s.Circumference / 8 / s.Height), 0) : new(0, (float)(s.Circumference / 8 / s.Height), MathF.Sign(p.Z));
+        else if (s.Shape == SurfaceShape.Pyramid) n = Math.Abs(p.X) >= Math.Abs(p.Z) ? new(Math.Sign(p.X), (float)(s.Circumference / 8 / s.Height), 0) : new(0, (float)(s.Circumference / 8 / s.Height), Math.Sign(p.Z));
         else
         {
             // All other shapes get a radial direction around Y, tilted upward by r over Height.

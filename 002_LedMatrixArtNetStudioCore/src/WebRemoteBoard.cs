@@ -107,7 +107,7 @@ public static class WebRemoteBoard
         double Number(string key, double min, double max)
         {
             var value = payload.GetProperty(key).GetDouble();
-            if (!double.IsFinite(value) || value < min || value > max) throw new ArgumentException("Érvénytelen cue-beállítás: " + key);
+            if (!(Math.Abs(value) <= double.MaxValue) || value < min || value > max) throw new ArgumentException("Érvénytelen cue-beállítás: " + key);
             return value;
         }
     }

@@ -173,7 +173,7 @@ public static class WebRemoteCatalog
             // For example, a number field accepts 1000000 but rejects 1000000.5 or NaN. A boolean
             // field rejects the string "true", and an enum field accepts only one of its listed
             // names.
-            if (entry.Field.Kind == "boolean" && value.ValueKind is not (JsonValueKind.True or JsonValueKind.False) || entry.Field.Kind == "number" && (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || !double.IsFinite(number) || Math.Abs(number) > 1000000) || entry.Field.Kind == "string" && (value.ValueKind != JsonValueKind.String || value.GetString()!.Length > 256) || entry.Field.Kind == "enum" && (value.ValueKind != JsonValueKind.String || !entry.Field.Choices!.Contains(value.GetString()))) throw new ArgumentException("Érvénytelen érték: " + change.Name);
+            if (entry.Field.Kind == "boolean" && value.ValueKind is not (JsonValueKind.True or JsonValueKind.False) || entry.Field.Kind == "number" && (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || !(Math.Abs(number) <= double.MaxValue) || Math.Abs(number) > 1000000) || entry.Field.Kind == "string" && (value.ValueKind != JsonValueKind.String || value.GetString()!.Length > 256) || entry.Field.Kind == "enum" && (value.ValueKind != JsonValueKind.String || !entry.Field.Choices!.Contains(value.GetString()))) throw new ArgumentException("Érvénytelen érték: " + change.Name);
             entry.Set(JsonSerializer.Deserialize(value, entry.Type, ProjectStorage.Options));
         }
         // Content-only edits are validated on a new project carrying only the effects, videos,
@@ -188,7 +188,7 @@ public static class WebRemoteCatalog
 
 public sealed class WebRemoteClient : IDisposable
 {
-    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    public static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient http; private readonly Uri endpoint;
     /// <summary>
     /// Adding a trailing slash keeps the site folder in the base. A base of ".../led" becomes
@@ -215,7 +215,7 @@ public sealed class WebRemoteClient : IDisposable
     public async Task<JsonElement> SendAsync(object body, CancellationToken token = default)
     {
         // Web defaults give camelCase property names. Serialization runs on the thread pool.
-        var bytes = await Task.Run(() => JsonSerializer.SerializeToUtf8Bytes(body, Json), token).ConfigureAwait(false);
+        var bytes = await Task.Run(() => JsonSerializer.SerializeToUtf8Bytes(body, JsonOptions), token).ConfigureAwait(false);
         using var content = new ByteArrayContent(bytes);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         using var response = await http.PostAsync(endpoint, content, token).ConfigureAwait(false);
@@ -229,7 +229,7 @@ public sealed class WebRemoteClient : IDisposable
         catch (JsonException) { throw new InvalidDataException("A webes végpont nem adott JSON választ."); }
         // A failed status raises the server's "error" text when the reply has one, together with
         // the status code.
-        if (!response.IsSuccessStatusCode) throw new HttpRequestException(payload.TryGetProperty("error", out var e) ? e.GetString() : "Webes kapcsolati hiba.", null, response.StatusCode);
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException((payload.TryGetProperty("error", out var e) ? e.GetString() : "Webes kapcsolati hiba.") + $" (HTTP {(int)response.StatusCode})");
         return payload;
     }
     public void Dispose() => http.Dispose();

@@ -189,7 +189,7 @@ public static class WebRemoteEffectDraft
                             : throw new ArgumentException("Érvénytelen választás."),
                         "string" when value.GetString() is { } text && text.Length <= (item.Name.EndsWith(".Text", StringComparison.Ordinal) ? 4096 : 256) => text,
                         "string" => throw new ArgumentException("Túl hosszú szöveg."),
-                        "number" when value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) && double.IsFinite(number) && number >= field.Min && number <= field.Max
+                        "number" when value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) && (Math.Abs(number) <= double.MaxValue) && number >= field.Min && number <= field.Max
                             => JsonSerializer.Deserialize(value, entry.Type),
                         "number" => throw new ArgumentException("Érvénytelen szám."),
                         _ => throw new ArgumentException("Ismeretlen beállítás.")
@@ -210,8 +210,8 @@ public static class WebRemoteEffectDraft
         // Timings are checked again here because values not in the draft never passed the field
         // bounds.
         preset.Name = preset.Name.Trim();
-        if (preset.Name is not { Length: >= 1 and <= 120 } || !double.IsFinite(preset.DefaultDuration) || preset.DefaultDuration is <= 0 or > 604_800
-            || !double.IsFinite(preset.FadeIn) || preset.FadeIn is < 0 or > 604_800 || !double.IsFinite(preset.FadeOut) || preset.FadeOut is < 0 or > 604_800)
+        if (preset.Name is not { Length: >= 1 and <= 120 } || !(Math.Abs(preset.DefaultDuration) <= double.MaxValue) || preset.DefaultDuration is <= 0 or > 604_800
+            || !(Math.Abs(preset.FadeIn) <= double.MaxValue) || preset.FadeIn is < 0 or > 604_800 || !(Math.Abs(preset.FadeOut) <= double.MaxValue) || preset.FadeOut is < 0 or > 604_800)
             throw new ArgumentException("Érvénytelen effektnév vagy időzítés.");
         // Runs after every draft value is applied, so it sees the final combination of parameters.
         ProjectValidator.ValidateEffect(preset.Parameters);

@@ -40,9 +40,9 @@ public static class DesignPdf
         {
             r.NewPage(); r.Title(s.Surface.Name);
             var surface = s.Surface;
-            r.Text($"Alakzat: {ShapeName(surface.Shape)}; vezetés: {(surface.Path==SurfacePath.Spiral?"spirál":surface.Path==SurfacePath.ConnectedSerpentineX?"párhuzamos menetek és átkötések":"külön csíkok")}; szalagtávolság {surface.Planning.Spacing:F3} m. XYZ hely: {surface.OffsetX:F2} / {surface.OffsetY:F2} / {surface.OffsetZ:F2} m. XYZ elforgatás: {surface.RotationX:F1} / {surface.RotationY:F1} / {surface.RotationZ:F1}°. XYZ nyújtás: {surface.ScaleX:F3} / {surface.ScaleY:F3} / {surface.ScaleZ:F3}.");
+            r.Text($"Alakzat: {ShapeName(surface.Shape)}; vezetés: {(surface.Path==SurfacePath.Spiral?"spirál":surface.Path==SurfacePath.Serpentine?"párhuzamos menetek és átkötések":"külön csíkok")}; szalagtávolság {surface.Planning.Spacing:F3} m. XYZ hely: {surface.OffsetX:F2} / {surface.OffsetY:F2} / {surface.OffsetZ:F2} m. XYZ elforgatás: {surface.RotationX:F1} / {surface.RotationY:F1} / {surface.RotationZ:F1}°. XYZ nyújtás: {surface.ScaleX:F3} / {surface.ScaleY:F3} / {surface.ScaleZ:F3}.");
             r.Text($"Alapméretek (nyújtás előtt): magasság {surface.Height:F2} m; kerület {surface.Circumference:F2} m; téglalapszélesség {surface.Width:F2} m; alagúthossz {surface.Depth:F2} m; tetősugár {surface.RoofRadius:F2} m; fal {surface.WallHeight:F2} m. Csak az adott alakzathoz tartozó méretek érvényesek.");
-            r.Text($"Vetítés: {surface.Projection}; világvetítési sík: {surface.ProjectionPlane}; szerelés: {(surface.MountSide==MountSide.Interior?"belső":"külső")}; vegyes adatirány: {(surface.MixedDirection?"igen":"nem")}. Alagútnál LED bal kezdőmagasság {surface.LedStartHeight:F2} m, jobb végmagasság {surface.LedEndHeight:F2} m (a láb aljától; a szerkezet ettől függetlenül a talajig ér).");
+            r.Text($"Vetítés: {surface.Projection}; világvetítési sík: {surface.ProjectionPlane}; szerelés: {(surface.MountSide==MountSide.Inside?"belső":"külső")}; vegyes adatirány: {(surface.MixedDirection?"igen":"nem")}. Alagútnál LED bal kezdőmagasság {surface.LedStartHeight:F2} m, jobb végmagasság {surface.LedEndHeight:F2} m (a láb aljától; a szerkezet ettől függetlenül a talajig ér).");
             // The bitmap is rendered at 1100×650 pixels and then scaled into the full text width
             // at 300 points high; the using declaration releases it when this loop iteration ends,
             // after Image has already copied it into the PDF.
@@ -61,7 +61,7 @@ public static class DesignPdf
             // DC watts per branch are recomputed here as current times supply voltage, e.g. 2.50 A
             // at 24 V prints 60.0.
             r.Table(["Út / DC ág","LED kezdet","LED db","Szakasz m","Áram A","DC W"],
-                DesignPlanner.PowerSegments(s,d).Select(b=>new[]{$"S{b.Run}/{b.Segment}",b.Start.ToString(),b.Pixels.ToString(),b.Length.ToString("F2"),b.Amps.ToString("F2"),(b.Amps*d.Voltage).ToString("F1")}));
+                DesignPlanner.PowerSegments(s,d).Select(b=>new[]{$"S{b.Run}/{b.Branch}",b.StartPixel.ToString(),b.Pixels.ToString(),b.AmpStartMeter.ToString("F2"),b.Amps.ToString("F2"),(b.Amps*d.Voltage).ToString("F1")}));
             r.NewPage(); r.Heading("Tartószerkezet és terhelési előbecslés");
             using var dr=DesignDrawings.Structure(s,d,1100,650); r.Image(dr,300);
             r.Text($"Felhasználói tervezési feltételek: főtámaszok távolsága legfeljebb {d.MaxSpan:F2} m; köztes keresztmerevítések legnagyobb osztása {d.BraceSpacing:F2} m; kikötés {d.GuyAngle:F1}°. Ezek állítható projektfeltételek, nem általános statikai szabványértékek. A különböző osztású főkeretek és köztes ívek egyesített pozíciói szerepelnek a mennyiségekben.");
@@ -88,7 +88,7 @@ public static class DesignPdf
     /// <summary>
     /// Any shape not listed, not only the tunnel, falls through to the default label.
     /// </summary>
-    private static string ShapeName(SurfaceShape s)=>s switch{SurfaceShape.Cone=>"kúp",SurfaceShape.Pyramid=>"gúla",SurfaceShape.Sphere=>"gömb",SurfaceShape.Dome=>"korong",SurfaceShape.Cylinder=>"henger",SurfaceShape.Rectangle=>"téglalap",_=>"alagút"};
+    private static string ShapeName(SurfaceShape s)=>s switch{SurfaceShape.Cone=>"kúp",SurfaceShape.Pyramid=>"gúla",SurfaceShape.Sphere=>"gömb",SurfaceShape.Disc=>"korong",SurfaceShape.Cylinder=>"henger",SurfaceShape.Rectangle=>"téglalap",_=>"alagút"};
     private sealed class Report:IDisposable
     {
         /// <summary>

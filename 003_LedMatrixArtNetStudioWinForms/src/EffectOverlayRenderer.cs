@@ -84,7 +84,7 @@ public sealed class EffectOverlayRenderer : IDisposable
                     format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
                     // All line breaks are normalized to a single \n before the text is measured
                     // and drawn, so CRLF and CR input produce the same layout.
-                    string source = text.Text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+                    string source = text.Text.Replace("\r\n", "\n").Replace('\r', '\n');
                     SizeF size = graphics.MeasureString(source, font, new SizeF(8192, 8192), format);
                     // The bitmap is 4 pixels larger than the measured text and the text is drawn
                     // at (2,2). This leaves a 2-pixel border for antialiased edges. Each side is
@@ -141,10 +141,10 @@ public sealed class EffectOverlayRenderer : IDisposable
         // margin is half the bitmap's diagonal, so a rotated overlay is fully outside the canvas
         // before Wrap moves it to the other side.
         double x = parameters.X * width, y = parameters.Y * height, margin = Math.Sqrt(w * w + h * h) / 2;
-        // Travel moves TravelSpeed canvas lengths per second along TravelAngle and wraps around.
+        // Scroll moves TravelSpeed canvas lengths per second along TravelAngle and wraps around.
         // Bounce swings along the same angle. Orbit traces an ellipse, because its amplitude is
         // scaled separately by width and height.
-        if (parameters.Animation == OverlayMotion.Travel)
+        if (parameters.Animation == OverlayMotion.Scroll)
         { x = Wrap(x + t * parameters.TravelSpeed * width * Math.Cos(angle), width, margin); y = Wrap(y + t * parameters.TravelSpeed * height * Math.Sin(angle), height, margin); }
         else if (parameters.Animation == OverlayMotion.Bounce) { x += Math.Sin(cycle) * parameters.Amplitude * width * Math.Cos(angle); y += Math.Sin(cycle) * parameters.Amplitude * height * Math.Sin(angle); }
         else if (parameters.Animation == OverlayMotion.Orbit) { x += Math.Cos(cycle + angle) * parameters.Amplitude * width; y += Math.Sin(cycle + angle) * parameters.Amplitude * height; }

@@ -28,7 +28,7 @@ public static class MediaImporter
     public static async Task<MediaImportResult> RefreshMetadataAsync(
         IEnumerable<VideoClip> source, bool force = false)
     {
-        var clips = source.Where(c => c.SourceKind != VideoSourceKind.Effect &&
+        var clips = source.Where(c => c.SourceKind != VideoSourceKind.Camera &&
             (force || c.SourceWidth <= 0 || c.SourceHeight <= 0 || string.IsNullOrWhiteSpace(c.ThumbnailBase64))).ToArray();
         var result = await ImportAsync(clips.Select(c => c.Path), default);
         foreach (var clip in clips)
@@ -103,9 +103,9 @@ public static class MediaImporter
                     Cv2.ImEncode(".jpg", thumb, out byte[] jpeg);
                     clips.Add(new VideoClip
                     {
-                        SourceKind = image ? VideoSourceKind.Image : VideoSourceKind.Video, Name = Path.GetFileNameWithoutExtension(path),
+                        SourceKind = image ? VideoSourceKind.Image : VideoSourceKind.File, Name = Path.GetFileNameWithoutExtension(path),
                         Path = Path.GetFullPath(path), Mapping = mapping, SourceWidth = width, SourceHeight = height,
-                        SourceDuration = double.IsFinite(duration) ? duration : 0, ThumbnailBase64 = Convert.ToBase64String(jpeg)
+                        SourceDuration = !double.IsNaN(duration) && !double.IsInfinity(duration) ? duration : 0, ThumbnailBase64 = Convert.ToBase64String(jpeg)
                     });
                 }
                 catch (Exception ex) { errors.Add($"{Path.GetFileName(path)}: {ex.Message}"); }

@@ -30,7 +30,7 @@ internal static class GeneratorGallery
                 // The aspect ratio is set to tile height over width, matching the 280×180 render
                 // field.
                 motion.Aspect = 180.0 / 280;
-                if (names[i] == "ShapeGenerator") { motion.Shape = GeneratorShape.Heart; motion.Animation = GeneratorMotion.Bounce; motion.Scale = .23; motion.Count = 5; }
+                if (names[i] == "ShapeGenerator") { motion.Shape = GeneratorShape.Heart; motion.Animation = GeneratorMotion.Drift; motion.Scale = .23; motion.Count = 5; }
             }
             const int width = 280, height = 180;
             var field = new PixelColor[width * height];

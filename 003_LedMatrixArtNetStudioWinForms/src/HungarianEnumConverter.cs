@@ -76,6 +76,7 @@ public sealed class HungarianBooleanConverter : BooleanConverter
 internal sealed class ImageClipProperties : CustomTypeDescriptor
 {
     private readonly VideoClip clip;
+    public ImageClipProperties(VideoClip clip) : base(TypeDescriptor.GetProvider(clip).GetTypeDescriptor(clip)) => this.clip = clip;
     /// <summary>
     /// The property grid treats the clip as the owner, so edits are applied to the clip.
     /// </summary>

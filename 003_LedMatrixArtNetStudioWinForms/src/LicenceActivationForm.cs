@@ -139,8 +139,8 @@ internal sealed class LicenceActivationForm : Form
     /// </summary>
     internal static string MessageFor(LedMatrixArtNetStudio.Core.LicenceCheckResult result) => result.State switch
     {
-        LedMatrixArtNetStudio.Core.LicenceState.ServiceUnavailable => "A licencszolgáltatás nem érhető el. Ellenőrizze az internetkapcsolatot, majd próbálja újra. A mentett kulcs megmarad.",
-        LedMatrixArtNetStudio.Core.LicenceState.UnexpectedResponse => "A licencszolgáltatás váratlan választ adott. Próbálja újra, vagy keresse a CalriVia támogatását.",
+        LedMatrixArtNetStudio.Core.LicenceState.Unavailable => "A licencszolgáltatás nem érhető el. Ellenőrizze az internetkapcsolatot, majd próbálja újra. A mentett kulcs megmarad.",
+        LedMatrixArtNetStudio.Core.LicenceState.ProtocolError => "A licencszolgáltatás váratlan választ adott. Próbálja újra, vagy keresse a CalriVia támogatását.",
         _ => result.Code switch
         {
             "missing_input" => "Adja meg a licenckulcsot.",

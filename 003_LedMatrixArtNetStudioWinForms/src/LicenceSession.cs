@@ -13,14 +13,12 @@ namespace LedMatrixArtNetStudio.WinForms;
 internal sealed class LicenceSession
 {
     /// <summary>
-    /// Redirects are not followed. Pooled connections are recycled every five minutes so DNS
-    /// changes are picked up. Requests time out after 10 seconds, and response bodies over 16 KB
-    /// fail instead of being buffered.
+    /// Redirects are not followed. Requests time out after 10 seconds, and response bodies over
+    /// 16 KB fail instead of being buffered.
     /// </summary>
-    private static readonly HttpClient Http = new(new SocketsHttpHandler
+    private static readonly HttpClient Http = new(new HttpClientHandler
     {
-        AllowAutoRedirect = false,
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5)
+        AllowAutoRedirect = false
     })
     {
         Timeout = TimeSpan.FromSeconds(10),
@@ -68,10 +66,10 @@ internal sealed class LicenceSession
     internal string StatusText => LastResult?.State switch
     {
         LedMatrixArtNetStudio.Core.LicenceState.Valid => "Aktív – érvényes licenc",
-        LedMatrixArtNetStudio.Core.LicenceState.RejectedAccess => LastResult.Code == "expired" ? "Lejárt licenc"
+        LedMatrixArtNetStudio.Core.LicenceState.Invalid => LastResult.Code == "expired" ? "Lejárt licenc"
             : LastResult.Code == "registered_to_other_computer" ? "Másik gépre regisztrált licenc" : "Érvénytelen / letiltott licenc",
-        LedMatrixArtNetStudio.Core.LicenceState.ServiceUnavailable => "Az ellenőrző szolgáltatás nem érhető el",
-        LedMatrixArtNetStudio.Core.LicenceState.UnexpectedResponse => "Az ellenőrzés sikertelen",
+        LedMatrixArtNetStudio.Core.LicenceState.Unavailable => "Az ellenőrző szolgáltatás nem érhető el",
+        LedMatrixArtNetStudio.Core.LicenceState.ProtocolError => "Az ellenőrzés sikertelen",
         _ => "Még nincs ellenőrizve"
     };
 

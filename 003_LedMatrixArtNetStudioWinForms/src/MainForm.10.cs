@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form
     /// Capture sources are skipped, so only clips that have a file path are listed.
     /// </summary>
     static IEnumerable<string> FilePaths(IEnumerable<VideoClip> clips) =>
-        clips.Where(v => v.SourceKind != VideoSourceKind.Capture).Select(v => v.Path);
+        clips.Where(v => v.SourceKind != VideoSourceKind.Camera).Select(v => v.Path);
 
     static IEnumerable<int> ControllerUniverses(Controller c)
     {
@@ -157,6 +157,9 @@ public sealed partial class MainForm : Form
         if (d.ShowDialog(this) == DialogResult.OK)
             await ImportMediaAsync(d.FileNames, images);
     }
+
+    Task ImportMediaAsync(IEnumerable<string> files, bool images) =>
+        new MediaLibraryPage { owner = this, progress = new Label() }.ImportFilesAsync(files.ToArray());
 
     async Task ImportMediaFolderAsync(bool images, CheckBox recursive)
     {

@@ -32,19 +32,24 @@ public sealed partial class MainForm : Form
 
   private sealed partial class MediaLibraryPage
   {
+    public MainForm owner = null!;
+    public Label progress = null!;
+    public PropertyGrid props = null!;
+    public MediaLibraryPanel library = null!;
+
     internal async Task ImportFilesAsync(string[] files)
     {
       // Collects the library's file paths, leaving out generator clips, with a case-insensitive
       // set so the same file differing only in letter case is still treated as present.
       var existing = owner.project.Videos
-        .Where(v => v.SourceKind != VideoSourceKind.Generator)
+        .Where(v => v.SourceKind != VideoSourceKind.Camera)
         .Select(v => v.Path)
         .ToHashSet(StringComparer.OrdinalIgnoreCase);
       // Each incoming name is normalized with Path.GetFullPath before the lookup, so files already
       // in the library are skipped rather than imported twice.
       var result = await MediaImporter.ImportAsync(
         files.Where(f => !existing.Contains(Path.GetFullPath(f))),
-        owner.importMapping,
+        owner.importMapping ?? VideoMapping.Stretch,
         new Progress<string>(s =>
         {
           // The progress label can be disposed before a late report arrives, for example after the
@@ -70,7 +75,7 @@ public sealed partial class MainForm : Form
     internal void SelectClip(VideoClip clip, ClipTile tile)
     {
       owner.liveVideo = clip;
-      props.SelectedObject = PropertiesFor(clip);
+      props.SelectedObject = MediaProperties(clip, clip.SourceKind == VideoSourceKind.Image);
       // Every control in the library is cast to ClipTile, so anything else placed there would
       // throw. Only the clicked tile ends up active, and every tile is repainted.
       foreach (ClipTile other in library.Controls)
@@ -403,7 +408,7 @@ public sealed partial class MainForm : Form
       owner.output.Enabled = false;
       try
       {
-        ShowResult(await WithClientAsync(client => InstallFirmwareAsync(client, image, checksum, signature, key)));
+        ShowResult(await WithClientAsync(new FirmwareUpdateRequest { image = image, checksum = checksum, signature = signature, key = key, owner = this }.UpdateAsync));
       }
       finally
       {

@@ -20,7 +20,6 @@ using Microsoft.Win32;
 using Application = System.Windows.Forms.Application;
 using ProgressBar = System.Windows.Forms.ProgressBar;
 using DrawingSize = System.Drawing.Size;
-using LedNetNode = LedMatrixArtNetStudio.Core.Node;
 
 namespace LedMatrixArtNetStudio.WinForms;
 
@@ -28,10 +27,10 @@ public sealed partial class MainForm : Form
 {
     private async Task AssignNodeAsync()
     {
-        var c = CurrentController();
+        var c = nodePage.SelectedController();
         // All three checks run before any field is written, so a rejected node leaves the existing
         // binding untouched.
-        var info = await WithClientAsync(client => client.GetInfoAsync());
+        var info = await nodePage.WithClientAsync(client => client.GetInfoAsync());
         // An unbound controller (null NodeId) accepts any node, while a bound one only accepts the
         // same NodeId again.
         if (c.Node.NodeId is Guid expected && expected != info.NodeId)
@@ -40,7 +39,7 @@ public sealed partial class MainForm : Form
             throw new InvalidOperationException("Eltérő node modell. A megfelelő NODE4/NODE16 profilt használja.");
         // The current controller is excluded, so re-assigning its own node passes and a NodeId
         // used by any other controller is refused.
-        if (project.Controllers.Any(o => o.Id != c.Id && o.Node.NodeId == info.NodeId))
+        if (project.Controllers.Any(o => o.Id != c.Id && o.Node?.NodeId == info.NodeId))
             throw new InvalidOperationException("Ez a NodeId már másik controllerhez tartozik.");
         c.Node.NodeId = info.NodeId;
         c.MacAddress = info.Mac;
@@ -51,48 +50,46 @@ public sealed partial class MainForm : Form
         if (info.Extensions is not null)
             c.Node.Extensions = info.Extensions;
         await RestartNodeRegistryAsync();
-        ShowNodeInfo(info);
+        nodePage.ShowResult(info);
     }
 
     private async Task ApplyConfigAsync()
     {
         if (output.Checked && !dryRun.Checked)
             throw new InvalidOperationException("Konfigurációírás előtt kapcsolja ki a kimenetet.");
-        var c = CurrentController();
+        var c = nodePage.SelectedController();
         var binding = c.Node;
         if (binding.NodeId is null)
             throw new InvalidOperationException("Előbb olvassa be az Info/NodeId adatokat.");
         // Comparing hashes ensures the editor JSON equals the applied config, so the node never
         // receives something other than what the project holds.
-        if (NodeConfiguration.Hash(ParseBinding().Config) != NodeConfiguration.Hash(binding.Config))
+        if (NodeConfiguration.Hash(nodePage.DraftBinding().Config) != NodeConfiguration.Hash(binding.Config))
             throw new InvalidOperationException("Előbb alkalmazza a JSON-t a projektben.");
         try
         {
-            // The stored revision goes with the config so the node can reject a stale write, and
-            // each attempt gets a fresh operation id.
-            var result = await WithClientAsync(
-                client => client.PutConfigAsync(
-                    binding.Config, binding.Revision, operationId: Guid.NewGuid().ToString()));
+            // The stored revision goes with the config so the node can reject a stale write.
+            var result = await nodePage.WithClientAsync(
+                client => client.PushConfigAsync(binding, binding.Config.Revision));
             // The revision the node returns is stored so that the next write is based on it.
             binding.Config.Revision = result.Revision;
             await RestartNodeRegistryAsync();
             // The editor is re-serialized so it shows the new revision.
-            editor.Text = JsonSerializer.Serialize(binding.Config, NodeJson.Options);
-            SetMessage(result.RestartRequired
+            nodePage.editor.Text = JsonSerializer.Serialize(binding.Config, NodeJson.Options);
+            nodePage.ShowResult(result.RestartRequired
                 ? "Konfiguráció mentve. Reboot szükséges; utána Újrafelderítés (UUID) vagy a mentett új IP alkalmazása."
                 : $"Konfiguráció mentve; revision: {result.Revision}");
         }
         catch (NodeApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Conflict)
         {
             // On a conflict the local config and revision stay as they were.
-            SetMessage("409 REVISION_CONFLICT: a node frissebb konfigurációt tartalmaz. Compare / Pull szükséges; automatikus felülírás nem történt.");
+            nodePage.ShowResult("409 REVISION_CONFLICT: a node frissebb konfigurációt tartalmaz. Compare / Pull szükséges; automatikus felülírás nem történt.");
         }
     }
 
     private async Task PullRemoteAsync()
     {
-        var c = CurrentController();
-        var result = await WithClientAsync(client => client.GetConfigAsync());
+        var c = nodePage.SelectedController();
+        var result = await nodePage.WithClientAsync(client => client.GetConfigAsync());
         // The remote config is fetched before confirmation, and answering No discards it without
         // changing the project.
         if (MessageBox.Show(
@@ -113,8 +110,8 @@ public sealed partial class MainForm : Form
     }
     private async Task UseMappingAsync()
     {
-        var c = CurrentController();
-        var binding = ParseBinding();
+        var c = nodePage.SelectedController();
+        var binding = nodePage.DraftBinding();
         var updatedProject = ProjectStorage.Clone(project);
         var target = updatedProject.Controllers.Single(o => o.Id == c.Id);
         // The whole parsed binding replaces the controller's node, including its NodeId and
@@ -127,7 +124,7 @@ public sealed partial class MainForm : Form
     }
     private async Task DiscoverIpAsync()
     {
-        var c = CurrentController();
+        var c = nodePage.SelectedController();
         if (c.Node.NodeId is null) throw new InvalidOperationException("Előbb UUID összerendelés szükséges.");
         // Output is switched off and the engine and remote input are disposed before probing, and
         // the finally block's ApplyAsync rebuilds them even if discovery throws.
@@ -165,8 +162,8 @@ public sealed partial class MainForm : Form
         {
             await ApplyAsync();
         }
-        ip.Text = c.IpAddress;
-        SetMessage(discovered is null
+        nodePage.ip.Text = c.IpAddress;
+        nodePage.ShowResult(discovered is null
             ? "Az UUID nem található. Ellenőrizze az adaptert/alhálózatot és a management portot."
             : $"Új IP UUID alapján: {discovered}");
     }

@@ -18,6 +18,9 @@ public sealed partial class MainForm : Form
 {
     private sealed partial class ManualNodeState
     {
+        public NodeConfigurationPage dialog = null!;
+        public int count;
+
         internal async Task AddAsync()
         {
             // Finds the highest universe any controller occupies and adds one. Node-backed
@@ -47,7 +50,7 @@ public sealed partial class MainForm : Form
         public string checksum = "";
         public string signature = "";
         public string key = "";
-        public FirmwarePageState owner = null!;
+        public NodeConfigurationPage owner = null!;
 
         internal Task<NodeApplyResult> UpdateAsync(NodeManagementClient client)
         {
@@ -121,13 +124,13 @@ public sealed partial class MainForm : Form
 
         /// <summary>
         /// Returns null when the dialog is cancelled, and every caller then leaves the colour
-        /// unchanged. The stored colour text is converted both ways with ParseColor and
-        /// FormatColor.
+        /// unchanged. The stored colour text is converted both ways with AppColor and
+        /// AppHex.
         /// </summary>
         internal string? PickColor(string old)
         {
-            using var dialog = new ColorDialog { FullOpen = true, Color = ParseColor(old) };
-            return dialog.ShowDialog(owner) == DialogResult.OK ? FormatColor(dialog.Color) : null;
+            using var dialog = new ColorDialog { FullOpen = true, Color = AppColor(old) };
+            return dialog.ShowDialog(owner) == DialogResult.OK ? AppHex(dialog.Color) : null;
         }
 
         internal void DrawPaletteItem(object? sender, DrawItemEventArgs e)
@@ -135,7 +138,7 @@ public sealed partial class MainForm : Form
             e.DrawBackground();
             // A negative index means there is no item to draw, so only the background is painted.
             if (e.Index < 0) return;
-            using var brush = new SolidBrush(ParseColor((string)palette.Items[e.Index]));
+            using var brush = new SolidBrush(AppColor((string)palette.Items[e.Index]));
             // Draws a 40x16 colour swatch, then a numbered label to its right, starting from 1.
             e.Graphics.FillRectangle(brush, e.Bounds.X + 4, e.Bounds.Y + 3, 40, 16);
             TextRenderer.DrawText(e.Graphics, $"{e.Index + 1}. palettaszín", owner.Font, new Point(e.Bounds.X + 52, e.Bounds.Y + 2), e.ForeColor);
@@ -147,8 +150,8 @@ public sealed partial class MainForm : Form
             // Can be reached after the editor's panel is disposed; in that case nothing is
             // updated.
             if (panel.IsDisposed) return;
-            primary.BackColor = ParseColor(owner.liveEffect.Parameters.PrimaryColor);
-            secondary.BackColor = ParseColor(owner.liveEffect.Parameters.SecondaryColor);
+            primary.BackColor = AppColor(owner.liveEffect.Parameters.PrimaryColor);
+            secondary.BackColor = AppColor(owner.liveEffect.Parameters.SecondaryColor);
             // Picks contrasting text for each button: white on colours with brightness below 0.5,
             // black otherwise.
             primary.ForeColor = primary.BackColor.GetBrightness() < 0.5 ? Color.White : Color.Black;

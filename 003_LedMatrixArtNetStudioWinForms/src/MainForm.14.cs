@@ -17,6 +17,18 @@ namespace LedMatrixArtNetStudio.WinForms;
 
 public sealed partial class MainForm : Form
 {
+    // Controls of the address-section and cue-list pages that these helpers read.
+    private ComboBox strips = null!, scope = null!, shows = null!, cueSources = null!;
+    private DataGridView grid = null!;
+    private NumericUpDown meter = null!;
+    private Label info = null!;
+    private BindingList<StripAddressSection> rows = new();
+    private HashSet<Guid> managed = [];
+    private CheckBox all = null!;
+    private PropertyGrid props = null!;
+    private TextBox showName = null!;
+    private bool syncingWebShows;
+
     /// <summary>
     /// Throws ArgumentException before any state changes if no schedule entry is enabled.
     /// </summary>
@@ -204,7 +216,7 @@ public sealed partial class MainForm : Form
             rows.Add(new LedMatrixArtNetStudio.Core.StripAddressSection
             {
                 EndPixel = selected.PixelCount,
-                Direction = LedMatrixArtNetStudio.Core.PixelDirection.Reversed
+                Direction = LedMatrixArtNetStudio.Core.PixelDirection.Reverse
             });
         }
         return Task.CompletedTask;
@@ -316,7 +328,7 @@ public sealed partial class MainForm : Form
     private Task AddCueAsync()
     {
         LedMatrixArtNetStudio.Core.Cue cue = new LedMatrixArtNetStudio.Core.Cue();
-        object? selectedItem = sources.SelectedItem;
+        object? selectedItem = cueSources.SelectedItem;
         if (selectedItem is EffectPreset item)
         {
             cue.Name = item.Name;
@@ -357,7 +369,7 @@ public sealed partial class MainForm : Form
         LedMatrixArtNetStudio.Core.Cue? selected = grid.CurrentRow?.DataBoundItem as LedMatrixArtNetStudio.Core.Cue;
         if (selected != null)
         {
-            object? selectedItem = sources.SelectedItem;
+            object? selectedItem = cueSources.SelectedItem;
             if (selectedItem is EffectPreset item)
             {
                 selected.SourceId = item.Id;
@@ -365,7 +377,7 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                selectedItem = sources.SelectedItem;
+                selectedItem = cueSources.SelectedItem;
                 if (selectedItem is VideoClip source)
                 {
                     selected.SourceId = source.Id;

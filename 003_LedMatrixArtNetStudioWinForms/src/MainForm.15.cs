@@ -22,6 +22,14 @@ public sealed partial class MainForm : Form
 {
     private sealed partial class du
     {
+        public MainForm amf = null!;
+        public NavigationPage page = null!;
+        public DataGridView grid = null!;
+        public PropertyGrid props = null!;
+        public ComboBox shows = null!;
+        public ComboBox sources = null!;
+        public bool webDirty, syncingWebShows;
+
         /// <summary>
         /// Finds the cue playing now from the elapsed time and moves `delta` positions, clamped to
         /// the show's range. For example, with 4 cues at position 3 and delta +1, the target stays
@@ -321,7 +329,7 @@ public sealed partial class MainForm : Form
             if (current is not null)
             {
                 // A new editor wrapper makes the property grid show the reset projection.
-                current.Projection = SurfaceProjection.Helix;
+                current.Projection = SurfaceProjection.Surface;
                 properties.SelectedObject = new SpatialSurfaceEditor(current);
                 ComputePreview();
             }
@@ -331,7 +339,7 @@ public sealed partial class MainForm : Form
         internal Task AddSurfaceAsync()
         {
             SaveBindings();
-            current = new SpatialSurface { Projection = SurfaceProjection.Helix, Name = $"Alakzat {draft.Surfaces.Count + 1}" };
+            current = new SpatialSurface { Projection = SurfaceProjection.Surface, Name = $"Alakzat {draft.Surfaces.Count + 1}" };
             draft.Surfaces.Add(current);
             ReloadSurfaces();
             return Task.CompletedTask;

@@ -17,30 +17,6 @@ namespace LedMatrixArtNetStudio.WinForms;
 
 public sealed partial class MainForm : Form
 {
-    // Source list for the remote board; cached thumbnails of removed sources are dropped.
-    private object[] WebSources(WebRemoteBoardSnapshot board, StudioProject project, CancellationToken token)
-    {
-        token.ThrowIfCancellationRequested();
-        // Source ids are strings parsed as Guid, so a malformed id throws FormatException and
-        // aborts the whole capture.
-        var ids = board.Sources.Select(s => Guid.Parse(s.Id)).ToHashSet();
-        // ToList copies the stale keys first, so removing entries does not change the collection
-        // that is being enumerated.
-        foreach (var stale in webThumbnails.Keys.Where(id => !ids.Contains(id)).ToList())
-        {
-            webThumbnails.Remove(stale);
-        }
-        // The cast to object makes the result an object[]. A source with no cached entry gets an
-        // empty string as its thumbnail, taken from the second item of the cached tuple.
-        return board.Sources.Select(s => (object)new
-        {
-            id = s.Id,
-            name = s.Name,
-            kind = s.Kind,
-            thumbnail = webThumbnails.TryGetValue(Guid.Parse(s.Id), out var cached) ? cached.Item2 : ""
-        }).ToArray();
-    }
-
     /// <summary>
     /// Returns the full state, its hash, and the hashed fields. The token is only checked inside
     /// WebSources.
@@ -201,10 +177,10 @@ public sealed partial class MainForm : Form
             || DateTimeOffset.UtcNow - seen > TimeSpan.FromSeconds(5);
         // The null-forgiving access holds because a non-stale result implies an observation with a
         // LastSeen value.
-        if (stale || observed!.State is not (NodeState.Online or NodeState.Streaming)) return true;
+        if (stale || observed!.State is not (NodeState.READY or NodeState.RUNNING)) return true;
         // A node that is online but runs a configuration whose hash differs from the local config
         // still needs configuring.
-        return observed.Status?.ConfigHash != NodeConfiguration.Hash(c.Node.Config);
+        return !string.Equals(observed.Status?.ConfigHash, NodeConfiguration.Hash(c.Node.Config), StringComparison.OrdinalIgnoreCase);
     }
 
     private static StudioProject ApplyWebBoard(StudioProject detached, string kind, JsonElement payload)
@@ -270,9 +246,9 @@ public sealed partial class MainForm : Form
             }
             if (form.project.Videos.Find(v => v.Id == id) is { } video)
             {
-                tile.IsLive = video.SourceKind == VideoSourceKind.Live;
+                tile.IsLive = video.SourceKind == VideoSourceKind.Camera;
                 tile.Caption = video.Name;
-                tile.Detail = video.SourceKind == VideoSourceKind.Live ? "Élő bemenet"
+                tile.Detail = video.SourceKind == VideoSourceKind.Camera ? "Élő bemenet"
                     : video.SourceKind == VideoSourceKind.Image ? "Kép • kattintás: hozzáadás"
                     : "Videó • kattintás: hozzáadás";
                 if (thumbnail)
@@ -356,7 +332,7 @@ public sealed partial class MainForm : Form
             // The handlers below capture this tile's sequence. That is why every reorder rebuilds
             // all tiles through RefreshBoard.
             var tile = CreateSourceTile(cue.SourceId, cue.Type, thumbnail);
-            DecorateBoardTile(tile, sequence, cue);
+            RefreshClip(tile, sequence, cue);
             tile.AllowDrop = true;
             tile.Click += (_, _) => SelectBoardTile(sequence);
             var menu = new ContextMenuStrip();
@@ -365,11 +341,26 @@ public sealed partial class MainForm : Form
             // The context menu is not owned by the tile, so it is disposed together with it.
             tile.Disposed += (_, _) => menu.Dispose();
             tile.MouseDown += (sender, e) => StartBoardTileDrag(sequence, sender, e);
-            tile.DragEnter += AcceptClipDrag;
-            tile.DragOver += AcceptClipDrag;
+            tile.DragEnter += ClipDragOver;
+            tile.DragOver += ClipDragOver;
             // A drop on a tile inserts at that tile's position, that is, in front of it.
             tile.DragDrop += (_, e) => DropOnBoard(e, sequence);
             return tile;
+        }
+
+        public void SelectBoardTile(int sequence) => form.selectedBoardSequence = sequence;
+
+        // Removes through the cue board's own removal (it stops output if needed), then redraws.
+        public async void RemoveBoardTile(int sequence)
+        {
+            await form.ExecuteAsync(() => form.removeCueTile!(sequence));
+            RefreshBoard();
+        }
+
+        // A press selects the tile; ClipTile starts the drag itself once the pointer moves.
+        public void StartBoardTileDrag(int sequence, object? sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left) SelectBoardTile(sequence);
         }
 
         public void RefreshBoard()
@@ -406,7 +397,7 @@ public sealed partial class MainForm : Form
                 Margin = new Padding(6),
                 AllowDrop = true
             };
-            drop.DragEnter += AcceptClipDrag;
+            drop.DragEnter += ClipDragOver;
             drop.DragDrop += DropAtEnd;
             board.Controls.Add(drop);
             board.ResumeLayout();

@@ -17,6 +17,26 @@ namespace LedMatrixArtNetStudio.WinForms;
 /// <summary>Főablak és a kijelző-, jelenet-, klip- és hálózati vezérlés.</summary>
 public sealed partial class MainForm : Form
 {
+    // Controls of the cue-board page that the rebuild reads (shows and props: MainForm.14.cs).
+    private NavigationPage page = null!;
+    private FlowLayoutPanel board = null!, sources = null!;
+    private CheckBox advance = null!;
+    private Label playMode = null!;
+    private bool syncingAdvance, syncingShows;
+
+    private ShowBoardView Board() => new(this, shows, advance, playMode, board, null!);
+
+    // Gives the tile the effect's rendered frame or the clip's stored thumbnail.
+    private Task LoadTileThumbnailAsync(ClipTile tile, Guid id, CueType type)
+    {
+        if (type == CueType.Effect && project.Effects.Find(e => e.Id == id) is { } effect) tile.SetEffectThumbnail(effect);
+        else tile.SetThumbnail(project.Videos.Find(v => v.Id == id)?.ThumbnailBase64 ?? "");
+        return Task.CompletedTask;
+    }
+
+    // Lets the UI thread paint between the tiles of a long rebuild.
+    private static Task PaceRebuildAsync() => Task.Delay(1);
+
     private async void OnPlayModeChanged(object? sender, EventArgs e)
     {
         // The rebuild sets syncingAdvance while it copies the show's AutoAdvance into the
@@ -57,7 +77,7 @@ public sealed partial class MainForm : Form
         // The property grid is cleared because it may still show the removed cue.
         props.SelectedObject = null;
         await CueDeletionAppliedAsync();
-        RequestBoardRebuild();
+        Board().RefreshBoard();
     }
 
     private async Task AutosaveCueBoardAsync()
@@ -111,13 +131,13 @@ public sealed partial class MainForm : Form
             foreach ((Guid id, CueType type) in project.Effects.Select(e => (e.Id, CueType.Effect)).Concat(project.Videos.Select(v => (v.Id, CueType.Video))).ToArray())
             {
                 keep.Add((id, type));
-                var tile = sources.Controls.OfType<ClipTile>().FirstOrDefault(t => t.DragData is not null && t.DragData.SourceId == id && t.Type == type);
+                var tile = sources.Controls.OfType<ClipTile>().FirstOrDefault(t => t.DragData is not null && t.DragData.SourceId == id && t.DragData.Type == type);
                 if (tile is null)
                 {
-                    tile = LibraryTile(id, type, false);
+                    tile = Board().CreateSourceTile(id, type, false);
                     // Clicking a library tile appends its cue after the last cue of whichever show
                     // is current at click time.
-                    tile.Click += (_, _) => InsertCue(tile.DragData!, CurrentShow().CueIndices.Count);
+                    tile.Click += (_, _) => Board().AddCue(tile.DragData!, CurrentShow().CueIndices.Count);
                     if (type == CueType.Video)
                     {
                         VideoClip? v = project.Videos.Find(x => x.Id == id);
@@ -164,19 +184,19 @@ public sealed partial class MainForm : Form
             }
             for (int i = 0; i < count; i++)
             {
-                Cue? cue = CueAt(i);
+                Cue? cue = Board().BoardCue(i);
                 if (cue is null)
                     continue;
                 ClipTile? tile = i < cueBoardTiles.Count ? cueBoardTiles[i].Tile : null;
                 if (tile is null)
                 {
-                    tile = BoardTile(i, cue, false);
+                    tile = Board().CreateBoardTile(i, cue, false);
                     board.Controls.Add(tile);
                     // SetChildIndex keeps the control order equal to the cue order.
                     board.Controls.SetChildIndex(tile, i);
                     cueBoardTiles.Add((tile, showIndex, i));
                 }
-                ConfigureBoardTile(tile, i, cue);
+                RefreshClip(tile, i, cue);
                 cueBoardTiles[i] = (tile, showIndex, i);
                 await LoadTileThumbnailAsync(tile, cue.SourceId, cue.Type);
                 await PaceRebuildAsync();
@@ -185,7 +205,7 @@ public sealed partial class MainForm : Form
             // The selection is pulled back inside the shortened list; a selection of 6 with 4 cues
             // becomes 3.
             selectedBoardSequence = Math.Min(selectedBoardSequence, count - 1);
-            props.SelectedObject = CueAt(selectedBoardSequence);
+            props.SelectedObject = Board().BoardCue(selectedBoardSequence);
         }
         finally
         {

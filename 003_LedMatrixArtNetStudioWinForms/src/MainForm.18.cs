@@ -71,12 +71,6 @@ dialog.ShowDialog(this);
 return Task.CompletedTask;
 }
 
-private static Task FitPreview(LayoutPreview preview)
-{
-preview.Fit();
-return Task.CompletedTask;
-}
-
 private void AttachOutputMenu(Button monitorButton)
 {
 monitorButton.Click += (_, _) => ShowOutputMenu(monitorButton);

@@ -91,8 +91,8 @@ public sealed partial class MainForm : Form
             // The revision is taken from the copy before the edit. It is compared against the live
             // project once the worker returns.
             var revision = WebRemoteBoard.Capture(candidate).Revision;
-            var updated = await webWorker.RunAsync(() => WebRemoteBoard.BuildCandidate(
-                candidate, kind, payload, webOptions.AllowOutput), token);
+            var updated = await webWorker.RunAsync(() => ApplyWebBoard(
+                candidate, kind, payload), token);
             EnsureCurrent();
             // A different project object or a changed board revision means another edit landed
             // during the await. Applying `updated` then would overwrite that edit.
@@ -178,7 +178,7 @@ public sealed partial class MainForm : Form
             var candidate = await CooperativeSnapshot.CopyAsync(project, token, hot);
             var revision = WebRemoteCatalog.Capture(candidate, true, webOptions.AllowOutput).Revision;
             var final = await webWorker.RunAsync(
-                () => WebRemoteCatalog.BuildCandidate(candidate, changes, webOptions.AllowOutput), token);
+                () => ApplyWebCatalog(candidate, payload, changes, hot), token);
             EnsureCurrent();
             if (!ReferenceEquals(project, oldProject) ||
                 WebRemoteCatalog.Capture(project, true, webOptions.AllowOutput).Revision != revision)
@@ -255,7 +255,7 @@ public sealed partial class MainForm : Form
             if (enabled && (engine == null || project.OutputSettings.DryRun))
                 throw new InvalidOperationException("A motor nem kész vagy szimulációs módban van.");
             if (enabled && (nodeMaintenance || project.Controllers.Where(c => c.Enabled && c.Node != null)
-                    .Any(c => !TriStateNodeStatus.LastKnown(c.NodeId))))
+                    .Any(ControllerNeedsConfiguration)))
                 throw new InvalidOperationException("A node-ok állapota nincs igazolva. Helyi ellenőrzés szükséges.");
             output.Checked = enabled;
             // The property is read back after being set. A value that did not stick is reported as
@@ -283,19 +283,19 @@ public sealed partial class MainForm : Form
                 // Single throws when no effect, or more than one effect, has the requested Id. The
                 // live effect is a clone, so edits to it do not touch the project's copy.
                 liveEffect = Clone(project.Effects.Single(e =>
-                    e.Id == payload.GetProperty("effect").GetString()));
+                    e.Id.ToString() == payload.GetProperty("effect").GetString()));
                 Play(PlaybackMode.Effect);
                 break;
             case "video.select":
                 liveVideo = project.Videos.Single(v =>
-                    v.Id == payload.GetProperty("video").GetString());
+                    v.Id.ToString() == payload.GetProperty("video").GetString());
                 Play(PlaybackMode.Video);
                 break;
             case "playback.seek":
                 var seconds = payload.GetProperty("seconds").GetDouble();
                 // NaN and infinities are rejected, as are values below 0 or above 604800. Both
                 // ends are inclusive.
-                if (!double.IsFinite(seconds) || seconds is < 0 or > 604800)
+                if (double.IsNaN(seconds) || seconds is < 0 or > 604800)
                     throw new ArgumentException("Érvénytelen időpont.");
                 DisarmSchedule();
                 seekSeconds = seconds;

@@ -20,7 +20,7 @@ public sealed partial class MainForm:Form{
  // the search box and both export buttons, so all of them work on the same filtered view.
  foreach(var kind in new[]{("Portkiosztás",AddressTables.Ports(project)),("Universe részletek",AddressTables.Universes(project))}){
   var view=kind.Item2.DefaultView;var grid=Grid();grid.DataSource=view;
-  var bar=Toolbar();var filter=new TextBox{Width=260,PlaceholderText="Keresés minden oszlopban…"};
+  var bar=Toolbar();var filter=new TextBox{Width=260,AccessibleName="Keresés minden oszlopban…"};
   // The text is escaped for a DataView filter. Quotes are doubled for the string literal, and [, %
   // and * are wrapped in brackets so they match literally. For example, 50% becomes 50[%].
   filter.TextChanged+=(_,_)=>{var value=filter.Text.Replace("'","''").Replace("[","[[]").Replace("%","[%]").Replace("*","[*]");
@@ -80,7 +80,7 @@ public sealed partial class MainForm:Form{
   library.SelectedIndex=EffectLibrary.Names.Keys.ToList().IndexOf(liveEffect.EffectType);
   // Replaces the live effect with a fresh preset of the chosen type, then rebinds the property
   // grid, redraws the preview and publishes.
-  library.SelectedIndexChanged+=delegate{liveEffect=Preset(((KeyValuePair<string,string>)library.SelectedItem!).Key)!;props.SelectedObject=liveEffect.Parameters;preview.State=Frame();PublishCommand();};
+  library.SelectedIndexChanged+=delegate{liveEffect=Preset(((KeyValuePair<string,string>)library.SelectedItem!).Key)!;props.SelectedObject=liveEffect.Parameters;preview.RefreshFrame();PublishCommand();};
   props.PropertyValueChanged+=delegate{PublishCommand();};
   layout.Controls.Add(library,0,0);layout.Controls.Add(editor,1,0);layout.Controls.Add(preview,2,0);
   var bar=Toolbar();
@@ -92,29 +92,33 @@ public sealed partial class MainForm:Form{
   // the engine is disposed and restarted through StartAsync before playback starts, and the pages
   // are rebuilt afterwards.
   bar.Controls.Add(Button("TAKE / Kimenetre",async()=>{var edited=liveEffect;var live=Preset(edited.EffectType,edited.Parameters)!;
-   if(output.Checked&&engine is not null){await engine.DisposeAsync();output.Checked=false;engine=await StartAsync();}
-   output.Checked=true;Play(PlaybackMode.Effect,live);BuildPages();}));
+   if(output.Checked&&engine is not null){await engine.DisposeAsync();output.Checked=false;engine=null;await ApplyAsync();}
+   output.Checked=true;Play(PlaybackMode.Effect);BuildPages();}));
   bar.Controls.Add(Button("Szünet",()=>{Pause();return Task.CompletedTask;}));
   bar.Controls.Add(Button("Leállítás",()=>{Stop();return Task.CompletedTask;}));
   // presets starts as null because the save button's lambda captures it before the combo box
   // exists. It is assigned before any click can happen.
   var name=new TextBox{Text="Saját effekt",Width=160};bar.Controls.Add(name);ComboBox? presets=null;
-  // A blank name falls back to the default name, and Id is set to the name, so saving twice under
-  // one name gives two presets with the same Id.
-  bar.Controls.Add(Button("Mentés presetként",async()=>{var edited=liveEffect;var copy=Preset(edited.EffectType,edited.Parameters)!;copy.Name=string.IsNullOrWhiteSpace(name.Text)?"Saját effekt":name.Text;copy.Id=copy.Name;project.Effects.Add(copy);BuildPages();presets!.SelectedItem=copy;await ApplyAsync();}));
+  // A blank name falls back to the default name; every saved copy gets its own Id.
+  bar.Controls.Add(Button("Mentés presetként",async()=>{var edited=liveEffect;var copy=Preset(edited.EffectType,edited.Parameters)!;copy.Name=string.IsNullOrWhiteSpace(name.Text)?"Saját effekt":name.Text;project.Effects.Add(copy);BuildPages();presets!.SelectedItem=copy;await ApplyAsync();}));
   // The list is a ToList snapshot, so a newly saved preset appears only once the pages are
   // rebuilt.
   presets=new ComboBox{Width=180,DropDownStyle=ComboBoxStyle.DropDownList,DataSource=project.Effects.ToList()};
   bar.Controls.Add(presets);
   // With no preset selected, nothing happens. Otherwise the editor, the overlay check boxes and
   // the preview are resynced before publishing.
-  bar.Controls.Add(Button("Preset betöltése",()=>{if(presets.SelectedItem is EffectPreset selected){liveEffect=Preset(selected.EffectType,selected.Parameters)!;props.SelectedObject=liveEffect.Parameters;refreshEffectLayers?.Invoke();preview.State=Frame();PublishCommand();}return Task.CompletedTask;}));
+  bar.Controls.Add(Button("Preset betöltése",()=>{if(presets.SelectedItem is EffectPreset selected){liveEffect=Preset(selected.EffectType,selected.Parameters)!;props.SelectedObject=liveEffect.Parameters;refreshEffectLayers?.Invoke();preview.RefreshFrame();PublishCommand();}return Task.CompletedTask;}));
   // Stores the result of DeepCopy rather than the live editor's parameter object.
-  bar.Controls.Add(Button("Preset frissítése",async()=>{if(presets.SelectedItem is EffectPreset selected){selected.EffectType=liveEffect.EffectType;selected.Parameters=LedMatrixArtNetStudio.Core.ProjectSerializer.DeepCopy(liveEffect.Parameters);await ApplyAsync();}}));
-  bar.Controls.Add(Button("Preset időzítése", TimeSelectedPreset));
+  bar.Controls.Add(Button("Preset frissítése",async()=>{if(presets.SelectedItem is EffectPreset selected){selected.EffectType=liveEffect.EffectType;selected.Parameters=Clone(liveEffect.Parameters);await ApplyAsync();}}));
+  bar.Controls.Add(Button("Preset időzítése", ()=>ShowPresetTiming(presets)));
   bar.Controls.Add(Button("Igazítás",()=>{preview.Fit();return Task.CompletedTask;}));
   page.Controls.Add(layout);page.Controls.Add(bar);
  }
+ /// <summary>
+ /// A preset of the given type: with parameters it carries a copy of them, otherwise the current
+ /// parameters are carried over to the new type's parameter class.
+ /// </summary>
+ private EffectPreset Preset(string type,EffectParameters? parameters=null)=>new(){Name=EffectLibrary.Names.TryGetValue(type,out var label)?label:type,EffectType=type,Parameters=parameters is null?ChangeEffectType(type,liveEffect.Parameters):Clone(parameters)};
  private void BuildVideoPage(){
   // The lookups through page.Controls[0] below assume the split container is the page's first
   // child. When there is no live video, a new VideoClip fills the property grid.
@@ -136,7 +140,7 @@ public sealed partial class MainForm:Form{
  var bar=Toolbar();bar.Controls.Add(Button("Teszt indítása",()=>{Play(PlaybackMode.Test);return Task.CompletedTask;}));bar.Controls.Add(Button("Leállítás",()=>{Stop();return Task.CompletedTask;}));
   // Refresh is needed because setting properties from code does not update the property grid by
   // itself.
-  bar.Controls.Add(Button("Port azonosítása",()=>{testSettings.Scope=TestScope.SelectedPorts;testSettings.Pattern=TestPattern.PortIdentify;props.Refresh();Play(PlaybackMode.Test);return Task.CompletedTask;}));
+  bar.Controls.Add(Button("Port azonosítása",()=>{testSettings.Scope=TestScope.Port;testSettings.Pattern=TestPattern.White;props.Refresh();Play(PlaybackMode.Test);return Task.CompletedTask;}));
   // Only the pattern changes, so the current scope is kept.
   bar.Controls.Add(Button("Pixel Counter",()=>{testSettings.Pattern=TestPattern.PixelCounter;props.Refresh();Play(PlaybackMode.Test);return Task.CompletedTask;}));
  page.Controls.Add(Note("A Pixel Counter a kijelölt hatókör fizikai címsorrendjén halad végig, így ellenőrizhető az irány és a szalaghatár. A valós teszthez válasszon adaptert, kapcsolja ki a szimulációt és engedélyezze a kimenetet."));page.Controls.Add(bar);}

@@ -14,7 +14,6 @@ using System.Windows.Forms.VisualStyles;
 using LedMatrixArtNetStudio.ArtNet;
 using LedMatrixArtNetStudio.Core;
 using LedMatrixArtNetStudio.Effects;
-using static LedMatrixArtNetStudio.WinForms.Ui;
 
 namespace LedMatrixArtNetStudio.WinForms;
 #pragma warning disable CA1416 // The Windows WinForms project intentionally targets Windows only.
@@ -26,7 +25,7 @@ public sealed partial class MainForm : Form
         GeneratorGallery.Save(Path.Combine(directory, "Shape-generatorok.png"));
         // Exactly one clip is expected from the single PNG, and the check on the next line throws
         // otherwise.
-        MediaImportResult imported = await MediaImporter.ImportAsync(new[] { Path.Combine(directory, "Shape-generatorok.png") }, VideoMapping.Full, null, CancellationToken.None).ConfigureAwait(true);
+        MediaImportResult imported = await MediaImporter.ImportAsync(new[] { Path.Combine(directory, "Shape-generatorok.png") }, VideoMapping.Stretch, null, CancellationToken.None).ConfigureAwait(true);
         if (imported.Clips.Count != 1) throw new InvalidOperationException("Állókép importhiba.");
         project.Videos.AddRange(imported.Clips);
         Show second = new() { Name = "Második Cue-lista", CueIndices = new() { 0 } };
@@ -54,7 +53,7 @@ public sealed partial class MainForm : Form
         // list gains the imported image as a 10 s cue.
         project.Schedule[0].RunSeconds = 30;
         project.Schedule[1].RunSeconds = 20; project.Schedule[1].DelaySeconds = 2;
-        project.Cues.Add(new() { Name = "Állókép", Type = CueType.Image, SourceId = imported.Clips[0].Id, Duration = 10 });
+        project.Cues.Add(new() { Name = "Állókép", Type = CueType.Video, SourceId = imported.Clips[0].Id, Duration = 10 });
         second.CueIndices.Add(project.Cues.Count - 1);
         showIndex = 0; BuildPages(); Play(PlaybackMode.Effect);
         PlaybackEngine engineAtStart = engine;
@@ -115,11 +114,11 @@ internal sealed class BootForm : Form
         progress.Value = Math.Clamp(value, 0, 100); status.Text = text; status.Height = 52; actions.Visible = false; ClientSize = new(300, 370);
         Refresh();
     }
-    internal void ShowError(string text, bool allowRetry)
+    internal void ShowError(string text, bool showRetry)
     {
         // The status label grows from 52 to 80, and the window grows by 60, to make room for the
         // longer text and the button row.
-        status.Text = text; status.Height = 80; retry.Visible = allowRetry; actions.Visible = true; ClientSize = new(300, 430);
+        status.Text = text; status.Height = 80; retry.Visible = showRetry; actions.Visible = true; ClientSize = new(300, 430);
         Refresh();
     }
     protected override void Dispose(bool disposing) { if (disposing) logo.Image?.Dispose(); base.Dispose(disposing); }
@@ -175,6 +174,8 @@ public static class CameraDevices
         var result = new List<CameraDevice>();
         object? enumerator = null;
         System.Runtime.InteropServices.ComTypes.IEnumMoniker? monikerEnum = null;
+        // DirectShow exists only on Windows; elsewhere no device is listed.
+        if (!OperatingSystem.IsWindows()) return result;
         try
         {
             enumerator = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("62BE5D10-60EB-11D0-BD3B-00A0C911CE86"), true)!)!;

@@ -1,6 +1,7 @@
 using System; using System.Collections.Generic; using System.Drawing; using System.Drawing.Imaging; using System.IO; using System.Linq; using System.Text.Json; using System.Threading.Tasks; using System.Windows.Forms; using LedMatrixArtNetStudio.ArtNet; using LedMatrixArtNetStudio.Core; namespace LedMatrixArtNetStudio.WinForms;
 public sealed partial class MainForm : Form
 {
+ NodeConfigurationPage nodePage=null!;
  void RebuildNavigation()
  {
   void Fill(FlowLayoutPanel panel,NavigationPages pages,bool main)
@@ -49,7 +50,7 @@ public sealed partial class MainForm : Form
    row.Cells[2].Value=observation?.Status?.Artnet.PacketsPerSecond??0;
    row.Cells[3].Value=observation?.Status?.Artnet.SequenceErrors??0;
    row.Cells[4].Value=observation?.Error??"";
-   row.DefaultCellStyle.ForeColor=observation?.State is NodeState.Online or NodeState.Streaming?Color.LightGreen:observation?.State is NodeState.Discovered or NodeState.Retrying?Color.Gold:Color.Salmon;
+   row.DefaultCellStyle.ForeColor=observation?.State is NodeState.READY or NodeState.RUNNING?Color.LightGreen:observation?.State is NodeState.DISCOVERED or NodeState.DEGRADED?Color.Gold:Color.Salmon;
   }
  }
  void CheckNodeOutputReadiness()
@@ -57,7 +58,7 @@ public sealed partial class MainForm : Form
   if(!output.Checked){nodeOutputApproved=false;return;}
   if(nodeMaintenance){output.Checked=false;Report("Firmware-karbantartás alatt a show-kimenet nem kapcsolható be.");return;}
   if(nodeOutputApproved||dryRun.Checked||!output.Checked)return;
-  var unsafeNodes=project.Controllers.Where(c=>c.Enabled&&c.Node!=null).Where(IsUnverifiedNode).Select(c=>c.Name).ToArray();
+  var unsafeNodes=project.Controllers.Where(c=>c.Enabled&&c.Node!=null).Where(ControllerNeedsConfiguration).Select(c=>c.Name).ToArray();
   if(unsafeNodes.Length==0){nodeOutputApproved=true;return;}
   if(webCommandExecuting){output.Checked=false;Report("Webes kimenetindítás elutasítva: a node-ok állapota nincs igazolva.");return;}
   if(MessageBox.Show(this,"A node konfigurációja/állapota még nincs igazolva:\n"+string.Join("\n",unsafeNodes)+"\n\nEllenőrizze a Node kezelő Pull / Compare funkcióját. Ennek ellenére bekapcsolja a kimenetet?","Node figyelmeztetés",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes){output.Checked=false;return;}
@@ -77,40 +78,40 @@ public sealed partial class MainForm : Form
   var logicalSummary=new Label{Dock=DockStyle.Bottom,Height=48,Padding=new Padding(6)};outputPage.Controls.Add(outputProperties);outputPage.Controls.Add(outputList);outputPage.Controls.Add(logicalSummary);configTabs.TabPages.Add(outputPage);
   var rawPage=new TabPage("Projektkonfiguráció (JSON)");rawPage.Controls.Add(editor);configTabs.TabPages.Add(rawPage);
   var resultPage=new TabPage("Összevetés / státusz / eredmény");resultPage.Controls.Add(result);configTabs.TabPages.Add(resultPage);
-  object? outputDraft=null;outputList.SelectedIndexChanged += delegate { resultPage = configTabs.TabPages[2]; var c=list.SelectedItem as Controller; if(c==null){outputProperties.SelectedObject=null;logicalSummary.Text="";return;} outputProperties.SelectedObject=outputList.SelectedItem as NodeOutputConfig ?? NodeOutputWorkflow.OutputsFor(c.NodeProject)[0]; };
-  outputProperties.PropertyValueChanged += delegate { var c=list.SelectedItem as Controller; if(c!=null&&outputProperties.SelectedObject is NodeOutputConfig output) NodeOutputWorkflow.PropertyChanged(c.NodeProject,c.Node!.PhysicalOutputs,output); };
-  configTabs.SelectedIndexChanged+=async delegate{ if(configTabs.SelectedTab!=outputPage||list.SelectedItem is not Controller c||c.Node==null||c.NodeProject==null)return; try{var target=await NodeMuxDefaultsClient.ReadAsync(c.Node.IpAddress,port.Value,c.Node.HttpsEnabled,default,https.Checked,c.Id,directUuidResolution:true);NodeOutputWorkflow.ApplyMuxDefaultsToInactive(c.NodeProject,target,o=>ProfileRegistry.Best(o.MuxFunction).Id);outputList.Items.Clear();outputList.Items.AddRange(NodeOutputWorkflow.OutputsFor(c.NodeProject).Cast<object>().ToArray());logicalSummary.Text=NodeOutputWorkflow.ApplyTargetMuxToInactive(c.NodeProject,target.TargetOutputCount);outputList.SelectedItem=outputList.Items.Cast<object?>().FirstOrDefault(o=>o is NodeOutputConfig n&&n.Output==target.FirstOutput)??outputList.Items[0];}catch(Exception x){result.Text=x.Message;}};
-  list.SelectedIndexChanged += delegate { var c=list.SelectedItem as Controller;editor.Text=c?.NodeProject is null?"":ProjectStorage.Save(c.NodeProject); result.Text=c?.Node==null?"Az állapotlekérdezés csak node-hoz kapcsolható szerverprojektben érhető el.":$"Node: {c.Node.Name}\nMAC: {c.Node.Mac??"nincs"}\nUUID: {c.Node.NodeUuid}"; resultPage = configTabs.TabPages[2]; };
+  nodePage=new NodeConfigurationPage{owner=this,list=list,editor=editor,result=result,configTabs=configTabs,resultPage=resultPage,outputList=outputList,outputProperties=outputProperties,logicalSummary=logicalSummary,outputPage=outputPage,ip=ip,port=port,https=https};outputList.SelectedIndexChanged += nodePage.OnOutputSelected;
+  outputProperties.PropertyValueChanged += nodePage.OnOutputPropertyChanged;
+  configTabs.SelectedIndexChanged+=nodePage.OnConfigTabChanged;
+  list.SelectedIndexChanged += delegate { nodePage.LoadSelected(); var c=list.SelectedItem as Controller; result.Text=c?.Node==null?"Az állapotlekérdezés csak node-hoz kapcsolható szerverprojektben érhető el.":$"Node: {c.Name}\nMAC: {(c.MacAddress.Length>0?c.MacAddress:"nincs")}\nUUID: {c.Node.NodeId}"; };
   if(selectedNode is Guid wanted){list.SelectedItem=project.Controllers.FirstOrDefault(c=>c.Id==wanted);}
   if(list.SelectedIndex<0&&list.Items.Count>0)list.SelectedIndex=0;
   void LoadOutputs()
   {
    outputList.Items.Clear();
-   if(list.SelectedItem is Controller c&&c.NodeProject!=null)outputList.Items.AddRange(NodeOutputWorkflow.OutputsFor(c.NodeProject).Cast<object>().ToArray());
+   if(list.SelectedItem is Controller c&&c.Node!=null)nodePage.LoadOutputs();
    if(outputList.Items.Count>0)outputList.SelectedIndex=0;
   }
   LoadOutputs();
   var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoScroll=true,FlowDirection=FlowDirection.TopDown,WrapContents=false};actions.Controls.Add(toolbar);
-  void AddAction(string text,Func<Task> run)=>actions.Controls.Add(Button(text,run));
-  for(int i=0;i<2;i++){int count=i==0?4:16;AddAction($"NODE{count} hozzáadása",async()=>{var controllerCount=project.Controllers.Count(c=>c.Node!=null);if(controllerCount>=16)throw new InvalidOperationException("A szerverprojekt maximum 16 kontrollert tartalmazhat.");if(controllerCount+count>16)throw new InvalidOperationException($"A szerverprojekt legfeljebb 16 kontrollert tartalmazhat. {count} hozzáadásához legfeljebb {16-controllerCount} szabad hely marad.");var creation=NodeProfiles.CreateWithLegacyProject(count,project.Strips,project.Layout,project.Mappings);var node=creation.Controller;var previous=selectedNode;selectedNode=null;project.Controllers.Add(node);if(creation.LegacyChanged){await ApplyAsync();BuildPages();return;}selectedNode=node.Id;await ApplyAsync();await RestartNodeRegistryAsync();selectedNode=previous;BuildPages();await NodeCommands.SendAsync("nodeAdd",node.Id.ToString(),async(cancellation,progress)=>{progress(8,"Konfiguráció ellenőrzése és mentése");NodeProjectIntegration.Apply(project,node);await ApplyAsync();progress(20,$"Mentett {node.Node!.FlashTotalSize} B-os definition feltöltése");var client=new NodeCommandClient();try{await client.UploadAndApplyControllerV2Async(node,(sent,total)=>progress(20+80*sent/total,$"{sent}/{total} B feltöltve"),cancellation);}catch{await client.AbortDefinitionAsync();throw;}});SelectPage("Node kezelő");});}
-  AddAction("Kapcsolat alkalmazása",async()=>{if(list.SelectedItem is not Controller c||c.Node==null)throw new InvalidOperationException("Kontroller nem található.");if(ip.Text.Trim().Equals("auto",StringComparison.OrdinalIgnoreCase)||!System.Net.IPAddress.TryParse(ip.Text.Trim(),out _))throw new InvalidOperationException("Adjon meg érvényes node IP-címet.");if(ip.Text.Trim().StartsWith("127.")||ip.Text.Trim().Equals("0.0.0.0",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("A kontroller IP-címe nem lehet loopback vagy üres cím.");var oldEndpoint=(c.Node.IpAddress,c.Node.HttpPort,c.Node.HttpsEnabled);c.Node.IpAddress=ip.Text.Trim();c.Node.HttpPort=(int)port.Value;c.Node.HttpsEnabled=https.Checked;if(c.Node.HttpsEnabled&&oldEndpoint!=(c.Node.IpAddress,c.Node.HttpPort,true))c.Node.NodeClientCertificatePem=null;c.Node.TrustedServerDataEncryptionPublicKeys=[];await ApplyAsync();await RestartNodeRegistryAsync();selectedNode=c.Id;BuildPages();result.Text="Kontroller IP és HTTP-port mentve.";});
-  AddAction("Info / összerendelés UUID alapján",async()=>{var c=list.SelectedItem as Controller;var client=new NodeManagementClient();var discovered=await client.DiscoverAsync();var found=discovered.FirstOrDefault(n=>!https.Checked&&n.NodeUuid.Equals(c?.Node?.NodeUuid,StringComparison.OrdinalIgnoreCase));if(found!=default){ip.Text=found.IpAddress;port.Value=found.HttpPort;result.Text=$"UUID egyezik. Szerver cím: {found.Endpoint}{Environment.NewLine}Kapcsolat alkalmazva és mentve.";return;}result.Text=discovered.Count==0?$"Nem érkezett node-ok felderítési válasza.{Environment.NewLine}{string.Join(Environment.NewLine,NodeManagementClient.LastDiscoveryErrors)}":$"Nincs UUID-egyezés.{Environment.NewLine}{string.Join(Environment.NewLine,discovered.Select(d=>$"{d.Name} ({d.NodeUuid})"))}{Environment.NewLine}{string.Join(Environment.NewLine,NodeManagementClient.LastDiscoveryErrors)}";});
-  AddAction("Compare – projekt és node",async()=>{var c=(Controller)list.SelectedItem!;var expected=JsonSerializer.Serialize(NodeProjectIntegration.Build(project));using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));var actual=JsonSerializer.Serialize(await client.GetConfigAsync());nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value=expected==actual?"Konfiguráció igazolt":"Dry-run eltérés";result.Text=$"Saját projekt tartalma: {expected.Length} B{System.Environment.NewLine}Node GetConfig: {actual.Length} B{System.Environment.NewLine}{(expected==actual?"Megegyezik":"Eltérés a tesztprojekthez képest")}";});
-  AddAction("Pull – node beolvasása a projektbe",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));var cfg=await client.GetConfigAsync();if(!cfg.IsObject)throw new InvalidOperationException("A node projektkonfigurációja érvénytelen.");c.NodeProject=cfg;project.Strips=cfg["strips"]?.Deserialize<List<LedStrip>>()??[];project.Layout=cfg["layout"]?.Deserialize<List<StripLayout>>()??[];result.Text="Node projekt betöltve.";});
-  AddAction("Konfiguráció validálása",async()=>{var c=(Controller)list.SelectedItem!;if(editor.Text.Length>NodeManagementClient.MaximumConfigurationLength)throw new InvalidOperationException($"A konfiguráció legfeljebb {NodeManagementClient.MaximumConfigurationLength} B lehet.");using var doc=JsonDocument.Parse(editor.Text);using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.ValidateAsync(doc.RootElement.Clone());});
-  AddAction("Konfiguráció alkalmazása a projektben",async()=>{var c=(Controller)list.SelectedItem!;var configuration=JsonDocument.Parse(editor.Text).RootElement.Clone();using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));await client.ApplyConfigurationAsync(configuration);c.NodeProject=configuration;project.Strips=configuration["strips"]?.Deserialize<List<LedStrip>>()??[];project.Layout=configuration["layout"]?.Deserialize<List<StripLayout>>()??[];project.Controllers=configuration["controllers"]?.Deserialize<List<Controller>>()??[];await ApplyAsync();BuildPages();SelectPage("Node kezelő");result.Text="Konfiguráció alkalmazva a node-on és a projektben.";});
-  AddAction("Push – mentett projekt küldése a node-ra",async()=>{var c=(Controller)list.SelectedItem!;if(list.SelectedIndex!=project.Controllers.IndexOf(c))throw new InvalidOperationException("Mentett projektként kizárólag a node sorának saját controllere küldhető. Másik node konfigurációja a Kapcsolat alkalmazása és Pull útján töltsön be.");selectedNode=c.Id;c=(Controller)list.SelectedItem!;await ApplyAsync();await RestartNodeRegistryAsync();selectedNode=c.Id;BuildPages();await NodeCommands.SendAsync("nodePush",c.Id.ToString(),async(cancellation,progress)=>{progress(10,$"{c.NodeProject!.GetRawText().Length} B projektkolekció definíciójának ellenőrzése és mentése");NodeProjectIntegration.Apply(project,c);await ApplyAsync();progress(25,$"Node definitiongenerációjának beolvasása ({c.Node!.FlashTotalSize} B ellenőrzött flashterület)");var client=new NodeCommandClient(new(c.Node.IpAddress,c.Node.HttpPort,c.Node.HttpsEnabled));var current=await client.GetConfigAsync();progress(35,$"{await client.GetControllerV2CountAsync()} kontroller; {c.NodeProject!.GetRawText().Length} B cél, mentett {c.Node.FlashTotalSize} B definíciógeneráció");progress(40,"Definition stagelése blokkonként ismételt hash-ellenőrzéssel");try{await client.UploadAndApplyControllerV2Async(c,(sent,total)=>progress(40+50*sent/total,$"{sent}/{total} B ellenőrizten feltöltve"),cancellation);}catch{await client.AbortDefinitionAsync();throw;}progress(92,"Node CRC-ellenőrzött aktiválása");progress(100,$"Konfiguráció aktiválva; art-net-ben aktív {current.Length} B rendezési generáció váltott");});});
-  AddAction("Identify – azonosítás",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.IdentifyAsync((int)testOutput.Value);nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Identify elküldve";if(MessageBox.Show(this,"A node LED azonosítója most világos zöld. A két indikátor mindkét tükrözési irányban ellentétesen válaszol a bekapcsolt irányjelző-világításra.\n\nMarad ezen a beállításon?","Indikátor visszajelzése",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){resultPage=resultPage!;configTabs.TabPages.Add(resultPage);}});
-  testOutput=new NumericUpDown{Minimum=0,Maximum=15,Width=80};actions.Controls.Add(new Label{Text="Teszt output index (0-tól)",AutoSize=true});actions.Controls.Add(testOutput);
-  AddAction("Node output teszt – piros 3 s",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.TestOutputAsync((int)testOutput.Value,(int)testOutput.Value);nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Output teszt elküldve";});
-  AddAction("Részletes státusz",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.GetDetailedStatusAsync();nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Részletes státusz lekérve";});
-  AddAction("Bejelentkezés a node-ra",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));await client.LoginAsync();result.Text="Munkamenet létrehozva; token csak a memóriában marad.";});
-  AddAction("Kijelentkezés",async()=>{using(var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked)))await client.LogoutAsync();result.Text="Munkamenet lezárva.";});
-  AddAction("Node időszinkron",async()=>{var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.SyncTimeAsync();nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Időszinkron kérve";});
-  AddAction("Újraindítás",async()=>{if(MessageBox.Show(this,"A kiválasztott node újraindul. Bereteszelt vagy hozzáféréskorlátozott node-on csak fizikai bekapcsolással érhető el. Folytatja?","Megerősítés",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.RebootAsync();nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Reboot elküldve";});
-  AddAction("Gyári visszaállítás…",async()=>{var first=MessageBox.Show(this,"Ez a node teljes állapotát és konfigurációját törli. A folytatáshoz újból meg lesz kérdezve.","Gyári visszaállítás",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning);if(first!=DialogResult.OK||MessageBox.Show(this,"Második megerősítés: gyári visszaállítás törli a node-beállításait. Folytatja?","Negyedik szemmel",MessageBoxButtons.YesNo,MessageBoxIcon.Stop)!=DialogResult.Yes)return;var c=(Controller)list.SelectedItem!;using var client=new NodeCommandClient(new(ip.Text,(int)port.Value,https.Checked));result.Text=await client.FactoryResetAsync();nodeStatusGrid!.Rows[project.Controllers.IndexOf(c)].Cells[4].Value="Gyári visszaállítás elküldve";});
-  AddAction("Újrafelderítés (UUID / IP-váltás)",async()=>{result.Text="Újrafelderítés…";var discovered=await new NodeManagementClient().DiscoverAsync();await Task.Delay(TimeSpan.FromSeconds(6));discovered=await new NodeManagementClient().DiscoverAsync();result.Text=discovered.Count==0?$"Jelenleg nincs válasz.{Environment.NewLine}{string.Join(Environment.NewLine,NodeManagementClient.LastDiscoveryErrors)}":$"Felderített node-ok:{System.Environment.NewLine}"+string.Join(System.Environment.NewLine,discovered.Select(d=>$"{d.Name} | {d.Endpoint} | {d.NodeUuid}{(d.NodeUuid.Equals(((Controller?)list.SelectedItem)?.Node?.NodeUuid,StringComparison.OrdinalIgnoreCase)?" ← CÉL":"")}"));});
-  AddAction("Aláírt firmware-frissítés…",async()=>{using var dialog=new OpenFileDialog{Filter="LedStudio OTA bundle (*.ledota)|*.ledota|Nyers binary (*.bin)|*.bin"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;var c=(Controller)list.SelectedItem!;FirmwareBundle? bundle=null;try{bundle=FirmwareSigning.LoadBundle(dialog.FileName);}catch(Exception){}if(bundle is not null){if(MessageBox.Show(this,$"Release: {bundle.Release}\nBuild: {bundle.BuildId}\nHardver: {bundle.Hardware}\nProtokoll: {bundle.ProtocolGeneration}{Environment.NewLine}Architektúra: {bundle.Architecture}{Environment.NewLine}Aktív flashslot: {bundle.ActiveFirmwareSlotCount}{Environment.NewLine}Teljes n+1 flash: {bundle.MaximumFirmwareSlotCount}{Environment.NewLine}Log: {(bundle.LoggingEnabled?$"{bundle.LogFileCount}×{bundle.LogFileCapacityBytes} B, persistent={bundle.PersistentLoggingEnabled}":"tiltva")}{Environment.NewLine}Minimum bootloader: {bundle.MinimumBootloaderRelease} / {bundle.MinimumBootloaderBuildId}{Environment.NewLine}Requires A/B/rescue/log: {bundle.RequiresAbRescueLog}{Environment.NewLine}Slot: {bundle.TargetSlot}{Environment.NewLine}Méret: {bundle.Binary.Length} B{Environment.NewLine}Fingerprint: {FirmwareSigning.Fingerprint(bundle.SignerPublicKeyBase64)}{Environment.NewLine}Közös flash/LittleFS partíciósablon: {(bundle.Hardware==LedMatrixArtNetStudio.Core.FirmwareIdentity.HardwareEsp32WroomDa72? "16 MiB ESP32, 2×6208 KiB firmware-slot + 4096 KiB log-LittleFS":"alapértelmezett dual-slot")}\nTelepítés küldése?","Firmware-ellenőrzés",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;}else if(MessageBox.Show(this,dialog.FileName.EndsWith(".ledota",StringComparison.OrdinalIgnoreCase)?"A .ledota csomag metaadatai nem olvashatók ki.":"Ez nyers binárium; aláírás és slotazonosság nem ellenőrizhetők. Folytatja?","Figyelmeztetés",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;using var ota=new NodeOtaClient();await ota.UploadFirmwareAsync(System.IO.File.ReadAllBytes(dialog.FileName),c.Node!.IpAddress,c.Node.OtaPort,c.Id);result.Text=$"OTA feltöltés elindult: {ota.State}, eltelt {ota.Elapsed:mm\\:ss}";});
+  void AddAction(string text,Func<Task> run)=>actions.Controls.Add(Button(text,run));void Mark(string text){foreach(DataGridViewRow row in nodeStatusGrid!.Rows)if(Equals(row.Tag,(list.SelectedItem as Controller)?.Id))row.Cells[4].Value=text;}
+  for(int i=0;i<2;i++){int count=i==0?4:16;AddAction($"NODE{count} hozzáadása",async()=>{var controllerCount=project.Controllers.Count(c=>c.Node!=null);if(controllerCount>=16)throw new InvalidOperationException("A szerverprojekt maximum 16 kontrollert tartalmazhat.");await new ManualNodeState{dialog=nodePage,count=count}.AddAsync();SelectPage("Node kezelő");});}
+  AddAction("Kapcsolat alkalmazása",async()=>{if(list.SelectedItem is not Controller c||c.Node==null)throw new InvalidOperationException("Kontroller nem található.");if(ip.Text.Trim().Equals("auto",StringComparison.OrdinalIgnoreCase)||!System.Net.IPAddress.TryParse(ip.Text.Trim(),out _))throw new InvalidOperationException("Adjon meg érvényes node IP-címet.");if(ip.Text.Trim().StartsWith("127.")||ip.Text.Trim().Equals("0.0.0.0",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("A kontroller IP-címe nem lehet loopback vagy üres cím.");await nodePage.SaveConnectionAsync();await RestartNodeRegistryAsync();selectedNode=c.Id;BuildPages();result.Text="Kontroller IP és HTTP-port mentve.";});
+  AddAction("Info / összerendelés UUID alapján",AssignNodeAsync);
+  AddAction("Compare – projekt és node",async()=>{await nodePage.CompareAsync();Mark("Összevetés lekérve");});
+  AddAction("Pull – node beolvasása a projektbe",PullRemoteAsync);
+  AddAction("Konfiguráció validálása",nodePage.ValidateAsync);
+  AddAction("Konfiguráció alkalmazása a projektben",UseMappingAsync);
+  AddAction("Push – mentett projekt küldése a node-ra",async()=>{await ApplyConfigAsync();Mark("Konfiguráció elküldve");});
+  AddAction("Identify – azonosítás",async()=>{await nodePage.IdentifyAsync();Mark("Identify elküldve");});
+  nodePage.testOutput=testOutput=new NumericUpDown{Minimum=0,Maximum=15,Width=80};actions.Controls.Add(new Label{Text="Teszt output index (0-tól)",AutoSize=true});actions.Controls.Add(testOutput);
+  AddAction("Node output teszt – piros 3 s",async()=>{await nodePage.TestOutputAsync();Mark("Output teszt elküldve");});
+  AddAction("Részletes státusz",async()=>{await nodePage.StatusAsync();Mark("Részletes státusz lekérve");});
+  AddAction("Bejelentkezés a node-ra",nodePage.LoginAsync);
+  AddAction("Kijelentkezés",nodePage.LogoutAsync);
+  AddAction("Node időszinkron",async()=>{await nodePage.SyncTimeAsync();Mark("Időszinkron kérve");});
+  AddAction("Újraindítás",nodePage.RebootAsync);
+  AddAction("Gyári visszaállítás…",nodePage.FactoryResetAsync);
+  AddAction("Újrafelderítés (UUID / IP-váltás)",DiscoverIpAsync);
+  AddAction("Aláírt firmware-frissítés…",nodePage.UpdateFirmwareAsync);
   nodeStatusGrid=Grid();nodeStatusGrid.Dock=DockStyle.Bottom;nodeStatusGrid.Height=180;foreach(string column in new[]{"Node","Állapot","RX pkt/s","Sequence hiba","Visszajelzés"})nodeStatusGrid.Columns.Add(column,column);
   foreach(var controller in project.Controllers.Where(c=>c.Node!=null)){int row=nodeStatusGrid.Rows.Add(controller.Name,"DISCOVERED",0,0,"");nodeStatusGrid.Rows[row].Tag=controller.Id;}
   split.Panel1.Controls.Add(actions);split.Panel1.Controls.Add(list);split.Panel2.Controls.Add(configTabs);split.Panel2.Controls.Add(nodeStatusGrid);page.Controls.Add(split);
@@ -141,7 +142,7 @@ public sealed partial class MainForm : Form
   var primary=new Button{Text="Elsődleges szín…",Width=145,Height=34};var secondary=new Button{Text="Másodlagos szín…",Width=145,Height=34};
   var palette=new ListBox{Width=296,Height=92,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=22};
   palette.DrawItem+=(_,e)=>{if(e.Index<0||!ColorUtility.TryParse(palette.Items[e.Index]!.ToString()!,out var color))return;e.DrawBackground();using var swatch=new SolidBrush(color);e.Graphics.FillRectangle(swatch,3,1,22,18);e.Graphics.DrawRectangle(Pens.Black,3,1,22,18);e.Graphics.DrawString($"{e.Index+1}. #{color.R:X2}{color.G:X2}{color.B:X2}",e.Font!,Brushes.Black,30,4);e.DrawFocusRectangle();};
-  void RefreshEffectColors(){primary.BackColor=ColorUtility.TryParse(properties.SelectedObject?.GetType().GetProperty("PrimaryColor")?.GetValue(properties.SelectedObject)?.ToString()??"",out var a)?a:StudioTheme.Control;secondary.BackColor=ColorUtility.TryParse(properties.SelectedObject?.GetType().GetProperty("SecondaryColor")?.GetValue(properties.SelectedObject)?.ToString()??"",out var b)?b:StudioTheme.Control;palette.Items.Clear();if(properties.SelectedObject!=null)palette.Items.AddRange(EffectPaletteCodec.CandidatePalette(properties.SelectedObject).Cast<object>().ToArray());palette.Invalidate();}
+  void RefreshEffectColors(){primary.BackColor=ColorUtility.TryParse(properties.SelectedObject?.GetType().GetProperty("PrimaryColor")?.GetValue(properties.SelectedObject)?.ToString()??"",out var a)?a:StudioTheme.Surface;secondary.BackColor=ColorUtility.TryParse(properties.SelectedObject?.GetType().GetProperty("SecondaryColor")?.GetValue(properties.SelectedObject)?.ToString()??"",out var b)?b:StudioTheme.Surface;palette.Items.Clear();if(properties.SelectedObject!=null)palette.Items.AddRange(EffectPaletteCodec.CandidatePalette(properties.SelectedObject).Cast<object>().ToArray());palette.Invalidate();}
   refreshEffectColors=RefreshEffectColors;
   void Choose(string type){if(properties.SelectedObject==null)return;if(ColorUtility.ChooseColor(this,type=="Primary"?"PrimaryColor":"SecondaryColor",properties.SelectedObject,out var color)){properties.SelectedObject.GetType().GetProperty(type=="Primary"?"PrimaryColor":"SecondaryColor")!.SetValue(properties.SelectedObject,$"{color.R:X2}{color.G:X2}{color.B:X2}");RefreshEffectColors();properties.Refresh();}}
   void MovePalette(int offset){if(properties.SelectedObject==null)return;var colors=EffectPaletteCodec.CandidatePalette(properties.SelectedObject);var index=colors.IndexOf(palette.SelectedItem?.ToString()!);var target=index+offset;if(index<0||target<0||target>=colors.Count)return;(colors[index],colors[target])=(colors[target],colors[index]);properties.SelectedObject.GetType().GetProperty("Palette")!.SetValue(properties.SelectedObject,colors);properties.SelectedObject.GetType().GetProperty("UsePalette")!.SetValue(properties.SelectedObject,true);RefreshEffectColors();}
@@ -159,11 +160,54 @@ public sealed partial class MainForm : Form
   foreach(var property in typeof(EffectParameters).GetProperties())
    if(property.CanRead&&property.CanWrite)property.SetValue(next,property.GetValue(previous));
   next.Palette=previous.Palette.ToList();
-  if(name=="Lava"){next.PrimaryColor="FFE5A0";next.SecondaryColor="160100";next.UsePalette=false;next.TravelDirection=MotionDirection.OutwardOnly;}
+  if(name=="Lava"){next.PrimaryColor="FFE5A0";next.SecondaryColor="160100";next.UsePalette=false;next.TravelDirection=MotionDirection.BottomToTop;}
   if(name=="Text")next.TextOverlay.Enabled=true;
   if(name=="Png")next.ImageOverlay.Enabled=true;
   if(name=="Honeycomb"||name=="PolygonGrid"){next.PrimaryColor="FFE5A0";next.SecondaryColor="009DB8";next.UsePalette=false;}
   return next;
  }
  StudioProject PreviewProject()=>new(){Strips=project.Strips.Select(Clone<LedStrip>).ToList(),Layout=project.Layout.Select(Clone<StripLayout>).ToList(),Mappings=project.Mappings.ToList()};
+ /* The palette editor's colour helpers: RRGGBB text to Color and back, and the colour dialog of EffectColorEditor. */
+ static class ColorUtility
+ {
+  public static bool TryParse(string text,out Color color){var ok=text.TrimStart('#').Length==6&&int.TryParse(text.TrimStart('#'),System.Globalization.NumberStyles.HexNumber,null,out _);color=ok?AppColor(text):Color.Empty;return ok;}
+  public static bool ChooseColor(MainForm owner,string property,object target,out Color color,Color? previous=null){var hex=new EffectColorEditor{owner=owner}.PickColor(previous is Color p?AppHex(p):target.GetType().GetProperty(property)?.GetValue(target)?.ToString()??"");color=hex==null?Color.Empty:AppColor(hex);return hex!=null;}
+ }
+ static class EffectPaletteCodec
+ {
+  public static List<string> CandidatePalette(object target)=>((IEnumerable<string>?)target.GetType().GetProperty("Palette")?.GetValue(target)??[]).ToList();
+ }
+}
+
+/*
+ * A new NODE4/NODE16 controller: unicast, one port per node output, each output starting on the
+ * next free wire universes (the default 300 LEDs take 2).
+ */
+static class NodeProfiles
+{
+ public static Controller Create(int outputs,string ip,int startUniverse)=>new(){Name=$"NODE{outputs}",IpAddress=ip,PortCount=outputs,Mode=TransmissionMode.Unicast,Node=new NodeBinding{ExpectedModel=$"NODE{outputs}",Config=new NodeConfig{Outputs=Enumerable.Range(0,outputs).Select(i=>new NodeOutputConfig{Index=i,StartPortAddress=startUniverse+i*2}).ToList()}}};
+}
+
+/*
+ * Writes a node controller's configuration into the project's logical mapping, as ProjectValidator
+ * expects it: every enabled, non-mirror output gets one RGB strip of its logical pixel count,
+ * mapped whole onto port Index + 1. Strips this controller drove before are reused by port; the
+ * rest of them are removed with their layout rows, new ones get a layout row below the others.
+ */
+static class NodeProjectIntegration
+{
+ public static void Apply(StudioProject project,Controller controller)
+ {
+  var previous=project.Mappings.Where(m=>m.ControllerId==controller.Id).ToList();project.Mappings.RemoveAll(m=>m.ControllerId==controller.Id);
+  var kept=new HashSet<Guid>();
+  foreach(var output in controller.Node!.Config.Outputs.Where(o=>o.Enabled&&o.MappingMode!=NodeMappingMode.Mirror))
+  {
+   var strip=project.Strips.Find(s=>s.Id==previous.FirstOrDefault(m=>m.Port==output.Index+1)?.StripId);
+   if(strip==null){strip=new LedStrip{Number=project.Strips.Count+1,Name=$"{controller.Name} OUT{output.Index+1}"};project.Layout.Add(new StripLayout{StripId=strip.Id,Name=strip.Name,Y=project.Layout.Select(l=>l.Y+1).DefaultIfEmpty(0).Max()});project.Strips.Add(strip);}
+   strip.PixelCount=output.LogicalPixelCount;strip.ColorMode=LedMatrixArtNetStudio.Core.ColorMode.RGB;kept.Add(strip.Id);
+   project.Mappings.Add(new(controller.Id,output.Index+1,strip.Id,1,0,output.LogicalPixelCount));
+  }
+  var dropped=previous.Select(m=>m.StripId).Where(id=>!kept.Contains(id)).ToHashSet();
+  project.Strips.RemoveAll(s=>dropped.Contains(s.Id));project.Layout.RemoveAll(l=>dropped.Contains(l.StripId));
+ }
 }

@@ -18,7 +18,6 @@ using System.Text.Json;
 using LedMatrixArtNetStudio.ArtNet;
 using LedMatrixArtNetStudio.Core;
 using LedMatrixArtNetStudio.Effects;
-using OpenCvSharp;
 
 public sealed partial class MainForm : Form
 {
@@ -123,7 +122,7 @@ public sealed partial class MainForm : Form
             {
                 var features = Path.Combine(AppContext.BaseDirectory, "feature-smoke-test");
                 await RuntimeSmokeAsync(features);
-                await ExtendedFeatureSmokeAsync(features);
+                await RunQualityAutomationAsync(features);
                 StripEffectGallery.Save(Path.Combine(features, "Uj-szalageffektek.png"));
                 ShapePreviewGallery.Save(Path.Combine(features, "Alakzatok.png"));
                 if (project.Videos.Any(v => v.SourceWidth <= 0 || string.IsNullOrEmpty(v.ThumbnailBase64)))
@@ -141,7 +140,7 @@ public sealed partial class MainForm : Form
                 }
                 if (title == "Képek")
                 {
-                    liveVideo = project.Videos.First(v => v.SourceKind is VideoSourceKind.ImageFolder);
+                    liveVideo = project.Videos.First(v => v.SourceKind is VideoSourceKind.Image);
                     Play(PlaybackMode.Video);
                 }
                 if (title == "Effektek")
@@ -187,7 +186,7 @@ public sealed partial class MainForm : Form
                     bmp.Save(Path.Combine(features, "Nevjegy.png"));
                 }
                 // The help file must exist and contain the expected credit text.
-                if (!File.Exists(HelpPath) || !File.ReadAllText(HelpPath).Contains("Kovács Bence"))
+                if (!File.Exists(HelpPath) || !File.ReadAllText(HelpPath).Contains("Kovács Béla"))
                     throw new InvalidOperationException("A súgó vagy a névjegy hiányos.");
                 SelectPage("Cue rács");
                 // Every grid tile must carry a context menu with exactly one item.

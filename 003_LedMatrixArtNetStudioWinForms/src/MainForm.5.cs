@@ -182,7 +182,7 @@ public sealed partial class MainForm : Form
         // Camera sources and blank paths are skipped. Relative paths resolve against the project's
         // folder, or against the application folder when the project has no path.
         foreach(var v in project.Videos.Where(v=>v.SourceKind!=VideoSourceKind.Camera && !string.IsNullOrWhiteSpace(v.Path) && !Path.IsPathRooted(v.Path)))
-            v.Path=Path.GetFullPath(v.Path,Path.GetDirectoryName(projectPath)??AppContext.BaseDirectory);
+            v.Path=Path.GetFullPath(Path.Combine(Path.GetDirectoryName(projectPath)??AppContext.BaseDirectory,v.Path));
         var result=await MediaImporter.RefreshMetadataAsync(project.Videos, force);
         // Each metadata error is both shown to the operator and logged as a warning; the refresh
         // does not stop on them.
@@ -206,11 +206,11 @@ public sealed partial class MainForm : Form
         var page=Page(images?"Képek":"Videó / Kamera");
         var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,RowCount=1}; root.ColumnStyles.Add(new(SizeType.Absolute,380));root.ColumnStyles.Add(new(SizeType.Absolute,320));root.ColumnStyles.Add(new(SizeType.Percent,100));
         var library=new MediaLibraryPanel{Dock=DockStyle.Fill,AutoScroll=true,BackColor=Color.FromArgb(18,24,34)};
-        if(!images){mediaLibrary=library;mediaOwner=project;library.HandleCreated+=(_,_)=>RememberMediaScroll();}
+        if(!images){mediaLibrary=library;mediaOwner=project;library.HandleCreated+=RestoreMediaScrollHandler(library);}
         // The images page shows only image clips; the video page shows videos and cameras. The
         // property grid starts on the first matching clip, else any clip, else a blank one.
         var first=project.Videos.FirstOrDefault(v=>(v.SourceKind==VideoSourceKind.Image)==images)??project.Videos.FirstOrDefault();
-        var props=Properties(Clone(first??new VideoClip()));var preview=Preview(true);
+        var props=Properties(MediaProperties(first??new VideoClip(),images));var preview=Preview(true);
         root.Controls.Add(library,0,0);root.Controls.Add(props,1,0);root.Controls.Add(preview,2,0);
         foreach(var clip in project.Videos.Where(v=>(v.SourceKind==VideoSourceKind.Image)==images))
         {
@@ -220,21 +220,21 @@ public sealed partial class MainForm : Form
             var tile=new ClipTile{IsLive=clip.SourceKind==VideoSourceKind.Camera,Caption=clip.Name,
                 Detail=images?$"Állókép • {clip.SourceWidth}×{clip.SourceHeight}":clip.SourceKind==VideoSourceKind.Camera?"Élő kamera / videóbemenet":
                     clip.SourceWidth<=0?"Nem olvasható videófájl":$"{clip.SourceWidth}×{clip.SourceHeight} • {clip.SourceDuration:F1} s",
-                DragData=new(clip.Id,CueType.Image,-1),Active=liveVideo?.Id==clip.Id};
-            tile.SetThumbnail(clip.ThumbnailBase64);AddVideoMenu(tile,clip);tile.Click+=(_,_)=>SelectVideo(clip.Id);library.Controls.Add(tile);
+                DragData=new(clip.Id,CueType.Video,-1),Active=liveVideo?.Id==clip.Id};
+            tile.SetThumbnail(clip.ThumbnailBase64);AddVideoMenu(tile,clip);tile.Click+=(_,_)=>{liveVideo=clip;props.SelectedObject=MediaProperties(clip,images);foreach(ClipTile other in library.Controls){other.Active=other==tile;other.Invalidate();}VideoEdited(true);};library.Controls.Add(tile);
         }
-        props.PropertyValueChanged+=(_,_)=>{VideoLibraryChanged();VideoEdited();};
+        props.PropertyValueChanged+=MediaPropertyChangedHandler();
         var buttons=Toolbar();
-        buttons.Controls.Add(EditorLiveSwitch(true));buttons.Controls.Add(Button("TAKE / Kimenetre",CommitEditorVideoAsync));
+        buttons.Controls.Add(EditorLiveSwitch(true));buttons.Controls.Add(Button("TAKE / Kimenetre",PlayVideoAsync));
         // SelectedIndex is set from the enum value cast to int, so VideoMapping values must run 0,
         // 1, 2 in Enum.GetValues order.
         var mapping=new ComboBox{Width=150,DropDownStyle=ComboBoxStyle.DropDownList};foreach(var value in Enum.GetValues<VideoMapping>())mapping.Items.Add(new MappingChoice(value));mapping.SelectedIndex=(int)importMapping;mapping.SelectedIndexChanged+=(_,_)=>importMapping=((MappingChoice)mapping.SelectedItem!).Value;
         var recursive=new CheckBox{Text="Almappák is",AutoSize=true};var progress=new Label{AutoSize=true,Padding=new(6)};
-        buttons.Controls.Add(Button(images?"Képek importálása":"Videók importálása",()=>ImportMediaAsync(recursive.Checked,images)));
-        buttons.Controls.Add(Button("Teljes mappa importálása",()=>ImportMediaFolderAsync(recursive.Checked,images)));
+        buttons.Controls.Add(Button(images?"Képek importálása":"Videók importálása",()=>ImportMediaFilesAsync(images)));
+        buttons.Controls.Add(Button("Teljes mappa importálása",()=>ImportMediaFolderAsync(images,recursive)));
         buttons.Controls.Add(recursive);buttons.Controls.Add(new Label{Text="Import leképezése:",AutoSize=true,Padding=new(3,8,0,0)});buttons.Controls.Add(mapping);
-        if(!images)buttons.Controls.Add(Button("Kamera / videóbemenet",AddCameraAsync));buttons.Controls.Add(Button("Szünet",PauseMediaAsync));
-        buttons.Controls.Add(Button("Leállítás",StopMediaAsync));buttons.Controls.Add(Button(images?"Kijelölt kép törlése":"Kijelölt videó törlése",DeleteCurrentVideoAsync));buttons.Controls.Add(Button("Bélyegképek frissítése",()=>RepairMediaAsync(true)));buttons.Controls.Add(Button("Igazítás",()=>VideoEdited(true)));
+        if(!images)buttons.Controls.Add(Button("Kamera / videóbemenet",AddCameraAsync));buttons.Controls.Add(Button("Szünet",()=>PauseMediaAsync(false)));
+        buttons.Controls.Add(Button("Leállítás",()=>PauseMediaAsync(true)));buttons.Controls.Add(Button(images?"Kijelölt kép törlése":"Kijelölt videó törlése",DeleteLiveVideoAsync));buttons.Controls.Add(Button("Bélyegképek frissítése",()=>RepairMediaAsync(true)));buttons.Controls.Add(Button("Igazítás",()=>FitPreviewAsync(preview)));
         // The Note and toolbar are added after the fill-docked root. WinForms docks later-added
         // controls first, so the toolbar ends up on top, the note below it and the root in the
         // remaining space.
@@ -254,7 +254,7 @@ public sealed partial class MainForm : Form
         var device=(CameraDevice)combo.SelectedItem!;
         // The new camera clip becomes liveVideo directly; BuildPages then creates its tile so it
         // shows as active.
-        liveVideo=new VideoClip{Name=device.Name,SourceKind=VideoSourceKind.Camera,CameraIndex=device.Index,CameraDevicePath=device.DevicePath,Mapping=importMapping};
+        liveVideo=new VideoClip{Name=device.Name,SourceKind=VideoSourceKind.Camera,CameraIndex=device.Index,CameraDevicePath=device.DevicePath,Mapping=importMapping??VideoMapping.Stretch};
         project.Videos.Add(liveVideo);BuildPages();VideoEdited(true);
     }
     /// <summary>

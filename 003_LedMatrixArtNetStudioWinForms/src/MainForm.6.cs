@@ -73,12 +73,12 @@ public sealed partial class MainForm:Form
   // nothing is selected, and applying then leaves RemoteControl.LocalIp as it was.
   for(var index=0;index<active.Length;index++)if(active[index].Address==project.NetworkSettings.LocalIp)adapters.SelectedIndex=index;
   bar.Controls.Add(new Label{Text="Fogadó hálózati adapter:",AutoSize=true,Padding=new(0,8,0,0)});bar.Controls.Add(adapters);
-  bar.Controls.Add(Button("Bemenet alkalmazása",async()=>{if(adapters.SelectedItem is NetworkAdapter adapter)project.RemoteControl.LocalIp=adapter.Address;await ApplyAsync();}));
+  bar.Controls.Add(Button("Bemenet alkalmazása",async()=>{if(adapters.SelectedItem is NetworkAdapter adapter)project.NetworkSettings.LocalIp=adapter.Address;await ApplyAsync();}));
   var patch=new Label{Dock=DockStyle.Top,AutoSize=true,Padding=new(10)};
   // Recomputed after every grid edit; the next line builds the same text once for the initial
   // display.
-  grid.PropertyValueChanged+=(_,_)=>patch.Text="Fogadás: UDP 0.0.0.0:"+project.RemoteControl.Port+", hálózat "+project.NetworkSettings.LocalIp+"\nLokális / kézi teszt: 127.0.0.1:"+project.RemoteControl.Port+" (ArtNet, cue "+project.RemoteControl.CueValueBase+"+howCue−1, "+project.RemoteControl.BlackoutChannel+"+show=blackout)";
-  patch.Text="Fogadás: UDP 0.0.0.0:"+project.RemoteControl.Port+", hálózat "+project.NetworkSettings.LocalIp+"\nLokális / kézi teszt: 127.0.0.1:"+project.RemoteControl.Port+" (ArtNet, cue "+project.RemoteControl.CueValueBase+"+howCue−1, "+project.RemoteControl.BlackoutChannel+"+show=blackout)";
+  grid.PropertyValueChanged+=(_,_)=>patch.Text="Fogadás: UDP 0.0.0.0:"+ArtNetPacket.Port+", hálózat "+project.NetworkSettings.LocalIp+"\nLokális / kézi teszt: 127.0.0.1:"+ArtNetPacket.Port+" (ArtNet, cue "+project.RemoteControl.StartChannel+"+howCue−1, "+(project.RemoteControl.StartChannel+3)+"+show=blackout)";
+  patch.Text="Fogadás: UDP 0.0.0.0:"+ArtNetPacket.Port+", hálózat "+project.NetworkSettings.LocalIp+"\nLokális / kézi teszt: 127.0.0.1:"+ArtNetPacket.Port+" (ArtNet, cue "+project.RemoteControl.StartChannel+"+howCue−1, "+(project.RemoteControl.StartChannel+3)+"+show=blackout)";
   var shows=new ComboBox{Width=260,DropDownStyle=ComboBoxStyle.DropDownList};shows.Items.AddRange(project.Shows.Cast<object>().ToArray());
   // Clamps the stored index into range, e.g. showIndex 5 with three shows selects index 2; with no
   // shows nothing is selected and showIndex is untouched.
@@ -89,7 +89,6 @@ public sealed partial class MainForm:Form
   remoteStatus=new(){Dock=DockStyle.Bottom,Height=65,Padding=new(10)};page.Controls.Add(remoteStatus);page.Controls.Add(patch);page.Controls.Add(showBar);page.Controls.Add(bar);
   // Keeps the patch label at least 65 pixels tall after resizing.
   page.Resize+=(_,_)=>patch.Height=Math.Max(65,patch.Height);
-  UpdateRemoteStatus();
  }
  private void BuildOutputSettingsPage()
  {
@@ -98,7 +97,7 @@ public sealed partial class MainForm:Form
   {
    // Only edits the settings object and redraws the grid; nothing reaches the engine until the
    // apply button is pressed.
-   var resolution=item;resolutions.Controls.Add(Button($"{resolution.Width} × {resolution.Height}",()=>{project.OutputSettings.Display.Width=resolution.Width;project.OutputSettings.Display.Height=resolution.Height;grid.Refresh();return Task.CompletedTask;}));
+   var resolution=item;resolutions.Controls.Add(Button($"{resolution.Width} × {resolution.Height}",()=>{project.OutputSettings.Display.RenderWidth=resolution.Width;project.OutputSettings.Display.RenderHeight=resolution.Height;grid.Refresh();return Task.CompletedTask;}));
   }
   resolutions.Controls.Add(Button("Monitorbeállítások alkalmazása",async()=>{await ApplyAsync();outputMonitor?.RefreshOutput();}));
   var note=Note("OUTPUT MONITOR KÉPFELBONTÁSA • Kamera és GPU-effektek\nVálasszon felbontást fent, vagy írjon egyedi szélességet/magasságot, majd alkalmazza. Ez a program képének felbontása; a Windows kijelzőmódját nem módosítja. A kamera kért felbontását külön a Videó / Kamera oldalon állítsa. A HD kép közvetlenül a kameraképből készül, nem a LED-pixelekből. Kijelzőválasztás: felső Output monitor gomb.");
@@ -141,16 +140,16 @@ public sealed partial class MainForm:Form
   Play(PlaybackMode.Effect);Pause();await WaitColorAsync(c=>c.B==255&&c.R==0);
   effectsLive=false;videosLive=false;liveEffect=new(){EffectType="SolidColor",Parameters=new SolidColorParameters{PrimaryColor="FF0000",Brightness=1}};
   // A red blind edit must leave the output blue while the editor's own preview turns red.
-  EffectEdited(live:true);await Task.Delay(150);await WaitColorAsync(c=>c.B==255&&c.R==0);
+  EffectEdited(select:true);await Task.Delay(150);await WaitColorAsync(c=>c.B==255&&c.R==0);
   var blindFrame=new PixelColor[frame.Length];editorEngine!.CopyPreview(blindFrame);
   if(blindFrame[0].R!=255||blindFrame[0].B!=0)throw new InvalidOperationException("A blind effekt előnézete nem különült el.");
-  SelectPage("Videó / Kamera");liveVideo=project.Videos[0];VideoEdited(live:true);PauseEditor(editor:true,clearLive:true);
+  SelectPage("Videó / Kamera");liveVideo=project.Videos[0];VideoEdited(select:true);PauseEditor(video:true,stop:true);
   await WaitColorAsync(c=>c.B==255&&c.R==0);
   // Zero brightness is applied as a blind edit, so the live video output must stay red; the
   // brightness is then restored and taken live.
-  Play(PlaybackMode.Video);await WaitColorAsync(c=>c.R>100);var savedBrightness=liveVideo.Brightness;liveVideo.Brightness=0;VideoEdited(live:false);
-  await Task.Delay(150);await WaitColorAsync(c=>c.R>100);liveVideo.Brightness=savedBrightness;videosLive=true;VideoEdited(live:true);
-  if(editorPreviews.Any(preview=>preview.LivePlayback))throw new InvalidOperationException("A LIVE videó előnézete nem használja a közös lejátszót.");
+  Play(PlaybackMode.Video);await WaitColorAsync(c=>c.R>100);var savedBrightness=liveVideo.Brightness;liveVideo.Brightness=0;VideoEdited(select:false);
+  await Task.Delay(150);await WaitColorAsync(c=>c.R>100);liveVideo.Brightness=savedBrightness;videosLive=true;VideoEdited(select:true);
+  if(editorPreviews.Any(preview=>!ReferenceEquals(preview.BoundEngine,engine)))throw new InvalidOperationException("A LIVE videó előnézete nem használja a közös lejátszót.");
   videosLive=false;UpdateEditorPreview();
   remoteInput=new("127.0.0.1",new RemoteControlSettings(),0);
   using(var sender=new UdpClient())
@@ -181,6 +180,10 @@ public sealed partial class MainForm:Form
   await File.WriteAllTextAsync(Path.Combine(directory,"runtime-test.txt"),"Blind effect and video edit isolation OK; explicit TAKE and shared LIVE video OK; remote cue/blackout bridge OK; output monitor rendered. Displays: "+string.Join(", ",Screen.AllScreens.Select(s=>$"{s.DeviceName} {s.Bounds}")));
  }
  /// <summary>
+ /// Waits until the first pixel of the main engine's preview meets the condition, or throws.
+ /// </summary>
+ private Task WaitColorAsync(Func<PixelColor,bool> condition)=>new PreviewSeparationProbe{owner=this,frame=new PixelColor[engine!.Mapping.Width*engine.Mapping.Height]}.WaitForFrameAsync(condition);
+ /// <summary>
  /// Clearing scheduler stops further ticks; the status label is only touched while it still exists.
  /// </summary>
  private void DisarmSchedule(){scheduler=null;if(scheduleStatus is not null&&!scheduleStatus.IsDisposed)scheduleStatus.Text="Időzítő KI";}
@@ -203,7 +206,7 @@ public sealed partial class MainForm:Form
     await operation.WaitAsync();scheduleDispatch=true;
     // The scheduled show becomes the active show and its first cue is launched; the dispatch flag
     // is raised only for this call.
-    try{showIndex=index;await LaunchBoardCueAsync(0,editCue:false);}
+    try{showIndex=index;await LaunchBoardCueAsync(0,clearBlackout:false);}
     finally{scheduleDispatch=false;operation.Release();}
    }
    else if(action.Stop)

@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Channels;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.ComponentModel;
@@ -23,7 +22,6 @@ using System.Security.Cryptography.X509Certificates;
 using Art = LedMatrixArtNetStudio.ArtNet;
 using Core = LedMatrixArtNetStudio.Core;
 using LedMatrixArtNetStudio.Core;
-using LedMatrixArtNetStudio.Rendering;
 
 namespace LedMatrixArtNetStudio.WinForms;
 
@@ -58,7 +56,7 @@ public sealed partial class MainForm : Form
             // The order matters: the engine gets the scene first, then the settings pages are
             // rebuilt and the spatial page selected, then a frame is rendered. The preview check
             // needs both the page controls and engine.Spatial to exist.
-            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await Render();
+            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await SpatialInitializationAsync();
             var preview = settingsPages.SelectedTab!.Controls.Find("SpatialPreview", true).OfType<SpatialPreview>().Single();
             // Example: strips of 100 and 50 pixels require PointCount to be exactly 150.
             if (preview.PointCount != project.Strips.Sum(s => s.PixelCount) || engine?.Spatial is null)
@@ -85,7 +83,7 @@ public sealed partial class MainForm : Form
             // shared-projection save further down is expected to reload as 5.
             if (loaded.ProjectFileVersion != 4 || !loaded.SpatialScene.Enabled) throw new InvalidOperationException("Hibás térbeli projektmentés.");
             project.SpatialScene.Surfaces[0].Shape = SurfaceShape.Sphere;
-            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await Render();
+            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await SpatialInitializationAsync();
             using (var bitmap = new Bitmap(settingsWindow.Width, settingsWindow.Height))
             {
                 settingsWindow.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
@@ -102,7 +100,7 @@ public sealed partial class MainForm : Form
                 new() { Name = "Alagút", Shape = SurfaceShape.Tunnel, RoofRadius = .75, WallHeight = .5, Depth = 3, OffsetX = 3, RotationY = 20, Bindings = [.. bindings.Skip(6)] }
             ];
             project.SpatialScene.SharedProjection = true;
-            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await Render();
+            await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await SpatialInitializationAsync();
             using (var bitmap = new Bitmap(settingsWindow.Width, settingsWindow.Height))
             {
                 settingsWindow.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
@@ -207,14 +205,8 @@ public sealed partial class MainForm : Form
             return new
             {
                 source.Id,
-                source.Page,
                 source.Kind,
-                source.Row,
-                source.Column,
                 source.Name,
-                source.Duration,
-                source.Highlighted,
-                source.Selected,
                 thumbnailHash = image.Hash
             };
         }).ToArray();
@@ -299,8 +291,8 @@ public sealed partial class MainForm : Form
         body.Controls.Add(hardware);
         // Permissions only count when the link is enabled, and output control also needs settings
         // control. Example: enabled with settings off and hardware on saves AllowOutput as false.
-        // The engine's remote control and any running session are stopped before the new values
-        // take effect.
+        // Any running session is stopped before the new values take effect and restarted after
+        // them.
         body.Controls.Add(Button("Kapcsolati beállítások alkalmazása", async () =>
         {
             webOptions.Enabled = enabled.Checked;
@@ -310,9 +302,7 @@ public sealed partial class MainForm : Form
             if (!webOptions.AllowSettings)
                 webOptions.AllowOutput = false;
             webOptions.Save();
-            engine?.SetRemoteControl(false, "");
             StopWebRemote();
-            remoteStatus = "";
             if (webOptions.Enabled)
             {
                 // Unchecking here also fires CheckedChanged, which clears the three permission
@@ -321,7 +311,7 @@ public sealed partial class MainForm : Form
                 // false.
                 enabled.Checked = false;
                 WebStatus("A beállítások elmentődtek. A távoli beküldött módosításhoz most külön helyben megjelenített megerősítés szükséges.");
-                var confirmed = await MessageTextDialog.ConfirmAsync("Távoli beállítás-módosítás engedélyezése", "Az engedélyezett parancsfogadásnál weboldalit ismeretlen késleltetéssel közvetített, időbélyeg nélküli kérés is érvényesíthető, így egy kifogott kérés később, más elrendezésnél is végrehajtódhat. Csak olyan saját állomáson, megbízható webes fiókkal használd, amelynél tudatosan elfogadod ezt az időmentesség-kezelési korlátot. Jelenleg nincs hatékony visszavonás.");
+                var confirmed = MessageBox.Show(this, "Az engedélyezett parancsfogadásnál weboldalit ismeretlen késleltetéssel közvetített, időbélyeg nélküli kérés is érvényesíthető, így egy kifogott kérés később, más elrendezésnél is végrehajtódhat. Csak olyan saját állomáson, megbízható webes fiókkal használd, amelynél tudatosan elfogadod ezt az időmentesség-kezelési korlátot. Jelenleg nincs hatékony visszavonás.", "Távoli beállítás-módosítás engedélyezése", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK;
                 if (confirmed)
                 {
                     webOptions.Enabled = true;
@@ -339,7 +329,8 @@ public sealed partial class MainForm : Form
                 WebStatus(webOptions.AllowSettings ? "A beállítások elmentődtek; a webes profilkapcsolat ki van kapcsolva." : "A beállítások elmentődtek; minden webes parancs ki van kapcsolva.");
             }
             // Application settings are saved separately from webOptions.Save, after either branch.
-            SaveSettings();
+            appSettings.Save();
+            StartWebRemote();
         }));
         // Clearing the master box clears the permission boxes, mirroring the rule applied when the
         // options are saved.
@@ -360,7 +351,7 @@ public sealed partial class MainForm : Form
         body.Controls.Add(webPairCode);
         body.Controls.Add(Button("Párosítási kód másolása", () => { Clipboard.SetText(webPairCode.Text); return Task.CompletedTask; }));
         body.Controls.Add(webQr);
-        body.Controls.Add(Button("Társítás leválasztása a profilról", DisconnectWebRemoteAsync));
+        body.Controls.Add(Button("Társítás leválasztása a profilról", UnlinkRemoteAsync));
         body.Controls.Add(webStatus);
         body.Controls.Add(Note("A weben: Saját profil → Telepített alkalmazásaim. A QR-kód megnyitja a társítási oldalt; belépés után a Társítás gombbal add hozzá. Az azonosító önmagában nem elég, a párosítási kódot is meg kell adni. A QR-kódban nincs eszközhitelesítési titok. A konfiguráció alkalmazása leállítja az Art-Net kimenetet; a webes kimenetindításhoz külön helyi engedély szükséges."));
         // Padding here is the form's own, since it is unqualified. Each control keeps at least 320
@@ -442,7 +433,7 @@ public sealed partial class MainForm : Form
     }
     /// <summary>
     /// The catalog, the media copy and the playback fields are read from live state before the
-    /// background step. Board building, thumbnails and serialization then run on webWorker.
+    /// background step.
     /// </summary>
     private async Task<(JsonElement Catalog, string Signature, Dictionary<string, JsonElement> Content)> WebSnapshotAsync(CancellationToken token)
     {
@@ -476,35 +467,10 @@ public sealed partial class MainForm : Form
         };
         var name = project.Name;
         var text = $"{(playing && !stopped ? "Lejátszás" : "Szünet / leállítva")} · blackout {(blackout ? "BE" : "KI")} · kimenet {(output.Checked ? "BE" : "KI")}";
-        return await webWorker.RunAsync(() =>
-        {
-            // The catalog's folderId must be a GUID string; otherwise new Guid throws inside the
-            // worker.
-            var board = WebRemoteCatalog.CaptureBoard(media, new Guid(catalog.GetProperty("folderId").GetString()!));
-            var content = new Dictionary<string, JsonElement>
-            {
-                ["board"] = WebRemoteContract.Element(new
-                {
-                    page = board.Page,
-                    pageCount = board.PageCount,
-                    folderName = board.FolderName,
-                    breadcrumb = board.Breadcrumb,
-                    numbering = board.Numbering,
-                    itemCount = board.ItemCount,
-                    sources = WebSources(board, media, token)
-                }),
-                ["hardware"] = WebRemoteContract.Element(catalog.GetProperty("hardware")),
-                ["output"] = WebRemoteContract.Element(catalog.GetProperty("output")),
-                ["options"] = WebRemoteContract.Element(WebRemoteCatalog.CaptureOptions(webOptions)),
-                ["playback"] = WebRemoteContract.Element(playback),
-                ["project"] = WebRemoteContract.Element(new { name })
-            };
-            // Content parts are ordered by key before joining, so an unchanged state always yields
-            // the same signature string whatever the dictionary's enumeration order.
-            var signature = JsonSerializer.Serialize(catalog)
-                + "|" + string.Join('|', content.OrderBy(p => p.Key).Select(p => p.Key + ":" + JsonSerializer.Serialize(p.Value)));
-            return (catalog, signature, content);
-        }, token);
+        // The board, thumbnails and serialization run on webWorker; CaptureWebState returns the
+        // full state (with playback and the status text), the hash of its content fields and
+        // those fields.
+        return await webWorker.RunAsync(() => CaptureWebState(media, catalog, name, text, playback, token), token);
     }
     /// <summary>
     /// The refresh button is revealed first. A failure while syncing the local cue board or show

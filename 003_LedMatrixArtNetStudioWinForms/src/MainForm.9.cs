@@ -219,7 +219,7 @@ public sealed partial class MainForm : Form
         webCommandExecuting = true;
         try
         {
-            await ExecuteWebCommandCoreAsync(kind, payload, token);
+            await HandleWebCommandCoreAsync(kind, payload, token);
         }
         finally
         {
@@ -364,7 +364,7 @@ public sealed partial class MainForm : Form
                 StringComparison.OrdinalIgnoreCase);
         // When current is true the observation is non-null, so its State is read only in that
         // case.
-        return !current || observation.State is NodeState.ApplyingConfiguration or NodeState.InvalidConfiguration;
+        return !current || observation.State is NodeState.UPDATING or NodeState.CONFIG_MISMATCH;
     }
 
     internal static Color AppColor(string hex)

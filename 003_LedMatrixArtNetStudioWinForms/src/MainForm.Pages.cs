@@ -72,6 +72,9 @@ public sealed partial class MainForm
         // not wipe `plan` or overwrite the status text written right after.
         var filling = false;
         DesignPlan? plan = null;
+        // The surface refresh recalculates the plan shortly after the last edit.
+        var surfaceRefresh = new System.Windows.Forms.Timer { Interval = 400 };
+        surfaceRefresh.Tick += (_, _) => { surfaceRefresh.Stop(); try { FillScene(); } catch (ArgumentException ex) { status.Text = ex.Message; } };
         // A user toggle discards the cached plan, so the next calculation uses the new mode.
         planningOnly.CheckedChanged += (_, _) =>
         {
@@ -86,53 +89,32 @@ public sealed partial class MainForm
         {
             await Refresh(async () =>
             {
-                // Planning runs on a pool thread against a throwaway project that carries only the
-                // scene; in planning-only mode a `with` copy with `Enabled = false` is passed, so
-                // the local scene keeps its own flag.
-                plan = await Task.Run(() => DesignPlanner.Create(new StudioProject
-                {
-                    SpatialScene = planningOnly.Checked
-                        ? scene with { Enabled = false }
-                        : scene
-                }));
-                // Design settings are applied on top of the raw plan before the table and drawings
-                // are filled.
-                plan = PlannerApply(plan, settings);
+                // Planning runs on a pool thread on the local scene and design settings; invalid
+                // input throws, and the button reports it. The table and drawings are then filled.
+                plan = await Task.Run(() => DesignPlanner.Calculate(scene, settings));
                 Fill(plan);
-            }, $"{plan?.Estimate.StripCount ?? 0} szalag, {plan?.Outputs.Count ?? 0} output");
-            // Validation errors do not stop the result from being shown; they are listed in one
-            // warning, separated by blank lines.
-            if (plan?.ValidationErrors.Count > 0)
-                MessageBox.Show(this, string.Join(Environment.NewLine + Environment.NewLine, plan.ValidationErrors), "Még nem exportálható állapot", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }, "Tervező: számítás");
+            // The counts are read after the plan is computed.
+            status.Text = $"{plan?.Surfaces.Sum(s => s.Runs.Length) ?? 0} szalag, {plan?.Ports ?? 0} output";
         }));
         toolbar.Controls.Add(Button("Alagút terv hozzáadása", async () =>
         {
             await Refresh(() =>
             {
-                // Adds nothing when the last surface already has width 3.0, height 0.8 and yaw 90;
-                // an empty scene always gets the three surfaces.
-                if (scene.Surfaces.Count == 0 || scene.Surfaces.Last().Width != 3.0 || scene.Surfaces.Last().Height != 0.8 || scene.Surfaces.Last().YawDegrees != 90)
+                // Adds nothing when the last surface is already a tunnel; an empty scene always gets
+                // one.
+                if (scene.Surfaces.LastOrDefault()?.Shape != SurfaceShape.Tunnel)
                 {
-                    // Surfaces are chained: each new one starts at the previous surface's
-                    // `EndPoint`, and the first starts at the origin when the scene is empty.
-                    var start = scene.Surfaces.Count == 0 ? SpatialPoint.Origin : scene.Surfaces.Last().EndPoint;
-                    scene.Surfaces.Add(SpatialScene.CreateRectangularSurface("Jobb oldal", start, new SpatialVector(0, 1.5, 0)));
-                    scene.Surfaces.Add(SpatialScene.CreateRectangularSurface("Mennyezet", scene.Surfaces[^1].EndPoint, new SpatialVector(0, 0, 0.8)));
-                    scene.Surfaces.Add(SpatialScene.CreateRectangularSurface("Bal oldal", scene.Surfaces[^1].EndPoint, new SpatialVector(0, -1.5, 0)));
+                    scene.Surfaces.Add(new SpatialSurface { Name = "Alagút", Shape = SurfaceShape.Tunnel });
                     scene.Enabled = true;
-                    ReindexDesignerScene(scene);
                     // Mapping is switched on by code, so `filling` keeps the checkbox handler from
                     // replacing the status text set below.
                     filling = true;
                     planningOnly.Checked = false;
                     filling = false;
-                    // The tunnel geometry is paired with its matching preset in the local
-                    // settings.
-                    ApplyPreset(settings, DesignPreset.Tunnel3My);
-                    ResetSceneInteraction();
-                    ApplySceneButtonState();
+                    FillObjectList(null);
                     plan = null;
-                    status.Text = "Alagút terv hozzáadva; 1,5 méteres területközzel. Ez nem tükrözés, mert minden felület önálló igényterv-terület.";
+                    status.Text = "Alagút terv hozzáadva. Kattintson a Számítás gombra.";
                 }
                 return Task.CompletedTask;
             }, "Alagút");
@@ -144,22 +126,20 @@ public sealed partial class MainForm
                 // With no surfaces there is nothing to size.
                 if (scene.Surfaces.Count == 0)
                     return Task.CompletedTask;
-                ReindexDesignerScene(scene);
                 var objectIndex = objects.SelectedIndex;
                 // The dialog edits a clone, and the scene entry is replaced only on OK, so Cancel
                 // leaves the surface untouched.
-                using var dialog = new SurfaceDimensionForm(Clone(scene.Surfaces[objectIndex]));
+                var surface = Clone(scene.Surfaces[objectIndex]);
+                using var dialog = new StudioBrandForm { Icon = StudioIcon.Shared, Text = "Alakzat méretei", Width = 500, Height = 560, StartPosition = FormStartPosition.CenterParent };
+                dialog.Controls.Add(Properties(new SpatialSurfaceEditor(surface)));
+                dialog.Controls.Add(new Button { Text = "Alkalmazás", Dock = DockStyle.Bottom, Height = 42, DialogResult = DialogResult.OK });
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    scene.Surfaces[objectIndex] = dialog.Surface;
-                    // Every geometry edit stamps the scene's version time, as saving does.
-                    scene.VersionDate = DateTimeOffset.UtcNow;
+                    scene.Surfaces[objectIndex] = surface;
                     filling = true;
                     planningOnly.Checked = false;
                     filling = false;
-                    ResetSceneInteraction();
                     Fill(plan);
-                    ApplySceneButtonState();
                     plan = null;
                     status.Text = "Térbeli méretek frissítve. Kattintson a Számítás gombra.";
                 }
@@ -170,18 +150,9 @@ public sealed partial class MainForm
         {
             await Refresh(() =>
             {
-                ReindexDesignerScene(scene);
-                // The settings must match a known preset; otherwise a warning is shown and the
-                // exception stops the rest of this action.
-                EnforceDesignPreset(settings);
-                if (DesignPresetDefinition.TryFromSettings(settings) is not { } preset)
-                {
-                    MessageBox.Show(this, "Az igény aktuális értékkészlete nem cél szerinti présre illeszkedik. Válasszon (vagy töltsön be) előre meghatározott préselejet, hogy pontosan meg lehessen különböztetni az attól nagyon erősen különböző gyártókat vagy LED allapokat. Egyedi igény használatakor nem exportál, csak elemez.", "Dekódermodell nincs beállítva", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    throw new InvalidOperationException("Nincs preset-illesztés");
-                }
-                // Without a computed plan the table opens only in planning-only mode with strips
+                // Without a computed plan the table opens only in planning-only mode with surfaces
                 // already in the scene.
-                if (plan is null && (!planningOnly.Checked || scene.Strips.Count == 0))
+                if (plan is null && (!planningOnly.Checked || scene.Surfaces.Count == 0))
                 {
                     MessageBox.Show(this, "Előbb tervezzen csatlakozó szalagú alakzatot, vagy adjon hozzá integrált szalagcsatlakozású alakzatot.", "Hibás igény", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     throw new InvalidOperationException("Szalagcsatlakozó panel nincs jelenetben.");
@@ -200,15 +171,14 @@ public sealed partial class MainForm
         {
             await Run(async () =>
             {
-                scene.VersionDate = DateTimeOffset.UtcNow;
                 filling = true;
                 planningOnly.Checked = false;
                 filling = false;
                 // The saved copy always has mapping enabled, whatever the checkbox shows, and
                 // `project` receives a further clone so later designer edits stay local.
-                var saved = scene with { Enabled = true };
-                ReindexDesignerScene(saved);
-                project.SpatialScene = Clone(saved);
+                var saved = Clone(scene);
+                saved.Enabled = true;
+                project.SpatialScene = saved;
                 // The applied scene is in memory only; the log line and status tell the user to
                 // save the project file too.
                 await ApplyAsync();
@@ -222,23 +192,17 @@ public sealed partial class MainForm
             {
                 // Reuses the cached plan, or computes one here on the UI thread from the scene as
                 // it stands, without the planning-only override that the calculate button uses.
-                plan ??= PlannerApply(DesignPlanner.Create(new StudioProject { SpatialScene = scene }), settings);
+                plan ??= DesignPlanner.Calculate(scene, settings);
                 Fill(plan);
-                // Export is refused while any validation error remains.
-                if (plan.ValidationErrors.Count > 0)
-                {
-                    MessageBox.Show(this, string.Join(Environment.NewLine + Environment.NewLine, plan.ValidationErrors), "Még nem exportálható állapot", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                // The file name is typed into an input box, defaulting to a dated name; blank
-                // input or cancel aborts.
-                string basePath = Microsoft.VisualBasic.Interaction.InputBox("PDF fájl", "Mentés", ReceiptExporter.DateFileName("led-igeny"));
-                if (string.IsNullOrWhiteSpace(basePath))
+                // The file name is chosen in a save dialog, defaulting to a dated name; cancel
+                // aborts.
+                using var save = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf", FileName = $"led-igeny-{DateTime.Now:yyyyMMdd-HHmm}.pdf" };
+                if (save.ShowDialog(this) != DialogResult.OK)
                     return;
                 // The path is made absolute and its extension forced to .pdf, so "report.txt"
                 // becomes "report.pdf" and "led" becomes "led.pdf".
-                string path = Path.ChangeExtension(Path.GetFullPath(basePath), ".pdf");
-                ReceiptExporter.CreatePdf(path, plan);
+                string path = Path.ChangeExtension(Path.GetFullPath(save.FileName), ".pdf");
+                DesignPdf.Export(plan, path);
                 log.Write("Info", $"PDF vázlat mentve: {path}");
                 MessageBox.Show(this, "A PDF tartalma: input paraméterek, számított szalaghossz, output időtartam, portterhelés, a virtuális LED padlótérkép, beszerzési lista, controller méretezés, free-cooling ajánlat és csatlakozási anyagok.", "PDF elkészült", MessageBoxButtons.OK, MessageBoxIcon.Information);
             });
@@ -258,24 +222,29 @@ public sealed partial class MainForm
             filling = true;
             planningOnly.Checked = false;
             filling = false;
-            ResetSceneInteraction();
-            ApplySceneButtonState();
         };
-        // The toolbar controls write straight into the local settings, with no recalculation.
-        mixed.CheckedChanged += (_, _) => settings.AlternateDirection = mixed.Checked;
-        spacing.ValueChanged += (_, _) => settings.ParallelSpacingMeters = (double)spacing.Value;
-        // After any grid edit the preset rules are enforced again and the toolbar values
-        // re-applied, so the grid cannot override spacing or direction; a surface refresh is
-        // scheduled only when a surface is selected.
+        // The toolbar controls write straight into the selected surface, with no recalculation.
+        mixed.CheckedChanged += (_, _) => { if (objects.SelectedIndex >= 0) scene.Surfaces[objects.SelectedIndex].MixedDirection = mixed.Checked; };
+        spacing.ValueChanged += (_, _) => { if (objects.SelectedIndex >= 0) scene.Surfaces[objects.SelectedIndex].Planning.Spacing = (double)spacing.Value; };
+        // After any grid edit a surface refresh is scheduled, only when a surface is selected.
         props.PropertyValueChanged += (_, _) =>
         {
-            EnforceDesignPreset(settings);
-            settings.AlternateDirection = mixed.Checked;
-            settings.ParallelSpacingMeters = (double)spacing.Value;
             if (objects.SelectedIndex >= 0)
                 ScheduleSurfaceRefresh();
-            ApplySceneButtonState();
         };
+        // The helpers below fill the object list, the table and the drawings from the local scene.
+        void ScheduleSurfaceRefresh() { surfaceRefresh.Stop(); surfaceRefresh.Start(); }
+        void FillObjectList(Guid? selected) { filling = true; objects.Items.Clear(); objects.Items.AddRange([.. scene.Surfaces]); objects.SelectedIndex = Math.Max(scene.Surfaces.FindIndex(s => s.Id == selected), Math.Min(0, scene.Surfaces.Count - 1)); filling = false; }
+        void FillScene() { plan = DesignPlanner.Calculate(scene, settings); Fill(plan); }
+        void Fill(DesignPlan? p) { table.DataSource = DesignerTable(p, scene); if (p?.Surfaces.FirstOrDefault() is { } first) { ReplaceImage(geometry, DesignDrawings.Geometry(first)); ReplaceImage(structure, DesignDrawings.Structure(first, settings)); } }
+        // One row per surface of the scene, with the plan's figures when a plan exists.
+        static DataTable DesignerTable(DesignPlan? p, SpatialScene s)
+        {
+            var t = new DataTable();
+            foreach (var column in new[] { "Alakzat", "Szalaghossz (m)", "LED", "Kimenet", "Controller" }) t.Columns.Add(column);
+            for (int i = 0; i < s.Surfaces.Count; i++) { var sp = p?.Surfaces.ElementAtOrDefault(i); t.Rows.Add(s.Surfaces[i].Name, sp?.Length.ToString("F2"), sp?.Pixels, sp?.Ports, sp?.Controllers); }
+            return t;
+        }
         // Invalid stored geometry makes `FillScene` throw `ArgumentException`; its message goes to
         // the status box so the page still opens.
         FillObjectList(null);
@@ -290,7 +259,7 @@ public sealed partial class MainForm
                 status.Text = ex.Message;
             }
         }
-        // The shared surface-refresh timer is disposed together with this page.
+        // The surface-refresh timer is disposed together with this page.
         page.Disposed += (_, _) => surfaceRefresh.Dispose();
     }
 
@@ -311,9 +280,9 @@ public sealed partial class MainForm
         {
             await Run(async () =>
             {
-                // Suggests "<Safe(name)>-v<Version>.json", so version 3 gives a name ending in
-                // "-v3.json".
-                using var dialog = new SaveFileDialog { Filter = "LED projekt|*.json", FileName = $"{Safe(project.Name)}-v{project.Version}.json" };
+                // Suggests "<name without invalid file-name characters>-v<ProjectFileVersion>.json",
+                // so version 3 gives a name ending in "-v3.json".
+                using var dialog = new SaveFileDialog { Filter = "LED projekt|*.json", FileName = $"{string.Concat(project.Name.Split(Path.GetInvalidFileNameChars()))}-v{project.ProjectFileVersion}.json" };
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return;
                 await ProjectStorage.SaveAsync(project, dialog.FileName);
@@ -326,10 +295,7 @@ public sealed partial class MainForm
             {
                 using var dialog = new OpenFileDialog { Filter = "LED projekt|*.json" };
                 if (dialog.ShowDialog(this) == DialogResult.OK)
-                {
-                    project = await ProjectStorage.LoadAsync(dialog.FileName);
-                    BuildPages();
-                }
+                    await OpenPathAsync(dialog.FileName);
             });
         }));
         var recent = new ComboBox { Width = 300, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -346,19 +312,16 @@ public sealed partial class MainForm
                 // opened; neither is a file that has since been deleted.
                 string value = recent.SelectedItem?.ToString() ?? "";
                 if (File.Exists(value))
-                {
-                    project = await ProjectStorage.LoadAsync(value);
-                    BuildPages();
-                }
+                    await OpenPathAsync(value);
             });
         }));
         var preview = Preview(false);
         page.Controls.Add(preview);
         // The totals are computed once while the page is built and change only on the next
         // `BuildPages`.
-        page.Controls.Add(Note($"{project.Strips.Sum(s => s.LedCount):N0} pixel  •  {project.Strips.Count} szalag  •  {project.Mappings.Count} lefoglalt port  •  {project.Controllers.Count} controller\nEgy fizikai controller output nem osztható meg két külön LED szalag között.\nMentési könyvtár: {ProjectStorage.ProjectsDirectory}"));
+        page.Controls.Add(Note($"{project.Strips.Sum(s => s.PixelCount):N0} pixel  •  {project.Strips.Count} szalag  •  {project.Mappings.Count} lefoglalt port  •  {project.Controllers.Count} controller\nEgy fizikai controller output nem osztható meg két külön LED szalag között.\nMentési könyvtár: {ProjectStorage.ProjectsDirectory}"));
         page.Controls.Add(toolbar);
-        toolbar.Controls.Add(Button("Nézet igazítása", async () => { await Refresh(() => Task.Run(preview.Fit), "Nézet az egész layoutra"); }));
+        toolbar.Controls.Add(Button("Nézet igazítása", async () => { await Refresh(() => { preview.Fit(); return Task.CompletedTask; }, "Nézet az egész layoutra"); }));
     }
 
     /// <summary>
@@ -385,32 +348,23 @@ public sealed partial class MainForm
         {
             if (density.SelectedItem?.ToString() == "Egyedi…")
             {
-                // Parsed with the invariant culture, so "62.5" gives 62.5 but "62,5" fails;
-                // unparseable or cancelled input leaves the density as it was.
+                // Parsed as a whole number with the invariant culture, so "62" gives 62 but "62.5"
+                // fails; unparseable or cancelled input leaves the density as it was.
                 string result = Microsoft.VisualBasic.Interaction.InputBox("Egyedi LED sűrűség (LED/m)", "LED szalag profil", profile.LedDensityPerMeter.ToString(CultureInfo.InvariantCulture));
-                if (double.TryParse(result, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
+                if (int.TryParse(result, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed))
                     profile.LedDensityPerMeter = parsed;
             }
             else
-                profile.LedDensityPerMeter = Convert.ToDouble(density.SelectedItem);
+                profile.LedDensityPerMeter = Convert.ToInt32(density.SelectedItem);
             Refresh();
         };
         var ic = new ComboBox { Width = 110, Text = profile.IcType };
         ic.Items.AddRange(new object[] { "UCS", "TM", "LX", "GW", "TLS", "MY", "Custom" });
-        // Every text change resets all five support flags on every controller profile by substring
-        // match: "GW" sets only `SupportsGw`, "LX/TM" sets two flags, and "Custom" or "UCS" clears
-        // all five.
+        // Every text change sets the strip profile's driver IC type.
         ic.TextChanged += (_, _) =>
         {
-            foreach (var controller in project.ControllerProfiles)
-            {
-                controller.SupportsGw = ic.Text.Contains("GW");
-                controller.SupportsLx = ic.Text.Contains("LX");
-                controller.SupportsTm = ic.Text.Contains("TM");
-                controller.SupportsTls = ic.Text.Contains("TLS");
-                controller.SupportsMy = ic.Text.Contains("MY");
-            }
-            controllerProperties.Refresh();
+            profile.IcType = ic.Text;
+            stripProperties.Refresh();
         };
         var snake = new CheckBox { Text = "Kígyózó / serpentine", Checked = true, AutoSize = true };
         toolbar.Controls.Add(new Label { Text = "LED/m", AutoSize = true, Padding = new Padding(2, 8, 2, 0) });
@@ -428,22 +382,10 @@ public sealed partial class MainForm
                 return;
             }
 
-            var preview = MappingEngine.CreatePreview(project);
-            var summary = FitReceiptDataForm(MappingEngine.CreateSummary(project));
-            // Uses the higher of the client supply voltage and the profiles' minimum; a 5 V client
-            // with a 12 V minimum gives 12, while the adjusted uncapped load is always computed
-            // with the client voltage as entered.
-            var budget = PowerBudgetCalculator.Calculate(
-                project.Strips,
-                Math.Max(project.Design.ClientPowerSupplyVoltage, MappingEngine.MinimumSupplyVoltage(project.LedStripProfiles)),
-                preview,
-                adjustedUncappedPowerMilliamperes: PowerBudgetCalculator.CalculateAdjustedUncappedLoadMilliamperes(
-                    project.Strips, project.Design.ClientPowerSupplyVoltage, preview));
-            // With export disabled on the first profile, a fixed notice replaces the summary and
-            // budget text.
-            info.Text = project.LedStripProfiles[0].ExportArtNet
-                ? DesignModelGuide.GetNotificationSummary(project.LedStripProfiles[0]) + "\n" + summary + "\n" + FitReceiptDataForm(budget.Status)
-                : "A szalag exportja le van tiltva. Frissítés nem készíthetett csomagjelenetet.";
+            // The mapping summary, then the strips' DC load at the design's watts per metre and
+            // supply voltage.
+            var meters = project.Strips.Sum(s => s.PixelCount / (double)Math.Max(1, s.LedDensityPerMeter));
+            info.Text = $"{project.Strips.Sum(s => s.PixelCount):N0} pixel • {project.Strips.Count} szalag • {project.Mappings.Count} port • {project.Controllers.Count} controller\n{meters:F1} m LED • {meters * project.Design.WattsPerMeter:F0} W • {meters * project.Design.WattsPerMeter / project.Design.Voltage:F1} A @ {project.Design.Voltage:F0} V";
         }
         // Strip-profile edits recompute the note and repaint the form; controller-profile edits
         // only recompute the note.
@@ -454,12 +396,17 @@ public sealed partial class MainForm
         {
             await Run(async () =>
             {
-                // Applies first, so the summary describes the regenerated mapping, then rebuilds
-                // all pages.
+                // Regenerates the strips from the profile (every second row reversed when
+                // serpentine is checked) and maps them, then applies, so the summary describes the
+                // regenerated mapping, and rebuilds all pages.
+                MappingEngine.CreateStrips(project, profile, false);
+                for (int y = 0; y < project.Layout.Count; y++) project.Layout[y].Direction = snake.Checked && y % 2 == 1 ? PixelDirection.Reverse : PixelDirection.Forward;
+                MappingEngine.AutoMap(project);
                 await ApplyAsync();
+                Update();
                 MessageBox.Show(
                     this,
-                    Translate(FitReceiptDataForm(MappingEngine.CreateSummary(project))),
+                    info.Text,
                     "Dekóder max. 630 fénypont érvényesítve",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
@@ -470,6 +417,12 @@ public sealed partial class MainForm
         page.Controls.Add(info);
         page.Controls.Add(toolbar);
     }
+
+    /// <summary>
+    /// Runs a page action; the label names it in the log.
+    /// </summary>
+    private async Task Refresh(Func<Task> action, string label) { await action(); log.Write("Info", label); }
+    private static Task Run(Func<Task> action) => action();
 
     private void BuildLayoutPage()
     {
@@ -536,7 +489,7 @@ public sealed partial class MainForm
                 row.X = 0;
                 row.Y = y;
                 row.Orientation = StripOrientation.Horizontal;
-                row.Direction = y % 2 == 0 ? PixelDirection.LeftToRight : PixelDirection.RightToLeft;
+                row.Direction = y % 2 == 0 ? PixelDirection.Forward : PixelDirection.Reverse;
             }
             await ApplyAsync();
             grid.Refresh();

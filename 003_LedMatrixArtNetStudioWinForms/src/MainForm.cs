@@ -148,7 +148,7 @@ public sealed partial class MainForm : Form
     private Func<Task>? deleteCueSelection;
     private Action? syncWebShowPage;
     private Func<Task>? applySpatialDraft;
-    private readonly ConcurrentDictionary<Guid, (string, string, string)> webThumbnails;
+    private readonly ConcurrentDictionary<Guid, (string Key, string Hash, string Base64)> webThumbnails;
     private int webThumbnailCursor;
     private readonly WebRemoteWorker webWorker;
     private System.Windows.Forms.Button? webRefreshViews;
@@ -170,6 +170,52 @@ public sealed partial class MainForm : Form
     private TextBox? webPairCode;
     private PictureBox? webQr;
     private string? webMessage;
+    private readonly WebRemoteWorker runtimeQueue = new();
+    /// <summary>
+    /// Creates the shared controls and timers and wires the handlers the parts define; the form stays
+    /// hidden until InitializeAsync, run on Load, has built the pages and called ready.
+    /// </summary>
+    public MainForm(bool smokeTest, bool featureSmokeTest, Action<int, string>? progress, Action? ready, Action<string>? failed)
+    {
+        this.smokeTest = smokeTest; this.featureSmokeTest = featureSmokeTest; startupProgress = progress; startupReady = ready; startupFailed = failed;
+        pendingLogs = new(); log = new(); log.Written += Log; operation = new(1, 1); previews = []; appSettings = AppSettings.Load(); scheduleClock = Stopwatch.StartNew();
+        webThumbnails = new(); webWorker = new(); webOptions = WebRemoteOptions.Load(); importMapping = VideoMapping.Stretch;
+        project = StudioProject.Demo(); liveEffect = Clone(project.Effects.FirstOrDefault() ?? new EffectPreset()); testSettings = new();
+        tabs = new(); settingsPages = new(); validation = new() { Dock = DockStyle.Bottom, Height = 64 };
+        navigation = new() { Dock = DockStyle.Left, Width = 172, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new(6) };
+        settingsNavigation = new() { Dock = DockStyle.Left, Width = 182, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new(6) };
+        logText = new() { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both, WordWrap = false };
+        timing = new() { AutoSize = true, Padding = new(8) }; settingsMessage = new() { Dock = DockStyle.Bottom, Height = 30, Padding = new(8), AutoEllipsis = true };
+        statusLabel = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+        output = new() { Text = "Art-Net kimenet", AutoSize = true, Padding = new(6, 9, 6, 0) }; dryRun = new() { Text = "Szimuláció", AutoSize = true, Checked = true, Padding = new(6, 9, 6, 0) };
+        previewTimer = new() { Interval = 40 }; uiTimer = new() { Interval = 250 }; autosave = new() { Interval = 120_000 }; validationTimer = new() { Interval = 400 }; webTimer = new() { Interval = 2000 };
+        previewTimer.Tick += RedrawPreviews; uiTimer.Tick += Tick; autosave.Tick += Auto_Tick; validationTimer.Tick += ValidationTimer_Tick;
+        MenuStrip menu = new();
+        menu.Items.Add(new ToolStripMenuItem("Fájl", null, new ToolStripMenuItem("Új projekt", null, async (_, _) => await ExecuteAsync(NewProject)), new ToolStripMenuItem("Megnyitás…", null, async (_, _) => await ExecuteAsync(OpenAsync)), new ToolStripMenuItem("Mentés", null, async (_, _) => await ExecuteAsync(Save)), new ToolStripMenuItem("Mentés másként…", null, async (_, _) => await ExecuteAsync(() => SaveAsync(true))), new ToolStripMenuItem("Újratöltés", null, Initialize_Click)));
+        menu.Items.Add(new ToolStripMenuItem("Beállítások", null, new ToolStripMenuItem("Beállítások…", null, (_, _) => ShowSettings()), new ToolStripMenuItem("Art-Net bemenet…", null, PreferencesClicked), new ToolStripMenuItem("Output monitor…", null, DiagnosticsClicked)));
+        menu.Items.Add(new ToolStripMenuItem("Súgó", null, new ToolStripMenuItem("Használati útmutató (F1)", null, Help), new ToolStripMenuItem("Névjegy", null, About)));
+        FlowLayoutPanel bar = Toolbar();
+        Button monitor = new() { Text = "Output monitor ▾", AutoSize = true, Height = 34, Margin = new(3) }; AttachOutputMenu(monitor);
+        webRefreshViews = Button("További szerkesztőnézetek frissítése", ControllerSetup); webRefreshViews.Visible = false;
+        bar.Controls.AddRange([Button("BLACKOUT", Blackout), Button("Blackout feloldása", ClearBlackout), output, dryRun, monitor, webRefreshViews]);
+        StatusStrip status = new(); status.Items.Add(statusLabel);
+        Controls.Add(tabs); Controls.Add(navigation); Controls.Add(validation); Controls.Add(bar); Controls.Add(menu); Controls.Add(status); MainMenuStrip = menu;
+        Text = AppVersion.Title; Size = new(1500, 950); MinimumSize = new(1100, 700); StartPosition = FormStartPosition.CenterScreen; Icon = StudioIcon.Shared; KeyPreview = true; Opacity = 0; ShowInTaskbar = false;
+        tabs.SelectedIndexChanged += Page_Changed; settingsPages.SelectedIndexChanged += IdleHighlighter; output.CheckedChanged += Output_CheckedChanged; dryRun.CheckedChanged += Dry_CheckedChanged;
+        KeyDown += ShortcutKey; FormClosing += OnClosing; Load += Initialize_Click;
+    }
+    /// <summary>
+    /// The show at showIndex, clamped into range; a project without shows gets an empty one.
+    /// </summary>
+    private Show CurrentShow()
+    {
+        if (project.Shows.Count == 0) project.Shows.Add(new Show());
+        return project.Shows[Math.Clamp(showIndex, 0, project.Shows.Count - 1)];
+    }
+    /// <summary>
+    /// A structural edit restarts the validation timer, so a burst of edits is validated once.
+    /// </summary>
+    private void MarkDirty() { validationTimer.Stop(); validationTimer.Start(); }
     private void UpdateEditorPreview()
     {
         if (editorEngine is null) return;
@@ -240,23 +286,23 @@ public sealed partial class MainForm : Form
         SelectPage("Effektek");
         // The library list is identified as the only ListBox on the page containing a "Honeycomb"
         // entry.
-        ListBox library = AllControls(tabs.SelectedTab!).OfType<ListBox>().Single(l => l.Items.Cast<object>().Any(item => item is KeyValuePair<string, string> pair && pair.Key == "Honeycomb"));
+        ListBox library = Descendants(tabs.SelectedTab!).OfType<ListBox>().Single(l => l.Items.Cast<object>().Any(item => item is KeyValuePair<string, string> pair && pair.Key == "Honeycomb"));
         foreach (string type in new[] { "Text", "Png", "Honeycomb", "PolygonGrid", "Lava", "Text" })
         {
             library.SelectedIndex = library.Items.Cast<object>().ToList().FindIndex(item => item is KeyValuePair<string, string> pair && pair.Key == type);
             if (liveEffect.EffectType != type) throw new InvalidOperationException("A tartalomeffekt nem választható ki.");
             if (type == "Text")
             {
-                TextBox text = AllControls(tabs.SelectedTab!).OfType<TextBox>().Single(t => t.Name == "EffectTextInput");
+                TextBox text = Descendants(tabs.SelectedTab!).OfType<TextBox>().Single(t => t.Name == "EffectTextInput");
                 text.Text = "LED STUDIO\r\nÁrvíztűrő";
                 // Typing must set both the overlay text and its enabled flag, otherwise the test
                 // throws.
                 if (liveEffect.Parameters.TextOverlay.Text != text.Text || !liveEffect.Parameters.TextOverlay.Enabled) throw new InvalidOperationException("A közvetlen szövegbevitel nem frissíti az effektet.");
             }
-            CheckBox enabled = AllControls(tabs.SelectedTab!).OfType<CheckBox>().Single(c => c.Name == "EffectTextEnabled"); enabled.Checked = false;
+            CheckBox enabled = Descendants(tabs.SelectedTab!).OfType<CheckBox>().Single(c => c.Name == "EffectTextEnabled"); enabled.Checked = false;
             if (liveEffect.Parameters.TextOverlay.Enabled) throw new InvalidOperationException("A szöveg nem kapcsolható ki.");
             // Editing the text while the overlay is disabled must leave it disabled.
-            if (type == "Text") { AllControls(tabs.SelectedTab!).OfType<TextBox>().Single(t => t.Name == "EffectTextInput").Text += " teszt"; if (liveEffect.Parameters.TextOverlay.Enabled) throw new InvalidOperationException("A szöveg szerkesztése visszakapcsolta a réteget."); }
+            if (type == "Text") { Descendants(tabs.SelectedTab!).OfType<TextBox>().Single(t => t.Name == "EffectTextInput").Text += " teszt"; if (liveEffect.Parameters.TextOverlay.Enabled) throw new InvalidOperationException("A szöveg szerkesztése visszakapcsolta a réteget."); }
             // The delay gives the previews time to render before the form is captured to a PNG in
             // directory.
             enabled.Checked = true; await Task.Delay(150);
@@ -265,7 +311,7 @@ public sealed partial class MainForm : Form
             DrawToBitmap(image, new(Point.Empty, image.Size));
             image.Save(Path.Combine(directory, "Content-" + type + ".png"));
         }
-        CheckBox off = AllControls(tabs.SelectedTab!).OfType<CheckBox>().Single(c => c.Name == "EffectTextEnabled"); off.Checked = false;
+        CheckBox off = Descendants(tabs.SelectedTab!).OfType<CheckBox>().Single(c => c.Name == "EffectTextEnabled"); off.Checked = false;
         // With the overlay switched off, selecting every other effect type must keep both the flag
         // and the checkbox off.
         foreach (string type in EffectLibrary.Names.Keys.Where(k => k != "Text"))
@@ -290,7 +336,7 @@ public sealed partial class MainForm : Form
     {
         // Only effects, videos, cues and shows are copied, so validation and the engine update
         // work on a snapshot the UI can keep editing.
-        StudioProject snapshot = await CooperativeSnapshot.CopyAsync(new() { Effects = project.Effects, Videos = project.Videos, Cues = project.Cues, Shows = project.Shows }, token);
+        StudioProject snapshot = await CooperativeSnapshot.CopyAsync(new StudioProject { Effects = project.Effects, Videos = project.Videos, Cues = project.Cues, Shows = project.Shows }, token);
         // Validation runs on the web worker; only error-severity issues block the update, joined
         // into one ArgumentException with one message per line.
         NodeValidation[] errors = await webWorker.RunAsync(() => ProjectValidator.Validate(snapshot).Where(i => i.Severity == Severity.Error).ToArray(), token);
@@ -328,7 +374,7 @@ public sealed partial class MainForm : Form
     private void BuildCueBoardPage()
     {
         cueBoardTiles.Clear();
-        TabPage page = Page("Cue rács");
+        NavigationPage page = Page("Cue rács");
         // Three columns: a 212-pixel source list, the board filling the middle, and a 320-pixel
         // property panel.
         TableLayoutPanel root = new() { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
@@ -357,10 +403,11 @@ public sealed partial class MainForm : Form
         controls.Controls.Add(showList);
         TextBox name = new() { Text = "Új show", Width = 150 };
         controls.Controls.Add(name);
-        CheckBox advance = new() { Text = "Automatikus léptetés", AutoSize = true, Checked = Current().AutoAdvance, Padding = new(4, 7, 4, 0) };
+        CheckBox advance = new() { Text = "Automatikus léptetés", AutoSize = true, Checked = CurrentShow().AutoAdvance, Padding = new(4, 7, 4, 0) };
         controls.Controls.Add(advance);
         Label playMode = new() { AutoSize = true, Padding = new(4, 7, 4, 0), Text = advance.Checked ? "Sorrend lejátszása" : "Kiválasztott klip ismétlése" };
         controls.Controls.Add(playMode);
+        ShowBoardView view = new(this, showList, advance, playMode, board, name);
         bool syncingAdvance = false, syncingShows = false;
         advance.CheckedChanged += delegate
         {
@@ -368,7 +415,7 @@ public sealed partial class MainForm : Form
             // syncingAdvance is set while the checkbox is changed programmatically, so those
             // changes skip the show update.
             if (syncingAdvance) return;
-            Show show = Current(); bool wasAutomatic = show.AutoAdvance;
+            Show show = CurrentShow(); bool wasAutomatic = show.AutoAdvance;
             if (wasAutomatic == advance.Checked) return;
             // Elapsed time is captured only when this show is the one on air and is actively
             // playing.
@@ -380,14 +427,14 @@ public sealed partial class MainForm : Form
                 // When leaving auto-advance, the seek comes from the status position helper using
                 // elapsed plus one second; when entering it, the seek is the timeline start of the
                 // cue now playing, so the sequence continues from that cue.
-                if (elapsed is double time) { seekSeconds = wasAutomatic ? engine!.Status.AdvanceShowPosition(project, show, time + 1d) : LedMatrixArtNetStudio.Effects.ShowTimeline.StartOf(show, project.Cues, engine!.Status.SequenceIndex); seekVersion++; }
+                if (elapsed is double time) { seekSeconds = wasAutomatic ? ShowTimeline.Locate(show, project.Cues, time + 1d).LocalTime : LedMatrixArtNetStudio.Effects.ShowTimeline.StartOf(show, project.Cues, engine!.Status.SequenceIndex); seekVersion++; }
             }
-            UpdateControlMode();
+            PublishCommand();
             MarkDirty();
         };
         removeCueTile = async sequence =>
         {
-            Show show = Current();
+            Show show = CurrentShow();
             if (sequence < 0 || sequence >= show.CueIndices.Count) return;
             // Output stops if the playing cue is at or after the removed index, because its index
             // would shift.
@@ -396,65 +443,37 @@ public sealed partial class MainForm : Form
             show.CueIndices.RemoveAt(sequence); onAirShowIndex = -1; showIndex = Math.Clamp(showIndex, 0, project.Shows.Count - 1);
             // Example: removing sequence 2 of three leaves two cues and selects Clamp(1, -1, 1) =
             // 1; removing sequence 0 gives Clamp(-1, -1, 1) = -1, so nothing is selected.
-            selectedBoardSequence = Math.Clamp(sequence - 1, -1, show.CueIndices.Count - 1); ToolStripManager.Renderer = Studio.Renderer;
+            selectedBoardSequence = Math.Clamp(sequence - 1, -1, show.CueIndices.Count - 1);
             SelectPage("Cue rács"); MarkDirty();
             try { await RefreshShowContentAsync(); }
-            catch (Exception exception) { ShowIssue(exception); }
+            catch (Exception exception) { Report(exception.Message); }
         };
         foreach (EffectPreset effect in project.Effects)
         {
-            ClipTile tile = PreviewTile(effect.Id, CueType.Effect, true);
+            ClipTile tile = view.CreateSourceTile(effect.Id, CueType.Effect, true);
             // Clicking a source tile appends a cue to the current show, refreshes the content and
             // then launches that new last cue.
-            tile.Click += async (_, _) => { Cue cue = AddCue(effect.Id, CueType.Effect, -1, true); DisarmSchedule(); await RefreshShowContentAsync(); selectedBoardSequence = -1; heldBoardSequence = -1; await LaunchBoardCueAsync(Current().CueIndices.Count - 1); cueProps.SelectedObject = cue; };
+            tile.Click += async (_, _) => { view.AddCue(new(effect.Id, CueType.Effect), CurrentShow().CueIndices.Count); Cue cue = project.Cues[^1]; DisarmSchedule(); await RefreshShowContentAsync(); selectedBoardSequence = -1; heldBoardSequence = -1; await LaunchBoardCueAsync(CurrentShow().CueIndices.Count - 1); cueProps.SelectedObject = cue; };
             sources.Controls.Add(tile);
         }
         foreach (VideoClip clip in project.Videos)
         {
-            ClipTile tile = PreviewTile(clip.Id, CueType.Video, true); AddVideoMenu(tile, clip);
-            tile.Click += async (_, _) => { Cue cue = AddCue(clip.Id, CueType.Video, -1, true); DisarmSchedule(); await RefreshShowContentAsync(); selectedBoardSequence = -1; heldBoardSequence = -1; await LaunchBoardCueAsync(Current().CueIndices.Count - 1); cueProps.SelectedObject = cue; };
+            ClipTile tile = view.CreateSourceTile(clip.Id, CueType.Video, true); AddVideoMenu(tile, clip);
+            tile.Click += async (_, _) => { view.AddCue(new(clip.Id, CueType.Video), CurrentShow().CueIndices.Count); Cue cue = project.Cues[^1]; DisarmSchedule(); await RefreshShowContentAsync(); selectedBoardSequence = -1; heldBoardSequence = -1; await LaunchBoardCueAsync(CurrentShow().CueIndices.Count - 1); cueProps.SelectedObject = cue; };
             sources.Controls.Add(tile);
         }
-        board.DragEnter += AcceptDrag; board.DragOver += AcceptDrag;
+        board.DragEnter += ClipDragOver; board.DragOver += ClipDragOver;
         board.DragDrop += async (_, args) =>
         {
-            ClipTile? target = board.GetChildAtPoint(board.PointToClient(new Point(args.X, args.Y))) as ClipTile;
-            Cue cue;
-            // A dragged board tile is either moved or copied; a copy gets a new cue with the same
-            // clip id and type.
-            if (args.Data?.GetData(typeof(ClipTile)) is ClipTile dragged)
-            {
-                Show source = args.Effect == DragDropEffects.Move ? project.Shows[dragged.ShowIndex] : Current();
-                cue = source.CueIndices[dragged.CueIndex];
-                // Dropping a tile onto itself changes nothing.
-                if (target?.ShowIndex == dragged.ShowIndex && target.CueIndex == dragged.CueIndex) return;
-                if (args.Effect != DragDropEffects.Move) cue = new() { EffectId = cue.EffectId, Type = cue.Type };
-            }
-            else if (args.Data?.GetData(typeof(Guid)) is Guid id && project.Effects.Concat<VisualClip>(project.Videos).Any(clip => clip.Id == id))
-            {
-                cue = new() { EffectId = id, Type = project.Effects.Any(e => e.Id == id) ? CueType.Effect : CueType.Video };
-            }
-            else return;
-            // Moving onto a tile of another show appends the cue to that show and returns without
-            // refreshing the content.
-            if (args.Effect == DragDropEffects.Move && target?.ShowIndex is int moveShow && moveShow != showIndex) { project.Shows[moveShow].CueIndices.Add(cue); MarkDirty(); return; }
-            // Dropping on empty board space appends at the end; dropping on a tile inserts at that
-            // tile's index.
-            int position = target is null ? Current().CueIndices.Count : target.CueIndex; if (args.Effect == DragDropEffects.Move && target?.ShowIndex == showIndex) position--; InsertCue(cue, position);
-            if (args.Effect == DragDropEffects.Move)
-            {
-                Show source = project.Shows[((ClipTile)args.Data!.GetData(typeof(ClipTile))!).ShowIndex];
-                source.CueIndices.RemoveAt(((ClipTile)args.Data.GetData(typeof(ClipTile))!).CueIndex);
-                if (source == Current()) showIndex = position;
-                onAirShowIndex = -1;
-            }
+            // A drop on a tile is handled by that tile (it inserts in front of it); a drop on empty
+            // board space appends at the end. Board tiles move, library sources become new cues.
+            view.DropAtEnd(board, args); onAirShowIndex = -1;
             MarkDirty();
             try { await RefreshShowContentAsync(); }
-            catch (Exception exception) { ShowIssue(exception); }
+            catch (Exception exception) { Report(exception.Message); }
         };
-        // The previous show's name is saved before showIndex changes, and the advance checkbox is
-        // synced without triggering its handler.
-        showList.SelectedIndexChanged += async (_, _) => { if (syncingShows) return; SaveShowName(); showIndex = showList.SelectedIndex; syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; await RefreshShowContentAsync(); SelectPage("Cue rács"); };
+        // The advance checkbox is synced to the newly selected show without triggering its handler.
+        showList.SelectedIndexChanged += async (_, _) => { if (syncingShows) return; showIndex = showList.SelectedIndex; syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; await RefreshShowContentAsync(); SelectPage("Cue rács"); };
         syncWebCueBoard = async token =>
         {
             // The project is replaced only while the runtime gate is held, so runtime work never
@@ -465,7 +484,7 @@ public sealed partial class MainForm : Form
                 // The project carried by a remote command built for the current show index is
                 // round-tripped through JSON with the remote client's options, then copied
                 // cooperatively.
-                StudioProject fresh = JsonSerializer.Deserialize<StudioProject>(JsonSerializer.Serialize(new RemoteCommand(Guid.Empty, default, 0, "", true, true, showIndex).Project), WebRemoteClient.JsonOptions)!;
+                StudioProject fresh = JsonSerializer.Deserialize<StudioProject>(JsonSerializer.Serialize(new RemoteCommand(Guid.Empty, project, 0, "", true, true, showIndex).Project), WebRemoteClient.JsonOptions)!;
                 StudioProject snapshot = await CooperativeSnapshot.CopyAsync(fresh, token);
                 project = snapshot;
             }
@@ -479,21 +498,21 @@ public sealed partial class MainForm : Form
                 // Both syncing flags are raised so the programmatic selection and checkbox changes
                 // skip their handlers.
                 syncingShows = true;
-                SelectImmediately(showList, showIndex);
+                showList.SelectedIndex = showIndex;
                 syncingAdvance = true;
                 advance.Checked = project.Shows[showIndex].AutoAdvance;
                 syncingAdvance = false;
                 syncingShows = false;
-                SelectPage("Show-k");
-                RenderCueBoard(board, showList, new Action<MouseButtons>(_ => { }));
+                SelectPage("Cue rács");
+                view.RefreshBoard();
             });
         };
         // Every property edit is saved back to the cue and the board is rebuilt so its tiles show
         // the new values.
-        cueProps.PropertyValueChanged += (_, _) => { SaveCueProperties(cueProps.SelectedObject); SelectPage("Cue rács"); RenderCueBoard(board, showList, new Action<MouseButtons>(_ => { })); };
+        cueProps.PropertyValueChanged += (_, _) => { MarkDirty(); SelectPage("Cue rács"); view.RefreshBoard(); };
         // A blank name becomes "Show N+1"; with two shows it is "Show 3". The show list is rebuilt
         // while syncingShows is set, so the new selection does not rerun the selection handler.
-        controls.Controls.Add(Button("Új üres show", async () => { string label = string.IsNullOrWhiteSpace(name.Text) ? "Show " + (project.Shows.Count + 1) : name.Text; project.Shows.Add(new Show { Name = label, Description = "", CueIndices = [], AutoAdvance = true }); advance.Checked = true; name.Text = ""; await RefreshShowContentAsync(); showIndex = project.Shows.Count - 1; SelectPage("Cue rács"); syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; syncingShows = true; showList.Items.Clear(); showList.Items.AddRange(project.Shows.ToArray<object>()); showList.SelectedIndex = showIndex; syncingShows = false; RenderCueBoard(board, showList, new Action<MouseButtons>(_ => { })); MarkDirty(); }));
+        controls.Controls.Add(Button("Új üres show", async () => { string label = string.IsNullOrWhiteSpace(name.Text) ? "Show " + (project.Shows.Count + 1) : name.Text; project.Shows.Add(new Show { Name = label, Description = "", CueIndices = [], AutoAdvance = true }); name.Text = ""; await RefreshShowContentAsync(); showIndex = project.Shows.Count - 1; SelectPage("Cue rács"); syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; syncingShows = true; showList.Items.Clear(); showList.Items.AddRange(project.Shows.ToArray<object>()); showList.SelectedIndex = showIndex; syncingShows = false; view.RefreshBoard(); MarkDirty(); }));
         // PLAY launches the selected tile, else the held one, else the first cue; with selection
         // -1 and held 3, sequence 3 is launched.
         controls.Controls.Add(Button("PLAY", () => LaunchBoardCueAsync(selectedBoardSequence >= 0 ? selectedBoardSequence : heldBoardSequence >= 0 ? heldBoardSequence : 0)));
@@ -504,7 +523,7 @@ public sealed partial class MainForm : Form
         controls.Controls.Add(Button("STOP", async () => { DisarmSchedule(); selectedBoardSequence = -1; heldBoardSequence = -1; Stop(); await RefreshShowContentAsync(); }));
         controls.Controls.Add(Button("Kijelölt kocka törlése", async () =>
         {
-            Show show = Current();
+            Show show = CurrentShow();
             if (selectedBoardSequence < 0 || selectedBoardSequence >= show.CueIndices.Count) return;
             // Deletion runs while both the web worker gate and the runtime gate are held, so
             // remote commands and runtime work cannot act on the list during removal.
@@ -518,16 +537,15 @@ public sealed partial class MainForm : Form
                 {
                     show.CueIndices.RemoveAt(selectedBoardSequence);
                     onAirShowIndex = -1; selectedBoardSequence = -1;
-                    ToolStripManager.Renderer = Studio.Renderer;
                     SelectPage("Cue rács"); MarkDirty();
                 });
                 await RefreshShowContentAsync(token);
             });
         }));
-        controls.Controls.Add(Button("Show mentése", () => SaveAsync()));
+        controls.Controls.Add(Button("Show mentése", Save));
         cueBoardStatus = new() { AutoSize = true, Dock = DockStyle.Bottom, Padding = new(6) };
         page.Controls.Add(root); page.Controls.Add(cueBoardStatus); page.Controls.Add(Note("Balról kattintással vagy húzással adhat klipet a show-hoz. A kockákat húzással rendezheti át. Egy kockára kattintva azonnal oda ugrik a lejátszás, az automatikus léptetés állapotától függően továbbhalad, vagy a kiválasztott klipet ismétli. Jobb kattintás: törlés.")); page.Controls.Add(controls);
         // Initial render; later renders follow show changes, property edits and remote syncs.
-        RenderCueBoard(board, showList, new(_ => { }));
+        view.RefreshBoard();
     }
 }

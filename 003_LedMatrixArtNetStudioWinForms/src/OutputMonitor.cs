@@ -93,7 +93,7 @@ public sealed class OutputMonitor : Form
 
         // If the camera copy reports failure, the buffer is cleared so that black is shown instead
         // of the previous frame.
-        if (cam) { if (!engine.CopyCameraMonitor(pixels)) Array.Clear(pixels); }
+        if (cam) { if (!engine.CopyCameraMonitor(pixels)) Array.Clear(pixels, 0, pixels.Length); }
         else if (hi) engine.CopyHiRes(pixels);
         else engine.CopyPreviewRaw(pixels);
 
@@ -133,13 +133,13 @@ public sealed class OutputMonitor : Form
 
     private Rectangle TargetRectangle()
     {
-        var mode = source()?.OutputScaleMode ?? OutputScaleMode.Nearest;
+        var mode = source()?.OutputScaleMode ?? OutputScaleMode.Stretch;
         var client = ClientRectangle;
-        // With Nearest mode, or with no bitmap, the image stretches over the whole client area.
+        // With Stretch mode, or with no bitmap, the image stretches over the whole client area.
         // Otherwise Fill uses the larger ratio and crops, while other modes use the smaller ratio
         // and letterbox, both centred. On a 1920×1080 client, a 300×8 frame fits at 6.4× as
         // 1920×51 at y = 514, or fills at 135× as 40500×1080 at x = −19290.
-        if (bitmap is null || mode == OutputScaleMode.Nearest || bitmap.Width == 0 || bitmap.Height == 0) return client;
+        if (bitmap is null || mode == OutputScaleMode.Stretch || bitmap.Width == 0 || bitmap.Height == 0) return client;
         double xRatio = (double)client.Width / bitmap.Width;
         double yRatio = (double)client.Height / bitmap.Height;
         double ratio = mode == OutputScaleMode.Fill ? Math.Max(xRatio, yRatio) : Math.Min(xRatio, yRatio);

@@ -263,12 +263,12 @@ public sealed class PlaybackEngine : IAsyncDisposable
     /// for output within the last 1500 ms.
     /// </summary>
     public bool HasHiResOutput => Volatile.Read(ref hiResSerial) != 0 &&
-        Environment.TickCount64 - Volatile.Read(ref outputRequestedTicks) < 1500;
+        Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000) - Volatile.Read(ref outputRequestedTicks) < 1500;
     /// <summary>
     /// Must be called repeatedly by a visible output view; each call keeps monitor-resolution work
     /// alive for another 1500 ms.
     /// </summary>
-    public void RequestOutput() => Volatile.Write(ref outputRequestedTicks, Environment.TickCount64);
+    public void RequestOutput() => Volatile.Write(ref outputRequestedTicks, Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000));
     /// <summary>
     /// Clears the target rather than copying a partial frame when the sizes differ.
     /// </summary>
@@ -345,10 +345,10 @@ public sealed class PlaybackEngine : IAsyncDisposable
             }
         }
         // Starts in effect mode on the project's first effect, or on a default preset when the
-        // project has none.
+        // project has none, with output off until the first SetCommand.
         command = new PlaybackCommand(PlaybackMode.Effect,
             project.Effects.FirstOrDefault() ?? new EffectPreset(), null,
-            new TestSettings(), 0, true);
+            new TestSettings(), 0, true, false, false, false, 0, 0);
         // Each effect name gets its own instance, so per-effect render state never passes from one
         // effect type to another.
         var sourceNames = EffectLibrary.Names.Keys.ToArray();
@@ -358,9 +358,9 @@ public sealed class PlaybackEngine : IAsyncDisposable
         cw = Math.Clamp(display.RenderWidth, 64, 3840);
         ch = Math.Clamp(display.RenderHeight, 64, 2160);
         // A redundancy coordinator exists only for real output: not preview-only, not a dry run,
-        // and not the Localnet role.
+        // and not the Off role.
         if (!previewOnly && !project.OutputSettings.DryRun &&
-            project.OutputSettings.Redundancy.Role != SenderRole.Localnet)
+            project.OutputSettings.Redundancy.Role != SenderRole.Off)
             redundancy = new SenderRedundancy(project.NetworkSettings.LocalIp, project.OutputSettings.Redundancy);
         loop = PlaybackThread.Start(RunAsync);
     }
@@ -460,7 +460,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                     }
                     // Only successful disposals are pruned; faulted or pending tasks stay in the
                     // list until shutdown awaits them.
-                    retiredVideos.RemoveAll(task => task.IsCompletedSuccessfully);
+                    retiredVideos.RemoveAll(task => task.Status == TaskStatus.RanToCompletion);
                 }
                 // The decoder's output size matches the render target: 512×256 for spatial
                 // rendering, the LED grid otherwise.
@@ -475,7 +475,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
             // A live decoder is asked for a cw×ch monitor image only while an output view is
             // requesting output and the engine is not preview-only.
             if (decoder.IsLive && !previewOnly &&
-                Environment.TickCount64 - Volatile.Read(ref outputRequestedTicks) < 1500)
+                Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000) - Volatile.Read(ref outputRequestedTicks) < 1500)
             {
                 decoder.RequestMonitor(cw, ch);
                 frameCamera = new CameraMonitorFrame(decoder, 1, null, 1);
@@ -634,7 +634,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                 last = frameNow;
                 // Clears the surface buffers every frame, so a source that draws nothing leaves
                 // black behind; with no spatial scene they are empty and nothing happens.
-                Array.Clear(surfaceWork); Array.Clear(surfaceOld);
+                Array.Clear(surfaceWork, 0, surfaceWork.Length); Array.Clear(surfaceOld, 0, surfaceOld.Length);
                 frameCamera = null;
                 usedGpu = false;
                 frameContent = Volatile.Read(ref playbackContent);
@@ -670,7 +670,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                 EffectPreset? effectForGpu = null;
                 var effectGpuTime = sourceClock;
                 var effectGpuBrightness = 1.0;
-                if (c.Stopped || c.Blackout) Array.Clear(work);
+                if (c.Stopped || c.Blackout) Array.Clear(work, 0, work.Length);
                 else
                     switch (c.Mode)
                     {
@@ -681,7 +681,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                             break;
                         case PlaybackMode.Video:
                             if (c.Video is not null) RenderSource(CueType.Video, c.Video.Id, sourceClock, work, liveVideo: c.Video);
-                            else Array.Clear(work);
+                            else Array.Clear(work, 0, work.Length);
                             break;
                         case PlaybackMode.Test:
                             // The installation test is rebuilt only when a different settings
@@ -698,13 +698,13 @@ public sealed class PlaybackEngine : IAsyncDisposable
                         case PlaybackMode.Show:
                             // An out-of-range show index gives null, and the frame stays black.
                             var show = frameContent.Shows.ElementAtOrDefault(c.ShowIndex);
-                            if (show is null) { Array.Clear(work); break; }
+                            if (show is null) { Array.Clear(work, 0, work.Length); break; }
                             // A held sequence loops one cue indefinitely: effects wrap at the cue
                             // duration, and videos get the raw clock with forced looping.
                             // nextCueIn becomes the time until the source restarts.
                             if (c.HeldSequence >= 0)
                             {
-                                if (c.HeldSequence >= show.CueIndices.Count) { Array.Clear(work); break; }
+                                if (c.HeldSequence >= show.CueIndices.Count) { Array.Clear(work, 0, work.Length); break; }
                                 var held = frameContent.Cues[show.CueIndices[c.HeldSequence]];
                                 sourceName = held.Name;
                                 displayCue = c.HeldSequence;
@@ -738,7 +738,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                             // leaves the frame black.
                             var position = ShowTimeline.Locate(show, frameContent.Cues, sourceClock);
                             nextCueIn = position.Remaining;
-                            if (position.CueIndex < 0 || position.Finished) { Array.Clear(work); break; }
+                            if (position.CueIndex < 0 || position.Finished) { Array.Clear(work, 0, work.Length); break; }
                             var cue = frameContent.Cues[position.CueIndex];
                             sourceName = cue.Name;
                             displayCue = position.SequenceIndex;
@@ -883,10 +883,10 @@ public sealed class PlaybackEngine : IAsyncDisposable
                     (pair.Value.IsLive || previewOnly) && videoUse.GetValueOrDefault(pair.Key) <= previousVideoSerial ||
                     !frameContent.Videos.Any(v => v.Id == pair.Key) && c.Video?.Id != pair.Key).Select(pair => pair.Key).ToArray())
                     { retiredVideos.Add(videos[id].DisposeAsync().AsTask()); videos.Remove(id); videoUse.Remove(id); }
-                retiredVideos.RemoveAll(task => task.IsCompletedSuccessfully);
+                retiredVideos.RemoveAll(task => task.Status == TaskStatus.RanToCompletion);
                 // previewRaw is copied before masking, and the hi-res request is sent, only while
                 // an output view is asking for output.
-                if (!previewOnly && Environment.TickCount64 - Volatile.Read(ref outputRequestedTicks) < 1500)
+                if (!previewOnly && Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000) - Volatile.Read(ref outputRequestedTicks) < 1500)
                 {
                     lock (frameGate) work.AsSpan().CopyTo(previewRaw);
                     RenderHiResOutput(effectForGpu, effectGpuTime, effectGpuBrightness);
@@ -915,7 +915,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                         // only the shared-socket mode or none.
                         var sync = project.Controllers.Any(c => c.Node is not null)
                             ? project.OutputSettings.ArtSyncMode
-                            : project.OutputSettings.SendArtSync ? ArtSyncMode.SharedSocket : ArtSyncMode.Off;
+                            : project.OutputSettings.SendArtSync ? ArtSyncMode.UnicastPerNode : ArtSyncMode.Off;
                         if (project.Controllers.Any(controller => controller.Node is not null))
                         {
                             // The node sender is created once and asks the redundancy coordinator

@@ -30,7 +30,8 @@ internal static class Program
             HandleException("AppDomain", e.ExceptionObject as Exception, e.IsTerminating);
         TaskScheduler.UnobservedTaskException += (_, e) => { HandleException("Task", e.Exception, false); e.SetObserved(); };
 
-        ApplicationConfiguration.Initialize();
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
         StudioIcon.InitializeProcess();
         HungarianEnumConverter.Register();
         using var startup = new StudioStartupContext(args, null);
@@ -70,7 +71,7 @@ internal static class Program
         return false;
     }
 
-    static void HandleException(string source, Exception? ex, bool fatal)
+    internal static void HandleException(string source, Exception? ex, bool fatal)
     {
         if (ex is null) return;
         string text = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{source}{(fatal ? "/FATAL" : "")}] {ex}{Environment.NewLine}";
@@ -107,8 +108,8 @@ internal sealed class RedrawScope : IDisposable
     {
         this.control = control;
         // Recorded once, so Dispose re-enables redraw only if it was disabled here, and no handle
-        // is forced into existence.
-        handle = control.IsHandleCreated;
+        // is forced into existence. Off Windows there is no user32, so redraw is left alone.
+        handle = control.IsHandleCreated && OperatingSystem.IsWindows();
         control.SuspendLayout();
         if (handle) SendMessage(control.Handle, 0x000B, IntPtr.Zero, IntPtr.Zero); // WM_SETREDRAW false
     }

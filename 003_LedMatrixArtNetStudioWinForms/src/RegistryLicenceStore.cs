@@ -59,7 +59,7 @@ public sealed class RegistryLicenceStore
 
     public void Save(string key)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(key);
+        if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Üres licenckulcs.", nameof(key));
         byte[] plain = Encoding.UTF8.GetBytes(key.Trim());
         try
         {

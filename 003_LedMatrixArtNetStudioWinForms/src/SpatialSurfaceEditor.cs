@@ -19,20 +19,20 @@ internal sealed class SpatialSurfaceEditor(SpatialSurface surface) : CustomTypeD
     /// <summary>
     /// Checked on each GetProperties call, so changing Shape, Projection or ImportedGeometry
     /// changes the list the next time it is read. Imported geometry keeps only the name, source and
-    /// transform properties. A House hides Height, Circumference, Width and StartAngle, and shows
+    /// transform properties. A Tunnel hides Height, Circumference, Width and StartAngle, and shows
     /// Depth, RoofRadius, WallHeight and the LED heights. Names not listed here always show.
     /// </summary>
     private bool Visible(string name)
         => Value.ImportedGeometry is null
             ? name switch
             {
-                "Height" => Value.Shape is not (SurfaceShape.Sphere or SurfaceShape.Dome or SurfaceShape.House),
-                "Circumference" => Value.Shape is not (SurfaceShape.Cube or SurfaceShape.House),
-                "Width" => Value.Shape == SurfaceShape.Cube,
-                "Depth" or "RoofRadius" or "WallHeight" => Value.Shape == SurfaceShape.House,
-                "LedStartHeight" or "LedEndHeight" => Value.Shape == SurfaceShape.House,
-                "ProjectionPlane" => Value.Projection == SurfaceProjection.Azimuth,
-                "StartAngle" => Value.Shape != SurfaceShape.House,
+                "Height" => Value.Shape is not (SurfaceShape.Sphere or SurfaceShape.Disc or SurfaceShape.Tunnel),
+                "Circumference" => Value.Shape is not (SurfaceShape.Rectangle or SurfaceShape.Tunnel),
+                "Width" => Value.Shape == SurfaceShape.Rectangle,
+                "Depth" or "RoofRadius" or "WallHeight" => Value.Shape == SurfaceShape.Tunnel,
+                "LedStartHeight" or "LedEndHeight" => Value.Shape == SurfaceShape.Tunnel,
+                "ProjectionPlane" => Value.Projection == SurfaceProjection.World,
+                "StartAngle" => Value.Shape != SurfaceShape.Tunnel,
                 _ => true
             }
             : name is "Name" or "GeometrySource" or "OffsetX" or "OffsetY" or "OffsetZ"

@@ -79,8 +79,8 @@ public sealed class SpatialSurfaceRenderer : IDisposable
         // Pixels per world unit, fitting extent into 90% of the shorter side: 720 × 540 with
         // extent 2 and zoom 1 gives 243.
         scale = .9 * Math.Min(width, height) / Math.Max(.01, extent) * zoom;
-        Array.Fill(depth, float.NegativeInfinity);
-        Array.Fill(owners, Guid.Empty);
+        depth.AsSpan().Fill(float.NegativeInfinity);
+        owners.AsSpan().Fill(Guid.Empty);
         var lockedBitmap = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
         try
         {

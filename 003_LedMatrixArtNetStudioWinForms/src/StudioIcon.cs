@@ -21,7 +21,7 @@ internal static class StudioIcon
     [DllImport("user32.dll")]
     private static extern nint SendMessage(nint window, uint message, nint parameter, nint value);
 
-    internal static void InitializeProcess() => SetCurrentProcessExplicitAppUserModelID(AppId);
+    internal static void InitializeProcess() { if (OperatingSystem.IsWindows()) SetCurrentProcessExplicitAppUserModelID(AppId); }
     internal static void Configure(Form form)
     {
         form.Icon = Shared;
@@ -32,8 +32,8 @@ internal static class StudioIcon
     internal static void Refresh(Form form)
     {
         // With no live handle there is nothing to send to; the handle-created event repeats this
-        // call later.
-        if (form.IsDisposed || !form.IsHandleCreated) return;
+        // call later. Off Windows there is no user32 to send to.
+        if (form.IsDisposed || !form.IsHandleCreated || !OperatingSystem.IsWindows()) return;
         SendMessage(form.Handle, 0x80u, 0, Small.Handle);
         SendMessage(form.Handle, 0x80u, 1, Shared.Handle);
     }

@@ -65,9 +65,9 @@ internal sealed class StudioStartupContext : ApplicationContext
                 // An unreachable or unexpectedly answering service stops here with a retry button
                 // rather than asking for a new key. An Invalid result falls through to activation
                 // instead.
-                if (validation.State is LicenceState.OfflineNeverVerified or LicenceState.Suspicious)
+                if (validation.State is LicenceState.Unavailable or LicenceState.ProtocolError)
                 {
-                    boot.ShowError(validation.State == LicenceState.OfflineNeverVerified
+                    boot.ShowError(validation.State == LicenceState.Unavailable
                         ? "A licencszolgáltatás nem érhető el. Ellenőrizze az internetkapcsolatot."
                         : "A licencszolgáltatás váratlan választ adott.", showRetry: true);
                     return;
@@ -128,8 +128,9 @@ internal sealed class StudioStartupContext : ApplicationContext
             application.Show();
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
-        catch (Exception)
+        catch (Exception exception)
         {
+            Program.HandleException("Indítás", exception, true);
             if (!boot.IsDisposed)
                 boot.ShowError(
                     "Az indítás sikertelen. Ellenőrizze, hogy a teljes programcsomag rendelkezésre áll.",

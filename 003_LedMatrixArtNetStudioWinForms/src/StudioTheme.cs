@@ -40,10 +40,9 @@ internal static class StudioTheme
             grid.HelpBackColor = Background;
             grid.HelpForeColor = Text;
             grid.CategoryForeColor = Accent;
-            grid.CategorySplitterColor = Background;
             grid.LineColor = Background;
-            grid.SelectedItemWithFocusBackColor = Color.FromArgb(38, 91, 130);
-            grid.SelectedItemWithFocusForeColor = Color.White;
+            // Mono's PropertyGrid lacks the newer colours, so they are set apart and skipped there.
+            try { NewerGridColors(grid); } catch (MissingMethodException) { }
         }
         else if (root is DataGridView table)
         {
@@ -61,5 +60,13 @@ internal static class StudioTheme
             table.RowTemplate.Height = 30;
         }
         foreach (Control child in root.Controls) Apply(child);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void NewerGridColors(PropertyGrid grid)
+    {
+        grid.CategorySplitterColor = Background;
+        grid.SelectedItemWithFocusBackColor = Color.FromArgb(38, 91, 130);
+        grid.SelectedItemWithFocusForeColor = Color.White;
     }
 }

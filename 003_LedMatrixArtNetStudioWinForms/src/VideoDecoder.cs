@@ -10,6 +10,7 @@ using LedMatrixArtNetStudio.Core;
 using OpenCvSharp;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,7 +47,7 @@ public sealed class VideoDecoder : IAsyncDisposable
     /// <summary>
     /// Callers must repeat this at least every 1.5 s, or the tick stamp expires and previews stop.
     /// </summary>
-    public void RequestMonitor(int width, int height) => Volatile.Write(ref monitorRequest, new(width, height, Environment.TickCount64));
+    public void RequestMonitor(int width, int height) => Volatile.Write(ref monitorRequest, new(width, height, Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000)));
     /// <summary>
     /// Returns false until a first preview exists, or when the destination length differs from the
     /// last requested width×height.
@@ -89,7 +90,7 @@ public sealed class VideoDecoder : IAsyncDisposable
         this.width = width;
         this.height = height;
         SourcePath = clip.SourceKey;
-        IsLive = clip.SourceKind == VideoSourceKind.Device;
+        IsLive = clip.SourceKind == VideoSourceKind.Camera;
         // Still images get a StillFrameCapture. Every other source, devices included, opens
         // through OpenCV with the performance flags.
         this.captureFactory = captureFactory ?? (c => c.SourceKind == VideoSourceKind.Image ? new StillFrameCapture(c.Path) : new OpenCvFrameCapture(c, this.performance.HardwareVideo, this.performance.AutoVideoBackend));
@@ -157,7 +158,7 @@ public sealed class VideoDecoder : IAsyncDisposable
             void PublishMonitor(VideoClip clip)
             {
                 var r = Volatile.Read(ref monitorRequest);
-                if (!live || r is null || Environment.TickCount64 - r.Tick >= 1500) return;
+                if (!live || r is null || Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000) - r.Tick >= 1500) return;
                 var size = checked(r.Width * r.Height);
                 if (monitorBack.Length != size) monitorBack = new PixelColor[size];
                 MapFrame(source, monitorRotated, monitorScaled, clip, monitorBack, r.Width, r.Height);
@@ -168,8 +169,8 @@ public sealed class VideoDecoder : IAsyncDisposable
                 }
             }
             var sourceFps = capture.Fps;
-            if (!double.IsFinite(sourceFps) || sourceFps <= 0) sourceFps = 30;
-            var sourceCount = double.IsFinite(capture.FrameCount) && capture.FrameCount > 0 ? (long)capture.FrameCount : 0;
+            if (double.IsNaN(sourceFps) || double.IsInfinity(sourceFps) || sourceFps <= 0) sourceFps = 30;
+            var sourceCount = !double.IsInfinity(capture.FrameCount) && capture.FrameCount > 0 ? (long)capture.FrameCount : 0;
             long current = -1;
             // The window is the smaller of the frame limit and the memory budget at 4 bytes per
             // pixel, minus one, clamped to 1–120. For example, 64 MB at 128×64 gives 2048−1 =
@@ -322,7 +323,7 @@ public sealed class VideoDecoder : IAsyncDisposable
             (lutGamma, lutBrightness) = (gamma, brightness);
         }
         // Clearing first leaves bars and cropped margins black.
-        Array.Clear(back);
+        Array.Clear(back, 0, back.Length);
         var image = prescale ? scaled : src;
         var data = (byte*)image.DataPointer;
         var stride = image.Step();

@@ -99,7 +99,7 @@ public static class ArtNetPacket
         // The IP comes from bytes 10 to 13, and the bind index is read only when the packet
         // extends past byte 211, otherwise it is 0. OEM is read big-endian, while the manufacturer
         // code is read little-endian.
-        return new(new IPAddress(p.Slice(10, 4)).ToString(), mac, name, description,
+        return new(new IPAddress(p.Slice(10, 4).ToArray()).ToString(), mac, name, description,
                    p[18], p[19], portCount, string.Join("; ", ports),
                    p.Length > 211 ? p[211] : 0,
                    BinaryPrimitives.ReadUInt16BigEndian(p[20..]),

@@ -2,9 +2,9 @@
  * Streams frames of universe buffers to lighting controllers over UDP port 6454, optionally
  * followed by sync packets, and polls the subnet for nodes. The transport resolves each controller
  * to a unicast or subnet-broadcast endpoint once, in its constructor. It builds the per-universe
- * packets on the first send of a given buffer array. On every send it stamps a running sequence
- * number and updates that controller's statistics. Discovery is separate: it opens its own socket,
- * broadcasts a poll and gathers replies for a fixed time.
+ * packets on the first send of a given buffer array. On every send it copies in the current data,
+ * stamps a running sequence number and updates that controller's statistics. Discovery is
+ * separate: it opens its own socket, broadcasts a poll and gathers replies for a fixed time.
  */
 using LedMatrixArtNetStudio.Core;
 using System.Collections.Concurrent;
@@ -43,7 +43,7 @@ public sealed class ArtNetTransport : IDisposable
     /// Keyed by array identity, not content, so only the very same array instance reuses its
     /// planned packets.
     /// </summary>
-    private readonly Dictionary<UniverseBuffer[], PlannedPacket[]> plans = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<UniverseBuffer[], PlannedPacket[]> plans = new();
     private byte sequence;
 
     public event Action<string>? Error;
@@ -93,12 +93,12 @@ public sealed class ArtNetTransport : IDisposable
     private sealed record PlannedPacket(UniverseBuffer Buffer, IPEndPoint Target, ControllerStatistics Statistics, byte[] Bytes);
 
     public Task SendFrameAsync(UniverseBuffer[] universes, bool sendSync, CancellationToken token)
-        => SendFrameAsync(universes, sendSync ? ArtSyncMode.Post : ArtSyncMode.None, token);
+        => SendFrameAsync(universes, sendSync ? ArtSyncMode.UnicastPerNode : ArtSyncMode.Off, token);
 
     public async Task SendFrameAsync(UniverseBuffer[] universes, ArtSyncMode syncMode, CancellationToken token)
     {
-        // The first call with a new array plans every universe; later calls with that instance go
-        // straight to sending.
+        // The first call with a new array plans every universe; later calls with that instance reuse
+        // the packets and copy in the current data.
         if (!plans.TryGetValue(universes, out var packets))
         {
             packets = universes.Select(Plan).ToArray();
@@ -115,8 +115,9 @@ public sealed class ArtNetTransport : IDisposable
             try
             {
                 // One counter serves all controllers and advances per packet; after 255 it wraps
-                // to 0 and 1 is written instead, so byte 12 never carries zero.
-                packet.Bytes[12] = ++sequence == 0 ? (byte)1 : sequence;
+                // to 1, so byte 12 never carries zero.
+                packet.Bytes[12] = sequence = (byte)(sequence % 255 + 1);
+                packet.Buffer.Data.AsSpan(0, packet.Buffer.PayloadLength).CopyTo(packet.Bytes.AsSpan(18));
                 await client.SendAsync(packet.Bytes, packet.Target, token).ConfigureAwait(false);
                 packet.Statistics.LastPacketSent = DateTimeOffset.UtcNow;
                 packet.Statistics.PacketsSent++;
@@ -132,10 +133,10 @@ public sealed class ArtNetTransport : IDisposable
                 Error?.Invoke($"{packet.Buffer.Controller.IpAddress}: {ex.Message}");
             }
         }
-        // Pre sends one sync to the subnet broadcast after the data; Post sends one to each sync
-        // target unless cancelled.
-        if (syncMode == ArtSyncMode.Pre) await SendSyncAsync(broadcast, token).ConfigureAwait(false);
-        else if (syncMode == ArtSyncMode.Post && !token.IsCancellationRequested)
+        // Broadcast sends one sync to the subnet broadcast after the data; UnicastPerNode sends one
+        // to each sync target unless cancelled.
+        if (syncMode == ArtSyncMode.Broadcast) await SendSyncAsync(broadcast, token).ConfigureAwait(false);
+        else if (syncMode == ArtSyncMode.UnicastPerNode && !token.IsCancellationRequested)
             foreach (IPEndPoint endpoint in syncTargets)
                 await SendSyncAsync(endpoint, token).ConfigureAwait(false);
     }

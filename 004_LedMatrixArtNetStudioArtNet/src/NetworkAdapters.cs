@@ -1,7 +1,7 @@
 /*
- * Lists the machine's IPv4 addresses on interfaces that are up, one display record per address,
- * and works out the IPv4 subnet broadcast address from an address and mask. The broadcast helper
- * is what the transport and discovery code use to reach the whole subnet.
+ * Lists the machine's IPv4 addresses on interfaces that are up and on loopback, one display record
+ * per address, and works out the IPv4 subnet broadcast address from an address and mask. The
+ * broadcast helper is what the transport and discovery code use to reach the whole subnet.
  */
 using System.Net;
 using System.Net.NetworkInformation;
@@ -27,7 +27,8 @@ public static class NetworkAdapters
     /// interface's first IPv4 gateway, or an empty string if it has none.
     /// </summary>
     public static NetworkAdapter[] GetActive() => NetworkInterface.GetAllNetworkInterfaces()
-        .Where(n => n.OperationalStatus == OperationalStatus.Up)
+        // Mono reports the loopback interface as Unknown, so it is let through by its type.
+        .Where(n => n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
         .SelectMany(n => n.GetIPProperties().UnicastAddresses
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
             .Select(a => new NetworkAdapter(n.Name, n.Description,

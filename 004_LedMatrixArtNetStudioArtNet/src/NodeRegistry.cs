@@ -23,8 +23,8 @@ public sealed partial class NodeRegistry : IAsyncDisposable
         {
             Controller = controller;
             Client = client;
-            // Starts as Unknown with empty details until the first poll replaces it.
-            Observation = new NodeObservation(controller.Id, NodeState.Unknown, null, null, null, 0, "");
+            // Starts as DISCOVERED with empty details until the first poll replaces it.
+            Observation = new NodeObservation(controller.Id, NodeState.DISCOVERED, null, null, null, 0, "");
         }
         public Controller Controller;
         public NodeManagementClient Client { get; }
@@ -57,12 +57,12 @@ public sealed partial class NodeRegistry : IAsyncDisposable
         loop = startPolling ? Task.Run(RunAsync) : Task.CompletedTask;
     }
 
-    public NodeObservation[] Snapshot => entries.Values.Select(e => Volatile.Read(in e.Observation)).ToArray();
+    public NodeObservation[] Snapshot => entries.Values.Select(e => Volatile.Read(ref e.Observation)).ToArray();
     /// <summary>
     /// Throws KeyNotFoundException for an unknown id; only State changes and the rest of the last
     /// observation is kept.
     /// </summary>
-    public void MarkUpdating(Guid id) { var e = entries[id]; var o = Volatile.Read(in e.Observation); Volatile.Write(ref e.Observation, o with { State = NodeState.Updating }); }
+    public void MarkUpdating(Guid id) { var e = entries[id]; var o = Volatile.Read(ref e.Observation); Volatile.Write(ref e.Observation, o with { State = NodeState.UPDATING }); }
     public bool Reconfigure(IEnumerable<Controller> controllers)
     {
         Controller[] configured = controllers.Where(c => c.Node is not null && c.Enabled).ToArray();
@@ -76,11 +76,11 @@ public sealed partial class NodeRegistry : IAsyncDisposable
         foreach (var controller in configured)
         {
             var entry = entries[controller.Id];
-            // Other settings are taken in place, and each observation drops back to Unknown until
+            // Other settings are taken in place, and each observation drops back to DISCOVERED until
             // the next poll.
             Volatile.Write(ref entry.Controller, NodeJson.Clone(controller));
-            var current = Volatile.Read(in entry.Observation);
-            Volatile.Write(ref entry.Observation, current with { State = NodeState.Unknown });
+            var current = Volatile.Read(ref entry.Observation);
+            Volatile.Write(ref entry.Observation, current with { State = NodeState.DISCOVERED });
         }
         return true;
     }
@@ -103,12 +103,11 @@ public sealed partial class NodeRegistry : IAsyncDisposable
 
     private async Task RunAsync()
     {
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
         try
         {
             // Polls at once instead of waiting for the first one-second tick.
             await PollOnceAsync(cancellation.Token);
-            while (await timer.WaitForNextTickAsync(cancellation.Token))
+            while (await Task.Delay(1000, cancellation.Token).ContinueWith(t => !t.IsCanceled))
                 await PollOnceAsync(cancellation.Token);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }

@@ -44,7 +44,7 @@ public sealed class SenderRedundancy : IAsyncDisposable
     /// transmit from 11500 ms onward.
     /// </summary>
     public bool MayTransmit => settings.Role == SenderRole.Primary
-        || (Volatile.Read(in receiverHealthy) && clock.ElapsedMilliseconds - Interlocked.Read(ref lastPrimaryMs) >= settings.TakeoverDelayMs);
+        || (Volatile.Read(ref receiverHealthy) && clock.ElapsedMilliseconds - Interlocked.Read(ref lastPrimaryMs) >= settings.TakeoverDelayMs);
 
     public SenderRedundancy(string localIp, SenderRedundancySettings settings, string? sharedKey = null)
     {
@@ -65,7 +65,6 @@ public sealed class SenderRedundancy : IAsyncDisposable
 
     private async Task SendAsync()
     {
-        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(500));
         ulong sequence = 0;
         try
         {
@@ -76,19 +75,19 @@ public sealed class SenderRedundancy : IAsyncDisposable
                 // to 40 at 41, for 73 bytes in all.
                 var datagram = new byte[73];
                 "LSTU-HB1"u8.CopyTo(datagram);
-                session.TryWriteBytes(datagram.AsSpan(8));
+                session.ToByteArray().CopyTo(datagram, 8);
                 // Pre-increment makes the first sequence 1, which passes the receiver's
                 // strictly-greater check.
                 BinaryPrimitives.WriteUInt64BigEndian(datagram.AsSpan(24), ++sequence);
                 BinaryPrimitives.WriteInt64BigEndian(datagram.AsSpan(32), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 datagram[40] = (byte)settings.Role;
-                HMACSHA256.HashData(key, datagram.AsSpan(0, 41), datagram.AsSpan(41));
+                new HMACSHA256(key).ComputeHash(datagram, 0, 41).CopyTo(datagram, 41);
                 // A send failure is shown in Status while the loop continues, and the next
                 // successful send clears it.
                 try { await socket.SendAsync(datagram, peer, cancellation.Token); Volatile.Write(ref error, ""); }
                 catch (SocketException ex) { Volatile.Write(ref error, ex.Message); }
             }
-            while (await timer.WaitForNextTickAsync(cancellation.Token));
+            while (await Task.Delay(500, cancellation.Token).ContinueWith(t => !t.IsCanceled));
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
     }
@@ -107,14 +106,14 @@ public sealed class SenderRedundancy : IAsyncDisposable
                 // Source, length and prefix checks run before the HMAC is computed.
                 if (!result.RemoteEndPoint.Equals(peer) || data.Length != 73 || !data.AsSpan(0, 8).SequenceEqual("LSTU-HB1"u8))
                     continue;
-                byte[] expected = HMACSHA256.HashData(key, data.AsSpan(0, 41));
+                byte[] expected = new HMACSHA256(key).ComputeHash(data, 0, 41);
                 if (!CryptographicOperations.FixedTimeEquals(expected, data.AsSpan(41)))
                     continue;
                 long stamp = BinaryPrimitives.ReadInt64BigEndian(data.AsSpan(32));
                 // Drops heartbeats whose timestamp differs from the local clock by more than 5 s
                 // either way, so the two hosts' clocks must agree within that.
                 if (Math.Abs((double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - stamp) > 5000) continue;
-                Guid id = new(data.AsSpan(8, 16));
+                Guid id = new(data.AsSpan(8, 16).ToArray());
                 ulong sequence = BinaryPrimitives.ReadUInt64BigEndian(data.AsSpan(24));
                 // Within a session each sequence must exceed the last one seen, so replayed or
                 // reordered datagrams are dropped.
