@@ -23,7 +23,9 @@ internal sealed class StudioStartupContext : ApplicationContext
     {
         this.args = args;
         this.licenceSession = licenceSession ?? LicenceSession.Current;
-        boot.Shown += async (_, _) => await StartAsync();
+        // Mono raises Shown inside boot.Show(), before Application.Run; the yield moves the start
+        // into the message loop, so ExitThread there can end it.
+        boot.Shown += async (_, _) => { await Task.Yield(); await StartAsync(); };
         boot.RetryRequested += async (_, _) => await StartAsync();
         // Cancels pending work, sets exit code 1 and ends the message loop. Dismissing the
         // activation dialog also lands here, because that path closes the boot window.

@@ -3,7 +3,7 @@
  * this machine. It listens on UDP 6454 at a loopback address (127.0.0.2 unless given) and on that
  * network's broadcast address, answers ArtPoll with an ArtPollReply, and prints each ArtDmx
  * universe it gets (sequence, length and the first channels, at most twice a second per
- * universe) and each ArtSync.
+ * universe) and the ArtSync count.
  * Start: mono ArtNetNodeStub.exe [ip, default 127.0.0.2] [broadcast, default 127.255.255.255]
  */
 using System.Net;
@@ -36,14 +36,15 @@ public static class ArtNetNodeStub
                 lock (printed)
                 {
                     if (op == 0x2000) { sockets[0].Send(Reply(ip), 239, new IPEndPoint(result.RemoteEndPoint.Address, 6454)); Console.WriteLine($"ArtPoll {result.RemoteEndPoint} -> ArtPollReply"); }
-                    else if (op == 0x5200) Console.WriteLine($"ArtSync {result.RemoteEndPoint}");
-                    else if (op == 0x5000 && p.Length >= 18)
+                    else if (op == 0x5200 || op == 0x5000 && p.Length >= 18)
                     {
-                        int universe = p[14] | p[15] << 8, length = p[16] << 8 | p[17];
+                        // ArtSync is counted and throttled under key -1.
+                        int universe = op == 0x5200 ? -1 : p[14] | p[15] << 8, length = op == 0x5200 ? 0 : p[16] << 8 | p[17];
                         counts[universe] = counts.TryGetValue(universe, out var n) ? n + 1 : 1;
                         if (printed.TryGetValue(universe, out var last) && DateTime.UtcNow - last < TimeSpan.FromMilliseconds(500)) continue;
                         printed[universe] = DateTime.UtcNow;
-                        Console.WriteLine($"ArtDmx universe {universe} seq {p[12]} len {length} #{counts[universe]}: {string.Join(" ", p.Skip(18).Take(Math.Min(12, length)))}");
+                        Console.WriteLine(universe < 0 ? $"ArtSync {result.RemoteEndPoint} #{counts[universe]}"
+                            : $"ArtDmx universe {universe} seq {p[12]} len {length} #{counts[universe]}: {string.Join(" ", p.Skip(18).Take(Math.Min(12, length)))}");
                     }
                 }
             }
