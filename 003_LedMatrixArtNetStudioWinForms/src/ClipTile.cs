@@ -81,7 +81,7 @@ public sealed class ClipTile:Control{
  /// starts it. DoDragDrop runs the drag loop, and dragged stays true so the following Click is
  /// ignored.
  /// </summary>
- protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(e.Button==MouseButtons.Left&&DragData!=null&&!dragged&&Math.Abs(e.X-down.X)+Math.Abs(e.Y-down.Y)>8){dragged=true;DoDragDrop(DragData,DragDropEffects.Copy);}}
+ protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(e.Button==MouseButtons.Left&&DragData!=null&&!dragged&&Math.Abs(e.X-down.X)+Math.Abs(e.Y-down.Y)>8){dragged=true;DoDragDrop(DragData,DragDropEffects.Copy|DragDropEffects.Move);}}
  protected override void OnClick(EventArgs e){if(!dragged&&downButton!=MouseButtons.Right)base.OnClick(e);}
  protected override void Dispose(bool disposing){if(disposing)thumbnail?.Dispose();base.Dispose(disposing);}
 }

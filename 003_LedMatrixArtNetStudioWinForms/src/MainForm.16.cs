@@ -348,7 +348,12 @@ public sealed partial class MainForm : Form
             return tile;
         }
 
-        public void SelectBoardTile(int sequence) => form.selectedBoardSequence = sequence;
+        // A click jumps playback to the tile, as the page's note says.
+        public void SelectBoardTile(int sequence)
+        {
+            form.selectedBoardSequence = sequence;
+            _ = form.ExecuteAsync(() => form.LaunchBoardCueAsync(sequence));
+        }
 
         // Removes through the cue board's own removal (it stops output if needed), then redraws.
         public async void RemoveBoardTile(int sequence)
@@ -360,7 +365,7 @@ public sealed partial class MainForm : Form
         // A press selects the tile; ClipTile starts the drag itself once the pointer moves.
         public void StartBoardTileDrag(int sequence, object? sender, MouseEventArgs e)
         {
-            if (e.Button == MouseButtons.Left) SelectBoardTile(sequence);
+            if (e.Button == MouseButtons.Left) form.selectedBoardSequence = sequence;
         }
 
         public void RefreshBoard()

@@ -200,7 +200,7 @@ public sealed partial class MainForm : Form
         bar.Controls.AddRange([Button("BLACKOUT", Blackout), Button("Blackout feloldása", ClearBlackout), output, dryRun, monitor, webRefreshViews]);
         StatusStrip status = new(); status.Items.Add(statusLabel);
         Controls.Add(tabs); Controls.Add(navigation); Controls.Add(validation); Controls.Add(bar); Controls.Add(menu); Controls.Add(status); MainMenuStrip = menu;
-        Text = AppVersion.Title; Size = new(1500, 950); MinimumSize = new(1100, 700); StartPosition = FormStartPosition.CenterScreen; Icon = StudioIcon.Shared; KeyPreview = true; Opacity = 0; ShowInTaskbar = false;
+        Text = AppVersion.Title; Size = new(1500, 950); MinimumSize = new(1100, 700); StartPosition = FormStartPosition.CenterScreen; Icon = StudioIcon.Shared; KeyPreview = true; Opacity = 0;
         tabs.SelectedIndexChanged += Page_Changed; settingsPages.SelectedIndexChanged += IdleHighlighter; output.CheckedChanged += Output_CheckedChanged; dryRun.CheckedChanged += Dry_CheckedChanged;
         KeyDown += ShortcutKey; FormClosing += OnClosing; Load += Initialize_Click;
     }

@@ -34,7 +34,7 @@ public sealed class OpenCvFrameCapture : IVideoFrameCapture
             if (clip.CaptureFps > 0) capture.Set(VideoCaptureProperties.Fps, clip.CaptureFps);
         }
         else capture = new VideoCapture(clip.Path, autoBackend ? VideoCaptureAPIs.ANY : VideoCaptureAPIs.FFMPEG,
-            new VideoCapturePara(hardwareVideo ? VideoAccelerationType.Any : VideoAccelerationType.None, 0));
+            [(int)VideoCaptureProperties.HwAcceleration, (int)(hardwareVideo ? VideoAccelerationType.Any : VideoAccelerationType.None)]);
         Backend = !capture.IsOpened() ? "OpenCV (nem nyitható meg)"
             : "OpenCV " + capture.GetBackendName() + (capture.Get(VideoCaptureProperties.HwAcceleration) > 0 ? " + hardveres dekódolás" : "");
     }

@@ -19,6 +19,8 @@ internal static class PerformanceProbe
         var clip = new VideoClip { Path = path, Loop = true };
         using var metadata = new OpenCvFrameCapture(clip, false, false);
         double fps = metadata.Fps; long count = (long)metadata.FrameCount;
+        // The samples below wrap by the frame count and divide by the rate, so both must be known.
+        if (count <= 0 || !(fps > 0)) throw new IOException("A videó nem nyitható meg, vagy hossza / képkockasebessége nem olvasható: " + path);
         // The decoder output is 300×8, matching the pixel buffer below. The wait gives it up to 10
         // s to buffer 12 frames before timing starts.
         await using var decoder = new VideoDecoder(clip, 300, 8, null, new PerformanceSettings { HardwareVideo = false });

@@ -39,6 +39,17 @@ internal static class Program
     }
 
     /// <summary>
+    /// Mono's WinForms loads GTK 2 at start to read desktop colours, and OpenCV's native part loads
+    /// GTK 3; one process cannot hold both, so off Windows WinForms is sent down its KDE path, which
+    /// loads no GTK. A module initializer, so it runs before any form, in tests too.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void KeepGtk2Out()
+    {
+        if (!OperatingSystem.IsWindows()) Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+    }
+
+    /// <summary>
     /// Returns true when a self-test flag was handled and false otherwise; the two-argument forms
     /// need exactly the flag followed by one argument.
     /// </summary>

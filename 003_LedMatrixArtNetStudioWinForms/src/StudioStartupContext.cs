@@ -3,7 +3,9 @@
  * activation when needed, then runs diagnostics or builds the main window, reporting progress
  * throughout. StartAsync runs when the boot window is first shown and again on each retry, and the
  * starting flag stops runs from overlapping. Closing the boot window while ready is false counts
- * as an aborted start, so every successful path sets ready before closing it.
+ * as an aborted start, so every successful path sets ready before closing it. Headless runs
+ * (any command-line flag) never wait for a click: where a person would be asked, they end with
+ * exit code 1.
  */
 using System.Drawing;
 using LedMatrixArtNetStudio.Core;
@@ -69,7 +71,7 @@ internal sealed class StudioStartupContext : ApplicationContext
                 // instead.
                 if (validation.State is LicenceState.Unavailable or LicenceState.ProtocolError)
                 {
-                    boot.ShowError(validation.State == LicenceState.Unavailable
+                    Fail(validation.State == LicenceState.Unavailable
                         ? "A licencszolgáltatás nem érhető el. Ellenőrizze az internetkapcsolatot."
                         : "A licencszolgáltatás váratlan választ adott.", showRetry: true);
                     return;
@@ -82,6 +84,7 @@ internal sealed class StudioStartupContext : ApplicationContext
             }
             if (key is null)
             {
+                if (Headless) { Fail(activationMessage ?? "Nincs aktivált licenc; felügyelet nélküli futásban az aktiválás nem kérhető.", false); return; }
                 boot.Hide();
                 using var licence = new LicenceActivationForm(activationMessage, licenceSession);
                 if (licence.ShowDialog() != DialogResult.OK) { boot.Close(); return; }
@@ -121,7 +124,7 @@ internal sealed class StudioStartupContext : ApplicationContext
                 ready = true;
                 boot.Close();
             },
-                message => boot.ShowError("A főablak betöltése sikertelen.\n" + message, false))
+                message => Fail("A főablak betöltése sikertelen.\n" + message, false))
             {
                 ActiveLicence = licenceSession
             };
@@ -134,11 +137,28 @@ internal sealed class StudioStartupContext : ApplicationContext
         {
             Program.HandleException("Indítás", exception, true);
             if (!boot.IsDisposed)
-                boot.ShowError(
+                Fail(
                     "Az indítás sikertelen. Ellenőrizze, hogy a teljes programcsomag rendelkezésre áll.",
                     showRetry: false);
         }
         finally { starting = false; }
+    }
+
+    /// <summary>
+    /// Every command-line flag starts a run with no one at the screen (smoke and self-tests).
+    /// </summary>
+    private bool Headless => args.Any(a => a.StartsWith("--", StringComparison.Ordinal));
+
+    /// <summary>
+    /// Shows the error on the boot window. A headless run cannot click, so it prints the text and
+    /// closes the boot window, which ends the start with exit code 1.
+    /// </summary>
+    private void Fail(string text, bool showRetry)
+    {
+        boot.ShowError(text, showRetry);
+        if (!Headless) return;
+        Console.Error.WriteLine(text);
+        boot.Close();
     }
 
     private void ReportProgress(int percent, string text)
