@@ -30,7 +30,7 @@ public sealed class WebRemoteTests
     public void EveryCommandKindRunsInTheStudioAndIsAcknowledged() => WithPairedStudio(true, (stub, form) =>
     {
         Assert.NotNull(stub.Registration);
-        var picture = (string?)stub.Snapshot!["sources"]!.AsArray().SingleOrDefault(s => (string?)s!["kind"] == "Image")?["id"];
+        var picture = (string)stub.Snapshot!["sources"]!.AsArray().Single(s => (string?)s!["kind"] == "Image")!["id"]!;
         (string Kind, string Payload)[] commands =
         [
             ("effect.create", "{\"revision\":\"${revision}\",\"type\":\"${effectTypes.0}\"}"),
@@ -43,7 +43,7 @@ public sealed class WebRemoteTests
             ("settings.patch", "{\"revision\":\"${revision}\",\"changes\":{\"Name\":\"Távoli projekt\"}}"),
             ("output.set", "{\"enabled\":false}"),
             ("effect.select", "{\"effect\":\"${sources.0.id}\"}"),
-            .. (picture == null ? [] : new[] { ("video.select", "{\"video\":\"" + picture + "\"}") }),
+            ("video.select", "{\"video\":\"" + picture + "\"}"),
             ("playback.play", "{}"), ("playback.pause", "{}"), ("playback.seek", "{\"seconds\":1}"),
             ("playback.blackout", "{\"enabled\":true}"), ("playback.blackout", "{\"enabled\":false}"), ("playback.stop", "{}"),
             ("cue.launch", "{" + Board + ",\"sequence\":1}"),
@@ -56,7 +56,7 @@ public sealed class WebRemoteTests
         Until(() => (string?)stub.Snapshot?["projectName"] == "Távoli projekt");
         var show = stub.Snapshot!["shows"]![0]!;
         Assert.Equal("Nyitó", (string?)show["cues"]![0]!["name"]);
-        Assert.Equal(1, show["cues"]!.AsArray().Count);
+        Assert.Single(show["cues"]!.AsArray());
         Assert.True((bool)show["autoAdvance"]!);
         Assert.Equal(2, stub.Snapshot["shows"]!.AsArray().Count);
     });
@@ -94,7 +94,7 @@ public sealed class WebRemoteTests
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         try
         {
-            StudioUiThread.Run(() =>
+            UiThread.Run(() =>
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
                 using var stub = new WebRemoteStub(port);
@@ -103,28 +103,25 @@ public sealed class WebRemoteTests
                 var picture = Path.Combine(home, "kep.png");
                 using (var bitmap = new Bitmap(32, 16)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Orange); bitmap.Save(picture, ImageFormat.Png); }
                 var ready = false; string? failed = null;
-                var form = new MainForm(false, false, (p, t) => Console.WriteLine("DEBUG progress " + p + " " + t), () => ready = true, message => failed = message);
+                var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
                 form.Show();
                 try
                 {
                 Until(() => ready || failed != null);
                 Assert.Null(failed);
-                Console.WriteLine("DEBUG before import");
-                if (Environment.GetEnvironmentVariable("WR_NOIMPORT") == null) { var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
-                Until(() => import.IsCompleted); }
-                Console.WriteLine("DEBUG import | " + string.Join(" / ", Field<ListBox>(form, "validation").Items.Cast<object>()) + " | videos " + Field<StudioProject>(form, "project").Videos.Count);
-                Console.WriteLine("DEBUG before pair");
+                var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
+                Until(() => import.IsCompleted);
                 Click(form, "Új párosítási kód és QR-kód (15 perc)");
                 Assert.True(stub.Paired);
                 Assert.Equal(stub.PairCode, Field<TextBox>(form, "webPairCode").Text);
                 Assert.NotNull(Field<PictureBox>(form, "webQr").Image);
-                Until(() => stub.Snapshot != null && (stub.Thumbnails.Count > 0 || Environment.GetEnvironmentVariable("WR_NOIMPORT") != null));
+                Until(() => stub.Snapshot != null && stub.Thumbnails.Count > 0);
                 body(stub, form);
                 }
                 finally { form.Close(); Until(() => form.IsDisposed); }
-            });
+            }, 180);
         }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); try { Directory.Delete(home, true); } catch (IOException) { } }
     }
 
     static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
@@ -153,29 +150,5 @@ public sealed class WebRemoteTests
             if (clock.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException();
             Application.DoEvents(); Thread.Sleep(10);
         }
-    }
-}
-
-/// <summary>
-/// Mono's WinForms posts every await continuation to the first thread that ran a form, so all
-/// form tests of the process run on this one STA thread, one after another.
-/// </summary>
-static class StudioUiThread
-{
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> work = [];
-    static StudioUiThread()
-    {
-        var thread = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-    }
-
-    public static void Run(Action body)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        work.Add(() => { try { body(); } catch (Exception exception) { failure = exception; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 }

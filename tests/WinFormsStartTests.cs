@@ -4,8 +4,8 @@
  * nothing may pass: the activation dialog answers an empty key with its own message and a key with
  * the service-unreachable message, and a headless start ends with exit code 1 instead of waiting
  * at the dialog. Media import and the playback probe read through OpenCV (a video written here).
- * The start classes are internal, so they are reached by name. UiThread, which
- * every Form test in this project needs under Mono, is at the end.
+ * The start classes are internal, so they are reached by name. UiThread, which every Form test in
+ * this project needs under Mono, is at the end.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -110,8 +110,9 @@ public static class UiThread
     public static void Run(Action body, int seconds = 60)
     {
         Exception? failure = null;
-        using var started = new ManualResetEventSlim();
-        using var done = new ManualResetEventSlim();
+        // Not disposed: a body that overran the timeout still sets them later.
+        var started = new ManualResetEventSlim();
+        var done = new ManualResetEventSlim();
         queue.Add(() => { started.Set(); try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
         started.Wait(TimeSpan.FromMinutes(10));
         if (!done.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("A felület nem válaszolt (kattintásra vár?).");

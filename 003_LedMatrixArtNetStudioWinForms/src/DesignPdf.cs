@@ -17,6 +17,9 @@ public static class DesignPdf
 {
     public static void Export(DesignPlan plan, string path)
     {
+        // PDFsharp has no fonts of its own here; the stand-in for the Windows fonts folder is set
+        // once, before the first export.
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new WindowsFontsFolder();
         // The Report constructor already adds the first page, so Title can draw straight away
         // without an explicit NewPage.
         using var r = new Report(); var d = plan.Settings;

@@ -343,8 +343,9 @@ public sealed partial class MainForm : Form
             tile.MouseDown += (sender, e) => StartBoardTileDrag(sequence, sender, e);
             tile.DragEnter += ClipDragOver;
             tile.DragOver += ClipDragOver;
-            // A drop on a tile inserts at that tile's position, that is, in front of it.
-            tile.DragDrop += (_, e) => DropOnBoard(e, sequence);
+            // A drop on a tile inserts at that tile's position, that is, in front of it; the
+            // changed show then reaches the engine as a drop on the board does.
+            tile.DragDrop += async (_, e) => { DropOnBoard(e, sequence); form.onAirShowIndex = -1; form.MarkDirty(); await form.ExecuteAsync(() => form.RefreshShowContentAsync()); };
             return tile;
         }
 

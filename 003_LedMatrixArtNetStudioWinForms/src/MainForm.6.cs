@@ -70,7 +70,7 @@ public sealed partial class MainForm:Form
   var page=Page("Art-Net bemenet");var grid=Properties(project.RemoteControl);page.Controls.Add(grid);var bar=Toolbar();
   var adapters=new ComboBox{Width=420,DropDownStyle=ComboBoxStyle.DropDownList};var active=NetworkAdapters.GetActive();adapters.Items.AddRange(active.Cast<object>().ToArray());
   // Preselects the adapter whose address equals the network settings' local IP; with no match
-  // nothing is selected, and applying then leaves RemoteControl.LocalIp as it was.
+  // nothing is selected, and applying then leaves NetworkSettings.LocalIp as it was.
   for(var index=0;index<active.Length;index++)if(active[index].Address==project.NetworkSettings.LocalIp)adapters.SelectedIndex=index;
   bar.Controls.Add(new Label{Text="Fogadó hálózati adapter:",AutoSize=true,Padding=new(0,8,0,0)});bar.Controls.Add(adapters);
   bar.Controls.Add(Button("Bemenet alkalmazása",async()=>{if(adapters.SelectedItem is NetworkAdapter adapter)project.NetworkSettings.LocalIp=adapter.Address;await ApplyAsync();}));

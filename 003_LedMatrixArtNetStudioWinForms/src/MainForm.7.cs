@@ -243,9 +243,9 @@ public sealed partial class MainForm : Form
             return Task.CompletedTask;
         }));
         selectors.Controls.Add(Button("Show szerkesztése", () => { SelectCurrentShow(); return Task.CompletedTask; }));
-        // Playing with no show selected plays the current show from its start; the cue buttons
-        // launch the neighbour of the cue on air.
-        selectors.Controls.Add(Button("Show lejátszása", () => {if(show.SelectedItem is Show s)showIndex=project.Shows.IndexOf(s); Play(PlaybackMode.Show); return Task.CompletedTask;}));
+        // Playing with no show selected plays the current show from its start, after the edited cues
+        // and shows are pushed to the engine; the cue buttons launch the neighbour of the cue on air.
+        selectors.Controls.Add(Button("Show lejátszása", async () => {if(show.SelectedItem is Show s)showIndex=project.Shows.IndexOf(s); await RefreshShowContentAsync(); Play(PlaybackMode.Show);}));
         selectors.Controls.Add(Button("Szünet", () => {Pause();return Task.CompletedTask;}));
         selectors.Controls.Add(Button("Leállítás", () => {Stop();return Task.CompletedTask;}));
         selectors.Controls.Add(Button("Előző cue", () => LaunchBoardCueAsync(Math.Max(0,(engine?.Status.SequenceIndex??0)-1))));

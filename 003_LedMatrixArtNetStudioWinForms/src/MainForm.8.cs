@@ -330,7 +330,7 @@ public sealed partial class MainForm : Form
             }
             // Application settings are saved separately from webOptions.Save, after either branch.
             appSettings.Save();
-            StartWebRemote();
+            if (webOptions.Enabled) StartWebRemote();
         }));
         // Clearing the master box clears the permission boxes, mirroring the rule applied when the
         // options are saved.

@@ -102,10 +102,10 @@ public sealed partial class MainForm
             await Refresh(() =>
             {
                 // Adds nothing when the last surface is already a tunnel; an empty scene always gets
-                // one.
+                // one. Its strips are separate arches, so each run fits one output.
                 if (scene.Surfaces.LastOrDefault()?.Shape != SurfaceShape.Tunnel)
                 {
-                    scene.Surfaces.Add(new SpatialSurface { Name = "Alagút", Shape = SurfaceShape.Tunnel });
+                    scene.Surfaces.Add(new SpatialSurface { Name = "Alagút", Shape = SurfaceShape.Tunnel, Path = SurfacePath.Strips });
                     scene.Enabled = true;
                     // Mapping is switched on by code, so `filling` keeps the checkbox handler from
                     // replacing the status text set below.

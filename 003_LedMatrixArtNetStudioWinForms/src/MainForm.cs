@@ -472,8 +472,9 @@ public sealed partial class MainForm : Form
             try { await RefreshShowContentAsync(); }
             catch (Exception exception) { Report(exception.Message); }
         };
-        // The advance checkbox is synced to the newly selected show without triggering its handler.
-        showList.SelectedIndexChanged += async (_, _) => { if (syncingShows) return; showIndex = showList.SelectedIndex; syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; await RefreshShowContentAsync(); SelectPage("Cue rács"); };
+        // The advance checkbox is synced to the newly selected show without triggering its handler,
+        // and the board is redrawn with that show's cues.
+        showList.SelectedIndexChanged += async (_, _) => { if (syncingShows) return; showIndex = showList.SelectedIndex; syncingAdvance = true; advance.Checked = project.Shows[showIndex].AutoAdvance; syncingAdvance = false; await RefreshShowContentAsync(); SelectPage("Cue rács"); view.RefreshBoard(); };
         syncWebCueBoard = async token =>
         {
             // The project is replaced only while the runtime gate is held, so runtime work never

@@ -39,15 +39,24 @@ internal static class Program
     }
 
     /// <summary>
-    /// Mono's WinForms loads GTK 2 at start to read desktop colours, and OpenCV's native part loads
-    /// GTK 3; one process cannot hold both, so off Windows WinForms is sent down its KDE path, which
-    /// loads no GTK. A module initializer, so it runs before any form, in tests too.
+    /// Off Windows, WinForms and OpenCV's native part share one process: WinForms loads GTK 2 for
+    /// desktop colours and GDI+ with the system libjpeg, OpenCV loads GTK 3 and carries its own
+    /// libjpeg. WinForms is sent down its KDE colour path, which loads no GTK, and OpenCV is loaded
+    /// after GDI+ with its own symbols first (RTLD_LAZY | RTLD_DEEPBIND), so neither calls the
+    /// other's JPEG code. A module initializer, so it runs before any form or frame, in tests too.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void KeepGtk2Out()
+    internal static void SeparateNativeLibraries()
     {
-        if (!OperatingSystem.IsWindows()) Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+        if (OperatingSystem.IsWindows()) return;
+        Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+        new Bitmap(1, 1).Dispose();
+        // AppContext.BaseDirectory is not set yet while Mono runs the entry module's initializer.
+        dlopen(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location)!, "libOpenCvSharpExtern.so"), 1 | 8);
     }
+
+    [DllImport("libdl.so.2")]
+    static extern IntPtr dlopen(string file, int mode);
 
     /// <summary>
     /// Returns true when a self-test flag was handled and false otherwise; the two-argument forms

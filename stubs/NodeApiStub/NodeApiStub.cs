@@ -68,7 +68,7 @@ public sealed class NodeApiStub : IDisposable
             {
                 ("GET", "/api/v1/info") => new JsonObject
                 {
-                    ["apiVersion"] = 1, ["nodeId"] = NodeId.ToString(), ["name"] = "Stub node", ["model"] = "LEDNODE-STUB",
+                    ["apiVersion"] = 1, ["nodeId"] = NodeId.ToString(), ["name"] = "Stub node", ["model"] = "NODE4",
                     ["hardwareRevision"] = "A", ["firmwareVersion"] = "0.0-stub", ["mac"] = "02:00:00:00:00:01", ["outputCount"] = 4, ["managementPort"] = port,
                     ["capabilities"] = new JsonObject { ["supportsFirmwareUpdate"] = false, ["supportsTimeSync"] = true },
                     ["extensions"] = new JsonObject { ["loginPath"] = "/api/v1/login", ["logoutPath"] = "/api/v1/logout", ["timePath"] = "/api/v1/time" }
