@@ -217,7 +217,7 @@ public sealed class ProjectPagesTests
         finally { node.Kill(); }
     });
 
-    static StudioProject Load(string path) => ProjectStorage.LoadAsync(path).GetAwaiter().GetResult();
+    static StudioProject Load(string path) => Task.Run(() => ProjectStorage.LoadAsync(path)).Result;
 
     static readonly string PlannerJson = JsonSerializer.Serialize(new
     {
@@ -321,10 +321,13 @@ public sealed class ProjectPagesTests
         public void Click(Control page, string text, params string[] paths)
         {
             foreach (var p in paths) answers.Enqueue(p);
+            var before = Errors();
             var button = Find<Button>(page, b => b.Text == text);
             button.PerformClick();
             Until(() => button.IsDisposed || button.Enabled);
             Idle();
+            var log = Field<TextBox>("logText").Text;
+            Assert.True(!Errors().Except(before).Any(), log.Substring(Math.Max(0, log.Length - 3000)));
         }
 
         /// <summary>Sets a property the way the property grid does and raises its change event.</summary>

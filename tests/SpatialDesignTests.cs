@@ -71,10 +71,11 @@ public sealed class SpatialDesignTests
         Assert.Equal(SpatialViewMode.Leds, preview.ViewMode);
         // Colour counts: the Rainbow image covers the surface, the flat source image fills its frame, the LED view
         // keeps a dark surface with coloured dots.
-        int Colourful(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Select(i => b.GetPixel(i % b.Width, i / b.Width)).Count(c => c.GetSaturation() > .5 && c.GetBrightness() > .2);
+        Color[] Pixels(Bitmap b) => [.. Enumerable.Range(0, b.Width * b.Height).Select(i => b.GetPixel(i % b.Width, i / b.Width))];
+        int Colourful(Bitmap b) => Pixels(b).Count(c => c.GetSaturation() > .5 && c.GetBrightness() > .2);
         var area = preview.Width * preview.Height;
         Assert.InRange(Colourful(image), area / 20, area);
-        Assert.NotEqual(Colourful(image), Colourful(orbited));
+        Assert.InRange(Pixels(image).Zip(Pixels(orbited), (a, b) => a != b).Count(d => d), area / 50, area);
         Assert.InRange(Colourful(uv), area / 2, area);
         Assert.InRange(Colourful(leds), 50, Colourful(image) / 2);
     });

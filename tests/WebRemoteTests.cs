@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using LedMatrixArtNetStudio.Core;
@@ -107,16 +106,16 @@ public sealed class WebRemoteTests
                 form.Show();
                 try
                 {
-                Until(() => ready || failed != null);
-                Assert.Null(failed);
-                var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
-                Until(() => import.IsCompleted);
-                Click(form, "Új párosítási kód és QR-kód (15 perc)");
-                Assert.True(stub.Paired);
-                Assert.Equal(stub.PairCode, Field<TextBox>(form, "webPairCode").Text);
-                Assert.NotNull(Field<PictureBox>(form, "webQr").Image);
-                Until(() => stub.Snapshot != null && stub.Thumbnails.Count > 0);
-                body(stub, form);
+                    Until(() => ready || failed != null);
+                    Assert.Null(failed);
+                    var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
+                    Until(() => import.IsCompleted);
+                    Click(form, "Új párosítási kód és QR-kód (15 perc)");
+                    Assert.True(stub.Paired);
+                    Assert.Equal(stub.PairCode, Field<TextBox>(form, "webPairCode").Text);
+                    Assert.NotNull(Field<PictureBox>(form, "webQr").Image);
+                    Until(() => stub.Snapshot != null && stub.Thumbnails.Count > 0);
+                    body(stub, form);
                 }
                 finally { form.Close(); Until(() => form.IsDisposed); }
             }, 180);

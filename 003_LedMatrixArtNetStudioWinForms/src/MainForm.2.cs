@@ -103,8 +103,8 @@ public sealed partial class MainForm:Form{
   // A blank name falls back to the default name; every saved copy gets its own Id.
   bar.Controls.Add(Button("Mentés presetként",async()=>{var edited=liveEffect;var copy=Preset(edited.EffectType,edited.Parameters)!;copy.Name=string.IsNullOrWhiteSpace(name.Text)?"Saját effekt":name.Text;project.Effects.Add(copy);BuildPages();presets!.SelectedItem=copy;await ApplyAsync();}));
   // The list is a ToList snapshot, so a newly saved preset appears only once the pages are
-  // rebuilt.
-  presets=new ComboBox{Width=180,DropDownStyle=ComboBoxStyle.DropDownList,DataSource=project.Effects.ToList()};
+  // rebuilt. Its own BindingContext lets Mono bind it on a page that is still hidden.
+  presets=new ComboBox{Width=180,DropDownStyle=ComboBoxStyle.DropDownList,BindingContext=new(),DataSource=project.Effects.ToList()};
   bar.Controls.Add(presets);
   // With no preset selected, nothing happens. Otherwise the editor, the overlay check boxes and
   // the preview are resynced before publishing.

@@ -174,8 +174,8 @@ public static class CameraDevices
         var result = new List<CameraDevice>();
         object? enumerator = null;
         System.Runtime.InteropServices.ComTypes.IEnumMoniker? monikerEnum = null;
-        // DirectShow exists only on Windows; elsewhere no device is listed.
-        if (!OperatingSystem.IsWindows()) return result;
+        // DirectShow exists only on Windows; elsewhere the test source of the camera stand-in (stubs/TestCamera) is listed.
+        if (!OperatingSystem.IsWindows()) return TestCameraSource.List();
         try
         {
             enumerator = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("62BE5D10-60EB-11D0-BD3B-00A0C911CE86"), true)!)!;

@@ -9,7 +9,15 @@ namespace LedMatrixArtNetStudio.WinForms;
 public sealed class StillFrameCapture : IVideoFrameCapture
 {
     private readonly Mat image;
-    public StillFrameCapture(string path) => image = Cv2.ImRead(path, ImreadModes.Color);
+    public StillFrameCapture(string path)
+    {
+        image = Cv2.ImRead(path, ImreadModes.Color);
+        // Under Mono GDI+ has put the system libjpeg in place of OpenCV's own, which then reads no
+        // JPEG: GDI+ decodes the file and hands it to OpenCV as a BMP.
+        if (image.Empty() && File.Exists(path))
+            try { using var bitmap = new Bitmap(path); using var bmp = new MemoryStream(); bitmap.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp); image = Cv2.ImDecode(bmp.ToArray(), ImreadModes.Color); }
+            catch (ArgumentException) { }
+    }
     public string Backend => "Állókép / képkocka-cache";
     public bool IsOpened => !image.Empty();
     public double Fps => 1;
