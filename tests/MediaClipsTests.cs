@@ -60,7 +60,7 @@ public sealed class MediaClipsTests
         // Cues 1 and 3 play the picture; deleting it takes them along and renumbers the show.
         var picture = project.Videos[2].Id;
         project.Cues.AddRange([new() { SourceId = picture, Type = CueType.Video }, new() { Name = "videó", SourceId = project.Videos[0].Id, Type = CueType.Video }, new() { SourceId = picture, Type = CueType.Video }]);
-        project.Shows[0].CueIndices.AddRange([1, 2, 3]);
+        project.Shows[0].CueIndices.AddRange([1, 2, 3]); // the demo show plays cue 0
         Click(form, "Kijelölt kép törlése");
         Assert.Equal(["piros", "foto"], project.Videos.Select(v => v.Name));
         Assert.Equal([CueType.Effect, CueType.Video], project.Cues.Select(c => c.Type));
@@ -87,7 +87,7 @@ public sealed class MediaClipsTests
         Click(form, "TAKE / Kimenetre");
         Until(() => Share(Frame(form, "engine"), Red) > .9);
         // LIVE: property edits reach the output at once.
-        All(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("BLIND")).Checked = true;
+        Page(form).OfType<CheckBox>().Single(c => c.Text.StartsWith("BLIND")).Checked = true;
         Edit(form, "Brightness", 0d);
         Until(() => Share(Frame(form, "engine"), c => c.R + c.G + c.B == 0) > .99);
 
@@ -107,7 +107,7 @@ public sealed class MediaClipsTests
         timer.Tick += (_, _) =>
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Kamera / élő videóbemenet" && f.Visible) is not Form dialog) return;
-            timer.Stop(); All(dialog).OfType<Button>().Single().PerformClick();
+            timer.Stop(); All(dialog).OfType<Button>().Single(b => b.Text == "Hozzáadás és élőkép indítása").PerformClick();
         };
         timer.Start();
         Click(form, "Kamera / videóbemenet");
@@ -178,8 +178,8 @@ public sealed class MediaClipsTests
     static (Color Left, Color Right) Halves(MainForm form, string engine)
     {
         var frame = Frame(form, engine); int width = Get<PlaybackEngine>(form, engine).Mapping.Width;
-        Color Quarter(int from) { var colours = frame.Where((_, i) => i % width / (width / 4) == from).Select(c => Color.FromArgb(c.R > 150 ? 255 : 0, c.G > 150 ? 255 : 0, c.B > 150 ? 255 : 0)).Distinct().ToArray(); return colours.Length == 1 ? colours[0] : Color.Empty; }
-        return (Quarter(0), Quarter(3));
+        Color Quarter(bool left) { var colours = frame.Where((_, i) => left ? i % width < width / 4 : i % width >= width - width / 4).Select(c => Color.FromArgb(c.R > 150 ? 255 : 0, c.G > 150 ? 255 : 0, c.B > 150 ? 255 : 0)).Distinct().ToArray(); return colours.Length == 1 ? colours[0] : Color.Empty; }
+        return (Quarter(true), Quarter(false));
     }
 
     static T Get<T>(MainForm form, string field) => (T)typeof(MainForm).GetField(field, Private)!.GetValue(form)!;

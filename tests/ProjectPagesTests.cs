@@ -327,7 +327,7 @@ public sealed class ProjectPagesTests
             Until(() => button.IsDisposed || button.Enabled);
             Idle();
             var log = Field<TextBox>("logText").Text;
-            Assert.True(!Errors().Except(before).Any(), log.Substring(Math.Max(0, log.Length - 3000)));
+            Assert.True(!Errors().Except(before).Any(), string.Join("\n", Errors()) + log.Substring(Math.Max(0, log.Length - 3000)));
         }
 
         /// <summary>Sets a property the way the property grid does and raises its change event.</summary>
