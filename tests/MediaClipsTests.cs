@@ -41,8 +41,11 @@ public sealed class MediaClipsTests
             project.Videos.Select(v => (v.Name, v.SourceKind, v.SourceWidth, v.SourceHeight, v.SourceDuration)));
         Assert.All(project.Videos, v =>
         {
-            using var thumbnail = Image.FromStream(new MemoryStream(Convert.FromBase64String(v.ThumbnailBase64)));
-            Assert.Equal((160, 90, ImageFormat.Jpeg.Guid), (thumbnail.Width, thumbnail.Height, thumbnail.RawFormat.Guid));
+            var jpeg = Convert.FromBase64String(v.ThumbnailBase64);
+            // Only the one of OpenCV and GDI+ that loaded first in this process reads JPEG (see FileImportService).
+            using var decoded = Cv2.ImDecode(jpeg, ImreadModes.Color);
+            var size = decoded.Empty() ? Image.FromStream(new MemoryStream(jpeg)).Size : new System.Drawing.Size(decoded.Width, decoded.Height);
+            Assert.Equal((0xFF, 0xD8, new System.Drawing.Size(160, 90)), (jpeg[0], jpeg[1], size));
         });
         Assert.Single(Get<ListBox>(form, "validation").Items.Cast<object>(), m => m.ToString()!.Contains("hibas.avi"));
 
@@ -73,6 +76,7 @@ public sealed class MediaClipsTests
     {
         Import(form, [Video(dir, "piros", Scalar.Red)], false);
         Import(form, [Picture(Path.Combine(dir, "zold-kek.png"), ImageFormat.Png)], true);
+        Assert.Equal(2, Get<StudioProject>(form, "project").Videos.Count);
         Open(form, "Cue rács");
         Raise(Tiles(form).First(t => t.DragData is { Type: CueType.Video, SequenceIndex: < 0 } && t.DragData.SourceId == Get<StudioProject>(form, "project").Videos[0].Id), "OnClick");
         Until(() => Share(Frame(form, "engine"), Red) > .9);
@@ -155,12 +159,14 @@ public sealed class MediaClipsTests
         return path;
     }
 
-    /// <summary>A 40×20 picture, green on the left half, blue on the right.</summary>
+    /// <summary>A 40×20 picture, green on the left half, blue on the right. Only the one of GDI+ and OpenCV
+    /// that loaded first in this process writes JPEG (see FileImportService), so GDI+ tries first.</summary>
     static string Picture(string path, ImageFormat format)
     {
-        using var bitmap = new Bitmap(40, 20);
-        using (var g = Graphics.FromImage(bitmap)) { g.Clear(Blue); g.FillRectangle(Brushes.Lime, 0, 0, 20, 20); }
-        bitmap.Save(path, format);
+        using var image = new Mat(20, 40, MatType.CV_8UC3, new Scalar(255, 0, 0));
+        image[new Rect(0, 0, 20, 20)].SetTo(new Scalar(0, 255, 0));
+        try { Cv2.ImEncode(".png", image, out var png); using var bitmap = Image.FromStream(new MemoryStream(png)); bitmap.Save(path, format); }
+        catch (Exception) { Cv2.ImWrite(path, image); }
         return path;
     }
 

@@ -3,7 +3,7 @@
  * Időzítés, Cue / Show, Teszt, and playback to Art-Net. MainForm is created the way
  * StudioStartupContext creates it after a valid licence, on the shared UI thread, with the app-data
  * folder in a temporary folder. The pages are driven through their own controls; modal dialogs are
- * answered by a timer. Art-Net output goes to a listener on 127.0.0.6:6454 that stands in for the node.
+ * answered by a timer. Art-Net output goes to a listener on 127.0.0.16:6454 that stands in for the node.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -27,7 +27,11 @@ public sealed class PlaybackPagesTests
     public void EffectsPageEditsOverlaysAndPresets() => Run(s =>
     {
         s.Open("Effektek");
+        s.Library().SelectedIndex = EffectLibrary.Names.Keys.ToList().IndexOf("Text");
+        s.Controls<TextBox>().Single(t => t.Name == "EffectTextInput").Text = "Szia";
+        Assert.Equal(("Szia", true), (s.Live.Parameters.TextOverlay.Text, s.Live.Parameters.TextOverlay.Enabled));
         s.Library().SelectedIndex = EffectLibrary.Names.Keys.ToList().IndexOf("Lava");
+        Assert.Empty(s.Controls<TextBox>().Where(t => t.Name == "EffectTextInput"));
         Assert.Equal("Lava", s.Live.EffectType);
         Assert.True(s.Moving("editorEngine"), "Az effekt előnézete nem mozog.");
         var grid = s.Controls<PropertyGrid>().Single(g => g.SelectedObject is LavaParameters);
@@ -104,6 +108,10 @@ public sealed class PlaybackPagesTests
         Assert.False(s.Get<bool>("playing"));
         s.Click("STOP");
         Assert.True(s.Get<bool>("stopped"));
+        s.Raise(s.BoardTiles()[1], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+        s.Click("Kijelölt kocka törlése");
+        Assert.Equal([0, 1], show.CueIndices);
+        Assert.Equal(2, s.BoardTiles().Length);
     });
 
     [Fact]
@@ -202,9 +210,9 @@ public sealed class PlaybackPagesTests
     [Fact]
     public void PlaybackSendsChangingArtDmxUntilBlackoutAndStopAndNothingInDryRun() => Run(s =>
     {
-        using var node = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.6"), 6454));
+        using var node = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.16"), 6454));
         s.Project.NetworkSettings = new() { AdapterName = "lo", LocalIp = "127.0.0.1", SubnetMask = "255.0.0.0" };
-        foreach (var controller in s.Project.Controllers) controller.IpAddress = "127.0.0.6";
+        foreach (var controller in s.Project.Controllers) controller.IpAddress = "127.0.0.16";
         s.Get<CheckBox>("dryRun").Checked = false;
         s.Until(() => s.Get<SemaphoreSlim>("operation").CurrentCount == 1 && !s.Project.OutputSettings.DryRun);
         s.Get<CheckBox>("output").Checked = true;

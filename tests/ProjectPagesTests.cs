@@ -84,9 +84,8 @@ public sealed class ProjectPagesTests
     public void LedSystemProfileEditsRegenerateStripsAndAreSaved() => With(s =>
     {
         var page = s.Open("LED rendszer");
-        var grids = s.All(page).OfType<PropertyGrid>().ToArray();
-        s.Edit(grids[0], nameof(LedStripProfile.StripCount), 4);
-        s.Edit(grids[1], nameof(ControllerProfile.PortsPerController), 2);
+        s.Edit(s.Find<PropertyGrid>(page, g => g.SelectedObject is LedStripProfile), nameof(LedStripProfile.StripCount), 4);
+        s.Edit(s.Find<PropertyGrid>(page, g => g.SelectedObject is ControllerProfile), nameof(ControllerProfile.PortsPerController), 2);
         s.Find<ComboBox>(page, c => c.Items.Contains("Egyedi…")).SelectedItem = 30;
         s.Find<ComboBox>(page, c => c.Items.Contains("UCS")).Text = "TM";
         s.Click(page, "Szalagok újragenerálása és kiosztása");
@@ -160,7 +159,8 @@ public sealed class ProjectPagesTests
         s.Until(() => table.Rows.Count > 0 && (long)table.Rows[0][1] > 0);
         Assert.Equal(s.Project.Controllers.Select(c => c.Name), table.Rows.Cast<DataRow>().Select(r => (string)r[0]));
         s.Click(page, "Küldési statisztika");
-        Assert.Contains(s.Project.Controllers[0].Name + ": ", s.Field<TextBox>("logText").Text);
+        Assert.Contains(s.Log, l => l.Contains($"[Info] {s.Project.Controllers[0].Name}: ") && !l.Contains(": 0 csomag"));
+        Assert.Equal("Napló", s.Field<NavigationPages>("tabs").SelectedTab!.Text);
     });
 
     [Fact]
@@ -173,10 +173,12 @@ public sealed class ProjectPagesTests
         s.Find<CheckBox>(page, c => c.Text == "Összes szalagra").Checked = false;
         s.Click(page, "Szakaszok alkalmazása");
         Assert.Equal([(20, PixelDirection.Forward), (strip.PixelCount, PixelDirection.Reverse)], strip.AddressSections.Select(x => (x.EndPixel, x.Direction)));
+        Assert.Equal("1 szalag szakasszal osztva.", s.Messages.Single());
         s.Click(page, "Automatikus (töréspont nélkül)");
         s.Click(page, "Szakaszok alkalmazása");
         Assert.Equal([(strip.PixelCount, PixelDirection.Forward)], strip.AddressSections.Select(x => (x.EndPixel, x.Direction)));
 
+        s.Click(page, "Portkiosztás");
         var ports = Path.Combine(s.Projects, "ports.csv");
         s.Click(page, "CSV export", ports);
         var bytes = File.ReadAllBytes(ports);
@@ -187,6 +189,7 @@ public sealed class ProjectPagesTests
         Assert.StartsWith("\"Controller\";\"Controller IP\";", csv);
         s.Click(page, "Összes másolása");
         Assert.Equal(csv, Clipboard.GetText());
+        s.Click(page, "Bekötési terv");
         var wiring = Path.Combine(s.Projects, "bekotes.txt");
         s.Click(page, "Telepítési lista export", wiring);
         Assert.Equal(AddressTables.Wiring(s.Project), File.ReadAllText(wiring));
@@ -251,6 +254,8 @@ public sealed class ProjectPagesTests
         readonly MainForm form;
         readonly System.Windows.Forms.Timer answer = new() { Interval = 50 };
         readonly Queue<object> answers = new();
+        public readonly List<string> Log = [];
+        public readonly List<string> Messages = [];
         public string Projects => ProjectStorage.ProjectsDirectory;
 
         public Studio()
@@ -263,20 +268,30 @@ public sealed class ProjectPagesTests
                 var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !handled.Contains(f));
                 if (dialog is null) return;
                 handled.Add(dialog);
-                if (dialog.GetType().Name == "MessageBoxForm") All(dialog).OfType<Button>().First().PerformClick();
-                else if (answers.Count == 0) dialog.DialogResult = DialogResult.Cancel;
-                else
+                // Answers run after the tick, so a dialog they open is answered by a later tick.
+                dialog.BeginInvoke(new Action(() =>
                 {
-                    var next = answers.Dequeue();
-                    if (next is Action<Form> act) act(dialog);
-                    else
+                    if (dialog.GetType().Name == "MessageBoxForm")
                     {
-                        All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = (string)next;
+                        Messages.Add(dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string ?? dialog.Text);
+                        All(dialog).OfType<Button>().First().PerformClick();
+                        return;
+                    }
+                    var next = answers.Count == 0 ? null : answers.Dequeue();
+                    if (next is Action<Form> act) act(dialog);
+                    else if (next is string path)
+                    {
+                        // Mono's dialog opens in the desktop folder, missing here; the home folder is picked first.
+                        var home = All(dialog).FirstOrDefault(c => c.Text == "Personal");
+                        if (home != null) typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(home, [EventArgs.Empty]);
+                        All(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
                         All(dialog).OfType<Button>().First(b => b.Text is "Save" or "Open").PerformClick();
                     }
-                }
+                    else dialog.DialogResult = DialogResult.Cancel;
+                }));
             };
             answer.Start();
+            Field<StudioLog>("log").Written += Log.Add;
             form.Show();
             Until(() => ready || failed != null);
             Assert.Null(failed);
@@ -322,12 +337,11 @@ public sealed class ProjectPagesTests
         {
             foreach (var p in paths) answers.Enqueue(p);
             var before = Errors();
-            var button = Find<Button>(page, b => b.Text == text);
+            var button = Find<Button>(page, b => b.Text == text && b.Visible);
             button.PerformClick();
             Until(() => button.IsDisposed || button.Enabled);
             Idle();
-            var log = Field<TextBox>("logText").Text;
-            Assert.True(!Errors().Except(before).Any(), string.Join("\n", Errors()) + log.Substring(Math.Max(0, log.Length - 3000)));
+            Assert.True(!Errors().Except(before).Any(), string.Join("\n", Log.Where(l => l.Contains("[Error]"))));
         }
 
         /// <summary>Sets a property the way the property grid does and raises its change event.</summary>

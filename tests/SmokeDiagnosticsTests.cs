@@ -24,8 +24,8 @@ public sealed class SmokeDiagnosticsTests
     public void SmokeTestWritesItsChecksAndCloses()
     {
         var (failed, error) = RunSmoke(false, 240);
+        Assert.True(error is null, error);
         Assert.Null(failed);
-        Assert.Null(error);
         var dir = Path.Combine(Base, "smoke-test");
         Assert.StartsWith("GUI OK;", File.ReadAllText(Path.Combine(dir, "result.txt")));
         Assert.All(new[] { "gui.png", "about.png", "node-management.png", "Content-Lava.png" }, f => Assert.True(File.Exists(Path.Combine(dir, f)), f));
@@ -35,8 +35,8 @@ public sealed class SmokeDiagnosticsTests
     public void FeatureSmokeTestBuildsTheProjectAndDeletesEverything()
     {
         var (failed, error) = RunSmoke(true, 600);
+        Assert.True(error is null, error);
         Assert.Null(failed);
-        Assert.Null(error);
         var dir = Path.Combine(Base, "feature-smoke-test");
         Assert.StartsWith("Feature GUI OK;", File.ReadAllText(Path.Combine(dir, "result.txt")));
         Assert.Contains("cues, including last item", File.ReadAllText(Path.Combine(dir, "deletion-test.txt")));

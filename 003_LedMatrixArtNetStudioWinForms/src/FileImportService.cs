@@ -100,11 +100,12 @@ public static class MediaImporter
                     using var resized = new Mat(); Cv2.Resize(frame, resized, new OpenCvSharp.Size(Math.Max(1, (int)(frame.Width * scale)), Math.Max(1, (int)(frame.Height * scale))), interpolation: InterpolationFlags.Linear);
                     using var thumb = new Mat(90, 160, MatType.CV_8UC3, Scalar.Black);
                     using (var roi = new Mat(thumb, new Rect((160 - resized.Width) / 2, (90 - resized.Height) / 2, resized.Width, resized.Height))) resized.CopyTo(roi);
-                    // Under Mono GDI+ has put the system libjpeg in place of OpenCV's own, whose JPEG
-                    // encoder then crashes, so OpenCV hands over a BMP and GDI+ writes the JPEG.
-                    Cv2.ImEncode(".bmp", thumb, out byte[] bmp);
-                    using var bitmap = Image.FromStream(new MemoryStream(bmp)); using var jpegStream = new MemoryStream();
-                    bitmap.Save(jpegStream, System.Drawing.Imaging.ImageFormat.Jpeg); byte[] jpeg = jpegStream.ToArray();
+                    // Under Mono, GDI+ and OpenCV share one libjpeg, the one loaded first: GDI+'s in the
+                    // program, where OpenCV's JPEG encoder then crashes. So OpenCV hands GDI+ a BMP to
+                    // write as JPEG, and only if GDI+ cannot (OpenCV came first) encodes it itself.
+                    Cv2.ImEncode(".bmp", thumb, out byte[] bmp); byte[] jpeg;
+                    try { using var bitmap = Image.FromStream(new MemoryStream(bmp)); using var stream = new MemoryStream(); bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg); jpeg = stream.ToArray(); }
+                    catch (Exception) { Cv2.ImEncode(".jpg", thumb, out jpeg); }
                     clips.Add(new VideoClip
                     {
                         SourceKind = image ? VideoSourceKind.Image : VideoSourceKind.File, Name = Path.GetFileNameWithoutExtension(path),

@@ -79,8 +79,10 @@ public sealed partial class MainForm:Form{
   // An unknown type gives index -1, which means no selection.
   library.SelectedIndex=EffectLibrary.Names.Keys.ToList().IndexOf(liveEffect.EffectType);
   // Replaces the live effect with a fresh preset of the chosen type, then rebinds the property
-  // grid, redraws the preview and reports the edit.
-  library.SelectedIndexChanged+=delegate{liveEffect=Preset(((KeyValuePair<string,string>)library.SelectedItem!).Key)!;props.SelectedObject=liveEffect.Parameters;preview.RefreshFrame();EffectEdited();};
+  // grid, swaps in the editor column of the new type (built first, as it takes over the grid),
+  // redraws the preview and reports the edit.
+  library.SelectedIndexChanged+=delegate{liveEffect=Preset(((KeyValuePair<string,string>)library.SelectedItem!).Key)!;props.SelectedObject=liveEffect.Parameters;
+   var old=editor;editor=CreateEffectContentEditor(props);layout.Controls.Remove(old);old.Dispose();layout.Controls.Add(editor,1,0);preview.RefreshFrame();EffectEdited();};
   // A grid edit is an edit of the live effect: validated, previewed, and on air while LIVE.
   props.PropertyValueChanged+=delegate{EffectEdited();};
   layout.Controls.Add(library,0,0);layout.Controls.Add(editor,1,0);layout.Controls.Add(preview,2,0);

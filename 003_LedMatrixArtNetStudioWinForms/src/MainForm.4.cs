@@ -197,6 +197,9 @@ public sealed partial class MainForm : Form
                 // Removing the tile of a cue that is playing must keep the cue library intact,
                 // shorten the show sequence by one and leave playback stopped.
                 await LaunchBoardCueAsync(0, true);
+                // The engine reports the launch only after its next frame; the removal must find
+                // the cue playing, so it waits for that report (at most 2 s).
+                for (var wait = 0; wait < 100 && engine.Status.SequenceIndex != 0; wait++) await Task.Delay(20);
                 await removeCueTile(0);
                 if (project.Cues.Count != libraryCount || project.Shows[showIndex].CueIndices.Count != sequenceCount - 1 || !stopped)
                     throw new InvalidOperationException("Hibás rácstörlés vagy aktív lejátszás.");

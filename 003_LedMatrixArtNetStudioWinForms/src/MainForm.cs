@@ -538,7 +538,7 @@ public sealed partial class MainForm : Form
                 {
                     show.CueIndices.RemoveAt(selectedBoardSequence);
                     onAirShowIndex = -1; selectedBoardSequence = -1;
-                    SelectPage("Cue rács"); MarkDirty();
+                    SelectPage("Cue rács"); MarkDirty(); view.RefreshBoard();
                 });
                 await RefreshShowContentAsync(token);
             });

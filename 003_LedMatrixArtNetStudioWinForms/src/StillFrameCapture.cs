@@ -12,11 +12,11 @@ public sealed class StillFrameCapture : IVideoFrameCapture
     public StillFrameCapture(string path)
     {
         image = Cv2.ImRead(path, ImreadModes.Color);
-        // Under Mono GDI+ has put the system libjpeg in place of OpenCV's own, which then reads no
-        // JPEG: GDI+ decodes the file and hands it to OpenCV as a BMP.
+        // Under Mono, GDI+ and OpenCV share one libjpeg, the one loaded first; when that is GDI+'s,
+        // as in the program, OpenCV reads no JPEG, so GDI+ decodes it and hands OpenCV a BMP.
         if (image.Empty() && File.Exists(path))
             try { using var bitmap = new Bitmap(path); using var bmp = new MemoryStream(); bitmap.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp); image = Cv2.ImDecode(bmp.ToArray(), ImreadModes.Color); }
-            catch (ArgumentException) { }
+            catch (Exception) { }
     }
     public string Backend => "Állókép / képkocka-cache";
     public bool IsOpened => !image.Empty();
