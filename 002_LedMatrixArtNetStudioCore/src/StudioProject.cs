@@ -67,7 +67,7 @@ public sealed class Show
     [Browsable(false)] public Guid Id { get; set; } = Guid.NewGuid();
     [DisplayName("Név")] public string Name { get; set; } = "Show";
     [DisplayName("Leírás")] public string Description { get; set; } = "";
-    [DisplayName("Automatikus léptetés")] public bool AutoAdvance { get; set; }
+    [DisplayName("Automatikus léptetés")] public bool AutoAdvance { get; set; } = true;
     [DisplayName("Lista ismétlése")] public bool LoopShow { get; set; }
     [Browsable(false)] public List<int> CueIndices { get; set; } = [];
     /// <summary>

@@ -195,7 +195,7 @@ public sealed partial class MainForm : Form
         {
             if(grid.CurrentRow?.DataBoundItem is Cue c)
             {
-                if(MessageBox.Show("Törlöd a Cue-t?","Cue / Show",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
+                if(!smokeTest&&MessageBox.Show("Törlöd a Cue-t?","Cue / Show",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
                 // CueEditing renumbers every show's `CueIndices`, so show lists keep referring to
                 // the same cues.
                 CueEditing.Delete(project,project.Cues.IndexOf(c));

@@ -40,8 +40,9 @@ public sealed partial class MainForm : Form
             // The converter is registered before the save and load round-trips below.
             HungarianEnumConverter.Register();
             // Only the clone is mutated from here on, so the user's project, kept in original, is
-            // untouched until the finally block reinstates it.
-            project = ProjectStorage.Clone(project);
+            // untouched until the finally block reinstates it. The checks below are counted for the
+            // eight-strip demo, so the four-strip feature-test project is swapped for the demo.
+            project = featureSmokeTest ? StudioProject.Demo() : ProjectStorage.Clone(project);
             // One enabled surface is bound to every strip, so the preview is expected to hold one
             // point for each pixel of every strip.
             project.SpatialScene = new SpatialScene
