@@ -31,9 +31,7 @@ public sealed class SmokeDiagnosticsTests
         Assert.All(new[] { "gui.png", "about.png", "node-management.png", "Content-Lava.png" }, f => Assert.True(File.Exists(Path.Combine(dir, f)), f));
     }
 
-    // Mono's FlowLayoutPanel drops its scroll position on every layout, so the feature smoke run's own
-    // media-library scroll check fails under Mono; it runs where WinForms keeps the position.
-    [Fact(Skip = "Mono: FlowLayoutPanel resets AutoScrollPosition on layout (MainForm.5.cs scroll check)")]
+    [Fact]
     public void FeatureSmokeTestBuildsTheProjectAndDeletesEverything()
     {
         var (failed, error) = RunSmoke(true, 600);

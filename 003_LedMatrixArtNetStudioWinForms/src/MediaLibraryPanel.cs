@@ -14,4 +14,13 @@ public sealed class MediaLibraryPanel : FlowLayoutPanel
     /// FlowLayoutPanel/ScrollableControl leave the view exactly where it is. Wheel,
     /// scroll bar, Page Up/Down and our own code all still scroll normally.
     protected override Point ScrollToControl(Control? activeControl) => DisplayRectangle.Location;
+
+    /// Mono's layout hides the scroll bars and drops the position until a later pass shows them
+    /// again; the extra passes bring them back at once and put the view back where it was.
+    protected override void OnLayout(LayoutEventArgs e)
+    {
+        var keep = AutoScrollPosition;
+        base.OnLayout(e);
+        for (int i = 0; i < 3 && keep != AutoScrollPosition; i++) { base.OnLayout(e); AutoScrollPosition = new Point(-keep.X, -keep.Y); }
+    }
 }
