@@ -26,14 +26,7 @@ public sealed class ControlOutputTests
     static T Get<T>(object owner, string name) => (T)owner.GetType().GetField(name, Any)!.GetValue(owner)!;
     static object? Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, Any)!.Invoke(owner, args);
 
-    static void InHome(Action body)
-    {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-control-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-        try { body(); }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); try { Directory.Delete(home, true); } catch (IOException) { } }
-    }
+    static void InHome(Action body) => TempAppData.Run(_ => body());
 
     /// <summary>Starts MainForm as StudioStartupContext does after a valid licence, runs body once it is ready, then closes it.</summary>
     static void WithMainForm(Func<MainForm, Task> body)

@@ -235,12 +235,9 @@ public sealed class MediaClipsTests
         }
     }
 
-    static void Run(Action<MainForm, string> body) => UiThread.Run(() =>
+    static void Run(Action<MainForm, string> body) => UiThread.Run(() => TempAppData.Run(home =>
     {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-media-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         var ready = false; string? failed = null;
         var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
         try
@@ -250,11 +247,6 @@ public sealed class MediaClipsTests
             Assert.Null(failed);
             body(form, home);
         }
-        finally
-        {
-            form.Close();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-            try { Directory.Delete(home, true); } catch (IOException) { }
-        }
-    }, 240);
+        finally { form.Close(); }
+    }), 240);
 }

@@ -50,12 +50,7 @@ public class NodePageTests
     /// Starts the stand-in on a free loopback port, opens MainForm as the startup context would
     /// after a valid licence, adds a NODE4 at that address on the node page and binds it by Info.
     /// </summary>
-    static void WithBoundNode(Action<NodePage, NodeApiStub> body) => UiThread.Run(() =>
-    {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "ledstudio-node-" + Guid.NewGuid().ToString("N")));
-        try { WithForm(body); } finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); }
-    }, 120);
+    static void WithBoundNode(Action<NodePage, NodeApiStub> body) => UiThread.Run(() => TempAppData.Run(_ => WithForm(body)), 120);
 
     static void WithForm(Action<NodePage, NodeApiStub> body)
     {

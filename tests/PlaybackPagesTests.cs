@@ -270,11 +270,8 @@ public sealed class PlaybackPagesTests
 
     static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
-    static void Run(Action<Studio> body) => UiThread.Run(() =>
+    static void Run(Action<Studio> body) => UiThread.Run(() => TempAppData.Run(_ =>
     {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-playback-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         var ready = false; string? failed = null;
         var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
         try
@@ -285,13 +282,8 @@ public sealed class PlaybackPagesTests
             Assert.Null(failed);
             body(studio);
         }
-        finally
-        {
-            form.Close();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-            try { Directory.Delete(home, true); } catch (IOException) { }
-        }
-    }, 240);
+        finally { form.Close(); }
+    }), 240);
 
     /// <summary>The main window as a person uses it: pages found by title, controls by their text.</summary>
     sealed class Studio(MainForm form)

@@ -235,14 +235,7 @@ public sealed class ProjectPagesTests
     });
 
     /// <summary>Opens the main window in a fresh app-data folder on the shared UI thread.</summary>
-    static void With(Action<Studio> body) => UiThread.Run(() =>
-    {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-pages-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-        try { using var s = new Studio(); body(s); }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); try { Directory.Delete(home, true); } catch (IOException) { } }
-    }, 180);
+    static void With(Action<Studio> body) => UiThread.Run(() => TempAppData.Run(_ => { using var s = new Studio(); body(s); }), 180);
 
     /// <summary>
     /// The window as a person uses it. While a modal dialog is open a timer answers it: a file

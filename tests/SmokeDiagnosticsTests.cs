@@ -121,18 +121,7 @@ public sealed class SmokeDiagnosticsTests
         if (failure != null) throw failure;
     }, 180));
 
-    static void InTempHome(Action body)
-    {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-smoke-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-        try { body(); }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-            try { Directory.Delete(home, true); } catch (IOException) { }
-        }
-    }
+    static void InTempHome(Action body) => TempAppData.Run(_ => body());
 
     /// <summary>Sets ActiveLicence, as the startup does, to a session that has checked nothing (closed loopback port, empty key store).</summary>
     static MainForm WithLicence(MainForm form)

@@ -145,11 +145,8 @@ public sealed class SpatialDesignTests
         return bitmap;
     }
 
-    static void Run(Action<Studio> body) => UiThread.Run(() =>
+    static void Run(Action<Studio> body) => UiThread.Run(() => TempAppData.Run(_ =>
     {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-spatial-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         var ready = false; string? failed = null;
         var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
         try
@@ -160,13 +157,8 @@ public sealed class SpatialDesignTests
             Assert.Null(failed);
             body(studio);
         }
-        finally
-        {
-            form.Close();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
-            try { Directory.Delete(home, true); } catch (IOException) { }
-        }
-    }, 240);
+        finally { form.Close(); }
+    }), 240);
 
     static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 

@@ -86,42 +86,35 @@ public sealed class WebRemoteTests
     /// control as asked) in a fresh app-data folder, imports one picture (a source with a
     /// thumbnail), opens MainForm and pairs through the page's button.
     /// </summary>
-    static void WithPairedStudio(bool allowOutput, Action<WebRemoteStub, MainForm> body)
+    static void WithPairedStudio(bool allowOutput, Action<WebRemoteStub, MainForm> body) => TempAppData.Run(home =>
     {
-        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        var home = Path.Combine(Path.GetTempPath(), "ledstudio-web-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-        try
+        UiThread.Run(() =>
         {
-            UiThread.Run(() =>
+            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using var stub = new WebRemoteStub(port);
+            WebRemoteIdentity.Load();
+            new WebRemoteOptions { Enabled = true, SiteUrl = stub.Site, AllowSettings = true, AllowPlayback = true, AllowOutput = allowOutput }.Save();
+            var picture = Path.Combine(home, "kep.png");
+            using (var bitmap = new Bitmap(32, 16)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Orange); bitmap.Save(picture, ImageFormat.Png); }
+            var ready = false; string? failed = null;
+            var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
+            form.Show();
+            try
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                using var stub = new WebRemoteStub(port);
-                WebRemoteIdentity.Load();
-                new WebRemoteOptions { Enabled = true, SiteUrl = stub.Site, AllowSettings = true, AllowPlayback = true, AllowOutput = allowOutput }.Save();
-                var picture = Path.Combine(home, "kep.png");
-                using (var bitmap = new Bitmap(32, 16)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Orange); bitmap.Save(picture, ImageFormat.Png); }
-                var ready = false; string? failed = null;
-                var form = new MainForm(false, false, null, () => ready = true, message => failed = message);
-                form.Show();
-                try
-                {
-                    Until(() => ready || failed != null);
-                    Assert.Null(failed);
-                    var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
-                    Until(() => import.IsCompleted);
-                    Click(form, "Új párosítási kód és QR-kód (15 perc)");
-                    Assert.True(stub.Paired);
-                    Assert.Equal(stub.PairCode, Field<TextBox>(form, "webPairCode").Text);
-                    Assert.NotNull(Field<PictureBox>(form, "webQr").Image);
-                    Until(() => stub.Snapshot != null && stub.Thumbnails.Count > 0);
-                    body(stub, form);
-                }
-                finally { form.Close(); Until(() => form.IsDisposed); }
-            }, 180);
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); try { Directory.Delete(home, true); } catch (IOException) { } }
-    }
+                Until(() => ready || failed != null);
+                Assert.Null(failed);
+                var import = (Task)typeof(MainForm).GetMethod("ImportMediaAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [new[] { picture }, true])!;
+                Until(() => import.IsCompleted);
+                Click(form, "Új párosítási kód és QR-kód (15 perc)");
+                Assert.True(stub.Paired);
+                Assert.Equal(stub.PairCode, Field<TextBox>(form, "webPairCode").Text);
+                Assert.NotNull(Field<PictureBox>(form, "webQr").Image);
+                Until(() => stub.Snapshot != null && stub.Thumbnails.Count > 0);
+                body(stub, form);
+            }
+            finally { form.Close(); Until(() => form.IsDisposed); }
+        }, 180);
+    });
 
     static T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 

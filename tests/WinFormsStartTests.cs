@@ -89,6 +89,19 @@ public class WinFormsStartTests
     }
 }
 
+/// <summary>Points the app-data folder (XDG_CONFIG_HOME under Mono) at a fresh temporary folder for one body.</summary>
+public static class TempAppData
+{
+    public static void Run(Action<string> body)
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var home = Path.Combine(Path.GetTempPath(), "ledstudio-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        try { body(home); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); try { Directory.Delete(home, true); } catch (IOException) { } }
+    }
+}
+
 /// <summary>
 /// Runs Form tests one at a time on one STA thread shared by the whole test process. Mono's
 /// WinForms ties await continuations (WindowsFormsSynchronizationContext posts through one static
