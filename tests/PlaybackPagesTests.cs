@@ -26,7 +26,12 @@ public sealed class PlaybackPagesTests
     [Fact]
     public void EffectsPageEditsOverlaysAndPresets() => Run(s =>
     {
+        s.Live.Parameters.Palette = ["FF0000", "0000FF"];
+        s.Call("BuildPages");
         s.Open("Effektek");
+        s.Controls<ListBox>().Single(l => l.Items.Contains("FF0000")).SelectedIndex = 0;
+        s.Click("−");
+        Assert.Equal(["0000FF"], ((PlaybackCommand)typeof(PlaybackEngine).GetField("command", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(s.Get<PlaybackEngine>("editorEngine"))!).Effect.Parameters.Palette);
         s.Library().SelectedIndex = EffectLibrary.Names.Keys.ToList().IndexOf("Text");
         s.Controls<TextBox>().Single(t => t.Name == "EffectTextInput").Text = "Szia";
         Assert.Equal(("Szia", true), (s.Live.Parameters.TextOverlay.Text, s.Live.Parameters.TextOverlay.Enabled));
@@ -72,6 +77,33 @@ public sealed class PlaybackPagesTests
         });
         s.Click("Preset időzítése");
         Assert.Equal(20, s.Project.Effects.Single(e => e.Id == saved.Id).DefaultDuration);
+    });
+
+    [Fact]
+    public void OverlayDialogLoadsAPngWhileItIsOpen() => Run(s =>
+    {
+        s.Open("Effektek");
+        var file = Path.Combine(Path.GetTempPath(), "ledstudio-" + Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(file, Convert.FromBase64String(Png(Color.Lime)));
+        string? loadedWhileOpen = null;
+        s.Answer("Szöveg és átlátszó PNG", dialog =>
+        {
+            s.Answer("Open", picker =>
+            {
+                All(picker).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                ((Button)picker.AcceptButton!).PerformClick();
+            });
+            All(dialog).OfType<TabControl>().Single().SelectedIndex = 1;
+            All(dialog).OfType<Button>().Single(b => b.Text == "PNG betöltése…").PerformClick();
+            var overlay = (ImageOverlayParameters)All(dialog).OfType<PropertyGrid>().Single(g => g.SelectedObject is ImageOverlayParameters).SelectedObject;
+            try { s.Until(() => overlay.FileName != "", 10); } catch (TimeoutException) { }
+            loadedWhileOpen = overlay.FileName;
+            All(dialog).OfType<Button>().Single(b => b.Text == "Alkalmazás").PerformClick();
+        });
+        s.Click("Szöveg / PNG…");
+        File.Delete(file);
+        Assert.Equal(Path.GetFileName(file), loadedWhileOpen);
+        Assert.Equal((Path.GetFileName(file), true), (s.Live.Parameters.ImageOverlay.FileName, s.Live.Parameters.ImageOverlay.Enabled));
     });
 
     [Fact]

@@ -29,6 +29,9 @@ public sealed class SmokeDiagnosticsTests
         var dir = Path.Combine(Base, "smoke-test");
         Assert.StartsWith("GUI OK;", File.ReadAllText(Path.Combine(dir, "result.txt")));
         Assert.All(new[] { "gui.png", "about.png", "node-management.png", "Content-Lava.png" }, f => Assert.True(File.Exists(Path.Combine(dir, f)), f));
+        using var shot = new System.Drawing.Bitmap(Path.Combine(dir, "gui.png"));
+        var colours = from x in Enumerable.Range(0, shot.Width / 4) from y in Enumerable.Range(0, shot.Height / 4) select shot.GetPixel(x * 4, y * 4);
+        Assert.True(colours.Distinct().Count() > 10, "gui.png is almost one colour");
     }
 
     [Fact]
@@ -69,6 +72,13 @@ public sealed class SmokeDiagnosticsTests
         var version = (string)App.GetType("LedMatrixArtNetStudio.WinForms.AppVersion")!.GetProperty("Current")!.GetValue(null)!;
         Assert.Contains(texts, t => t.StartsWith("LedMatrix Art-Net Studio v" + version + "\n"));
         Assert.Contains(texts, t => t.StartsWith("Licenc: Még nincs ellenőrizve\nTípus: Nem közölt"));
+        // A checked session (the closed port answers unavailable) shows the check time in Budapest time.
+        var session = form.GetType().GetProperty("ActiveLicence", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+        Task.Run(() => (Task)Call(session, "CheckAsync", ["kulcs", CancellationToken.None])).Wait();
+        var checkedAt = (DateTimeOffset)session.GetType().GetProperty("CheckedAt", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(session)!;
+        using var checkedAbout = (Form)Call(form, "CreateAboutWindow", [null]);
+        Assert.Contains(Descendants(checkedAbout), c => c.Text.StartsWith("Licenc: Az ellenőrző szolgáltatás nem érhető el\n")
+            && c.Text.Contains("Utolsó online ellenőrzés: " + TimeZoneInfo.ConvertTime(checkedAt, TimeZoneInfo.FindSystemTimeZoneById("Europe/Budapest")).ToString("yyyy.MM.dd. HH:mm:ss")));
         var messages = Field<ListBox>(form, "validation").Items;
         var before = messages.Count;
         Descendants(about).OfType<Button>().Single(b => b.Text == "Képes használati útmutató").PerformClick();

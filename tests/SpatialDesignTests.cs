@@ -102,6 +102,7 @@ public sealed class SpatialDesignTests
     public void DesignerPlansATunnelAndExportsThePdf() => Run(s =>
     {
         s.Open("Tervező");
+        s.Edit(s.Named<PropertyGrid>("DesignerSettings"), "Density", 30);
         s.Click("Alagút terv hozzáadása");
         s.Click("Számítás");
         var row = s.Named<DataGridView>("DesignerTable").Rows.Cast<DataGridViewRow>().Single().Cells.Cast<DataGridViewCell>().Select(c => c.Value?.ToString()).ToArray();
@@ -127,6 +128,8 @@ public sealed class SpatialDesignTests
             Assert.Contains(int.Parse(row[2]!).ToString("N0"), text);
         }
         finally { Directory.Delete(folder, true); }
+        s.Click("Terv mentése a projektbe");
+        Assert.Equal(30, s.Project.Design.Density);
     });
 
     static string Tool(string file, string arguments)

@@ -61,6 +61,19 @@ public sealed class WebRemoteTests
     });
 
     [Fact]
+    public void AShowCreatedFromTheWebIsListedAndLaunchedOnTheBoard() => WithPairedStudio(false, (stub, form) =>
+    {
+        foreach (var (kind, payload) in new[] { ("show.create", "\"name\":\"Webes show\""), ("cue.add", "\"show\":1,\"id\":\"${sources.0.id}\""), ("cue.launch", "\"show\":1,\"sequence\":1"), ("show.options", "\"show\":0,\"autoAdvance\":true,\"loopShow\":true") })
+        {
+            var (success, message) = Run(stub, kind, "{\"boardRevision\":\"${boardRevision}\"," + payload + "}");
+            Assert.True(success, kind + ": " + message);
+        }
+        var board = Field<NavigationPages>(form, "tabs").TabPages.Cast<NavigationPage>().Single(p => p.Text == "Cue rács");
+        Until(() => All(board).OfType<ComboBox>().Single(c => c.Items.OfType<Show>().Any()) is { Items.Count: 2, SelectedIndex: 1 });
+        Assert.Single(All(board).OfType<ClipTile>().Where(t => t.DragData is { SequenceIndex: >= 0 }));
+    });
+
+    [Fact]
     public void DisallowedAndReplayedCommandsAreRefused() => WithPairedStudio(false, (stub, form) =>
     {
         Assert.Equal((false, "A kimenet távoli vezérlése helyben tiltott."), Run(stub, "output.set", "{\"enabled\":true}"));

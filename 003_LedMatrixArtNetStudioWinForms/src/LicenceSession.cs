@@ -91,8 +91,9 @@ internal sealed class LicenceSession
     private static string FormatDate(DateTimeOffset? value)
     {
         // Converts the time using the Central Europe offset in force at that instant, so summer
-        // time is applied per date. A null value is shown as a dash.
-        return value?.ToOffset(TimeZoneInfo.FindSystemTimeZoneById("Central Europe Standard Time").GetUtcOffset(value.Value)).ToString("yyyy.MM.dd. HH:mm:ss") ?? "—";
+        // time is applied per date; the zone is named by its Windows id on Windows and by its IANA
+        // id elsewhere. A null value is shown as a dash.
+        return value?.ToOffset(TimeZoneInfo.FindSystemTimeZoneById(OperatingSystem.IsWindows() ? "Central Europe Standard Time" : "Europe/Budapest").GetUtcOffset(value.Value)).ToString("yyyy.MM.dd. HH:mm:ss") ?? "—";
     }
 
     /// <summary>

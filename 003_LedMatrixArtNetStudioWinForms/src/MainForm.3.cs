@@ -186,7 +186,7 @@ public sealed partial class MainForm : Form
                 textProperties.Refresh();
             }
             return Task.CompletedTask;
-        }));
+        }, false));
         textToolbar.Controls.Add(Button("Szöveg színe…", () =>
         {
             using ColorDialog dialogColor = new() { FullOpen = true };
@@ -198,7 +198,7 @@ public sealed partial class MainForm : Form
                 textProperties.Refresh();
             }
             return Task.CompletedTask;
-        }));
+        }, false));
         textTab.Controls.Add(textProperties);
         textTab.Controls.Add(input);
         textTab.Controls.Add(textToolbar);
@@ -208,7 +208,7 @@ public sealed partial class MainForm : Form
             // The dialog itself is passed as owner, so the file picker and any warning stay above
             // it.
             if (await ImportEffectPngAsync(draft.ImageOverlay, dialog)) imageProperties.Refresh();
-        }));
+        }, false));
         imageToolbar.Controls.Add(Button("PNG eltávolítása", () =>
         {
             draft.ImageOverlay.PngBase64 = "";
@@ -217,7 +217,7 @@ public sealed partial class MainForm : Form
             draft.ImageOverlay.Enabled = false;
             imageProperties.Refresh();
             return Task.CompletedTask;
-        }));
+        }, false));
         imageTab.Controls.Add(imageProperties);
         imageTab.Controls.Add(Note("A PNG megőrzi az átlátszóságát és a képarányát. A kép a presetbe kerül, az eredeti fájl később nem szükséges. A szöveg a PNG fölött jelenik meg."));
         imageTab.Controls.Add(imageToolbar);

@@ -104,14 +104,14 @@ public sealed partial class MainForm : Form
             Directory.CreateDirectory(dir);
             using (var bmp = new Bitmap(Width, Height))
             {
-                DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+                this.DrawWithChildren(bmp, new Rectangle(0, 0, Width, Height));
                 bmp.Save(Path.Combine(dir, "gui.png"));
                 using var about = CreateAboutWindow();
                 about.Show(this);
                 await Task.Delay(100);
                 using (var aboutBmp = new Bitmap(about.Width, about.Height))
                 {
-                    about.DrawToBitmap(aboutBmp, new Rectangle(Point.Empty, aboutBmp.Size));
+                    about.DrawWithChildren(aboutBmp, new Rectangle(Point.Empty, aboutBmp.Size));
                     aboutBmp.Save(Path.Combine(dir, "about.png"));
                 }
             }
@@ -158,7 +158,7 @@ public sealed partial class MainForm : Form
                 var window = IsSettings(title) ? settingsWindow! : this;
                 using (var bmp = new Bitmap(window.Width, window.Height))
                 {
-                    window.DrawToBitmap(bmp, new Rectangle(0, 0, window.Width, window.Height));
+                    window.DrawWithChildren(bmp, new Rectangle(0, 0, window.Width, window.Height));
                     // Titles become file names, so "Cue / Show" is saved as "Cue-Show.png".
                     bmp.Save(Path.Combine(features, (title == "Output monitor" ? "Output-monitor-beallitasok" : title.Replace(" / ", "-").Replace(" ", "-")) + ".png"));
                     if (title == "Címzés / Bekötés")
@@ -171,7 +171,7 @@ public sealed partial class MainForm : Form
                             inner.SelectedIndex = i;
                             await Task.Delay(50);
                             using var subbmp = new Bitmap(window.Width, window.Height);
-                            window.DrawToBitmap(subbmp, new Rectangle(Point.Empty, subbmp.Size));
+                            window.DrawWithChildren(subbmp, new Rectangle(Point.Empty, subbmp.Size));
                             subbmp.Save(Path.Combine(features, $"Cimzes-{i}.png"));
                         }
                     }
@@ -182,7 +182,7 @@ public sealed partial class MainForm : Form
                     about.Show(this);
                     await Task.Delay(100);
                     using var bmp = new Bitmap(about.Width, about.Height);
-                    about.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                    about.DrawWithChildren(bmp, new Rectangle(Point.Empty, bmp.Size));
                     bmp.Save(Path.Combine(features, "Nevjegy.png"));
                 }
                 // The help file must exist and contain the expected credit text.
@@ -236,11 +236,12 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// The operation semaphore makes actions run one after another; a second click waits until the
-    /// first action finishes.
+    /// first action finishes. An action that runs inside another one (a button of a dialog that
+    /// an action opened) passes exclusive false and does not wait for it.
     /// </summary>
-    async Task ExecuteAsync(Func<Task> action)
+    async Task ExecuteAsync(Func<Task> action, bool exclusive = true)
     {
-        await operation.WaitAsync();
+        if (exclusive) await operation.WaitAsync();
         try { await action(); }
         catch (Exception ex)
         {
@@ -257,7 +258,7 @@ public sealed partial class MainForm : Form
                 BeginInvoke(new Action(Close));
             }
         }
-        finally { operation.Release(); }
+        finally { if (exclusive) operation.Release(); }
     }
 
     void Report(string message)
@@ -267,7 +268,7 @@ public sealed partial class MainForm : Form
         validation.TopIndex = Math.Max(0, validation.Items.Count - 1);
     }
 
-    Button Button(string text, Func<Task> action)
+    Button Button(string text, Func<Task> action, bool exclusive = true)
     {
         var button = new Button { Text = text, AutoSize = true, Height = 34, Padding = new Padding(6, 2, 6, 2), Margin = new Padding(3) };
         // The button stays disabled while its action runs so repeated clicks cannot queue it
@@ -275,7 +276,7 @@ public sealed partial class MainForm : Form
         button.Click += async (_, _) =>
         {
             button.Enabled = false;
-            try { await ExecuteAsync(action); }
+            try { await ExecuteAsync(action, exclusive); }
             finally { if (!button.IsDisposed) button.Enabled = true; }
         };
         return button;

@@ -173,7 +173,7 @@ public sealed partial class MainForm:Form
    // Reading Handle forces window creation; the engine must advance more than one frame within 300
    // ms, which shows the monitor did not stall it.
    _=monitor.Handle;var beforeMonitor=engine.FrameVersion;monitor.RefreshOutput();await Task.Delay(300);if(engine.FrameVersion<=beforeMonitor+1)throw new InvalidOperationException("A monitor inicializálása megállította a műsormotort.");monitor.RefreshOutput();
-   using var bitmap=new Bitmap(monitor.Width,monitor.Height);monitor.DrawToBitmap(bitmap,new(0,0,bitmap.Width,bitmap.Height));bitmap.Save(Path.Combine(directory,"Output-monitor.png"));
+   using var bitmap=new Bitmap(monitor.Width,monitor.Height);monitor.DrawWithChildren(bitmap,new(0,0,bitmap.Width,bitmap.Height));bitmap.Save(Path.Combine(directory,"Output-monitor.png"));
   }
   effectsLive=false;videosLive=false;editorStopped=false;editorPlaying=true;
   liveEffect=Clone(project.Effects[0]);Play(PlaybackMode.Effect);SelectPage("Cue rács");

@@ -65,14 +65,14 @@ public sealed partial class MainForm : Form
             preview.RefreshFrame();
             using (var bitmap = new Bitmap(settingsWindow!.Width, settingsWindow.Height))
             {
-                settingsWindow.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
+                settingsWindow.DrawWithChildren(bitmap, new(Point.Empty, bitmap.Size));
                 bitmap.Save(Path.Combine(directory, "spatial-layout.png"));
             }
             // After Invalidate, the 50 ms wait gives the control a chance to repaint in UV mode
             // before it is captured.
             preview.UvView = true; preview.Invalidate(); await Task.Delay(50);
             using (var bitmap = new Bitmap(preview.Width, preview.Height))
-            { preview.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size)); bitmap.Save(Path.Combine(directory, "spatial-uv.png")); }
+            { preview.DrawWithChildren(bitmap, new(Point.Empty, bitmap.Size)); bitmap.Save(Path.Combine(directory, "spatial-uv.png")); }
             // applySpatialDraft is the delegate left by the page builder. It is invoked with the
             // null-forgiving operator, so it must have been set by BuildPages above.
             await applySpatialDraft!(); await Task.Delay(50);
@@ -87,7 +87,7 @@ public sealed partial class MainForm : Form
             await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await SpatialInitializationAsync();
             using (var bitmap = new Bitmap(settingsWindow.Width, settingsWindow.Height))
             {
-                settingsWindow.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
+                settingsWindow.DrawWithChildren(bitmap, new(Point.Empty, bitmap.Size));
                 bitmap.Save(Path.Combine(directory, "spatial-sphere-surface.png"));
             }
             // Each strip gets a fresh binding. The first four go to the sphere, the next two to
@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
             await ApplyAsync(); BuildPages(); SelectPage("Térbeli elrendezés"); await SpatialInitializationAsync();
             using (var bitmap = new Bitmap(settingsWindow.Width, settingsWindow.Height))
             {
-                settingsWindow.DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
+                settingsWindow.DrawWithChildren(bitmap, new(Point.Empty, bitmap.Size));
                 bitmap.Save(Path.Combine(directory, "spatial-multi-surface.png"));
             }
             await ProjectStorage.SaveAsync(project, Path.Combine(directory, "spatial-multi-project.json"));
@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
             // whole form is captured.
             using (var bitmap = new Bitmap(Width, Height))
             {
-                DrawToBitmap(bitmap, new(Point.Empty, bitmap.Size));
+                this.DrawWithChildren(bitmap, new(Point.Empty, bitmap.Size));
                 bitmap.Save(Path.Combine(directory, "designer.png"));
             }
             SelectPage("Térbeli elrendezés");

@@ -179,6 +179,7 @@ public sealed partial class MainForm
                 var saved = Clone(scene);
                 saved.Enabled = true;
                 project.SpatialScene = saved;
+                project.Design = Clone(settings);
                 // The applied scene is in memory only; the log line and status tell the user to
                 // save the project file too.
                 await ApplyAsync();

@@ -308,7 +308,7 @@ public sealed partial class MainForm : Form
             enabled.Checked = true; await Task.Delay(150);
             foreach (LayoutPreview preview in editorPreviews) { preview.Fit(); preview.RefreshFrame(); }
             using Bitmap image = new(Width, Height);
-            DrawToBitmap(image, new(Point.Empty, image.Size));
+            this.DrawWithChildren(image, new(Point.Empty, image.Size));
             image.Save(Path.Combine(directory, "Content-" + type + ".png"));
         }
         CheckBox off = Descendants(tabs.SelectedTab!).OfType<CheckBox>().Single(c => c.Name == "EffectTextEnabled"); off.Checked = false;
@@ -497,8 +497,10 @@ public sealed partial class MainForm : Form
                 NodeValidation[] errors = ProjectValidator.Validate(project).Where(i => i.Severity == Severity.Error).ToArray();
                 if (errors.Length > 0) throw new ArgumentException(string.Join("\n", errors.Select(e => e.Message)));
                 // Both syncing flags are raised so the programmatic selection and checkbox changes
-                // skip their handlers.
+                // skip their handlers. The list is refilled first, as shows may have been added.
                 syncingShows = true;
+                showList.Items.Clear();
+                showList.Items.AddRange(project.Shows.ToArray<object>());
                 showList.SelectedIndex = showIndex;
                 syncingAdvance = true;
                 advance.Checked = project.Shows[showIndex].AutoAdvance;

@@ -27,8 +27,8 @@ public sealed class OpenCvFrameCapture : IVideoFrameCapture
     {
         if (clip.SourceKind == VideoSourceKind.Camera)
         {
-            // The camera stand-in's test source (stubs/TestCamera) is a video file, opened by its path.
-            capture = TestCameraSource.Owns(clip) ? new VideoCapture(clip.CameraDevicePath) : new VideoCapture(CameraDevices.ResolveIndex(clip), OperatingSystem.IsWindows() ? VideoCaptureAPIs.DSHOW : VideoCaptureAPIs.ANY);
+            // The camera stand-in's test source (stubs/TestCamera) is opened as its live stream.
+            capture = TestCameraSource.Owns(clip) ? TestCameraSource.Open() : new VideoCapture(CameraDevices.ResolveIndex(clip), OperatingSystem.IsWindows() ? VideoCaptureAPIs.DSHOW : VideoCaptureAPIs.ANY);
             // Zero means the device's own default is kept.
             if (clip.CaptureWidth > 0) capture.Set(VideoCaptureProperties.FrameWidth, clip.CaptureWidth);
             if (clip.CaptureHeight > 0) capture.Set(VideoCaptureProperties.FrameHeight, clip.CaptureHeight);

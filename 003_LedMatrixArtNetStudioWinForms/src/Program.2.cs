@@ -2,7 +2,8 @@
  * Starts the studio with process-wide handlers that log exceptions from the UI thread, the app
  * domain and unobserved tasks, then runs the startup context. A separate method runs the
  * command-line self-tests. Crash text goes to a log under the project storage root and to a
- * temp-folder copy, with a throttled warning dialog. RedrawScope freezes a control's layout and
+ * temp-folder copy, with a throttled warning dialog. DrawWithChildren draws a window with its
+ * children into a bitmap, for the screenshots. RedrawScope freezes a control's layout and
  * painting for bulk updates and restores both on dispose.
  */
 using System.Runtime.InteropServices;
@@ -57,6 +58,39 @@ internal static class Program
 
     [DllImport("libdl.so.2")]
     static extern IntPtr dlopen(string file, int mode);
+
+    /// <summary>
+    /// DrawToBitmap with the children included. Windows' own does that; Mono's paints the control
+    /// alone, so off Windows each visible child is drawn over it, back to front, at its client
+    /// position and clipped to its parent's client area.
+    /// </summary>
+    internal static void DrawWithChildren(this System.Windows.Forms.Control control, Bitmap bitmap, Rectangle targetBounds)
+    {
+        control.DrawToBitmap(bitmap, targetBounds);
+        if (OperatingSystem.IsWindows()) return;
+        using Graphics graphics = Graphics.FromImage(bitmap);
+        graphics.SetClip(targetBounds);
+        DrawChildren(control, control, graphics, targetBounds.Location);
+    }
+
+    static void DrawChildren(System.Windows.Forms.Control root, System.Windows.Forms.Control parent, Graphics graphics, Point origin)
+    {
+        Point Position(System.Windows.Forms.Control control) => origin + (Size)root.PointToClient(control.PointToScreen(Point.Empty));
+        using Region clip = graphics.Clip;
+        graphics.IntersectClip(new Rectangle(Position(parent), parent.ClientSize));
+        for (int i = parent.Controls.Count - 1; i >= 0; i--)
+        {
+            System.Windows.Forms.Control child = parent.Controls[i];
+            if (!child.Visible || child.ClientSize.Width <= 0 || child.ClientSize.Height <= 0) continue;
+            using (Bitmap own = new(child.ClientSize.Width, child.ClientSize.Height))
+            {
+                child.DrawToBitmap(own, new Rectangle(Point.Empty, own.Size));
+                graphics.DrawImage(own, Position(child));
+            }
+            DrawChildren(root, child, graphics, origin);
+        }
+        graphics.Clip = clip;
+    }
 
     /// <summary>
     /// Returns true when a self-test flag was handled and false otherwise; the two-argument forms

@@ -171,7 +171,7 @@ internal sealed class StudioStartupContext : ApplicationContext
             string directory = Path.Combine(AppContext.BaseDirectory, "smoke-test");
             Directory.CreateDirectory(directory);
             using var bitmap = new Bitmap(boot.Width, boot.Height);
-            boot.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+            boot.DrawWithChildren(bitmap, new Rectangle(Point.Empty, bitmap.Size));
             bitmap.Save(Path.Combine(directory, "boot.png"));
         }
     }
