@@ -80,30 +80,23 @@ public sealed class PlaybackPagesTests
     });
 
     [Fact]
-    public void OverlayDialogLoadsAPngWhileItIsOpen() => Run(s =>
+    public void OverlayDialogRemovesThePngWhileItIsOpen() => Run(s =>
     {
         s.Open("Effektek");
-        var file = Path.Combine(Path.GetTempPath(), "ledstudio-" + Guid.NewGuid().ToString("N") + ".png");
-        File.WriteAllBytes(file, Convert.FromBase64String(Png(Color.Lime)));
-        string? loadedWhileOpen = null;
+        var image = s.Live.Parameters.ImageOverlay;
+        (image.PngBase64, image.FileName, image.Enabled) = (Png(Color.Lime), "zold.png", true);
+        bool? removedWhileOpen = null;
         s.Answer("Szöveg és átlátszó PNG", dialog =>
         {
-            s.Answer("Open", picker =>
-            {
-                All(picker).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                ((Button)picker.AcceptButton!).PerformClick();
-            });
             All(dialog).OfType<TabControl>().Single().SelectedIndex = 1;
-            All(dialog).OfType<Button>().Single(b => b.Text == "PNG betöltése…").PerformClick();
-            var overlay = (ImageOverlayParameters)All(dialog).OfType<PropertyGrid>().Single(g => g.SelectedObject is ImageOverlayParameters).SelectedObject;
-            try { s.Until(() => overlay.FileName != "", 10); } catch (TimeoutException) { }
-            loadedWhileOpen = overlay.FileName;
+            All(dialog).OfType<Button>().Single(b => b.Text == "PNG eltávolítása").PerformClick();
+            s.Wait(300);
+            removedWhileOpen = ((ImageOverlayParameters)All(dialog).OfType<PropertyGrid>().Single(g => g.SelectedObject is ImageOverlayParameters).SelectedObject).FileName == "";
             All(dialog).OfType<Button>().Single(b => b.Text == "Alkalmazás").PerformClick();
         });
         s.Click("Szöveg / PNG…");
-        File.Delete(file);
-        Assert.Equal(Path.GetFileName(file), loadedWhileOpen);
-        Assert.Equal((Path.GetFileName(file), true), (s.Live.Parameters.ImageOverlay.FileName, s.Live.Parameters.ImageOverlay.Enabled));
+        Assert.True(removedWhileOpen);
+        Assert.Equal(("", "", false), (s.Live.Parameters.ImageOverlay.FileName, s.Live.Parameters.ImageOverlay.PngBase64, s.Live.Parameters.ImageOverlay.Enabled));
     });
 
     [Fact]

@@ -111,10 +111,15 @@ public static class TempAppData
 public static class UiThread
 {
     static readonly BlockingCollection<Action> queue = new();
+    // An exception thrown in a UI event fails the running body; unhandled, Mono would show a modal dialog.
+    static Exception? uiFailure;
+    // Made on the UI thread, so a timed-out body's open dialogs can be closed there and the next body runs.
+    static Control? marshal;
 
     static UiThread()
     {
-        var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        Application.ThreadException += (_, e) => uiFailure ??= e.Exception;
+        var thread = new Thread(() => { marshal = new Control(); _ = marshal.Handle; foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
     }
@@ -126,9 +131,10 @@ public static class UiThread
         // Not disposed: a body that overran the timeout still sets them later.
         var started = new ManualResetEventSlim();
         var done = new ManualResetEventSlim();
-        queue.Add(() => { started.Set(); try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        queue.Add(() => { started.Set(); uiFailure = null; try { body(); failure = uiFailure; } catch (Exception ex) { failure = uiFailure ?? ex; } finally { done.Set(); } });
         started.Wait(TimeSpan.FromMinutes(10));
-        if (!done.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("A felület nem válaszolt (kattintásra vár?).");
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        if (done.Wait(TimeSpan.FromSeconds(seconds))) { if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw(); return; }
+        marshal!.BeginInvoke(new Action(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) dialog.Close(); }));
+        throw new TimeoutException("A felület nem válaszolt (kattintásra vár?).");
     }
 }

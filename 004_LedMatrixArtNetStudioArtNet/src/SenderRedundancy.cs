@@ -126,7 +126,8 @@ public sealed class SenderRedundancy : IAsyncDisposable
                 if (data[40] == (byte)SenderRole.Primary) Interlocked.Exchange(ref lastPrimaryMs, clock.ElapsedMilliseconds);
             }
         }
-        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
+        // Under Mono a receive cut short by the stop can also end as ObjectDisposedException.
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException && cancellation.IsCancellationRequested) { }
         catch (SocketException ex)
         {
             // The receiver stays unhealthy from then on, so a standby never becomes active
