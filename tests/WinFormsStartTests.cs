@@ -131,7 +131,9 @@ public static class UiThread
         // Not disposed: a body that overran the timeout still sets them later.
         var started = new ManualResetEventSlim();
         var done = new ManualResetEventSlim();
-        queue.Add(() => { started.Set(); uiFailure = null; try { body(); failure = uiFailure; } catch (Exception ex) { failure = uiFailure ?? ex; } finally { done.Set(); } });
+        // The last body's garbage is finalized before the next starts, so little GDI+ is freed on the finalizer
+        // thread while a window draws (under Mono, a run once aborted on a double free in libgdiplus font code there).
+        queue.Add(() => { GC.Collect(); GC.WaitForPendingFinalizers(); started.Set(); uiFailure = null; try { body(); failure = uiFailure; } catch (Exception ex) { failure = uiFailure ?? ex; } finally { done.Set(); } });
         started.Wait(TimeSpan.FromMinutes(10));
         if (done.Wait(TimeSpan.FromSeconds(seconds))) { if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw(); return; }
         marshal!.BeginInvoke(new Action(() => { foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) dialog.Close(); }));
