@@ -33,6 +33,15 @@ public class EffectsTests
     }
 
     [Fact]
+    public void PolygonGridStillDrawsWithMorphTurnedOff()
+    {
+        var context = new EffectContext(32, 16, new PolygonGridParameters { MorphSeconds = 0, MorphDepth = 0 });
+        var frame = new PixelColor[32 * 16];
+        EffectLibrary.Create("PolygonGrid").Render(TimeSpan.FromSeconds(1), frame, context);
+        Assert.True(frame.Distinct().Count() > 1, "nincs rács");
+    }
+
+    [Fact]
     public void GpuRendererFallsBackToCpuWithoutGpu()
     {
         using var gpu = new GpuEffectRenderer();

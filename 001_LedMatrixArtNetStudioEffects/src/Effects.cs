@@ -109,7 +109,7 @@ public sealed class PolygonGridEffect : IEffect
         var minY=corners.Min(q=>q.Y)-cell*2;
         var maxY=corners.Max(q=>q.Y)+cell*2;
         var vertices=new Dictionary<(int,int),Point>();
-        var morphPhase=t*Math.PI*2/p.MorphSeconds;
+        var morphPhase=t*Math.PI*2/Math.Max(.01,p.MorphSeconds);
         int minRow=(int)Math.Floor(minY/h), maxRow=(int)Math.Ceiling(maxY/h), minCol=(int)Math.Floor(minX/cell)-1, maxCol=(int)Math.Ceiling(maxX/cell)+1;
         for(int row=minRow;row<=maxRow;row++)for(int col=minCol;col<=maxCol;col++)
         {
