@@ -240,6 +240,13 @@ public class NodeManagementTests
         Assert.Equal((NodeState.READY, 0), (seen.State, seen.ConsecutiveFailures));
         Assert.Equal(stub.NodeId, seen.Info!.NodeId);
         Assert.False(string.IsNullOrEmpty(seen.Status!.ConfigHash));
+        // A round does not wait for a node that a long operation holds.
+        var release = new TaskCompletionSource<bool>();
+        var busy = registry.WithClientAsync(controller.Id, _ => release.Task);
+        var round = registry.PollOnceAsync();
+        var first = await Task.WhenAny(round, Task.Delay(3000));
+        release.SetResult(true); await busy;
+        Assert.Same(round, first);
         stub.Dispose();
         await registry.PollOnceAsync();
         var lost = registry.Snapshot.Single();

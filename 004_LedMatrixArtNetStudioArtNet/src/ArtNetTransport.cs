@@ -61,22 +61,22 @@ public sealed class ArtNetTransport : IDisposable
         {
             if (ownsSocket)
                 client.Client.Bind(new IPEndPoint(IPAddress.Parse(settings.LocalIp), 6454));
+            broadcast = new IPEndPoint(NetworkAdapters.Broadcast(settings.LocalIp, settings.SubnetMask), 6454);
+            // All broadcast-mode controllers share the subnet broadcast endpoint; every other
+            // controller's IpAddress is parsed as a unicast address, so an invalid one throws here.
+            targets = controllers.ToDictionary(c => c.Id, c => c.Mode == TransmissionMode.Broadcast
+                ? broadcast : new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454));
+            // Sync goes to each enabled controller's own address, broadcast-mode ones included;
+            // Distinct keeps one endpoint per repeated IP.
+            syncTargets = controllers.Where(c => c.Enabled).Select(c => new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454)).Distinct().ToArray();
         }
         catch
         {
-            // Reached only by a failed bind of an owned socket, which is closed before the
-            // exception propagates.
-            client.Dispose();
+            // A failed bind or an invalid address closes an owned socket before the exception
+            // propagates.
+            if (ownsSocket) client.Dispose();
             throw;
         }
-        broadcast = new IPEndPoint(NetworkAdapters.Broadcast(settings.LocalIp, settings.SubnetMask), 6454);
-        // All broadcast-mode controllers share the subnet broadcast endpoint; every other
-        // controller's IpAddress is parsed as a unicast address, so an invalid one throws here.
-        targets = controllers.ToDictionary(c => c.Id, c => c.Mode == TransmissionMode.Broadcast
-            ? broadcast : new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454));
-        // Sync goes to each enabled controller's own address, broadcast-mode ones included;
-        // Distinct keeps one endpoint per repeated IP.
-        syncTargets = controllers.Where(c => c.Enabled).Select(c => new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454)).Distinct().ToArray();
         client.Client.SendBufferSize = 1024 * 1024;
         foreach (Guid id in targets.Keys) Statistics.TryAdd(id, new());
     }

@@ -3,7 +3,8 @@
  * client, a cloned controller and its latest observation. A background loop polls every entry once
  * at start and then every second. Each poll first takes one of four shared slots and then the
  * entry's own gate, so at most four nodes are polled at once and a poll never overlaps an
- * operation run through WithClientAsync on the same node. Controllers and observations are
+ * operation run through WithClientAsync on the same node: a node busy with one is skipped until the
+ * next round. Controllers and observations are
  * replaced whole with volatile writes, so Snapshot reads complete records without a lock.
  */
 using System.Collections.Concurrent;
@@ -116,10 +117,10 @@ public sealed partial class NodeRegistry : IAsyncDisposable
     public async Task PollOnceAsync(CancellationToken token = default)
         => await Task.WhenAll(entries.Values.Select(async entry =>
         {
-            // The shared slot is taken before the node gate, so a poll waiting on a busy node
-            // holds one of the four slots meanwhile.
+            // The shared slot is taken before the node gate; a node busy with an operation is
+            // skipped this round, so it neither holds a slot nor holds up the other nodes.
             await concurrency.WaitAsync(token);
-            try { await entry.Gate.WaitAsync(token); try { await PollAsync(entry, token); } finally { entry.Gate.Release(); } }
+            try { if (!await entry.Gate.WaitAsync(0, token)) return; try { await PollAsync(entry, token); } finally { entry.Gate.Release(); } }
             finally { concurrency.Release(); }
         }));
 
