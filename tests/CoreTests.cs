@@ -179,6 +179,39 @@ public sealed class CoreTests
     }
 
     [Fact]
+    public void SpatialLayout_ParallelStripsAroundACylinderDoNotOverlap()
+    {
+        var project = new StudioProject { LedStripProfiles = [new LedStripProfile { StripCount = 2, PixelCountOverride = 180 }] };
+        MappingEngine.CreateStrips(project, project.LedStripProfiles[0], false);
+        MappingEngine.AutoMap(project);
+        project.SpatialScene = new SpatialScene { Enabled = true, Surfaces = [new SpatialSurface { Shape = SurfaceShape.Cylinder, Path = SurfacePath.Strips, Bindings = [.. project.Strips.Select(s => new SpatialBinding { StripId = s.Id })] }] };
+        var (pixels, _) = SpatialGeometry.Compile(project, new FrameMapping(project));
+        var starts = project.Strips.Select(s => pixels.First(p => p.StripId == s.Id).Position).ToArray();
+        Assert.True(System.Numerics.Vector3.Distance(starts[0], starts[1]) > 1, "a két szalag egy helyen fut");
+    }
+
+    [Fact]
+    public void StripAddressEditing_CopiesBoundariesAtTheSameMetre()
+    {
+        var project = new StudioProject { LedStripProfiles = [new LedStripProfile { StripCount = 2, PixelCountOverride = 60 }] };
+        MappingEngine.CreateStrips(project, project.LedStripProfiles[0], false);
+        var (source, target) = (project.Strips[0], project.Strips[1]);
+        source.LedDensityPerMeter = 30; target.PixelCount = 120;
+        StripAddressEditing.ApplyToAll(project, source, [new() { EndPixel = 10 }, new() { EndPixel = 60 }], false);
+        Assert.Equal([20, 120], target.AddressSections.Select(s => s.EndPixel));
+    }
+
+    [Fact]
+    public void CooperativeSnapshot_CopiesAListThatShrinksBetweenSlices() => UiThread.Run(() =>
+    {
+        var source = Enumerable.Range(0, 1_000_000).Select(i => (object)i).ToList();
+        var copy = CooperativeSnapshot.CopyAsync(source);
+        source.RemoveRange(10, source.Count - 10);
+        while (!copy.IsCompleted) System.Windows.Forms.Application.DoEvents();
+        Assert.Equal(source, copy.Result.Take(10));
+    });
+
+    [Fact]
     public void DesignPlanner_CalculatesRunsPowerAndBranches()
     {
         var settings = new DesignSettings();

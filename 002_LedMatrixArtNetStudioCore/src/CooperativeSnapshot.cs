@@ -93,12 +93,12 @@ public static class CooperativeSnapshot
                     : (IList)Activator.CreateInstance(type)!;
                 seen[value] = result;
                 // The count is read once, so the copy gets as many elements as the source had when
-                // it was first reached.
+                // it was first reached, or fewer if the caller removes some between slices.
                 var count = sourceList.Count;
                 var index = 0;
                 void CopyOne()
                 {
-                    if (index >= count)
+                    if (index >= count || index >= sourceList.Count)
                     {
                         return;
                     }

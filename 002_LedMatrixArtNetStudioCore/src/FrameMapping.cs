@@ -109,9 +109,9 @@ public sealed class FrameMapping
             }
         }
         Routes = routes.ToArray();
-        // The mask is built only when the route count differs from the cell count; otherwise it
-        // stays null and MaskUnmapped changes nothing.
-        if (Routes.Length != Width * Height) { occupied = new bool[Width * Height]; foreach (var route in Routes) occupied[route.VirtualIndex] = true; }
+        // The mask is built only when some cell has no route; otherwise it stays null and
+        // MaskUnmapped changes nothing.
+        if (Routes.Select(r => r.VirtualIndex).Distinct().Count() != Width * Height) { occupied = new bool[Width * Height]; foreach (var route in Routes) occupied[route.VirtualIndex] = true; }
     }
 
     public void Build(ReadOnlySpan<PixelColor> frame)

@@ -53,12 +53,13 @@ public static class SpatialGeometry
     }
 
     /// <summary>
-    /// Gives the around-fraction for the index-th of count parallel strips. For sphere and
-    /// cylinder, 3 strips get 0, 0.5 and 1, and a single strip gets 0.5. Other shapes use
-    /// index/count, so 3 strips get 0, 1/3 and 2/3.
+    /// Gives the around-fraction for the index-th of count parallel strips. Rectangle and tunnel
+    /// are open, so 3 strips get 0, 0.5 and 1 to reach both edges, and a single strip gets 0.5.
+    /// Other shapes close around, where 0 and 1 meet, so they use index/count: 3 strips get 0,
+    /// 1/3 and 2/3.
     /// </summary>
     private static double StripFraction(SpatialSurface s, int index, int count)
-        => s.Shape is SurfaceShape.Sphere or SurfaceShape.Cylinder
+        => s.Shape is SurfaceShape.Rectangle or SurfaceShape.Tunnel
             ? count == 1 ? 0.5 : (double)index / (count - 1)
             : (double)index / count;
 
@@ -338,7 +339,7 @@ public static class SpatialGeometry
                 // Only LEDs whose centres fit on the remaining path are placed. The 1e-5 tolerance
                 // keeps an exact fit from being dropped by rounding.
                 var routedLeds = surface.Path == SurfacePath.Strips
-                    ? Math.Min(output.Count, (int)Math.Floor(path.Lengths[^1] * output.Density))
+                    ? Math.Min(output.Count, (int)Math.Floor(path.Lengths[^1] * output.Density + 1e-5))
                     : Math.Min(output.Count, Math.Max(0, (int)Math.Floor((path.Lengths[^1] - distribution) * output.Density + 1e-5)));
                 var key = BindingKey(output.Binding);
                 for (var i = 0; i < routedLeds; i++)

@@ -174,7 +174,9 @@ public static class WebRemoteCatalog
             // field rejects the string "true", and an enum field accepts only one of its listed
             // names.
             if (entry.Field.Kind == "boolean" && value.ValueKind is not (JsonValueKind.True or JsonValueKind.False) || entry.Field.Kind == "number" && (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || !(Math.Abs(number) <= double.MaxValue) || Math.Abs(number) > 1000000) || entry.Field.Kind == "string" && (value.ValueKind != JsonValueKind.String || value.GetString()!.Length > 256) || entry.Field.Kind == "enum" && (value.ValueKind != JsonValueKind.String || !entry.Field.Choices!.Contains(value.GetString()))) throw new ArgumentException("Érvénytelen érték: " + change.Name);
-            entry.Set(JsonSerializer.Deserialize(value, entry.Type, ProjectStorage.Options));
+            // A number that the field's type cannot hold, such as 1.5 for an int, is rejected the same way.
+            try { entry.Set(JsonSerializer.Deserialize(value, entry.Type, ProjectStorage.Options)); }
+            catch (JsonException) { throw new ArgumentException("Érvénytelen érték: " + change.Name); }
         }
         // Content-only edits are validated on a new project carrying only the effects, videos,
         // cues and shows, so problems in other settings cannot block them.
