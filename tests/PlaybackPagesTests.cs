@@ -80,6 +80,17 @@ public sealed class PlaybackPagesTests
     });
 
     [Fact]
+    public void HalfOpaqueOverlayBlendsHalfwayOverTheEffect()
+    {
+        using var overlays = new EffectOverlayRenderer();
+        var parameters = new SolidColorParameters { Brightness = 1 };
+        (parameters.ImageOverlay.PngBase64, parameters.ImageOverlay.Enabled, parameters.ImageOverlay.Width, parameters.ImageOverlay.Opacity) = (Png(Color.White), true, 1, .5);
+        var frame = new PixelColor[16 * 16];
+        overlays.Render(frame, 16, 16, 0, parameters);
+        Assert.InRange(frame[8 * 16 + 8].R, 115, 140);
+    }
+
+    [Fact]
     public void OverlayDialogRemovesThePngWhileItIsOpen() => Run(s =>
     {
         s.Open("Effektek");

@@ -130,6 +130,11 @@ public sealed class SpatialDesignTests
         finally { Directory.Delete(folder, true); }
         s.Click("Terv mentése a projektbe");
         Assert.Equal(30, s.Project.Design.Density);
+        // A stored spacing shows in the toolbar, so nudging it starts from the stored value.
+        s.Project.SpatialScene.Surfaces.Single().Planning.Spacing = .5;
+        s.Call("BuildPages");
+        s.Open("Tervező");
+        Assert.Equal(.5m, s.Named<NumericUpDown>("DesignerSpacing").Value);
     });
 
     static string Tool(string file, string arguments)

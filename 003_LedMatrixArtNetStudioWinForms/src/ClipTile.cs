@@ -168,7 +168,7 @@ public static class DesignDrawings
   g.DrawString($"Kikötés {d.GuyAngle:F1}° • oldalirányú kifutás {s.GuyRun:F2} m",small,Brushes.Black,25,490);
   g.DrawString($"Egy kikötő {s.GuyLength:F2} m + végkötés / feszítő ráhagyás",small,Brushes.Black,25,515);
   float leftX=580,rightX=width-35,topY=100;
-  var raftFrames=Enumerable.Range(0,s.MainFrames).Select(i=>i*s.Depth/(s.MainFrames-1));
+  var raftFrames=Enumerable.Range(0,s.MainFrames).Select(i=>i*s.Depth/Math.Max(1,s.MainFrames-1));
   // For example, a depth of 10 m with 3 m spacing gives 4 bays at 2.5 m each. Positions are
   // rounded to 6 places so Distinct drops rib lines that coincide with main frames.
   int ribBays=(int)Math.Ceiling(s.Depth/d.BraceSpacing);

@@ -122,7 +122,7 @@ public static class DesignPdf
         /// <summary>
         /// Each wrapped title line uses 23 points, and 7 more points follow the whole title.
         /// </summary>
-        public void Title(string text){foreach(var line in Wrap(text,503)){Space(25);g!.DrawString(line,bold,XBrushes.DarkBlue,new XPoint(Left,y+15));y+=23;}y+=7;}
+        public void Title(string text){foreach(var line in Wrap(text,503,bold)){Space(25);g!.DrawString(line,bold,XBrushes.DarkBlue,new XPoint(Left,y+15));y+=23;}y+=7;}
         /// <summary>
         /// Reserving 45 points while using only 35 keeps a heading from being left alone at the
         /// bottom of a page without room for content beneath it.
@@ -133,18 +133,18 @@ public static class DesignPdf
         /// current line first. The word is then added character by character, so a word wider than
         /// the limit is broken across lines instead of overflowing.
         /// </summary>
-        string[] Wrap(string text,double width)
+        string[] Wrap(string text,double width,XFont? font=null)
         {
             var lines=new List<string>();var current="";
             foreach(var word in text.Split(' '))
             {
                 // The current.Length>0 test stops an empty line being emitted when the very first
                 // word is too long; that word is split below instead.
-                if(g!.MeasureString((current.Length==0?"":current+" ")+word,normal).Width>width && current.Length>0){lines.Add(current);current="";}
+                if(g!.MeasureString((current.Length==0?"":current+" ")+word,font??normal).Width>width && current.Length>0){lines.Add(current);current="";}
                 // After a flush current is empty, so no leading space is added and a new line
                 // never begins with a blank.
                 foreach(var c in (current.Length==0?"":" ")+word)
-                    if(g!.MeasureString(current+c,normal).Width>width){lines.Add(current);current="";current+=c;} else current+=c;
+                    if(g!.MeasureString(current+c,font??normal).Width>width){lines.Add(current);current="";current+=c;} else current+=c;
             }
             // Empty input produces no lines, so Text then adds only its trailing gap, and a table
             // cell with no lines falls back to the minimum row height.

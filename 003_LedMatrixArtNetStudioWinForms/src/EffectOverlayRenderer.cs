@@ -117,9 +117,9 @@ public sealed class EffectOverlayRenderer : IDisposable
                 int y = (Math.Min(canvasHeight - 1, (int)(((index / width + 0.5) * canvasHeight) / height)) * canvasWidth + x) * 4;
                 double alpha = bytes[y + 3] / 255d;
                 if (alpha <= 0) continue;
-                // The sampled colour is scaled by Brightness and mixed into the existing frame
-                // pixel with the canvas alpha as the weight.
-                frame[index] = PixelColor.Lerp(frame[index], new PixelColor(bytes[y + 2], bytes[y + 1], bytes[y], 0).Scale(parameters.Brightness), alpha);
+                // The canvas is premultiplied, so the sample is divided by its alpha before it is
+                // scaled by Brightness and mixed into the frame pixel with the alpha as the weight.
+                frame[index] = PixelColor.Lerp(frame[index], new PixelColor(bytes[y + 2], bytes[y + 1], bytes[y], 0).Scale(parameters.Brightness / alpha), alpha);
             }
         }
         finally { canvas.UnlockBits(data); }

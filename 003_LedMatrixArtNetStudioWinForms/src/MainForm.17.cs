@@ -170,11 +170,13 @@ public sealed partial class MainForm : Form
             }
 
             // Board tiles are reused by position: extra tiles are disposed from the end, and the
-            // remaining ones are reconfigured for their new cue.
+            // remaining ones are reconfigured for their new cue. A cue index that resolves to no
+            // cue gets no tile, as in RefreshBoard, so tiles counts only the resolved ones.
             int count = CurrentShow().CueIndices.Count;
+            int tiles = Enumerable.Range(0, count).Count(i => Board().BoardCue(i) is not null);
 
             // Kartyák száma a jelenet méretét követi.
-            while (cueBoardTiles.Count > count)
+            while (cueBoardTiles.Count > tiles)
             {
                 (ClipTile old, int _, int _) = cueBoardTiles[^1];
                 cueBoardTiles.RemoveAt(cueBoardTiles.Count - 1);
@@ -182,22 +184,22 @@ public sealed partial class MainForm : Form
                 old.Dispose();
                 await PaceRebuildAsync();
             }
-            for (int i = 0; i < count; i++)
+            for (int i = 0, slot = 0; i < count; i++)
             {
                 Cue? cue = Board().BoardCue(i);
                 if (cue is null)
                     continue;
-                ClipTile? tile = i < cueBoardTiles.Count ? cueBoardTiles[i].Tile : null;
+                ClipTile? tile = slot < cueBoardTiles.Count ? cueBoardTiles[slot].Tile : null;
                 if (tile is null)
                 {
                     tile = Board().CreateBoardTile(i, cue, false);
                     board.Controls.Add(tile);
                     // SetChildIndex keeps the control order equal to the cue order.
-                    board.Controls.SetChildIndex(tile, i);
+                    board.Controls.SetChildIndex(tile, slot);
                     cueBoardTiles.Add((tile, showIndex, i));
                 }
                 RefreshClip(tile, i, cue);
-                cueBoardTiles[i] = (tile, showIndex, i);
+                cueBoardTiles[slot++] = (tile, showIndex, i);
                 await LoadTileThumbnailAsync(tile, cue.SourceId, cue.Type);
                 await PaceRebuildAsync();
             }

@@ -201,11 +201,11 @@ public sealed partial class MainForm : Form
                 {
                     project = final;
                 }
-                // The live and on-air effects are re-cloned by Id from the new effect list. When
-                // the Id no longer exists, the previous clone is kept.
-                var liveSource = project.Effects.FirstOrDefault(e => e.Id == oldLiveEffect.Id);
+                // The live and on-air effects, as chosen now, are re-cloned by Id from the new
+                // effect list. When the Id no longer exists, the current clone is kept.
+                var liveSource = project.Effects.FirstOrDefault(e => e.Id == liveEffect.Id);
                 if (liveSource != null) liveEffect = Clone(liveSource);
-                var onAirSource = project.Effects.FirstOrDefault(e => e.Id == oldOnAirEffect.Id);
+                var onAirSource = project.Effects.FirstOrDefault(e => e.Id == onAirEffect.Id);
                 if (onAirSource != null) onAirEffect = Clone(onAirSource);
                 if (hot)
                 {

@@ -196,7 +196,7 @@ public static class CameraDevices
                     bag.Read("DevicePath", out object pathValue, IntPtr.Zero);
                     // A null name falls back to a numbered label, and a null path becomes an empty
                     // string. Read's HRESULTs are ignored.
-                    result.Add(new(index, Convert.ToString(nameValue) ?? $"Videóbemenet {index}", Convert.ToString(pathValue) ?? ""));
+                    result.Add(new(index, nameValue?.ToString() ?? $"Videóbemenet {index}", Convert.ToString(pathValue) ?? ""));
                 }
                 finally { if (property is not null) System.Runtime.InteropServices.Marshal.ReleaseComObject(property); System.Runtime.InteropServices.Marshal.ReleaseComObject(monikers[0]); index++; }
             }

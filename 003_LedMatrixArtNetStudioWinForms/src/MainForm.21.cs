@@ -11,7 +11,8 @@ public sealed partial class MainForm : Form
    {
     var logo=new PictureBox{Size=new Size(148,70),SizeMode=PictureBoxSizeMode.Zoom,Image=Image.FromFile(Path.Combine(AppContext.BaseDirectory,"Assets","ledstudio.png"))};
     logo.Disposed+=(_,_)=>logo.Image?.Dispose();panel.Controls.Add(logo);
-    panel.Controls.Add(new Label{Text="LED STUDIO",AutoSize=false,Width=152,Height=42,TextAlign=ContentAlignment.MiddleCenter,Font=new Font(Font,FontStyle.Bold)});
+    var bold=new Font(Font,FontStyle.Bold);var title=new Label{Text="LED STUDIO",AutoSize=false,Width=152,Height=42,TextAlign=ContentAlignment.MiddleCenter,Font=bold};
+    title.Disposed+=(_,_)=>bold.Dispose();panel.Controls.Add(title);
    }
    foreach(NavigationPage page in pages.TabPages)
    {

@@ -109,10 +109,10 @@ public sealed partial class MainForm : Form
     }
     private async void OnClosing(object? sender, FormClosingEventArgs e)
     {
-        // The first close is cancelled so the awaits below can finish; closing is set only after
-        // cleanup, and the final Close() re-enters, returns at the guard and is no longer
-        // cancelled.
-        if (closing) return; StopWebRemote(); e.Cancel = true; previewTimer.Stop(); uiTimer.Stop(); autosave.Stop(); validationTimer.Stop();
+        // The first close is cancelled so the awaits below can finish, and a second request
+        // during cleanup is cancelled too; closing is set only after cleanup, and the final
+        // Close() re-enters, returns at the guard and is no longer cancelled.
+        if (closing) return; if (closeRequested) { e.Cancel = true; return; } closeRequested = true; StopWebRemote(); e.Cancel = true; previewTimer.Stop(); uiTimer.Stop(); autosave.Stop(); validationTimer.Stop();
         await ExecuteAsync(async () => { await AutosaveAsync(); if (engine is not null) await engine.DisposeAsync(); engine = null; });
         if (editorEngine is not null) { await editorEngine.DisposeAsync(); editorEngine = null; }
         if (remoteInput is not null) { await remoteInput.DisposeAsync(); remoteInput = null; }

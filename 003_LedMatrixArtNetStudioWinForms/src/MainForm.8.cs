@@ -308,8 +308,8 @@ public sealed partial class MainForm : Form
             {
                 // Unchecking here also fires CheckedChanged, which clears the three permission
                 // boxes on screen. The saved flags were already captured above. Enabled is
-                // persisted as true only after the local confirmation; a refusal saves it as
-                // false.
+                // persisted as true only after the local confirmation, which also checks the
+                // boxes again as saved; a refusal saves it as false.
                 enabled.Checked = false;
                 WebStatus("A beállítások elmentődtek. A távoli beküldött módosításhoz most külön helyben megjelenített megerősítés szükséges.");
                 var confirmed = MessageBox.Show(this, "Az engedélyezett parancsfogadásnál weboldalit ismeretlen késleltetéssel közvetített, időbélyeg nélküli kérés is érvényesíthető, így egy kifogott kérés később, más elrendezésnél is végrehajtódhat. Csak olyan saját állomáson, megbízható webes fiókkal használd, amelynél tudatosan elfogadod ezt az időmentesség-kezelési korlátot. Jelenleg nincs hatékony visszavonás.", "Távoli beállítás-módosítás engedélyezése", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK;
@@ -317,6 +317,7 @@ public sealed partial class MainForm : Form
                 {
                     webOptions.Enabled = true;
                     webOptions.Save();
+                    enabled.Checked = true; settings.Checked = webOptions.AllowSettings; playback.Checked = webOptions.AllowPlayback; hardware.Checked = webOptions.AllowOutput;
                 }
                 else
                 {

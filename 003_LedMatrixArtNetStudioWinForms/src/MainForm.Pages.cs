@@ -220,11 +220,13 @@ public sealed partial class MainForm
             surfaceRefresh.Stop();
             if (objects.SelectedIndex >= 0)
                 props.SelectedObject = scene.Surfaces[objects.SelectedIndex];
+            LoadToolbar();
             filling = true;
             planningOnly.Checked = false;
             filling = false;
         };
-        // The toolbar controls write straight into the selected surface, with no recalculation.
+        // The toolbar controls show the selected surface's values and write straight into it, with
+        // no recalculation.
         mixed.CheckedChanged += (_, _) => { if (objects.SelectedIndex >= 0) scene.Surfaces[objects.SelectedIndex].MixedDirection = mixed.Checked; };
         spacing.ValueChanged += (_, _) => { if (objects.SelectedIndex >= 0) scene.Surfaces[objects.SelectedIndex].Planning.Spacing = (double)spacing.Value; };
         // After any grid edit a surface refresh is scheduled, only when a surface is selected.
@@ -235,7 +237,8 @@ public sealed partial class MainForm
         };
         // The helpers below fill the object list, the table and the drawings from the local scene.
         void ScheduleSurfaceRefresh() { surfaceRefresh.Stop(); surfaceRefresh.Start(); }
-        void FillObjectList(Guid? selected) { filling = true; objects.Items.Clear(); objects.Items.AddRange([.. scene.Surfaces]); objects.SelectedIndex = Math.Max(scene.Surfaces.FindIndex(s => s.Id == selected), Math.Min(0, scene.Surfaces.Count - 1)); filling = false; }
+        void FillObjectList(Guid? selected) { filling = true; objects.Items.Clear(); objects.Items.AddRange([.. scene.Surfaces]); objects.SelectedIndex = Math.Max(scene.Surfaces.FindIndex(s => s.Id == selected), Math.Min(0, scene.Surfaces.Count - 1)); filling = false; LoadToolbar(); }
+        void LoadToolbar() { if (objects.SelectedIndex >= 0 && scene.Surfaces[objects.SelectedIndex] is { } surface) { mixed.Checked = surface.MixedDirection; spacing.Value = Math.Clamp((decimal)surface.Planning.Spacing, spacing.Minimum, spacing.Maximum); } }
         void FillScene() { plan = DesignPlanner.Calculate(scene, settings); Fill(plan); }
         void Fill(DesignPlan? p) { table.DataSource = DesignerTable(p, scene); if (p?.Surfaces.FirstOrDefault() is { } first) { ReplaceImage(geometry, DesignDrawings.Geometry(first)); ReplaceImage(structure, DesignDrawings.Structure(first, settings)); } }
         // One row per surface of the scene, with the plan's figures when a plan exists.

@@ -91,6 +91,7 @@ public sealed partial class MainForm : Form
     private bool blackout;
     private bool updating;
     private bool closing;
+    private bool closeRequested;
     private bool saving;
     private int showIndex;
     private int onAirShowIndex;
@@ -528,17 +529,19 @@ public sealed partial class MainForm : Form
         {
             Show show = CurrentShow();
             if (selectedBoardSequence < 0 || selectedBoardSequence >= show.CueIndices.Count) return;
+            // The sequence is taken now, so a click during the delay below cannot change it.
+            int sequence = selectedBoardSequence;
             // Deletion runs while both the web worker gate and the runtime gate are held, so
             // remote commands and runtime work cannot act on the list during removal.
             await LedMatrixArtNetStudio.Core.CueDeletionGate.RunAsync(webWorker.Gate, runtimeQueue.Gate, async token =>
             {
-                if (onAirShowIndex == showIndex && engine is not null && playing && !stopped && engine.Status.SequenceIndex >= selectedBoardSequence) Stop();
+                if (onAirShowIndex == showIndex && engine is not null && playing && !stopped && engine.Status.SequenceIndex >= sequence) Stop();
                 await Task.Delay(120, token);
                 // The list is changed on the UI thread; the refresh afterwards uses the gate's
                 // token.
                 Invoke(() =>
                 {
-                    show.CueIndices.RemoveAt(selectedBoardSequence);
+                    show.CueIndices.RemoveAt(sequence);
                     onAirShowIndex = -1; selectedBoardSequence = -1;
                     SelectPage("Cue rács"); MarkDirty(); view.RefreshBoard();
                 });

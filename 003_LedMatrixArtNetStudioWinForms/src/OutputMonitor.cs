@@ -74,7 +74,7 @@ public sealed class OutputMonitor : Form
         var engine = source();
         if (engine is null)
         {
-            bitmap?.Dispose(); bitmap = null; Invalidate(); return;
+            bitmap?.Dispose(); bitmap = null; lastEngine = null; Invalidate(); return;
         }
         engine.RequestOutput();
         smooth = engine.OutputSmooth;

@@ -555,7 +555,7 @@ public sealed class PlaybackEngine : IAsyncDisposable
                     if (!localEffects.TryGetValue(preset.EffectType, out var effect))
                         localEffects[preset.EffectType] = effect = EffectLibrary.Create(preset.EffectType);
                     effect.Render(TimeSpan.FromSeconds(snapshot.Seconds), target,
-                        new EffectContext(cw, ch, preset.Parameters));
+                        new EffectContext(cw, ch, renderPreset.Parameters));
                     rendered = true;
                 }
                 if (rendered) overlays.Render(target, cw, ch, snapshot.Seconds, preset.Parameters);
@@ -713,10 +713,10 @@ public sealed class PlaybackEngine : IAsyncDisposable
                                 var sourceDuration = held.Type == CueType.Video
                                     ? frameContent.Videos.Find(v => v.Id == held.SourceId)?.SourceDuration ?? held.Duration
                                     : held.Duration;
-                                // Divides by the speed so the countdown is in real time. A 10 s
-                                // video at speed 2 lasts 5 s, so at clock 7 the countdown is 5 - 7
-                                // % 5 = 3.
-                                sourceDuration = Math.Max(0.001, sourceDuration / held.SpeedMultiplier);
+                                // A video's length is divided by the speed so the countdown is in
+                                // real time. A 10 s video at speed 2 lasts 5 s, so at clock 7 the
+                                // countdown is 5 - 7 % 5 = 3. An effect wraps at its duration.
+                                sourceDuration = Math.Max(0.001, held.Type == CueType.Video ? sourceDuration / held.SpeedMultiplier : sourceDuration);
                                 nextCueIn = sourceDuration - sourceClock % sourceDuration;
                                 RenderSource(held.Type, held.SourceId, heldTime * held.SpeedMultiplier, work, forceLoop: true);
                                 ScaleSurface(held.Brightness);
