@@ -64,7 +64,7 @@ public static class DesignPdf
             // DC watts per branch are recomputed here as current times supply voltage, e.g. 2.50 A
             // at 24 V prints 60.0.
             r.Table(["Út / DC ág","LED kezdet","LED db","Szakasz m","Áram A","DC W"],
-                DesignPlanner.PowerSegments(s,d).Select(b=>new[]{$"S{b.Run}/{b.Branch}",b.StartPixel.ToString(),b.Pixels.ToString(),b.AmpStartMeter.ToString("F2"),b.Amps.ToString("F2"),(b.Amps*d.Voltage).ToString("F1")}));
+                DesignPlanner.PowerSegments(s,d).Select(b=>new[]{$"S{b.Run}/{b.Branch}",b.StartPixel.ToString(),b.Pixels.ToString(),b.Meters.ToString("F2"),b.Amps.ToString("F2"),(b.Amps*d.Voltage).ToString("F1")}));
             r.NewPage(); r.Heading("Tartószerkezet és terhelési előbecslés");
             using var dr=DesignDrawings.Structure(s,d,1100,650); r.Image(dr,300);
             r.Text($"Felhasználói tervezési feltételek: főtámaszok távolsága legfeljebb {d.MaxSpan:F2} m; köztes keresztmerevítések legnagyobb osztása {d.BraceSpacing:F2} m; kikötés {d.GuyAngle:F1}°. Ezek állítható projektfeltételek, nem általános statikai szabványértékek. A különböző osztású főkeretek és köztes ívek egyesített pozíciói szerepelnek a mennyiségekben.");

@@ -179,15 +179,15 @@ public sealed partial class MainForm : Form
             videos.TryGetValue(id, out var video);
             // The cache key is built from what the picture depends on: the effect type plus its
             // serialized parameters, or the video's stored thumbnail, or an empty string. The JPEG
-            // is re-encoded only when that key changes.
+            // is decoded again only when that key changes.
             var content = (effect is null
                 ? video?.ThumbnailBase64 ?? ""
                 : effect.EffectType + JsonSerializer.Serialize(effect.Parameters, ProjectStorage.Options));
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content)));
             if (!webThumbnails.TryGetValue(id, out var cached) || cached.Key != key)
             {
-                var jpeg = WebRemoteThumbnail.Encode(effect, video);
-                // An empty encoding stores an empty hash and empty data. UploadWebThumbnailsAsync
+                var jpeg = WebRemoteThumbnail.Decode(effect, video);
+                // An empty JPEG stores an empty hash and empty data. UploadWebThumbnailsAsync
                 // skips such entries because it requires non-empty Base64.
                 var hash = jpeg.Length == 0 ? "" : Convert.ToHexString(SHA256.HashData(jpeg)).ToLowerInvariant();
                 webThumbnails[id] = (key, hash, jpeg.Length == 0 ? "" : Convert.ToBase64String(jpeg));

@@ -81,7 +81,7 @@ public static class ProjectStorage
         using (var document = JsonDocument.Parse(json))
         if (document.RootElement.TryGetProperty("schema", out var schema))
         {
-            if (schema.ValueKind != JsonValueKind.String || schema.GetString() != "ledstudio.planner")
+            if (schema.ValueKind != JsonValueKind.String || schema.GetString() != PlannerExchange.Schema)
                 throw new InvalidDataException("Ismeretlen tervezőprojekt-formátum.");
             // This counts characters of the decoded text, so the planner limit is tighter than the
             // 160 MB file cap.

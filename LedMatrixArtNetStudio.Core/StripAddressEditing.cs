@@ -39,7 +39,7 @@ public static class StripAddressEditing
                 // The last section always ends at the strip's own PixelCount; other boundaries are
                 // scaled by the density ratio. A source at 60/m with EndPixel 30 gives 15 on a
                 // 30/m strip, while EndPixel 15 gives 7.5, which is rejected below.
-                var value = i == sections.Count - 1 ? (decimal)strip.PixelCount : sections[i].EndPixel * (decimal)strip.LedDensityPerMeter / source.LedDensityPerMeter;
+                var value = i == sections.Count - 1 ? strip.PixelCount : sections[i].EndPixel * (decimal)strip.LedDensityPerMeter / source.LedDensityPerMeter;
                 if (value != decimal.Truncate(value)) throw new ArgumentException($"{strip.Name}: a másolt méterhatár nem egész pixelre esik.");
                 result.Add(new() { EndPixel = (int)value, Direction = sections[i].Direction });
             }

@@ -119,7 +119,7 @@ public static class WebRemoteCatalog
                 Type valueType = prop.PropertyType;
                 // Only bool, enums, string, int, double, float, byte and long become fields.
                 // Anything else, nullable numbers included, gets an empty kind.
-                var kind = valueType == typeof(bool) ? "boolean" : valueType.IsEnum ? "enum" : valueType == typeof(string) ? "string" : valueType is { } numeric && (numeric == typeof(int) || numeric == typeof(double) || numeric == typeof(float) || numeric == typeof(byte) || numeric == typeof(long)) ? "number" : "";
+                var kind = valueType == typeof(bool) ? "boolean" : valueType.IsEnum ? "enum" : valueType == typeof(string) ? "string" : valueType == typeof(int) || valueType == typeof(double) || valueType == typeof(float) || valueType == typeof(byte) || valueType == typeof(long) ? "number" : "";
                 if (kind.Length > 0)
                 {
                     // A scalar without a public setter is left out entirely rather than listed as

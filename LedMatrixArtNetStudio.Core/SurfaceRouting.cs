@@ -117,8 +117,7 @@ public static class SurfaceRouting
     /// <summary>Az adott szalaghosszba beleférő legtöbb párhuzamos menet.</summary>
     public static int FitPasses(SpatialSurface s, double length)
     {
-        const int lo0 = 1, hi0 = 1024;
-        int lo = lo0, hi = hi0;
+        int lo = 1, hi = 1024;
         if (Curve(s, Serpentine(s, 1)).Lengths[^1] > length + .000001) throw new ArgumentException(s.Name + ": egy teljes menethez sem elegendő a szalag.");
         while (lo < hi)
         {

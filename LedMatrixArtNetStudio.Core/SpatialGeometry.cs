@@ -111,10 +111,10 @@ public static class SpatialGeometry
                     if (!allowUnbound) throw new ArgumentException(surface.Name + ": válasszon szalagot.");
                     continue;
                 }
-                // supplied is the summed strip length in meters (count / density), and id is the
-                // binding index that Compile also uses as outputIndex.
+                // supplied is the summed strip length in meters (count / density), and outputIndex is the
+                // binding index, as in Compile.
                 var supplied = 0.0;
-                var id = 0;
+                var outputIndex = 0;
                 foreach (var binding in surface.Bindings)
                 {
                     var key = BindingKey(binding);
@@ -131,10 +131,10 @@ public static class SpatialGeometry
                     if (surface.Path == SurfacePath.Strips)
                     {
                         var available = (double)output.Count / output.Density + 1e-6;
-                        var full = Polyline(surface, 0, (2 * Math.PI) * StripFraction(surface, id, surface.Bindings.Count)).Lengths;
+                        var full = Polyline(surface, 0, (2 * Math.PI) * StripFraction(surface, outputIndex, surface.Bindings.Count)).Lengths;
                         if (available < full[^1]) throw new ArgumentException(surface.Name + " / " + output.Name + ": a szalag túl rövid a teljes felületi menethez.");
                     }
-                    id++;
+                    outputIndex++;
                 }
                 if (total > 2_000_000) throw new ArgumentException("A térbeli jelenet legfeljebb 2 millió fizikai LED lehet.");
                 // Both calls are made only for their exceptions here; the turn or pass count is
@@ -318,34 +318,34 @@ public static class SpatialGeometry
             var supplied = routedOutputs.Sum(o => (double)o.Count / o.Density);
             // Strips mode uses 0 turns, because each strip gets its own single run from Polyline.
             var turns = surface.Path == SurfacePath.Spiral ? SolveTurns(surface, supplied) : surface.Path == SurfacePath.Serpentine ? SurfaceRouting.FitPasses(surface, supplied) : 0;
-            var spiral = Polyline(surface, turns);
-            // distribution is the path length, in meters, already used by earlier strips, so
+            var sharedPath = Polyline(surface, turns);
+            // usedLength is the path length, in meters, already used by earlier strips, so
             // spiral and serpentine strips are laid end to end in binding order.
-            double distribution = 0, connected = 0;
+            double usedLength = 0, coveredLength = 0;
             var first = pixels.Count;
             for (var outputIndex = 0; outputIndex < routedOutputs.Length; outputIndex++)
             {
                 var output = routedOutputs[outputIndex];
                 var strip = strips[output.Binding.StripId]; var layout = layouts[strip.Id];
-                var stripSeconds = (double)output.Count / output.Density;
+                var stripLength = (double)output.Count / output.Density;
                 var path = surface.Path == SurfacePath.Strips
                     ? Polyline(surface, 0, (2 * Math.PI) * StripFraction(surface, outputIndex, routedOutputs.Length))
-                    : spiral;
-                // connected sums the path length actually covered; a strip past the path's end
+                    : sharedPath;
+                // coveredLength sums the path length actually covered; a strip past the path's end
                 // adds 0.
-                connected += surface.Path == SurfacePath.Strips
+                coveredLength += surface.Path == SurfacePath.Strips
                     ? path.Lengths[^1]
-                    : Math.Min(stripSeconds, Math.Max(0, path.Lengths[^1] - distribution));
+                    : Math.Min(stripLength, Math.Max(0, path.Lengths[^1] - usedLength));
                 // Only LEDs whose centres fit on the remaining path are placed. The 1e-5 tolerance
                 // keeps an exact fit from being dropped by rounding.
                 var routedLeds = surface.Path == SurfacePath.Strips
                     ? Math.Min(output.Count, (int)Math.Floor(path.Lengths[^1] * output.Density + 1e-5))
-                    : Math.Min(output.Count, Math.Max(0, (int)Math.Floor((path.Lengths[^1] - distribution) * output.Density + 1e-5)));
+                    : Math.Min(output.Count, Math.Max(0, (int)Math.Floor((path.Lengths[^1] - usedLength) * output.Density + 1e-5)));
                 var key = BindingKey(output.Binding);
                 for (var i = 0; i < routedLeds; i++)
                 {
                     // LEDs sit at their centres; at 30/m the first is 1/60 m from the strip start.
-                    var t = surface.Path == SurfacePath.Strips ? (i + .5) / output.Density : distribution + (i + .5) / output.Density;
+                    var t = surface.Path == SurfacePath.Strips ? (i + .5) / output.Density : usedLength + (i + .5) / output.Density;
                     // MixedDirection reverses every odd strip in Strips mode, and XOR with surface
                     // Reverse flips that choice back.
                     if (surface.Reverse ^ (surface.MixedDirection && surface.Path == SurfacePath.Strips && (outputIndex & 1) != 0)) t = path.Lengths[^1] - t;
@@ -356,8 +356,7 @@ public static class SpatialGeometry
                     // The 1e-12 floor avoids dividing by zero on a zero-length segment.
                     var f = (t - path.Lengths[found - 1]) / Math.Max(1e-12, path.Lengths[found] - path.Lengths[found - 1]);
                     var local = Vector3.Lerp(path.Points[found - 1], path.Points[found], (float)f);
-                    var uv = SurfaceRouting.Coordinates(surface, local); var projection = ProjectionUv(surface, local, uv.U, uv.V);
-                    double u = projection.Item1, v = projection.Item2;
+                    var uv = SurfaceRouting.Coordinates(surface, local); var (u, v) = ProjectionUv(surface, local, uv.U, uv.V);
                     // Mirroring u for inside mounting keeps the image unmirrored when seen from
                     // inside.
                     if (surface.MountSide == MountSide.Inside && surface.Projection == SurfaceProjection.Surface) u = 1 - u;
@@ -385,11 +384,11 @@ public static class SpatialGeometry
                     // The matrix index is row-major: y × Width + x.
                     pixels.Add(new(surface.Id, strip.Id, i, rawLogical, local, Math.Clamp(u, 0, 1), Math.Clamp(v, 0, 1), valid ? position.Item2 * mapping.Width + position.Item1 : -1, output.Mirror, output.Brightness, key, normal));
                 }
-                distribution += stripSeconds;
+                usedLength += stripLength;
             }
             // Each result stores covered length, turns, placed LEDs and the LEDs left unplaced out
             // of the bound outputs' total count.
-            results.Add(new(surface.Id, connected, turns, pixels.Count - first, routedOutputs.Sum(o => o.Count) - (pixels.Count - first)));
+            results.Add(new(surface.Id, coveredLength, turns, pixels.Count - first, routedOutputs.Sum(o => o.Count) - (pixels.Count - first)));
         }
         return (pixels.ToArray(), results.ToArray());
     }

@@ -123,7 +123,7 @@ public static class WebRemoteThumbnail
     /// A video gives its stored JPEG thumbnail. Effects have no stored picture, so they, like a
     /// missing or broken thumbnail, give an empty array.
     /// </summary>
-    public static byte[] Encode(EffectPreset? effect, VideoClip? video)
+    public static byte[] Decode(EffectPreset? effect, VideoClip? video)
     {
         if (effect != null || string.IsNullOrEmpty(video?.ThumbnailBase64)) return [];
         try { return Convert.FromBase64String(video!.ThumbnailBase64); }

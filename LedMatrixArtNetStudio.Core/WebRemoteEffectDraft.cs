@@ -46,42 +46,42 @@ public static class WebRemoteEffectDraft
             // public setter are left out.
             foreach (var property in target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(property => property.SetMethod?.IsPublic == true && property.GetIndexParameters().Length == 0))
             {
-                var path = property.Name;
-                var current = prefix + path;
+                var name = property.Name;
+                var path = prefix + name;
                 var type = property.PropertyType;
                 var value = property.GetValue(target);
                 // On the preset itself only these five properties are exposed, so EffectType
                 // cannot be changed through a draft.
-                if (target is EffectPreset && path is not ("Name" or "DefaultDuration" or "FadeIn" or "FadeOut" or "Parameters"))
+                if (target is EffectPreset && name is not ("Name" or "DefaultDuration" or "FadeIn" or "FadeOut" or "Parameters"))
                     continue;
-                if (path == "Parameters")
+                if (name == "Parameters")
                 {
                     Walk(preset.Parameters, "Parameters.", "Effekt");
                     continue;
                 }
                 // Overlay walks always start from preset.Parameters, whichever object the property
                 // was found on.
-                if (path == "TextOverlay")
+                if (name == "TextOverlay")
                 {
                     Walk(preset.Parameters.TextOverlay, "Parameters.TextOverlay.", "Szöveg réteg");
                     continue;
                 }
-                if (path == "ImageOverlay")
+                if (name == "ImageOverlay")
                 {
                     Walk(preset.Parameters.ImageOverlay, "Parameters.ImageOverlay.", "PNG réteg");
                     continue;
                 }
                 // Overlay image data and file names are never offered as fields, though they are
                 // strings.
-                if (path is "PngBase64" or "FileName")
+                if (name is "PngBase64" or "FileName")
                     continue;
                 // Order decides the kind: a List<string> named Palette is a palette, strings
                 // ending in Color are colours, and int, byte and double share number; every other
                 // type is dropped.
-                var kind = path == "Palette" && type == typeof(List<string>) ? "palette"
+                var kind = name == "Palette" && type == typeof(List<string>) ? "palette"
                     : type == typeof(bool) ? "boolean"
                     : type.IsEnum ? "enum"
-                    : type == typeof(string) ? path.EndsWith("Color", StringComparison.Ordinal) ? "color" : "string"
+                    : type == typeof(string) ? name.EndsWith("Color", StringComparison.Ordinal) ? "color" : "string"
                     : type == typeof(double) || type == typeof(int) || type == typeof(byte) ? "number"
                     : "";
                 if (kind.Length == 0)
@@ -99,36 +99,36 @@ public static class WebRemoteEffectDraft
                 }
                 // The duration must stay positive while fades may be zero; the 604,800 cap matches
                 // the check Create repeats afterwards.
-                if (path == "DefaultDuration")
+                if (name == "DefaultDuration")
                 {
                     minimum = .01;
                     maximum = 604_800;
                 }
-                if (path is "FadeIn" or "FadeOut")
+                if (name is "FadeIn" or "FadeOut")
                 {
                     minimum = 0;
                     maximum = 604_800;
                 }
-                if (path == "Speed")
+                if (name == "Speed")
                 {
                     minimum = 0;
                     maximum = 100;
                 }
-                if (path is "Brightness" or "BackgroundLevel" or "CenterX" or "CenterY" or "Opacity")
+                if (name is "Brightness" or "BackgroundLevel" or "CenterX" or "CenterY" or "Opacity")
                 {
                     minimum = 0;
                     maximum = 1;
                 }
                 // Size and Spacing only have their minimum raised and keep the default maximum.
-                if (path is "Size" or "Spacing")
+                if (name is "Size" or "Spacing")
                     minimum = 1;
                 // The label comes from DisplayNameAttribute, else a fixed label for the three
                 // colour properties, else the raw name. Top-level fields use the preset group,
                 // colour-related fields anywhere use the colour group, and the rest use Walk's
                 // group. Enum values are sent as names, with every member name as a choice.
                 fields.Add(new(new(
-                    current,
-                    property.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? (path is "PrimaryColor" ? "Elsődleges szín" : path is "SecondaryColor" ? "Másodlagos szín" : path is "Palette" ? "Színpaletta" : path),
+                    path,
+                    property.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? (name is "PrimaryColor" ? "Elsődleges szín" : name is "SecondaryColor" ? "Másodlagos szín" : name is "Palette" ? "Színpaletta" : name),
                     prefix.Length == 0 ? "Előbeállítás" : path is "PrimaryColor" or "SecondaryColor" or "Palette" or "UsePalette" ? "Színek" : group,
                     kind, type.IsEnum ? value?.ToString() : value, type.IsEnum ? Enum.GetNames(type) : null, minimum, maximum, step), type, item => property.SetValue(target, item)));
             }

@@ -69,10 +69,10 @@ public static class PlannerExchange
         // Clone keeps the stored source usable after the caller's JsonDocument is disposed. DryRun
         // keeps the new project from sending output.
         var project=new StudioProject{Name=Text(root,"name","Webes LED-terv"),ProjectFileVersion=8,PlannerSource=root.Clone(),ImportedFromPlanner=true,SpatialScene=new SpatialScene{Enabled=true}}; project.OutputSettings.DryRun=true;
-        int g=0; long offset=0,pixels=0;var json=new JsonSerializerOptions{PropertyNameCaseInsensitive=true};
+        int g=0; long offset=0,pixels=0;var jsonOptions=new JsonSerializerOptions{PropertyNameCaseInsensitive=true};
         foreach(var s in objects.EnumerateArray())
         {
-            var geom=JsonSerializer.Deserialize<PlannerGeometry>(geometry[g++],json)??throw new InvalidDataException("Hiányzó geometria."); geom.Validate();
+            var geom=JsonSerializer.Deserialize<PlannerGeometry>(geometry[g++],jsonOptions)??throw new InvalidDataException("Hiányzó geometria."); geom.Validate();
             // The per-geometry limit from Validate is not enough here, so a running total across
             // all objects enforces the same 2,000,000 cap on the whole import.
             pixels+=geom.Routes.Sum(r=>(long)r.Pixels); if(pixels>2_000_000) throw new InvalidDataException("A LedStudio legfeljebb 2 millió fizikai LED-et fogad.");
@@ -103,11 +103,11 @@ public static class PlannerExchange
         // Controllers come from automatic mapping. They are then disabled and marked as virtual so
         // that no real output leaves until the user sets them up.
         MappingEngine.AutoMap(project);
-        foreach(var work in project.Controllers)
+        foreach(var controller in project.Controllers)
         {
-            work.Enabled=false;
-            work.Name="Tervező virtuális "+work.Name;
-            work.Notes="Importálási kiosztás. A tényleges vezérlő/IP/port konfigurációt használat előtt állítsa be.";
+            controller.Enabled=false;
+            controller.Name="Tervező virtuális "+controller.Name;
+            controller.Notes="Importálási kiosztás. A tényleges vezérlő/IP/port konfigurációt használat előtt állítsa be.";
         }
         if(root.TryGetProperty("options",out var options)&&options.ValueKind==JsonValueKind.Object)
         {
@@ -151,16 +151,16 @@ public static class PlannerExchange
             // cumulative[i] is the arc length from the first point to point i. The last entry is
             // the full route length.
             var cumulative=new double[route.Points.Length];for(int i=1;i<cumulative.Length;i++)cumulative[i]=cumulative[i-1]+Vector3.Distance(Position(route.Points[i-1]),Position(route.Points[i]));
-            length+=cumulative[^1];int source=1;
+            length+=cumulative[^1];int segment=1;
             for(int local=0;local<route.Pixels;local++)
             {
                 // Each LED sits at the middle of its equal share of the route. With length 2 and 4
                 // LEDs, the distances are 0.25, 0.75, 1.25 and 1.75. Because the distance only
-                // grows, the segment pointer source only moves forward.
-                double distance=cumulative[^1]*(local+.5)/route.Pixels;while(source<cumulative.Length-1&&cumulative[source]<distance)source++;
-                // u is the fraction along segment source-1 to source. The 1e-12 floor prevents
+                // grows, the segment pointer only moves forward.
+                double distance=cumulative[^1]*(local+.5)/route.Pixels;while(segment<cumulative.Length-1&&cumulative[segment]<distance)segment++;
+                // u is the fraction along the segment from segment-1 to segment. The 1e-12 floor prevents
                 // division by zero on repeated points.
-                double u=(distance-cumulative[source-1])/Math.Max(1e-12,cumulative[source]-cumulative[source-1]);double[] a=route.Points[source-1],b=route.Points[source];
+                double u=(distance-cumulative[segment-1])/Math.Max(1e-12,cumulative[segment]-cumulative[segment-1]);double[] a=route.Points[segment-1],b=route.Points[segment];
                 double Value(int i)=>a[i]+(b[i]-a[i])*u;
                 // The normal is scaled per axis, then the transformed origin is subtracted, so
                 // only the direction part of ToWorld is applied and the translation cancels out.

@@ -89,7 +89,7 @@ public static class CooperativeSnapshot
                 // Arrays are fixed-size, so their slots are assigned by index; other lists are
                 // appended to.
                 var result = value is Array sourceArray
-                    ? (IList)Array.CreateInstance(type.GetElementType()!, sourceArray.Length)
+                    ? Array.CreateInstance(type.GetElementType()!, sourceArray.Length)
                     : (IList)Activator.CreateInstance(type)!;
                 seen[value] = result;
                 // The count is read once, so the copy gets as many elements as the source had when

@@ -70,13 +70,13 @@ public static class DesignPlanner
             if (s.Reverse) foreach (var r in routes) Array.Reverse(r);
             var runList = new List<PlanRun>(); var outputs = new List<PlanOutput>();
             // This is the feed section length rounded down to whole LEDs, and the 1e-9 keeps an
-            // exact product such as 249.9999999 from dropping to 249. uniformChannels is the
+            // exact product such as 249.9999999 from dropping to 249. pixelsPerUniverse is the
             // number of pixels per 512-channel universe: 170 for RGB and 128 for RGBW, by integer
             // division.
-            double sectionLength = Math.Floor(Math.Min(d.InjectionLength, d.BranchAmps * d.Voltage / d.WattsPerMeter) * d.Density + 1e-9) / d.Density; physicalRunTotal += routes.Count; if (physicalRunTotal > 20000) throw new ArgumentException("Egy igényterv legfeljebb 20000 szalagutat tartalmazhat."); int uniformChannels = 512 / d.Channels;
+            double sectionLength = Math.Floor(Math.Min(d.InjectionLength, d.BranchAmps * d.Voltage / d.WattsPerMeter) * d.Density + 1e-9) / d.Density; physicalRunTotal += routes.Count; if (physicalRunTotal > 20000) throw new ArgumentException("Egy igényterv legfeljebb 20000 szalagutat tartalmazhat."); int pixelsPerUniverse = 512 / d.Channels;
             // The long product avoids int overflow. It also means a single output may use the
             // whole universe budget of a controller, e.g. 4 × 170 × 1 = 680 pixels.
-            int maxPortPixels = Math.Min(d.PixelsPerPort, (int)Math.Min(int.MaxValue, (long)d.UniversesPerController * uniformChannels * d.Group));
+            int maxPortPixels = Math.Min(d.PixelsPerPort, (int)Math.Min(int.MaxValue, (long)d.UniversesPerController * pixelsPerUniverse * d.Group));
             for (int ri = 0; ri < routes.Count; ri++)
             {
                 // Pixel count is ceil(length × density) with a 1e-6 tolerance, so 300.0000004
@@ -87,11 +87,11 @@ public static class DesignPlanner
                 int step = splitRun ? (pixels + 1) / 2 : pixels;
                 for (int start = 0; start < pixels; )
                 {
-                    // portsNeeded is ceil(count/Group), the number of addressed pixels, and
+                    // logicalPixels is ceil(count/Group), the number of addressed pixels, and
                     // unisNeeded is that number divided by pixels per universe, rounded up. For
                     // example, 300 LEDs at Group 1 in RGB need 2 universes; at Group 3 they need
                     // 100 addresses and 1 universe.
-                    int count = Math.Min(step, pixels - start); int portsNeeded = (count + d.Group - 1) / d.Group; int unisNeeded = (portsNeeded + uniformChannels - 1) / uniformChannels;
+                    int count = Math.Min(step, pixels - start); int logicalPixels = (count + d.Group - 1) / d.Group; int unisNeeded = (logicalPixels + pixelsPerUniverse - 1) / pixelsPerUniverse;
                     // maxPortPixels caps unisNeeded at UniversesPerController, so a fresh
                     // controller can always take the section.
                     if (port > d.Ports || universe + unisNeeded > d.UniversesPerController) { controller++; port = 1; universe = 0; }
@@ -101,10 +101,10 @@ public static class DesignPlanner
                     // An inverted section records the run's last pixel as its start because it is
                     // fed from the far end. For example, 301 pixels split into 1–151 forward and
                     // 150 pixels starting at 301.
-                    outputs.Add(new(ri + 1, ++outputCount, invertedSection ? pixels : start + 1, count, portsNeeded, portsNeeded * d.Channels, controller, port++, universe, unisNeeded, invertedSection));
+                    outputs.Add(new(ri + 1, ++outputCount, invertedSection ? pixels : start + 1, count, logicalPixels, logicalPixels * d.Channels, controller, port++, universe, unisNeeded, invertedSection));
                     // The used* totals are per run, while universe is the running offset on the
                     // current controller.
-                    usedPx += portsNeeded; usedCh += portsNeeded * d.Channels; usedU += unisNeeded; universe += unisNeeded;
+                    usedPx += logicalPixels; usedCh += logicalPixels * d.Channels; usedU += unisNeeded; universe += unisNeeded;
                     start += step;
                 }
                 // The last value is the number of feed sections, ceil(pixels / LEDs per section),
@@ -130,13 +130,13 @@ public static class DesignPlanner
                 // gives 0, 3, 6, 9, 12, so 7 distinct arches. Rails add full-depth lengths on top
                 // of that.
                 double tube = uniqueArches * archLen + d.Rails * depth;
-                // guyH is the horizontal reach of a guy line at GuyAngle and anchor is its length.
+                // guyH is the horizontal reach of a guy line at GuyAngle and guyLength its length.
                 // A 4 m rise at 45° gives 4 m and 5.66 m.
-                double guyH = rise / Math.Tan(d.GuyAngle * Math.PI / 180), anchor = rise / Math.Sin(d.GuyAngle * Math.PI / 180);
+                double guyH = rise / Math.Tan(d.GuyAngle * Math.PI / 180), guyLength = rise / Math.Sin(d.GuyAngle * Math.PI / 180);
                 // Weight is LED metres (pixels/density) times LedKgPerMeter, plus tube length
                 // times FrameKgPerMeter, plus ExtraKg. The two force terms are side area times
                 // LateralPressure and plan area times RoofLoad.
-                structure = new(bays + 1, uniqueArches, depth / bays, depth / ribBays, tube, d.Rails * bays, guyH, anchor, 2 * (bays + 1), span, rise, depth, runList.Sum(r => r.Pixels / (double)d.Density) * d.LedKgPerMeter + tube * d.FrameKgPerMeter + d.ExtraKg, rise * depth * d.LateralPressure, span * depth * d.RoofLoad);
+                structure = new(bays + 1, uniqueArches, depth / bays, depth / ribBays, tube, d.Rails * bays, guyH, guyLength, 2 * (bays + 1), span, rise, depth, runList.Sum(r => r.Pixels / (double)d.Density) * d.LedKgPerMeter + tube * d.FrameKgPerMeter + d.ExtraKg, rise * depth * d.LateralPressure, span * depth * d.RoofLoad);
                 // The anchor must lie beyond half the span plus the clearance; with a 6 m span and
                 // 1 m clearance, guyH must be at least 4 m.
                 if (guyH < span / 2 + d.AnchorClearance) notes.Add("ÜTKÖZÉS: a megadott kikötési szög mellett a horgony túl közel kerül az alagúthoz. Módosítsa a szöget vagy a geometriát.");
@@ -157,14 +157,14 @@ public static class DesignPlanner
     /// 60/m at 14.4 W/m on 12 V draw 2 A. Because this is an iterator, the capacity check throws
     /// only when enumeration begins.
     /// </summary>
-    public static IEnumerable<(int Run,int Branch,int StartPixel,int Pixels,double AmpStartMeter,double Amps)> PowerSegments(SurfacePlan s,DesignSettings d){int capacity=(int)Math.Floor(Math.Min(d.InjectionLength,d.BranchAmps*d.Voltage/d.WattsPerMeter)*d.Density+1e-9);if(capacity<1)throw new ArgumentException("Túl kicsi betáplálási szakasz.");foreach(var run in s.Runs)for(int start=0,branch=1;start<run.Pixels;branch++){int count=Math.Min(capacity,run.Pixels-start);double length=count/(double)d.Density;yield return(run.Index,branch,start+1,count,length,length*d.WattsPerMeter/d.Voltage);start+=capacity;}}
+    public static IEnumerable<(int Run,int Branch,int StartPixel,int Pixels,double Meters,double Amps)> PowerSegments(SurfacePlan s,DesignSettings d){int capacity=(int)Math.Floor(Math.Min(d.InjectionLength,d.BranchAmps*d.Voltage/d.WattsPerMeter)*d.Density+1e-9);if(capacity<1)throw new ArgumentException("Túl kicsi betáplálási szakasz.");foreach(var run in s.Runs)for(int start=0,branch=1;start<run.Pixels;branch++){int count=Math.Min(capacity,run.Pixels-start);double length=count/(double)d.Density;yield return(run.Index,branch,start+1,count,length,length*d.WattsPerMeter/d.Voltage);start+=capacity;}}
     /// <summary>
     /// Builds cumulative arc length over 1024 samples starting at StartAngle, at v = .5 for spheres
     /// and 1 otherwise. It then maps a length fraction back to a parameter by binary search and
     /// linear interpolation. If the target falls 30% of the way between samples 600 and 601, the
     /// result is 600.3/1024. The result excludes the StartAngle offset, which the caller adds back.
     /// </summary>
-    private static double PerimeterFraction(SpatialSurface s,double fraction){double closedness=s.Shape==SurfaceShape.Sphere?.5:1;Span<double> cumulative=stackalloc double[1025];Vector3 previous=SpatialGeometry.Scaled(s,SpatialGeometry.SurfacePoint(s,s.StartAngle/360.0,closedness));for(int i=1;i<=1024;i++){Vector3 point=SpatialGeometry.Scaled(s,SpatialGeometry.SurfacePoint(s,i/1024.0+s.StartAngle/360.0,closedness));cumulative[i]=cumulative[i-1]+Vector3.Distance(previous,point);previous=point;}double target=cumulative[^1]*fraction;int index=cumulative.BinarySearch(target);if(index>=0)return index/1024.0;index=Math.Clamp(~index,1,1024);return((index-1)+(target-cumulative[index-1])/Math.Max(1e-12,cumulative[index]-cumulative[index-1]))/1024.0;}
+    private static double PerimeterFraction(SpatialSurface s,double fraction){double v=s.Shape==SurfaceShape.Sphere?.5:1;Span<double> cumulative=stackalloc double[1025];Vector3 previous=SpatialGeometry.Scaled(s,SpatialGeometry.SurfacePoint(s,s.StartAngle/360.0,v));for(int i=1;i<=1024;i++){Vector3 point=SpatialGeometry.Scaled(s,SpatialGeometry.SurfacePoint(s,i/1024.0+s.StartAngle/360.0,v));cumulative[i]=cumulative[i-1]+Vector3.Distance(previous,point);previous=point;}double target=cumulative[^1]*fraction;int index=cumulative.BinarySearch(target);if(index>=0)return index/1024.0;index=Math.Clamp(~index,1,1024);return((index-1)+(target-cumulative[index-1])/Math.Max(1e-12,cumulative[index]-cumulative[index-1]))/1024.0;}
     /// <summary>
     /// The arch length is a 1025-point scaled polyline along u at v = 0, so its accuracy depends on
     /// the 1024 segments.
