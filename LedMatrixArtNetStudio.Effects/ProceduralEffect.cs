@@ -30,7 +30,7 @@ public sealed class ProceduralEffect:IEffect
  double animationTime=MotionField.AnimationTime(time.TotalSeconds,p);if(!ReferenceEquals(paletteOwner,p)){palette=p.Palette.Select(EffectLibrary.ParseColor).ToArray();paletteOwner=p;}
  // Size serves as segment length and Spacing as gap, both at least 1 so the periods and divisions
  // below never reach zero.
- int speed=Math.Max(1,p.Size),spacing=Math.Max(1,p.Spacing);var primary=EffectLibrary.ParseColor(p.PrimaryColor);var secondary=EffectLibrary.ParseColor(p.SecondaryColor);double brightness=Math.Clamp(p.Brightness,0,1);
+ int size=Math.Max(1,p.Size),spacing=Math.Max(1,p.Spacing);var primary=EffectLibrary.ParseColor(p.PrimaryColor);var secondary=EffectLibrary.ParseColor(p.SecondaryColor);double brightness=Math.Clamp(p.Brightness,0,1);
  for(int i=0;i<framebuffer.Length;i++)
  {
   // Converts the row-major index to x,y. A single row sits at yNorm 0.5 so nothing divides by
@@ -55,21 +55,21 @@ public sealed class ProceduralEffect:IEffect
   EffectKind.RainbowSolid=>Spectrum(animationTime/Math.Max(.01,(p as RainbowSolidParameters)?.CycleSeconds??10),p),
   EffectKind.Gradient=>p.UsePalette&&palette.Length>0?MotionField.PaletteColor(palette,q,false):PixelColor.Lerp(primary,secondary,Math.Clamp(p is GradientParameters gp&&gp.Vertical?(double)y/Math.Max(1,context.Height-1):q,0,1)),
   EffectKind.Rainbow=>Spectrum(q*((p as RainbowParameters)?.Cycles??1)+animationTime*.1,p),
-  EffectKind.RainbowChase=>phase<speed?Spectrum(q+animationTime*((p as RainbowChaseParameters)?.HueSpeed??.2),p):default,
-  EffectKind.ColorChase=>Mod(pos-animationTime*30,speed+spacing)<speed?primary:secondary.Scale((p as ColorChaseParameters)?.BackgroundLevel??1),
+  EffectKind.RainbowChase=>phase<size?Spectrum(q+animationTime*((p as RainbowChaseParameters)?.HueSpeed??.2),p):default,
+  EffectKind.ColorChase=>Mod(pos-animationTime*30,size+spacing)<size?primary:secondary.Scale((p as ColorChaseParameters)?.BackgroundLevel??1),
   EffectKind.TheaterChase=>Mod(pos-Math.Floor(animationTime*8),spacing+1)<((p as TheaterChaseParameters)?.LitWidth??1)?primary:default,
   EffectKind.Wipe=>q<Mod(animationTime/Math.Max(.01,(p as WipeParameters)?.CycleSeconds??4),1)?primary:secondary,
-  EffectKind.Scanner=>primary.Scale(Math.Pow(Math.Max(0,1-distance/speed),Math.Max(.01,(p as ScannerParameters)?.Softness??1))),
+  EffectKind.Scanner=>primary.Scale(Math.Pow(Math.Max(0,1-distance/size),Math.Max(.01,(p as ScannerParameters)?.Softness??1))),
   EffectKind.Pulse=>primary.Scale((Math.Sin(animationTime*2*Math.PI*((p as PulseParameters)?.Frequency??1))+1)/2),
   EffectKind.Breathing=>primary.Scale(Math.Pow((Math.Sin(animationTime*Math.PI)+1)/2,Math.Max(.01,(p as BreathingParameters)?.Depth??2))),
   EffectKind.Twinkle=>primary.Scale(Math.Pow(Math.Max(0,Math.Sin(animationTime*(1+Hash(i))+Hash(i)*20)),8/Math.Max(.01,(p as TwinkleParameters)?.Density??1))),
   EffectKind.Sparkle=>Hash(i+(int)(animationTime*12)*193)<1.0/spacing?primary:secondary.Scale((p as SparkleParameters)?.BackgroundLevel??.05),
   EffectKind.Strobe=>Mod(animationTime*5,1)<Math.Clamp((p as StrobeParameters)?.DutyCycle??.15,0,1)?primary:default,
-  EffectKind.Wave=>PixelColor.Lerp(primary,secondary,(Math.Sin(pos/speed+y*((p as WaveParameters)?.RowPhase??.2)-animationTime*3)+1)/2),
-  EffectKind.AlternatingColors=>p.UsePalette&&palette.Length>0?palette[(int)Mod(Math.Floor(pos/speed+animationTime/Math.Max(.01,(p as AlternatingColorsParameters)?.StepSeconds??1)),palette.Length)]:(int)(pos/speed+Math.Floor(animationTime/Math.Max(.01,(p as AlternatingColorsParameters)?.StepSeconds??1)))%2==0?primary:secondary,
+  EffectKind.Wave=>PixelColor.Lerp(primary,secondary,(Math.Sin(pos/size+y*((p as WaveParameters)?.RowPhase??.2)-animationTime*3)+1)/2),
+  EffectKind.AlternatingColors=>p.UsePalette&&palette.Length>0?palette[(int)Mod(Math.Floor(pos/size+animationTime/Math.Max(.01,(p as AlternatingColorsParameters)?.StepSeconds??1)),palette.Length)]:(int)(pos/size+Math.Floor(animationTime/Math.Max(.01,(p as AlternatingColorsParameters)?.StepSeconds??1)))%2==0?primary:secondary,
   EffectKind.PixelChase=>phase<((p as PixelChaseParameters)?.PixelWidth??1)?primary:default,
-  EffectKind.Comet=>primary.Scale(Math.Pow(Math.Max(0,1-phase/speed),Math.Max(.01,(p as CometParameters)?.TailExponent??1))),
-  EffectKind.RandomColor=>Spectrum(Hash((int)(pos/speed)+(int)(animationTime/Math.Max(.01,(p as RandomColorParameters)?.ChangeSeconds??1))*197),p),
+  EffectKind.Comet=>primary.Scale(Math.Pow(Math.Max(0,1-phase/size),Math.Max(.01,(p as CometParameters)?.TailExponent??1))),
+  EffectKind.RandomColor=>Spectrum(Hash((int)(pos/size)+(int)(animationTime/Math.Max(.01,(p as RandomColorParameters)?.ChangeSeconds??1))*197),p),
   _=>default};
   framebuffer[i]=color.Scale(brightness);
  }

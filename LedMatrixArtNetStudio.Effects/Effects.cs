@@ -27,7 +27,7 @@ public static class MotionField
         // modulo keeps the phase in [0, period) for negative t. With a period of 4, t=3 gives
         // phase 3, which folds to 1. The period is floored at 0.01.
         if (p.PingPong) { var period = Math.Max(.01, p.PingPongSeconds); var phase = ((t % period) + period) % period; t = phase <= period / 2 ? phase : period - phase; }
-        // Because == binds tighter than ^, this is Reverse XOR (Direction is Backward): setting
+        // Because == binds tighter than ^, this is Reverse XOR (Direction is Reverse): setting
         // both restores forward motion.
         if (p.Reverse ^ p.Direction == PixelDirection.Reverse) t = -t;
         return t + p.Phase;
@@ -38,14 +38,14 @@ public static class MotionField
     /// </summary>
     public static double Coordinate(double x, double y, EffectParameters p)
     {
-        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d; var a=shapeAngle;
+        var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d;
         var cx=x-p.CenterX; var cy=y-p.CenterY;
         var radius=Math.Sqrt(cx*cx+cy*cy);
         var angle=Math.Atan2(cy,cx)-shapeAngle;
         // Rotating maps Atan2's (-π, π] range to about 0..1 before the angle offset. The default
-        // case projects the point onto the travel direction and adds 0.5. Chaotic samples the hash
+        // case projects the point onto the travel direction and adds 0.5. Random samples the hash
         // on coordinates quantised at 4096 steps per unit.
-        a=p.Motion switch
+        return p.Motion switch
         {
             MotionShape.RadialOut => radius,
             MotionShape.RadialIn => 1-radius,
@@ -56,7 +56,6 @@ public static class MotionField
             MotionShape.Random => Noise((int)Math.Round(x*4096),(int)Math.Round(y*4096)),
             _ => cx*Math.Cos(shapeAngle)+cy*Math.Sin(shapeAngle)+.5
         };
-        return a;
     }
     /// <summary>
     /// Integer hash of a lattice point, scaled into [0, 1] by dividing the unsigned result by
@@ -243,7 +242,7 @@ public sealed class HoneycombEffect : IEffect
         // Depth is capped at 0.95, so the cell radius stays within ±43% of CellRadius.
         double pulse=t*Math.PI*2/Math.Max(.01,p.PulseSeconds), depth=Math.Clamp(p.PulseDepth,0,.95);
         double cell=p.CellRadius*(1+depth*.45*Math.Sin(pulse)), spacingY=Math.Sqrt(3)*cell;
-        var cellRotation=p.CellPhaseDegrees*Math.PI/180d;
+        var cellPhase=p.CellPhaseDegrees*Math.PI/180d;
         var gridAngle=p.GridRotation*Math.PI/180d; var cos=Math.Cos(gridAngle); var sin=Math.Sin(gridAngle);
         var shapeAngle=(p.AngleDegrees+(p.TravelDirection switch{MotionDirection.RightToLeft=>180,MotionDirection.TopToBottom=>90,MotionDirection.BottomToTop=>270,_=>0}))*Math.PI/180d;
         double travel=t*p.DriftSpeed, tx=travel*Math.Cos(shapeAngle), ty=travel*Math.Sin(shapeAngle);
@@ -264,26 +263,26 @@ public sealed class HoneycombEffect : IEffect
             // each axis.
             double sampleX=cos*x+sin*y, sampleY=-sin*x+cos*y;
             // The radians value of CellPhaseDegrees scales the spatial frequency of the warp sine.
-            double warpX=sampleX+depth*cell*.3*Math.Sin(sampleY/cell*cellRotation+pulse);
-            double warpY=sampleY+depth*cell*.3*Math.Sin(sampleX/cell*cellRotation-pulse);
+            double warpX=sampleX+depth*cell*.3*Math.Sin(sampleY/cell*cellPhase+pulse);
+            double warpY=sampleY+depth*cell*.3*Math.Sin(sampleX/cell*cellPhase-pulse);
             // Lattice rows are spaced 1.5·cell along x, and columns √3·cell along y, with odd rows
             // shifted half a column. Rounding narrows the search to this row and its two
             // neighbours.
             int approxRow=(int)Math.Round(warpX/(1.5*cell));
-            int bestCol=0,bestRow=0; double best=double.MaxValue;
+            int bestRow=0,bestCol=0; double best=double.MaxValue;
             // The nearest of three candidate cell centres owns the pixel.
-            double bestDx=0,bestDyLocal=0;
+            double bestDx=0,bestDy=0;
             for(int row=approxRow-1;row<=approxRow+1;row++)
             {
-                double xOffset=(row&1)*spacingY/2;
-                int col=(int)Math.Round((warpY-xOffset)/spacingY);
+                double yOffset=(row&1)*spacingY/2;
+                int col=(int)Math.Round((warpY-yOffset)/spacingY);
                 double dx=warpX-row*1.5*cell;
-                double dy=warpY-col*spacingY-xOffset;
+                double dy=warpY-col*spacingY-yOffset;
                 double distanceSquared=dx*dx+dy*dy;
-                if(distanceSquared<best){best=distanceSquared;bestDx=Math.Abs(dx);bestDyLocal=Math.Abs(dy);bestCol=row;bestRow=col;}
+                if(distanceSquared<best){best=distanceSquared;bestDx=Math.Abs(dx);bestDy=Math.Abs(dy);bestRow=row;bestCol=col;}
             }
             // Hexagonal SDF: zero on the perimeter and positive outside it.
-            double hex=Math.Max(bestDyLocal,bestDx*Math.Sqrt(3)/2+bestDyLocal/2)-cell*Math.Sqrt(3)/2;
+            double hex=Math.Max(bestDy,bestDx*Math.Sqrt(3)/2+bestDy/2)-cell*Math.Sqrt(3)/2;
             // When filled, the interior reads as negative distance and lights fully. Otherwise a
             // band of half-width line around the perimeter is lit.
             double distance=p.Filled?hex:Math.Abs(hex)-line;
@@ -295,7 +294,7 @@ public sealed class HoneycombEffect : IEffect
             }
             // The two lattice indices are summed, so cells along a diagonal share a palette
             // position that shifts 0.13 per step and drifts with time.
-            var lit=palette.Length>0?MotionField.PaletteColor(palette,(bestCol+bestRow)*.13+t*.1,true):primary;
+            var lit=palette.Length>0?MotionField.PaletteColor(palette,(bestRow+bestCol)*.13+t*.1,true):primary;
             framebuffer[i]=PixelColor.Lerp(secondary,lit,c).Scale(p.Brightness);
         }
     }

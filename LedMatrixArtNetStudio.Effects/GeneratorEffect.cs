@@ -106,7 +106,7 @@ public sealed class GeneratorEffect(string name) : IEffect
         var primary = EffectLibrary.ParseColor(parameters.PrimaryColor);
         var secondary = EffectLibrary.ParseColor(parameters.SecondaryColor);
         var palette = parameters.Palette.Select(EffectLibrary.ParseColor).ToArray();
-        var instances = new (double X, double Y, double Size, double Lift, double Cos, double Sin)[parameters.Count];
+        var instances = new (double X, double Y, double Size, double Fade, double Cos, double Sin)[parameters.Count];
         for (var i = 0; i < parameters.Count; i++)
         {
             // Instances are staggered evenly through the cycle. With Count 4, instance 1 is a
@@ -181,11 +181,11 @@ public sealed class GeneratorEffect(string name) : IEffect
             else
             for (var j = 0; j < instances.Length; j++)
             {
-                var (cx, cy, size, centerAlpha, cos, sin) = instances[j];
+                var (cx, cy, size, fade, cos, sin) = instances[j];
                 var dx = (x - cx) / parameters.Aspect; var dy = y - cy;
                 var contour = Outline(Name == "RainRings" ? GeneratorShape.Ring : parameters.Shape, dx * cos + dy * sin, -dx * sin + dy * cos, size);
-                var value = parameters.Filled && Name != "RainRings" ? contour <= parameters.LineWidth / 2 : Math.Abs(contour) <= parameters.LineWidth / 2;
-                var v = value ? centerAlpha : 0;
+                var hit = parameters.Filled && Name != "RainRings" ? contour <= parameters.LineWidth / 2 : Math.Abs(contour) <= parameters.LineWidth / 2;
+                var v = hit ? fade : 0;
                 // The brightest instance wins the pixel, and its index spreads hue over 0..1
                 // (instance 0 → 0, last → 1).
                 if (v > alpha) { alpha = v; hue = (double)j / Math.Max(1, parameters.Count - 1); }

@@ -155,7 +155,7 @@ public sealed class GpuEffectRenderer : IDisposable
             // theta is the spiral's angle at radius r, and a pixel is near the arm when its angle
             // matches theta. Dividing by the sqrt term corrects the spacing between neighbouring
             // turns.
-            if (p.Kind == 8) { var theta = r / XMath.Max(.01f, p.Radius) * p.Turns * 2 * 3.1415927f; dist = XMath.Max(dist, 2 * XMath.Abs(XMath.Sin((angle - theta) / 2)) * XMath.Max(r, .01f) / XMath.Sqrt(1 + theta * theta) - p.Thickness / 2); }
+            if (p.Kind == 8) { var theta = r / XMath.Max(.01f, p.Radius) * p.Turns * 2 * XMath.PI; dist = XMath.Max(dist, 2 * XMath.Abs(XMath.Sin((angle - theta) / 2)) * XMath.Max(r, .01f) / XMath.Sqrt(1 + theta * theta) - p.Thickness / 2); }
             // half is about one pixel in these units and sets the width of the antialiased edge.
             var half = XMath.Max(.002f, 2f / p.Width);
             // A distance of 0 gives alpha 0.5, and one half-pixel inside gives 1. Outlines measure

@@ -9,7 +9,7 @@ using System.Linq;
 using LedMatrixArtNetStudio.Core;
 namespace LedMatrixArtNetStudio.Effects;
 public sealed class StripEffect(string name) : IEffect {
- public string Name => name;EffectParameters? owner;PixelColor[] palette = [];PixelColor primary,secondary;(int w,int h)[][] paths=[],foods=[];(int,int,int,int,int,bool) pathKey;
+ public string Name => name;EffectParameters? owner;PixelColor[] palette = [];PixelColor primary,secondary;(int x,int y)[][] paths=[],foods=[];(int,int,int,int,int,bool) pathKey;
  /// <summary>
  /// Mixes step, strip and seed into a repeatable value in [0,1), using the top 53 bits.
  /// </summary>
@@ -41,10 +41,10 @@ public sealed class StripEffect(string name) : IEffect {
     // Each strip gets a fixed speed within 1±SpeedVariation and a hashed start offset, so strips
     // run out of phase.
     double speed=1+chase.SpeedVariation*(Hash(1,strip,chase.Seed)*2-1),cycle=t/chase.CycleSeconds*speed+Hash(2,strip,chase.Seed);
-    long index=(long)Math.Floor(cycle);bool direction=Hash(index,strip,chase.Seed+17)<.5;
+    long index=(long)Math.Floor(cycle);bool reversed=Hash(index,strip,chase.Seed+17)<.5;
     // Age is the distance behind the head, wrapped to [0,1), and brightness fades linearly to zero
     // at TailLength.
-    double age=Mod(Mod(cycle)-(direction?1-position:position));
+    double age=Mod(Mod(cycle)-(reversed?1-position:position));
     if(age<chase.TailLength)target[i]=Color(Hash(index,strip,chase.Seed+37),p).Scale(p.Brightness*(1-age/chase.TailLength));
    }
   }
@@ -89,11 +89,11 @@ public sealed class StripEffect(string name) : IEffect {
     food[0]=food[1];
    }
   }
-  long index2=(long)Math.Floor(time*p.StepsPerSecond);
+  long step=(long)Math.Floor(time*p.StepsPerSecond);
   // Draws from tail (k=Length-1) to head (k=0), so the head overwrites; Nokia adds k=-1 for food
   // at the current step.
   for(int n=0;n<p.Count;n++)for(int offset=p.NokiaStyle?1:0,k=p.Length-1;k>=-offset;k--){
-   int h=HeadIndex(index2-Math.Max(0,k));(int x,int y)=k>=0?paths[n][h]:foods[n][h];
+   int h=HeadIndex(step-Math.Max(0,k));(int x,int y)=k>=0?paths[n][h]:foods[n][h];
    if(p.TravelDirection==MotionDirection.RightToLeft)x=gw-1-x;
    if(p.TravelDirection==MotionDirection.BottomToTop)y=gh-1-y;
    // Several snakes are colored one per snake, and a single snake is colored along its body.
