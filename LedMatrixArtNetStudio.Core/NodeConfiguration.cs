@@ -74,11 +74,6 @@ public sealed class NodeApiExtensions
     public string TimePath { get; set; } = "";
 }
 
-/// <summary>
-/// Any JSON object; its members are not read.
-/// </summary>
-public sealed class JsonObjectSettings;
-
 public static class NodeConfiguration
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -9,6 +9,7 @@ using LedMatrixArtNetStudio.Core;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace LedMatrixArtNetStudio.ArtNet;
 
@@ -46,11 +47,11 @@ public sealed class NodeStatus
     /// the data omits them.
     /// </summary>
     public NodeArtNetStatus Artnet { get; set; } = new();
-    public JsonObjectSettings Link { get; set; } = new();
-    public JsonObjectSettings Network { get; set; } = new();
-    public JsonObjectSettings Output { get; set; } = new();
-    public JsonObjectSettings System { get; set; } = new();
-    public List<JsonObjectSettings> Outputs { get; set; } = [];
+    public JsonObject Link { get; set; } = new();
+    public JsonObject Network { get; set; } = new();
+    public JsonObject Output { get; set; } = new();
+    public JsonObject System { get; set; } = new();
+    public List<JsonObject> Outputs { get; set; } = [];
 }
 
 public sealed class NodeArtNetStatus

@@ -57,7 +57,7 @@ public sealed class ArtNetControlInput : IAsyncDisposable
     public string Error { get; private set; }
     public long Packets { get; private set; }
     private readonly CancellationTokenSource stop = new();
-    private readonly Task task;
+    private readonly Task receiveLoop;
     private int cue = -1;
     private int blackout = -1;
 
@@ -65,7 +65,7 @@ public sealed class ArtNetControlInput : IAsyncDisposable
     {
         Socket = new UdpClient(new IPEndPoint(IPAddress.Parse(localIp), port))
         { EnableBroadcast = true };
-        task = Task.Run(async () =>
+        receiveLoop = Task.Run(async () =>
         {
             RemoteFrame? previous = null;
             try
@@ -118,7 +118,7 @@ public sealed class ArtNetControlInput : IAsyncDisposable
         stop.Cancel();
         // The loop must finish before the socket is disposed, so that no receive is still running
         // on it.
-        await task;
+        await receiveLoop;
         Socket.Dispose();
         stop.Dispose();
     }

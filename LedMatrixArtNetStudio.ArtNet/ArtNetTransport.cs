@@ -60,15 +60,15 @@ public sealed class ArtNetTransport : IDisposable
         try
         {
             if (ownsSocket)
-                client.Client.Bind(new IPEndPoint(IPAddress.Parse(settings.LocalIp), 6454));
-            broadcast = new IPEndPoint(NetworkAdapters.Broadcast(settings.LocalIp, settings.SubnetMask), 6454);
+                client.Client.Bind(new IPEndPoint(IPAddress.Parse(settings.LocalIp), ArtNetPacket.Port));
+            broadcast = new IPEndPoint(NetworkAdapters.Broadcast(settings.LocalIp, settings.SubnetMask), ArtNetPacket.Port);
             // All broadcast-mode controllers share the subnet broadcast endpoint; every other
             // controller's IpAddress is parsed as a unicast address, so an invalid one throws here.
             targets = controllers.ToDictionary(c => c.Id, c => c.Mode == TransmissionMode.Broadcast
-                ? broadcast : new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454));
+                ? broadcast : new IPEndPoint(IPAddress.Parse(c.IpAddress), ArtNetPacket.Port));
             // Sync goes to each enabled controller's own address, broadcast-mode ones included;
             // Distinct keeps one endpoint per repeated IP.
-            syncTargets = controllers.Where(c => c.Enabled).Select(c => new IPEndPoint(IPAddress.Parse(c.IpAddress), 6454)).Distinct().ToArray();
+            syncTargets = controllers.Where(c => c.Enabled).Select(c => new IPEndPoint(IPAddress.Parse(c.IpAddress), ArtNetPacket.Port)).Distinct().ToArray();
         }
         catch
         {
@@ -160,9 +160,9 @@ public static class ArtNetDiscovery
     public static async Task<IReadOnlyList<DiscoveredDevice>> DiscoverAsync(NetworkSettings network, TimeSpan duration, CancellationToken token)
     {
         // Listens on the chosen local IP and port 6454, which is where the replies arrive.
-        using var client = new UdpClient(new IPEndPoint(IPAddress.Parse(network.LocalIp), 6454));
+        using var client = new UdpClient(new IPEndPoint(IPAddress.Parse(network.LocalIp), ArtNetPacket.Port));
         client.EnableBroadcast = true;
-        var broadcast = new IPEndPoint(NetworkAdapters.Broadcast(network.LocalIp, network.SubnetMask), 6454);
+        var broadcast = new IPEndPoint(NetworkAdapters.Broadcast(network.LocalIp, network.SubnetMask), ArtNetPacket.Port);
         await client.SendAsync(ArtNetPacket.Poll(), broadcast, token);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         // The duration limits the whole receive loop, not the wait for each reply.
