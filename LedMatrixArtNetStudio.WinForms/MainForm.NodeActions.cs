@@ -1,7 +1,7 @@
 /*
  * Binds a node's identity to the selected controller, writes the project's node configuration to
  * the node, pulls the node's configuration or the editor's mapping into the project, and finds the
- * node's current IP by discovery. Every operation starts from CurrentController. Project changes
+ * node's current IP by discovery. Every operation starts from nodePage.SelectedController(). Project changes
  * are made on a clone from ProjectStorage.Clone, and that clone only becomes `project` once
  * NodeProjectIntegration.Apply has run, followed by ApplyAsync and BuildPages. Config writes
  * require output to be off or a dry run. Discovery turns output off itself and rebuilds the
